@@ -1,0 +1,544 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+
+
+
+unsafe partial class TelsalinNamespace
+{
+	public TypeBuilder _TypeBuilder;
+	public Hashtable   _PropDictionary;
+	public string      _Name;
+	public FieldBuilder _ToTelsalinBuilder;
+	public FieldBuilder _idxBuilder;
+	public MethodBuilder _get_idx;
+	public MethodBuilder _InitializeInstanceFields;
+	public MethodBuilder _InitializeSharedFields;
+	public AssemblyBuilder _AssemblyBuilder;
+	public int _ptrs;
+	public int _idxTemplate;
+	public int _debug;
+	public int _dynamic;
+	public AssemblyCache _ac;
+	public Hashtable   _NamespaceDictionary;
+	public sTelsalinInterfaces* sdyalog;
+	public ArrayList  _EventTypes;
+	public ArrayList   _InitializedInstanceFields;
+	public ArrayList  _InitializedSharedFields;
+	public int _HasConstructor;
+	public int _HasClassConstructor;
+	public int _HasDefaultMember;
+
+	public uint _nsr_flags;
+
+	const uint NRS_STRUCTURE = 1 << 16;
+	const uint DYNATYPE_PROP_OBJECT_SETTER = 8;
+	const uint DYNATYPE_PROP_OBJECT_GETTER = 16;
+	
+	/// <summary>
+	/// Get the interface flag
+	/// </summary>
+	public uint IsInterface()
+	{ 
+		return (this._nsr_flags & NRS_STRUCTURE) >> 16;
+	}
+
+	public void DefineIDXGetter()
+	{
+		MethodBuilder bldr = _TypeBuilder.DefineMethod(
+			"$get_idx",
+			MethodAttributes.Private | MethodAttributes.Virtual,
+			typeof(int),
+			null);
+
+		_get_idx = bldr;
+
+		ILGenerator IL = bldr.GetILGenerator();
+
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Ldfld, _idxBuilder);
+		IL.Emit(OpCodes.Ret);
+	}
+	
+	public void DefineFieldInitializers() {
+		_InitializeInstanceFields = _TypeBuilder.DefineMethod(
+			"$InitializeInstanceFields",
+			MethodAttributes.Private,
+			null,
+			null
+		);
+		_InitializeSharedFields = _TypeBuilder.DefineMethod(
+			"$InitializeSharedFields",
+			MethodAttributes.Private | MethodAttributes.Static,
+			null,
+			null
+		);
+	}
+	
+	public TelsalinNamespace(sTelsalinInterfaces* _telsalin, void* hac)
+	{
+		this._NamespaceDictionary = new Hashtable();
+		this.sdyalog = _telsalin;
+		this._ac = Module1.rq(hac, null, 1);
+	}
+
+	
+	public System.Type GetActiveType(Hashtable _NamespaceDictionary, Pocket *p, uint flags, System.Type tDefault, char * desc)
+	{
+		return GetActiveType(_NamespaceDictionary, p, flags, tDefault, desc, 1);
+	}
+
+	public MethodAttributes InterfaceAttributes() {
+		int result = 0;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) result = (int)MethodAttributes.Abstract;
+		return (MethodAttributes)result;
+	}
+	
+	
+	public MethodBuilder TypeBuilder_DefineVirtualMethod(TypeBuilder _TypeBuilder, string name, System.Type Result, System.Type[] ArgTypes)
+	{
+		MethodAttributes attr = MethodAttributes.PrivateScope;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) attr = MethodAttributes.Abstract;
+		
+		return _TypeBuilder.DefineMethod(name, 
+				attr  | MethodAttributes.FamANDAssem|MethodAttributes.Family|MethodAttributes.Virtual|MethodAttributes.HideBySig,Result,ArgTypes);
+	}
+
+	public MethodBuilder TypeBuilder_DefineMethod(TypeBuilder _TypeBuilder, string name, System.Type Result, System.Type[] ArgTypes)
+	{
+		MethodAttributes attr = MethodAttributes.PrivateScope;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) attr = MethodAttributes.Abstract;
+
+		return _TypeBuilder.DefineMethod(name, attr | MethodAttributes.FamANDAssem|MethodAttributes.Family|MethodAttributes.HideBySig,Result,ArgTypes);
+	}
+
+	public MethodBuilder TypeBuilder_DefineFamilyMethod(TypeBuilder _TypeBuilder, string name, System.Type Result, System.Type[] ArgTypes)
+	{
+		MethodAttributes attr = MethodAttributes.PrivateScope;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) attr = MethodAttributes.Abstract;
+		return _TypeBuilder.DefineMethod(name, attr | MethodAttributes.Family|MethodAttributes.Virtual|MethodAttributes.HideBySig,Result,ArgTypes);
+	}
+	public MethodBuilder TypeBuilder_DefinePrivateMethod(TypeBuilder _TypeBuilder, string name, System.Type Result, System.Type[] ArgTypes)
+	{
+		MethodAttributes attr = MethodAttributes.PrivateScope;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) attr = MethodAttributes.Abstract;
+		return _TypeBuilder.DefineMethod(name, attr | MethodAttributes.Private|MethodAttributes.Virtual|MethodAttributes.HideBySig,Result,ArgTypes);
+	}
+
+
+	
+	public MethodBuilder TypeBuilder_DefineStaticMethod(TypeBuilder _TypeBuilder, string name, System.Type Result, System.Type[] ArgTypes)
+	{
+		return _TypeBuilder.DefineMethod(name, MethodAttributes.FamANDAssem|MethodAttributes.Family|MethodAttributes.Static,Result,ArgTypes);
+	}
+	
+	public ConstructorBuilder TypeBuilder_DefineConstructor(TypeBuilder _TypeBuilder, System.Type[] ArgTypes) {
+		return _TypeBuilder.DefineConstructor(
+			MethodAttributes.Public,
+			CallingConventions.Standard,
+			ArgTypes);
+	}
+
+	public void AddSynchronization() { 
+	}
+
+	public void AddDefaultMember(string name) {
+		if (0 == _HasDefaultMember) {
+			object[] objArray1 = new object[] { name };
+			Type[] typeArray1 = new Type[] { typeof(string) };
+			CustomAttributeBuilder builder1 = new CustomAttributeBuilder(typeof(DefaultMemberAttribute).GetConstructor(typeArray1), objArray1);
+
+			_TypeBuilder.SetCustomAttribute(builder1);
+
+			_HasDefaultMember = 1;
+		}
+	}
+	
+	public void AddBaseConstructor(TypeBuilder tBuilder, ConstructorInfo con) {
+		int i;
+		ParameterInfo [] pil = con.GetParameters();
+		int l = pil.Length;
+
+		System.Type[] ArgTypes = new Type[l];
+
+		for (i=0; i <pil.Length; i++ ) {
+			ArgTypes[i] = pil[i].ParameterType;
+		}
+		
+		string BaseConstructorName = "BaseConstructor";
+		MethodAttributes attr = MethodAttributes.PrivateScope;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) attr = MethodAttributes.Abstract;
+
+		MethodBuilder cBuilder = tBuilder.DefineMethod(BaseConstructorName, attr | MethodAttributes.Private|MethodAttributes.Virtual|MethodAttributes.HideBySig,null,ArgTypes);
+
+		ILGenerator IL = cBuilder.GetILGenerator();
+
+		IL.Emit(OpCodes.Ldarg_0);
+
+		for (i=1; i <= pil.Length; i++ ) {
+			IL.Emit(OpCodes.Ldarg, i);
+		}
+		
+		IL.Emit(OpCodes.Call, con);
+
+		IL.Emit(OpCodes.Ret);
+	}
+
+	
+	public int EmitBaseConstructor(TypeBuilder tb, ILGenerator IL) { 
+		System.Type bt = tb.BaseType;
+
+		ParameterModifier[] pm = new ParameterModifier[0];
+
+		Type[] ArgTypes = new Type[0];
+
+		bt.ToString();
+
+		ConstructorInfo con = bt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,null,ArgTypes,pm);
+
+		if (null != con) {
+			IL.Emit(OpCodes.Ldarg_0);
+
+			IL.Emit(OpCodes.Callvirt, con);
+			
+			return 1;
+		} else {
+			return 0;
+		}	
+	}
+	
+
+	public void EmitClassConstructorBody(ILGenerator IL, string FnName) { 
+		if (0 == _ptrs ) {
+			System.Type TelsalinType = typeof(ToTelsalin);
+
+			MethodInfo ToString = typeof(object).GetMethod("ToString");
+
+			Type[] ArgTypes = new Type[7];
+			
+			ArgTypes[0] = typeof(System.Reflection.Assembly);
+			ArgTypes[1] = typeof(string);
+			ArgTypes[2] = typeof(string);
+			ArgTypes[3] = typeof(int);
+			ArgTypes[4] = typeof(System.Type);
+			ArgTypes[5] = typeof(string);
+			ArgTypes[6] = typeof(string);
+
+			ConstructorInfo TelsalinConstructor = TelsalinType.GetConstructor(ArgTypes);
+
+			Type cs  = typeof(System.Type);
+
+			MethodInfo getTypeMth=cs.GetMethod("GetTypeFromHandle");
+			
+			MethodInfo GetExecutingAssembly = ArgTypes[0].GetMethod("GetExecutingAssembly");
+
+			IL.Emit(OpCodes.Call, GetExecutingAssembly);
+
+			
+			IL.Emit(OpCodes.Ldstr, this._AssemblyBuilder.GetName().Name);
+			IL.Emit(OpCodes.Ldstr, this._Name);
+			IL.Emit(OpCodes.Ldc_I4, this._debug);
+			IL.Emit(OpCodes.Ldtoken, this._TypeBuilder);
+			IL.Emit(OpCodes.Call, getTypeMth);
+			if (null != FnName ) { 
+				IL.Emit(OpCodes.Ldstr, FnName);
+			} else {
+				IL.Emit(OpCodes.Ldnull);
+			}
+			IL.Emit(OpCodes.Ldnull);
+			
+			IL.Emit(OpCodes.Newobj, TelsalinConstructor);
+			IL.Emit(OpCodes.Stsfld,_ToTelsalinBuilder);
+
+			IL.Emit(OpCodes.Call, this._InitializeSharedFields);
+		}
+	}
+
+	public void EmitConstructorBody(ILGenerator IL) {
+		System.Type TelsalinType = typeof(ToTelsalin);
+
+		MethodInfo ToString = typeof(object).GetMethod("ToString");
+
+		if (0 != _ptrs ) { 
+			Type[] ArgTypes = new Type[4];
+			ArgTypes[0] = typeof(IntPtr);
+			ArgTypes[1] = typeof(IntPtr);
+			ArgTypes[2] = typeof(int);
+			ArgTypes[3] = typeof(int);
+
+			ConstructorInfo TelsalinConstructor = TelsalinType.GetConstructor(ArgTypes);
+
+			IL.Emit(OpCodes.Ldarg_0);
+			IL.Emit(OpCodes.Ldc_I4, (int)this.sdyalog);
+			IL.Emit(OpCodes.Ldc_I4, _ptrs);
+			IL.Emit(OpCodes.Ldc_I4, _idxTemplate);
+			IL.Emit(OpCodes.Ldc_I4, _debug);
+			IL.Emit(OpCodes.Newobj, TelsalinConstructor);
+			IL.Emit(OpCodes.Stfld,_ToTelsalinBuilder);
+		}
+
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Call, this._InitializeInstanceFields);
+
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Ldsfld, _ToTelsalinBuilder);
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Ldnull);
+		IL.Emit(OpCodes.Call, TelsalinType.GetMethod("InstanceCreate"));
+		IL.Emit(OpCodes.Stfld,_idxBuilder);
+	}
+
+	public void AddSerializationAttribute() { 
+		object[] objArray1 = new object[0];
+		Type[] typeArray1 = new Type[0];
+		CustomAttributeBuilder builder1 = new CustomAttributeBuilder(typeof(SerializableAttribute).GetConstructor(typeArray1), objArray1);
+		this._TypeBuilder.SetCustomAttribute(builder1);
+	}
+	
+	public void EmitInstanceFieldInitializerIL(ILGenerator IL, FieldBuilder et) {
+		System.Type dtType = typeof(System.Type);
+
+		System.Type TelsalinType = typeof(ToTelsalin);
+
+		MethodInfo getTypeMth;
+
+		getTypeMth=dtType.GetMethod("GetTypeFromHandle");
+
+		IL.Emit(OpCodes.Ldsfld, this._ToTelsalinBuilder);
+
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Ldtoken, this._TypeBuilder);
+		IL.Emit(OpCodes.Call, getTypeMth);
+		IL.Emit(OpCodes.Ldstr, et.Name);
+		IL.Emit(OpCodes.Call, TelsalinType.GetMethod("InitializeInstanceField"));
+	}
+
+	public void DefineInstanceFieldInitializers() {
+		IEnumerator it = _InitializedInstanceFields.GetEnumerator();
+		ILGenerator IL = _InitializeInstanceFields.GetILGenerator();
+
+		if (it.MoveNext()) {
+			do
+			{
+				FieldBuilder fbuilder = it.Current as FieldBuilder;
+				EmitInstanceFieldInitializerIL(IL, fbuilder);
+			} while (it.MoveNext());
+		}
+
+		IL.Emit(OpCodes.Ret);
+	}
+	
+	public void EmitSharedFieldInitializerIL(ILGenerator IL, FieldBuilder et) {
+		System.Type dtType = typeof(System.Type);
+
+		System.Type TelsalinType = typeof(ToTelsalin);
+		
+		MethodInfo getTypeMth;
+
+		getTypeMth=dtType.GetMethod("GetTypeFromHandle");
+
+		IL.Emit(OpCodes.Ldsfld, this._ToTelsalinBuilder);
+
+		IL.Emit(OpCodes.Ldtoken, this._TypeBuilder);
+		IL.Emit(OpCodes.Call, getTypeMth);
+		IL.Emit(OpCodes.Ldstr, et.Name);
+		IL.Emit(OpCodes.Call, TelsalinType.GetMethod("InitializeSharedField"));
+	}
+
+	public void DefineSharedFieldInitializers() {
+		IEnumerator it = _InitializedSharedFields.GetEnumerator();
+		ILGenerator IL = _InitializeSharedFields.GetILGenerator();
+
+		if (it.MoveNext()) {
+			do
+			{
+				FieldBuilder fbuilder = it.Current as FieldBuilder;
+				EmitSharedFieldInitializerIL(IL, fbuilder);
+			} while (it.MoveNext());
+		}
+
+		IL.Emit(OpCodes.Ret);
+	}
+
+
+	public void AddStructureLayoutAttribute(TypeBuilder type) { 
+		object[] objArray1 = new object[] {LayoutKind.Sequential };
+		Type[] typeArray1 = new Type[] { typeof(LayoutKind) };
+		CustomAttributeBuilder builder1 = new CustomAttributeBuilder(typeof(StructLayoutAttribute).GetConstructor(typeArray1), objArray1);
+		type.SetCustomAttribute(builder1);
+	}
+
+	public void AddWebMethodAttribute(MethodBuilder Fn) {
+		object[] objArray1 = new object[0];
+		Type[] typeArray1 = new Type[0];
+		CustomAttributeBuilder builder1 = new CustomAttributeBuilder(Assembly.LoadWithPartialName("System.Web.Services").GetType("System.Web.Services.WebMethodAttribute").GetConstructor(typeArray1), objArray1);
+		Fn.SetCustomAttribute(builder1);
+	}
+	
+	// adds "set_" or "get_" prefixes as needed in addition to qualified name
+	public string GetPropertyAccessorName(string name, uint flags, bool full) {
+		string result;
+		
+		int i = name.LastIndexOf('.');
+		
+		result = name.Substring(i+1);
+
+		if ( 0 != ( flags & DYNATYPE_PROP_OBJECT_SETTER) && !result.StartsWith("set_")) { result = "set_" + result; }
+		if ( 0 != ( flags & DYNATYPE_PROP_OBJECT_GETTER) && !result.StartsWith("get_")) { result = "get_" + result; }
+		
+		if ( full ) result = name.Substring(0,i+1) + result;
+		
+		return result;
+	}
+	
+	public void OverrideInterfaceMethod(MethodInfo fnBuilder, string name, uint flags) {
+		int i=name.LastIndexOf('.');
+		string Ifn = name.Substring(0,i);
+
+		string mn = GetPropertyAccessorName(name, flags, false);
+
+		System.Type Ifc = Module1._IsType(_ac, Ifn);
+		
+		MethodInfo Ifm;
+
+		if (null != Ifc) {
+			
+			Ifm = Ifc.GetMethod(mn);
+			_TypeBuilder.DefineMethodOverride(fnBuilder, Ifm);
+		}
+	}
+
+	public void EmitBaseDefinitionCall(MethodBuilder fnBuilder, System.Type[] ArgTypes) {
+		
+		if ( 0 != (fnBuilder.Attributes & MethodAttributes.Virtual)) { 
+			MethodInfo mi = _TypeBuilder.BaseType.GetMethod(
+				fnBuilder.Name, 
+				BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic, 
+				null, 
+				ArgTypes, 
+				null);
+			
+			if (null != mi) {
+				int i;
+				string n = "$BASE" + fnBuilder.Name;
+				ILGenerator IL = _TypeBuilder.DefineMethod(
+					n,
+					fnBuilder.Attributes,
+					fnBuilder.ReturnType,
+					ArgTypes).GetILGenerator();
+
+				for (i=0; i <= ArgTypes.Length; i += 1 ) {
+					IL.Emit(OpCodes.Ldarg, i);
+				}
+				
+				IL.Emit(OpCodes.Call, mi);
+				IL.Emit(OpCodes.Ret);
+			}
+		}
+	}
+	
+	public unsafe uint get_lab(Pocket *p  , uint line) { 
+		uint lab = (uint)( 
+		   ( *(int*)(4*line+(int)p+8) & 0xf0) << 4 |
+		   ( *(   byte *)(4*line+(int)p+9) )
+		);
+		if (lab < 112) lab = 4207 - lab;
+		return lab - 112;
+	}
+	
+	public unsafe string FunctionName(Pocket* fn) { 
+		Pocket *p;
+		uint lab;
+		p = (Pocket*)(*(int*)((int)fn + 12));
+		Pocket* source = (Pocket*)(*(int*)((int)fn + 8));
+		lab = (uint)( 
+		    ( *(int*)((int)(p)+8) & 0xf0) << 4 |
+		    ( *(byte *)((int)(p)+9) )
+		);
+		if (lab < 112) lab = 4207 - lab;
+		return Module1.SymToString(*(int*)(int)(4*lab + (int)source - 440));
+	}
+
+	public unsafe MethodBuilder DefineTriggeredGetter(LOCALP *fld, System.Type FieldType) {
+		ILGenerator il;
+		MethodBuilder fnBuilder;
+		string fname = Module1.SymToString(*(int*)fld);
+
+		fnBuilder
+		    = this._TypeBuilder.DefineMethod(
+			 "get_" + fname, 
+			MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig | MethodAttributes.SpecialName,
+			FieldType, 
+			null);
+		
+		il = fnBuilder.GetILGenerator();
+		
+		
+		il.Emit(OpCodes.Ldsfld, this._ToTelsalinBuilder);
+		il.Emit(OpCodes.Ldarg_0);
+		il.Emit(OpCodes.Ldfld, _idxBuilder);
+
+		il.Emit(OpCodes.Ldstr, fname);
+
+		System.Type cs = typeof(System.Type);
+		MethodInfo getTypeMth = cs.GetMethod("GetTypeFromHandle");
+
+		il.Emit(OpCodes.Ldtoken, FieldType);
+		il.Emit(OpCodes.Call, getTypeMth);
+
+		System.Type TelsalinType = typeof(ToTelsalin); 
+		MethodInfo fn1 = TelsalinType.GetMethod("GetTriggeredField");
+
+		il.Emit(OpCodes.Call, fn1);
+		if (FieldType.IsValueType) { 
+			il.Emit(OpCodes.Unbox, FieldType);
+		}
+		il.Emit(OpCodes.Ret);
+
+		return fnBuilder;
+	}
+	
+	public unsafe MethodBuilder DefineTriggeredSetter(LOCALP *fld, System.Type FieldType)  {
+		ILGenerator il;
+		MethodBuilder fnBuilder;
+		string fname = Module1.SymToString(*(int*)fld);
+
+		fnBuilder
+		    = _TypeBuilder.DefineMethod("set_" + fname, 
+					       MethodAttributes.FamANDAssem|MethodAttributes.Family|MethodAttributes.HideBySig|MethodAttributes.SpecialName, 
+					       null, new System.Type[] { FieldType }
+			);
+		
+		il = fnBuilder.GetILGenerator();
+		
+		il.Emit(OpCodes.Ldsfld, _ToTelsalinBuilder);
+		il.Emit(OpCodes.Ldarg_0);
+		il.Emit(OpCodes.Ldfld, _idxBuilder);
+
+		il.Emit(OpCodes.Ldstr, fname);
+
+		il.Emit(OpCodes.Ldarg_1);
+
+		Type ct = typeof(System.Type);
+		
+		MethodInfo getTypeMth = ct.GetMethod("GetTypeFromHandle");
+
+		il.Emit(OpCodes.Ldtoken, FieldType);
+
+		il.Emit(OpCodes.Call, getTypeMth);
+
+		if (FieldType.IsValueType) { 
+			il.Emit(OpCodes.Box, FieldType);
+		}
+		Type TelsalinType = typeof(ToTelsalin); 
+
+		MethodInfo fn1 = TelsalinType.GetMethod("SetTriggeredField");
+
+		il.Emit(OpCodes.Call, fn1);
+		il.Emit(OpCodes.Ret);
+
+		return fnBuilder;
+	}
+}

@@ -1,0 +1,968 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Collections;
+using System.Reflection;
+using System.Reflection.Emit;
+using Telsalin;
+using TelsalinNet;
+
+unsafe partial class Module1
+{
+
+    internal static Type CreateDelegateType(String name, String fn, MethodInfo method)
+    {
+        /*
+         * Define delegate class
+         */
+        AssemblyBuilder AssemblyBuilder;
+        TypeBuilder _TypeBuilder = null;
+        FieldBuilder[] FieldBuilders;
+        Type[] ArgTypes;
+        Type resultType = null;
+
+        AssemblyBuilder = TelsalinDelegateAssembly.GetAssembly();
+        if (AssemblyBuilder != null)
+        {
+            resultType = FindType(AssemblyBuilder, name);
+            if (null == resultType)
+            {
+                _TypeBuilder = AssemblyBuilder.DefineDynamicModule(name + "_Module")
+                    .DefineType(name, TypeAttributes.Public, null);
+
+                FieldBuilders = new FieldBuilder[5];
+                FieldBuilders[0] = _TypeBuilder.DefineField("$ToTelsalin", typeof(ToTelsalin), FieldAttributes.Private);
+                FieldBuilders[1] = _TypeBuilder.DefineField("$inst", typeof(Int32), FieldAttributes.Private);
+                FieldBuilders[2] = _TypeBuilder.DefineField("$FnName", typeof(String), FieldAttributes.Private);
+                FieldBuilders[3] = _TypeBuilder.DefineField("$cls", typeof(Int32), FieldAttributes.Private);
+                FieldBuilders[4] = _TypeBuilder.DefineField("$owner", typeof(Object), FieldAttributes.Private);
+                DefineDelegateConstructor(_TypeBuilder, FieldBuilders);
+
+                int n;
+
+                ParameterInfo[] i_params = method.GetParameters();
+
+                n = i_params.Length;
+                ArgTypes = new Type[n];
+                for (int i = 0; i < i_params.Length; i++)
+                {
+                    ArgTypes[i] = i_params[i].ParameterType;
+                }
+                MethodBuilder mb = TypeBuilder_DefineMethod(_TypeBuilder, "Invoke", method.ReturnType, ArgTypes);
+                ILGenerator gen = mb.GetILGenerator();
+
+                for (int i = 0; i < i_params.Length; i++)
+                {
+                    mb.DefineParameter(i + 1, i_params[i].Attributes, i_params[i].Name);
+                }
+
+                //
+                // ToTelsalin.Call (fnname,inst,class
+                gen.Emit(OpCodes.Ldarg_0);
+                gen.Emit(OpCodes.Ldfld, FieldBuilders[0]);
+                gen.Emit(OpCodes.Ldarg_0);
+                gen.Emit(OpCodes.Ldfld, FieldBuilders[2]);
+                gen.Emit(OpCodes.Ldnull);
+                gen.Emit(OpCodes.Ldarg_0);
+                gen.Emit(OpCodes.Ldfld, FieldBuilders[1]);
+
+                switch (ArgTypes.Length)
+                {
+                    case 0:
+                        gen.Emit(OpCodes.Ldnull);
+                        break;
+                    case 1:
+                        if (ArgTypes[0].IsValueType)
+                        {
+                            gen.Emit(OpCodes.Ldarg, 1);
+                            gen.Emit(OpCodes.Box, ArgTypes[0]);
+                        }
+                        else
+                        {
+                            gen.Emit(OpCodes.Ldarg_1);
+                        }
+                        break;
+                    default:
+                        gen.Emit(OpCodes.Ldc_I4, n);
+                        gen.Emit(OpCodes.Newarr, typeof(Object));
+                        for (int i = 0; i < ArgTypes.Length; i++)
+                        {
+                            gen.Emit(OpCodes.Dup);
+                            gen.Emit(OpCodes.Ldc_I4, i);
+                            if (ArgTypes[i].IsValueType)
+                            {
+                                gen.Emit(OpCodes.Ldarg, (i + 1));
+                                gen.Emit(OpCodes.Box, ArgTypes[i]);
+                            }
+                            else
+                            {
+                                gen.Emit(OpCodes.Ldarg, (i + 1));
+                            }
+                            gen.Emit(OpCodes.Stelem_Ref);
+                        }
+                        break;
+                }
+
+                // (Type t,object val)
+                if (!Utils.IsVoid(method.ReturnType))
+                {
+                    MethodInfo gettypefromhandle = typeof(Type).GetMethod("GetTypeFromHandle");
+                    gen.Emit(OpCodes.Ldtoken, method.ReturnType);
+                    gen.Emit(OpCodes.Call, gettypefromhandle);
+                }
+                else
+                    gen.Emit(OpCodes.Ldnull);
+
+                MethodInfo f1 = typeof(ToTelsalin).GetMethod("Call");
+                gen.Emit(OpCodes.Callvirt, f1);
+
+
+                if ((null != method.ReturnType)
+                        && !method.ReturnType.Equals(typeof(void)))
+                {
+                    if (method.ReturnType.IsValueType)
+                        gen.Emit(OpCodes.Unbox_Any, method.ReturnType);
+                }
+                else
+                {
+                    gen.Emit(OpCodes.Pop);
+                }
+
+                gen.Emit(OpCodes.Ret);
+                resultType = _TypeBuilder.CreateType();
+            }
+        }
+        return resultType;
+    }
+
+    internal static Delegate CreateDelegate(sTelsalinInterfaces* sdyalog, Type t, Object[] Args)
+    {
+        int hac = Convert.ToInt32(Args[0]);
+        int fn = Convert.ToInt32(Args[1]);
+        return CreateNamedDelegate(sdyalog, hac, fn, t, (String)Args[2]);
+    }
+
+    internal static void _EmitClearAppDomain()
+    {
+    }
+
+    internal static UInt32 _FindOverrideTargets(sTelsalinInterfaces* sdyalog, void* type, void* hac, LOCALP* Fn)
+    {
+        TelsalinNamespace ns = new TelsalinNamespace(sdyalog, hac);
+        FunctionDefinition[] Defs = ns.GetFunctionDefinitions(Fn);
+        UInt32 cnt = 0;
+
+        Type type1 = (Type)GetSavedType(null, type);
+        for (int i = 0; i < Defs.Length; i++)
+        {
+            FunctionDefinition d = Defs[i];
+            MethodInfo method = type1.GetMethod(d.Name,
+                               BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                               null,
+                               CallingConventions.Any,
+                               d.ArgTypes,
+                               null);
+            if (method != null)
+            {
+                bool eqty;
+                Type resty = method.ReturnType;
+                eqty = (resty == null) == (Defs[i].ReturnType == null);
+                if (eqty && (method.Attributes & MethodAttributes.Virtual) == MethodAttributes.Virtual
+                               && (resty != null && resty.Equals(Defs[i].ReturnType)))
+                {
+                    cnt++;
+                }
+
+
+            }
+        }
+        return cnt;
+    }
+
+    /*
+     * Implement virtual functions and constructors
+     */
+
+    internal static MethodBuilder TypeBuilder_DefineVirtualMethod(TypeBuilder _TypeBuilder, String name, Type Result, Type[] ArgTypes)
+    {
+        return (_TypeBuilder.DefineMethod(name, MethodAttributes.Virtual | MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.HideBySig, Result, ArgTypes));
+    }
+
+    internal static MethodBuilder TypeBuilder_DefineMethod(TypeBuilder _TypeBuilder, String name, Type Result, Type[] ArgTypes)
+    {
+        return (_TypeBuilder.DefineMethod(name, MethodAttributes.Family | MethodAttributes.HideBySig, Result, ArgTypes));
+    }
+
+    internal static MethodBuilder TypeBuilder_DefineFamilyMethod(TypeBuilder _TypeBuilder, String name, Type Result, Type[] ArgTypes)
+    {
+        return (_TypeBuilder.DefineMethod(name, MethodAttributes.Virtual | MethodAttributes.Family | MethodAttributes.HideBySig, Result, ArgTypes));
+    }
+
+    internal static MethodBuilder TypeBuilder_DefinePrivateMethod(TypeBuilder _TypeBuilder, String name, Type Result, Type[] ArgTypes)
+    {
+        return (_TypeBuilder.DefineMethod(name, MethodAttributes.Virtual | MethodAttributes.Private | MethodAttributes.HideBySig, Result, ArgTypes));
+    }
+
+    internal static MethodBuilder TypeBuilder_DefineStaticMethod(TypeBuilder _TypeBuilder, String name, Type Result, Type[] ArgTypes)
+    {
+        return (_TypeBuilder.DefineMethod(name, MethodAttributes.Static, Result, ArgTypes));
+    }
+
+    internal static ConstructorBuilder TypeBuilder_DefineConstructor(TypeBuilder _TypeBuilder, Type[] ArgTypes)
+    {
+        return _TypeBuilder.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, ArgTypes);
+    }
+
+    // Array conversions ...
+    internal static int rt(Pocket* P, Type t, TypeCode tcode) // *x arg to Node
+    {
+        return IsDelegate(t);
+    }
+
+    internal static int ru(Pocket* p, Type t, TypeCode tcode) // int /double arg to Node
+    {
+
+        int rslt = 0;
+        if (tcode == TypeCode.Boolean)
+            return 200;
+        if (t.IsEnum)
+            return 75;
+        switch (tcode)
+        {
+            case TypeCode.Int16:
+            case TypeCode.UInt16:
+            case TypeCode.Int32:
+            case TypeCode.UInt32:
+            case TypeCode.Single:
+            case TypeCode.Double:
+                rslt = 50;
+                break;
+        }
+
+        return rslt;
+    }
+
+    internal static int rv(Pocket* p, Type t, TypeCode tcode) // Char / [X.] X_Vector
+    {
+
+        int rslt = 0;
+        if (t.IsArray)
+        {
+            rslt = tcode == TypeCode.Char ? 200 : 0;
+        }
+        else
+        {
+            switch (((int)p->typ >> 4) & 15)
+            {
+                case 0:
+                    rslt = tcode == TypeCode.Char ? 200 : 0;
+                    break;
+                case 1:
+                    if (tcode == TypeCode.String)
+                        rslt = 150;
+                    else if (tcode == TypeCode.Char)
+                        rslt = 200;
+                    break;
+            }
+        }
+        return rslt;
+    }
+
+    internal static int rw(Pocket* p, Type t, TypeCode tcode) // Char => Byte
+    {
+        if (tcode == TypeCode.SByte)
+            return 200;
+        if (tcode == TypeCode.Byte)
+            return 150;
+        if (t.IsEnum)
+            return 75;
+
+        switch (tcode)
+        {
+            case TypeCode.Single:
+            case TypeCode.Double:
+            case TypeCode.Boolean:
+                return 50;
+            case TypeCode.Int32:
+            case TypeCode.UInt32:
+            case TypeCode.Int16:
+            case TypeCode.UInt16:
+                return 100;
+            default:
+                if (t.Equals(typeof(System.Object)))
+                    return 100;
+                else
+                    return 0;
+        }
+    }
+    internal static int rx(Pocket* p)  // Char vector containing no 16-bit chars
+    {
+        uint n;
+        short* idata;
+        short t;
+
+        n = Bound(p);
+        idata = (short*)((byte*)p + 8 + (((int)p->typ >> 4) & 15) * 4);
+        while (n > 0)
+        {
+            n--;
+            t = *idata;
+            if (t < 0 || t > 255)
+                return 0;
+            idata++;
+        }
+        return 1;
+    }
+    internal static int ry(Pocket* p, Type t, TypeCode tcode)  // Char / 16-bit / Byte(*rx) => Int16
+    {
+        if (tcode == TypeCode.Int16)
+            return 200;
+
+        if (t.IsEnum)
+            return 75;
+
+        switch (tcode)
+        {
+            case TypeCode.Single:
+            case TypeCode.Double:
+            case TypeCode.Boolean:
+                return 50;
+        }
+        if (tcode == TypeCode.Byte)
+            return rx(p) == 0 ? 0 : 150;
+
+        switch (tcode)
+        {
+            case TypeCode.Int32:
+            case TypeCode.UInt32:
+            case TypeCode.UInt16:
+                return 100;
+            default:
+                if (t.Equals(typeof(System.Object)))
+                    return 100;
+                else
+                    return 0;
+        }
+    }
+    internal static int rz(Pocket* p, Type t, TypeCode tcode) // Char/ 16bit/ 8bit / 32bit => Int32
+    {
+        if (t.IsEnum)
+            return 75;              // enum support
+
+        if (tcode == TypeCode.Int32)
+            return 200;
+
+        switch (tcode)
+        {
+            case TypeCode.Single:
+            case TypeCode.Double:
+            case TypeCode.Boolean:
+                return 50;
+            case TypeCode.UInt32:
+                return 100;
+            default:
+                if (t.Equals(typeof(System.Object)))
+                    return 100;
+                else
+                    return 0;
+        }
+    }
+    internal static int sa(Pocket* p, Type t, TypeCode tcode)    // Char / Complex,C8 => Double
+    {
+        if (tcode == TypeCode.Double)  // CANT TURN INTO DECIMAL
+            return 210;
+
+        if (tcode == TypeCode.Decimal)
+            return 185;
+
+        return tcode == TypeCode.Single ? 60 : 0;
+    }
+    internal static int sb(Pocket* p, Type t, TypeCode tcode) // C8,Complex,Numeric => Decimal
+    {
+
+        if (tcode == TypeCode.Decimal)
+            return 210;
+
+        if (tcode == TypeCode.Double || tcode == TypeCode.Single)
+            return 60;
+
+        return t == typeof(Dec128) ? 210 : 0;
+    }
+    internal static int sc(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // []Foo => Foo[]
+    {
+        int isScalar = 0;
+
+        if (((int)p->typ & 240) == 0)
+        {
+            isScalar = CallCanCoerce(sdyalog, *(Pocket**)((byte*)p + 8), t, tcode);
+        }
+        else if (t.IsArray)
+        {
+            Type et = t.GetElementType();
+            Pocket* data;
+            TypeCode etcode = Type.GetTypeCode(et);
+
+            data = *(Pocket**)((byte*)p + 8 + (((int)p->typ >> 4) & 15) * 4);
+            isScalar = CallCanCoerce(sdyalog, data, et, etcode);
+        }
+        return isScalar;
+    }
+
+    internal static int se(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // Object covariance
+    {
+        object value = NSRtoObject(sdyalog, p);
+        if (t.IsByRef || Utils.Type_IsArray(t))
+        {
+            var bref = ByRef.Convert(value);
+            if (bref != null)
+            { // assume bref.Value will become value .. can get really confusing otherwise
+                _ = bref.Value;
+                return 200;
+            }
+        }
+        if ((null == value) && (tcode == TypeCode.Object))
+            return 200;
+        if (t.IsInstanceOfType(value))
+            return Utils.typeof_Object().Equals(t) ? 4 : 200;
+        if (0 != rs(sdyalog, p, t, tcode))                  // Yes, you can coerce APL nos <=> CLR nos
+            return 2;
+        if (!t.IsEnum && tcode == TypeCode.Int32 && value != null && value.GetType().IsEnum)
+            return 75;
+
+        return 0;
+    }
+
+    internal static int sf(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // Pocket -> Pocket
+    {
+        return CallCanCoerce(sdyalog, p, t, tcode);
+    }
+
+    internal static int sg(sTelsalinInterfaces* sdyalog, Pocket* p, ParameterInfo[] Params) // supports function overloads
+    {
+        int Score = 0;
+        uint typ = (uint)p->typ;
+
+        if ((typ & 15) == 15 || (typ & 15) == 7)
+        {
+            if ((typ & 240) > 16)
+                return 0; // FAIL.. too many arguments
+        }
+
+        for (int i = 0; i < Params.Length; i++)
+        {
+            int Try;
+            Type tryType = Params[i].ParameterType;
+            TypeCode tcode = Type.GetTypeCode(tryType);
+
+            typ = (uint)p->typ;
+            if ((typ & 15) == 15 || (typ & 15) == 7)
+            {
+                uint rank = (typ >> 4) & 15;
+                if (rank <= 1)
+                {
+                    if ((typ & 3840) == 1536)
+                    {
+                        Try = CallCanCoerce(sdyalog, *(Pocket**)((byte*)p + 8 + (rank + (uint)i) * 4), tryType, tcode);
+                        if (Try == 0)
+                            return 0;   // FAIL
+                    }
+                    else
+                    {
+                        Try = CallCanCoerce(sdyalog, p, tryType, tcode);
+                        if (Try == 0)
+                            return 0; // FAIL
+                    }
+                }
+                else
+                {
+                    Try = CallCanCoerce(sdyalog, p, tryType, tcode);
+                    if (Try == 0)
+                        return 0;       // FAIL
+                }
+            }
+            else
+            {
+                Try = CallCanCoerce(sdyalog, p, tryType, tcode);
+                if (Try == 0)
+                    return 0; // FAIL
+            }
+
+            Score += Try;
+        }
+
+        return Score;
+    }
+
+    internal static Object[] sh(sTelsalinInterfaces* sdyalog, Pocket* p, ParameterInfo[] Params)
+    {
+        int i;
+        int sz = Params.Length;
+        Object[] Args = new Object[sz];
+        for (i = 0; i < Params.Length; i++)
+        {
+            uint typ = (uint)p->typ;
+            uint rank = (typ >> 4) & 15;
+            if ((typ & 3840) == 1536 && rank <= 1)
+                Args[i] = PockToType(sdyalog, *(Pocket**)((byte*)p + 8 + (rank + (uint)i) * 4), -1, Params[i].ParameterType);
+            else
+                Args[i] = PockToType(sdyalog, p, i, Params[i].ParameterType);
+        }
+        return Args;
+    }
+
+    internal static void FillByRefs(ByRef[] byrefs, Object[] Args)
+    {
+        for (int i = 0; i < byrefs.Length; i++)
+        {
+            if (byrefs[i] != null)
+                byrefs[i].Value = Args[i];
+        }
+    }
+
+    internal static ConstructorInfo[] si(System.Type t)
+    {
+        ConstructorInfo[] all_ctors;
+
+        /* Filter out the non public or family.. */
+
+        ConstructorInfo[] bases;
+
+        all_ctors = t.GetConstructors(
+                       BindingFlags.Instance
+                       | BindingFlags.Public
+                       | BindingFlags.NonPublic
+                       );
+        int S, s;
+        S = 0;
+        for (s = 0; s < all_ctors.Length; s++)
+        {
+            if (all_ctors[s].IsFamily || all_ctors[s].IsPublic)
+            {
+                S++;
+            }
+        }
+        bases = new ConstructorInfo[S];
+        S = 0;
+        for (s = 0; s < all_ctors.Length; s++)
+        {
+            if (all_ctors[s].IsFamily || all_ctors[s].IsPublic)
+            {
+                bases[S++] = all_ctors[s];
+            }
+        }
+        return bases;
+    }
+
+    internal static int _FindBaseConstructorMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl)
+    {
+        Int32 rslt = -11;
+        try
+        {
+            ConstructorInfo[] bases = si(
+                GetSavedType(null, from_apl->TypeId).BaseType);
+
+            rslt = _FindMethodMatch(sdyalog, from_apl, bases);
+        }
+        catch (Exception)
+        {
+        }
+        return rslt;
+    }
+
+    internal static int _CallBaseConstructor(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl)
+    {
+        Object[] Args;
+        Object inst;
+
+        int selected_index = 0;
+        try
+        {
+            Type caller = GetSavedType(null, from_apl->TypeId).BaseType;
+            inst = GetSavedObject(from_apl->ObjectId);
+            Args = (Object[])GetSavedObject(from_apl->ArgsId);
+
+            Object rslt = (si(caller))[from_apl->selected_method_index].Invoke(inst, Args);
+        }
+        catch (Exception anything)
+        {
+            from_apl->ErrorId = SaveObject(anything);
+            from_apl->ErrorNumber = 90;
+        }
+        return selected_index;
+    }
+
+    internal static void _RemoveAllEvents(Object o, Hashtable d)
+    {
+        IDictionaryEnumerator custEnumerator;
+
+        custEnumerator = d.GetEnumerator();
+
+        if (custEnumerator.MoveNext())
+        {
+            do
+            {
+                String s;
+                Delegate dg;
+                EventInfo ei;
+                MemberInfo[] meminfo;
+
+                s = custEnumerator.Key as String;
+                dg = custEnumerator.Value as Delegate;
+
+                meminfo =
+                o.GetType().FindMembers(MemberTypes.Event, BindingFlags.Instance | BindingFlags.Public,
+                                         System.Type.FilterName, s);
+                ei = meminfo[0] as EventInfo;
+                ei.RemoveEventHandler(o, dg);
+
+            } while (custEnumerator.MoveNext());
+        }
+    }
+
+    internal static int CallEvent(sTelsalinInterfaces* sdyalog, void* handle, void* iargs, void* imethod, void** irslt)
+    {
+        try
+        {
+            Object[] Args;
+            Object rslt, inst;
+
+            MethodInfo md = (MethodInfo)GetSavedObject(imethod);
+            inst = GetSavedObject(handle);
+            Args = (Object[])GetSavedObject(iargs);
+
+            rslt = md.Invoke(inst, Args);
+
+            *(Int32*)irslt = SaveObject(rslt);
+            DeleteSavedObject(imethod);
+            DeleteSavedObject(iargs);
+
+
+        }
+        catch (Exception anything)
+        {
+            Exception inner = GetInnerException(anything);
+
+            if (Utils.IsThreadAbortException(inner))
+            {
+                _ = inner.Message;
+            }
+            return ReturnException(sdyalog, anything);
+        }
+        return 0;
+    }
+
+
+
+    internal static int nthint(Pocket* p, uint n, Int32 def)
+    {
+        if (p != null)
+        {
+            void* data;
+            uint bound, pk_len;
+            uint pk_type = (uint)(p->typ);
+
+            if ((pk_type & 15) == 15)
+            {
+                switch ((pk_type >> 4) & 15)
+                {
+                    case 0:
+                        bound = 1; break;
+                    case 1:
+                        bound = *(uint*)((byte*)p + 8); break;
+                    default:
+                        bound = Bound(p);
+                        break;
+                }
+
+                if (bound == 1) n = 0;   //  RANK0
+                else if (n >= bound)
+                    return def;
+
+                pk_len = (uint)(p->typ);
+                data = (byte*)p + 8 + ((pk_len >> 4) & 15) * 4;
+
+                switch ((int)((pk_len >> 8) & 15) - 1)
+                {
+                    case 0:
+                        return ((*((byte*)data + (n >> 3)) & (128 >> ((int)n & 7))) == 0) ? 0 : 1;
+                    case 1:
+                        return (*((sbyte*)data + n));
+                    case 2:
+                        return (*((Int16*)(data) + n));
+                    case 3:
+                        return (*((Int32*)(data) + n));
+                    case 4:
+                        return (Int32)(*((double*)(data) + n));
+                }
+            }
+        }
+        return def;
+    }
+
+    internal static Type sj(Type t, Pocket* p)
+    {
+        Type idata = null;
+
+        if (t.Equals(typeof(System.Array)))
+        {
+            switch ((int)p->typ >> 8 & 15)
+            {
+                case 0:
+                    idata = System.Type.GetType("System.Char");
+                    break;
+                case 1:
+                    idata = System.Type.GetType("System.Boolean");
+                    break;
+                case 2:                     // 16-bit
+                    idata = System.Type.GetType("System.Int16");
+                    break;
+                case 3:                     // 8-bit
+                    idata = System.Type.GetType("System.Int16");
+                    break;
+                case 4:
+                    idata = System.Type.GetType("System.Int32");
+                    break;
+                case 5:
+                    idata = System.Type.GetType("System.Double");
+                    break;
+                case 7:                     // Char16
+                case 8:                     // Char8
+                case 9:                     // Char32
+                    idata = System.Type.GetType("System.Char");
+                    break;
+                case 6:                     // Nested  APL_Array[]
+                    idata = typeof(System.Object);
+                    break;
+            }
+        }
+        else
+            idata = t.GetElementType();
+        return idata;
+    }
+    internal static int IsObjectType(System.Type t)
+    {
+        System.Type o = typeof(System.Object);
+        while (t != null)
+        {
+            if (t.Equals(o))
+                return 1;
+            t = t.BaseType;
+        }
+        return 0;
+    }
+
+    internal static Array CreateArrayCopy(Array old, Type et)
+    {
+        int[] newDims;
+        int[] LoBounds;
+        int rank = old.Rank;
+
+        Array rslt;
+        int i;
+
+        newDims = new int[rank];
+        LoBounds = new int[rank];
+        for (i = 0; i < rank; i++)
+        {
+            LoBounds[i] = old.GetLowerBound(i);
+        }
+        for (i = 0; i < rank; i++)
+        {
+            newDims[i] = old.GetUpperBound(i) - LoBounds[i] + 1;
+        }
+        rslt = Array.CreateInstance(et, newDims, LoBounds);
+        return rslt;
+    }
+
+    internal static Array CopyArray(Array old, Type et)
+    {
+        Array rslt;
+        int[] index, dims;
+        int total;
+        int rank;
+        int i;
+        object x;
+        int iend, j;
+
+        total = old.Length;
+        rslt = CreateArrayCopy(old, et);
+        rank = old.Rank;
+        dims = new int[rank];
+        index = new int[rank];
+        for (i = 0; i < rank; i++)
+        {
+            int High;
+            High = 1 - old.GetLowerBound(i);
+            dims[i] = old.GetUpperBound(i) + High;
+        }
+        for (i = 0; i < rank; i++)
+        {
+            index[i] = 0;
+        }
+        i = 0;
+        while (i < total)
+        {
+            x = old.GetValue(index);
+            x = Convert.ChangeType(x, et);
+            rslt.SetValue(x, index);
+            if (i < total - 1)
+            {
+                iend = rank - 1;
+                index[iend] = index[iend] + 1;
+                for (j = iend; j >= 0; j--)
+                {
+                    if (index[j] >= dims[j])
+                    {
+                        index[j - 1] = index[j - 1] + 1;
+                        index[j] = 0;
+                    }
+                }
+            }
+            i++;
+        }
+        return rslt;
+    }
+
+    internal static Array CreateSimpleArray(Pocket* p, System.Type t)
+    {
+        int rank;
+        int[] dims;
+
+        rank = ((int)p->typ >> 4) & 15;
+        dims = new int[rank];
+
+        for (int i = 0; i < rank; i++)
+            dims[i] = (int)(((int*)p + 2)[i]);
+
+        return Array.CreateInstance(sj(t, p), dims);
+    }
+
+    internal static void APLNCHARFillArrayChar(
+            sTelsalinInterfaces* sdyalog,
+            Pocket* p,
+            Type t,
+            Array arrayPtr
+    )
+    {
+        int[] loop;
+        int i, j;
+
+        int inc;
+        byte* arg;
+        int[] dims;
+        Pocket* p1;
+        uint n = Bound(p);
+
+        arg = (byte*)p + 8 + (((int)p->typ >> 4) & 15) * 4;
+        inc = ((int)p->typ >> 4) & 15;
+        loop = new int[inc];
+        dims = new int[inc];
+        for (i = 0; i < inc; i++)
+        {
+            dims[i] = *((int*)p + (i + 2));
+            loop[i] = 0;
+        }
+
+        uint t2;
+        uint PType;
+        for (i = 0; i < n; i++)
+        {
+            PType = (uint)(p->typ);
+            t2 = (PType >> 8) & 15;
+
+            if (t2 == 6)                                            // Nested
+            {
+                p1 = *(Pocket**)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
+
+                arrayPtr.SetValue(PockToType(sdyalog, p1, -1, sj(t, p)), loop);
+            }
+            else if (t2 == 1)
+            {                                   // Bool in NChar
+                ushort j2 = (ushort)((nthint(p, (uint)i, 0) == 0) ? 0 : 1);
+                arrayPtr.SetValue((Char)j2, loop);
+            }
+            else
+            {
+                ushort j2 = (ushort)*arg++;
+                arrayPtr.SetValue((Char)j2, loop);
+            }
+
+            if (i < n - 1)                                          // Next
+            {
+                j = inc - 1;
+                loop[j] = loop[j] + 1;
+                int j2 = j;
+                for (j = j2; j >= 0; j--)
+                {
+                    if (loop[j] >= dims[j])
+                    {
+                        loop[j - 1] = loop[j - 1] + 1;
+                        loop[j] = 0;
+                    }
+                }
+            }
+        }
+    }
+    internal static void APLWCHAR8FillArrayChar(
+            sTelsalinInterfaces* sdyalog,
+            Pocket* p,
+            Type t,
+            Array arrayPtr
+    )
+    {
+        int[] loop;
+        int i, j;
+
+        int inc;
+        byte* arg;
+        int[] dims;
+        Pocket* p1;
+
+        uint PType;
+        uint n = Bound(p);
+
+        arg = (byte*)p + 8 + (((int)p->typ >> 4) & 15) * 4;
+        inc = ((int)p->typ >> 4) & 15;
+        loop = new int[inc];
+        dims = new int[inc];
+        for (i = 0; i < inc; i++)
+        {
+            dims[i] = *((int*)p + (i + 2));
+            loop[i] = 0;
+        }
+        for (i = 0; i < n; i++)
+        {
+            PType = (uint)(p->typ);
+            uint t2 = (PType >> 8) & 15;
+            if (t2 == 6)
+            {
+                p1 = *(Pocket**)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
+
+                arrayPtr.SetValue(PockToType(sdyalog, p1, -1, sj(t, p)), loop);
+            }
+            else if (t2 == 1)
+            {
+                ushort j2 = (ushort)((nthint(p, (uint)i, 0) == 0) ? 0 : 1);
+                arrayPtr.SetValue((Char)j2, loop);
+            }
+            else
+            {
+                ushort j2 = (ushort)*arg++;
+                arrayPtr.SetValue((Char)j2, loop);
+            }
+            if (i < n - 1)
+            {
+                j = inc - 1;
+                loop[j] = loop[j] + 1;
+                int j2 = j;
+                for (j = j2; j >= 0; j--)
+                {
+                    if (loop[j] >= dims[j])
+                    {
+                        loop[j - 1] = loop[j - 1] + 1;
+                        loop[j] = 0;
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,767 @@
+using Telsalin;
+
+internal partial class Module1
+{
+    unsafe internal static void APLDOUBFillArrayDecimal(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            double *pArray = (double*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            decimal v;
+            double d;
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    v = (0 != nthint(p, i, 0) ? 1 : 0);
+                    arrayPtr.SetValue(v,ii);
+                } else { 
+                    d = *pArray;
+                    v = (decimal)d;
+                    pArray++;
+                    arrayPtr.SetValue(v,ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLDOUBFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            double *pArray = (double*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            Dec128 v;
+            double d;
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
+                    v = new Dec128(tmp);
+                    arrayPtr.SetValue(v,ii);
+                } else { 
+                    d = *pArray;
+                    v = new Dec128(d);
+                    pArray++;
+                    arrayPtr.SetValue(v,ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLDECFFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            Dec128 v;
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
+                    v = new Dec128(tmp);
+                    arrayPtr.SetValue(v,ii);
+                } else { 
+                    apldecf128 *_d128 = pArray;
+                    pArray++;
+                    v = new Dec128(*_d128);
+                    arrayPtr.SetValue(v,ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLDECFFillArrayDecimal(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            decimal v;
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
+                    v = DecfToDecimal(b!=0);
+                    arrayPtr.SetValue(v,ii);
+                } else {
+                    apldecf128 *_d128 = pArray;
+                    pArray++;
+                    v = DecfToDecimal(*_d128);
+                    arrayPtr.SetValue(v,ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLDECFFillArraySingle(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
+                    arrayPtr.SetValue(DecfToSingle(b!=0),ii);
+                } else {
+                    apldecf128 *_d128 = pArray;
+                    pArray++;
+                    arrayPtr.SetValue(DecfToSingle(*_d128),ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLDECFFillArrayDouble(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
+                    arrayPtr.SetValue(DecfToDouble(b!=0),ii);
+                } else {
+                    apldecf128 *_d128 = pArray;
+                    pArray++;
+                    arrayPtr.SetValue(DecfToDouble(*_d128),ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLPNTRFillArrayint(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            int *pArray = (int*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            int v;
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    v = (0 != nthint(p, i, 0) ? 1 : 0);
+                    arrayPtr.SetValue(v,ii);
+                } else { 
+                    int _d = *pArray;
+                    pArray++;
+                    v = (_d);
+                    arrayPtr.SetValue(v,ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static void APLBOOLFillArrayBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
+    { 
+            byte *pArray = (byte*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            uint Size = Bound(p);
+            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int[] ii = new int[n];
+            int[] bounds = new int[n];
+            byte vb;
+            uint flag = *((uint*) ( p + 1 ) );
+            for(int j=0;j<n;j++){
+                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+            }
+            byte d;
+            uint i;
+            for (i=0;i!=Size;){
+                flag = (uint)(*(int*) ( p + 1 ) );
+                if (((flag >> 8 & 15)) == 6) {
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                } else if (((flag >> 8 & 15)) == 1) {
+                    d = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
+                    arrayPtr.SetValue((d!=0),ii);
+                } else { 
+                    d = *pArray;
+                    vb = (d != 0) ? (byte)1 : (byte)0;
+                    pArray++;
+                    arrayPtr.SetValue((vb!=0),ii);
+                }
+                if (i < Size-1)
+                {
+                    ii[n-1]++;
+                    int k;
+                    for(k=n-1;k>=0;k--)
+                    {
+                        if (ii[k]>=bounds[k]){
+                            ii[k-1]++;
+                            ii[k]=0;
+                        }
+                    }
+                }
+                i++;
+            }
+    }
+
+    unsafe internal static object APLPNTRToObject(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket*p, int el, System.Type t)
+    {
+			if (t.IsArray)
+			{
+				System.Array arr = CreateSimpleArray(p, t);
+				APLPNTRFillArrayint(sdyalog, p, t, arr);
+				return arr;
+			}
+			else if (el >= 0)
+				return PockToType(sdyalog, (Pocket*) ( *(int*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15) + el) * 4 + (int) ( p + 1 ) + 4 ) ), 0, t);
+			else
+				return PockToObject(sdyalog, p);
+	}
+
+    unsafe internal static object APLCHARToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            var str = PockToString(p);
+			object rslt = str;
+    		if (t.IsArray) 
+               rslt = new string[] {str};
+               return rslt;
+    }
+
+    unsafe internal static object APLNCHARToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            var str = PockToString(p);
+			object rslt = str;
+    		if (t.IsArray) 
+               rslt = new string[] {str};
+               return rslt;
+    }
+
+    unsafe internal static object APLWCHAR8ToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            var str = PockToString(p);
+			object rslt = str;
+    		if (t.IsArray) 
+               rslt = new string[] {str};
+               return rslt;
+    }
+
+    unsafe internal static object APLWCHAR16ToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            var str = PockToString(p);
+			object rslt = str;
+    		if (t.IsArray) 
+               rslt = new string[] {str};
+               return rslt;
+    }
+
+    unsafe internal static object APLWCHAR32ToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            var str = PockToString(p);
+			object rslt = str;
+    		if (t.IsArray) 
+               rslt = new string[] {str};
+               return rslt;
+    }
+
+    unsafe internal static object APLPNTRToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return APLPNTRToObject(sdyalog, p, el, t);
+    }
+
+    unsafe internal static object APLNCHARToChar(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+		if (t.IsArray)
+		{
+			if ((*(int*)(p + 1) & 240) == 16)
+			{
+				int count =  (int) Bound(p);
+				char[] rval = new char[count];
+				byte* pc = (byte*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+				for (int k = 0; k < count; k++)
+				{
+					rval[k] = (char)(TelsalinNet.AV.ToUnicode(pc[k]));
+				}
+				return rval;
+			}
+			else return APLCHARToObject(sdyalog, p, el, t);
+		}
+		else if (el >= 0)
+			return (char)(TelsalinNet.AV.ToUnicode(((byte*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4))[el]));
+		else
+			return (char)(TelsalinNet.AV.ToUnicode(*(byte*)(((*(int*)(p + 1) >> 4 & 15)) * 4+ (int)(p + 1) + 4)));
+    }
+
+    unsafe internal static object APLWCHAR8ToChar(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+		if (t.IsArray)
+		{
+			if ((*(int*)(p + 1) & 240) == 16)
+			{
+				int count =  (int) Bound(p);
+				char[] rval = new char[count];
+				byte* pc = (byte*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+				for (int k = 0; k < count; k++)
+				{
+					rval[k] = (char)(pc[k]);
+				}
+				return rval;
+			}
+			else return APLCHARToObject(sdyalog, p, el, t);
+		}
+		else 
+        {
+            var start = ((byte*)((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+            if (el<0) el=0;
+			return (char)(start[el]);
+        }
+    }
+
+    unsafe internal static object APLWCHAR16ToChar(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+		if (t.IsArray)
+		{
+			if ((*(int*)(p + 1) & 240) == 16)
+			{
+				int count =  (int) Bound(p);
+				char[] rval = new char[count];
+				var pc = (ushort*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+				for (int k = 0; k < count; k++)
+				{
+					rval[k] = (char)(pc[k]);
+				}
+				return rval;
+			}
+			else return APLCHARToObject(sdyalog, p, el, t);
+		}
+		else 
+        {
+            var start = (ushort*)((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1) + 4) ;
+            if (el<0) el=0;
+            return (char)(start[el]);
+        }
+    }
+
+    unsafe internal static object APLWCHAR32ToChar(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            object rval = null; 
+		if (t.IsArray)
+		{
+            if (t.GetArrayRank()==1) 
+                rval = APLWCHAR32ToCharVector(p);
+		}
+		else 
+        {
+            var start = (uint*) ( ((*(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 ) + 4 );
+            if (el<0) el=0;
+            uint val = (uint) (start[el]);
+            if ( val <= 0xFFFF) rval = (char) val;
+        }
+            return rval;
+    }
+
+    unsafe internal static int error(Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return 0;
+    }
+
+    unsafe internal static int overflow(Telsalin.Pocket *p, int el, System.Type t)
+    {
+            throw new System.OverflowException();
+    }
+
+    unsafe internal static object APLNCHARToSByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToSingle(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToDouble(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToEnum(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToDecimal(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLNCHARToDec128(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToSByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToSingle(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToDouble(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToEnum(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToDecimal(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR8ToDec128(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToSByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToSingle(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToDouble(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+    unsafe internal static object APLWCHAR16ToEnum(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+    {
+            return null;
+    }
+
+        unsafe internal static object APLWCHAR16ToDecimal(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR16ToDec128(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToSByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToSingle(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToDouble(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToEnum(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToDecimal(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLWCHAR32ToDec128(sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLBOOLToChar(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLBOOLToSByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLBOOLToByte(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+
+        unsafe internal static object APLBOOLToString(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
+        {
+            return null;
+        }
+}

@@ -1,0 +1,1172 @@
+using System;
+using VALUE = System.Object;
+using VALUES = System.Array;
+using ARRAY = System.Array;
+using System.Runtime.InteropServices;
+using Microsoft.VisualC;
+using Telsalin;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.IO;
+using System.Collections;
+using TelsalinNet;
+using System.Diagnostics;
+
+
+partial class Module1
+{
+    static int _Compact()
+    {
+        GC.Collect();
+        return 1;
+    }
+
+    static unsafe int _GetDesc(void *handle, void *type, char* cp, int len, int full)
+    {
+        Object o;
+        Type t;
+        string s;
+        string os;
+        char* ip, jp;
+        int i;
+
+        if ((o=GetSavedObject(handle))!=null)
+        {
+            t=GetSavedType(o,type);
+            os=null;
+            s=t.ToString();
+            len--;
+
+            jp=StringToHGlobal(s);
+            if (len<s.Length) 
+                i=len;
+            else
+                i=s.Length;
+            AVcpy(cp,jp,(uint)i);
+            cp+=i;
+            len-=i;
+            if (full!=0)
+            {
+                try
+                {
+                    os=o.ToString();
+                }
+                catch(Exception e)
+                {
+                    os = GetInnerException(e).Message;
+                }
+                if (os!=null && len-6>0 && 0!=String.Compare(os,s))
+                {
+                    ip=StringToHGlobal(os);
+                    *cp++=':';
+                    *cp++='\'';
+                    if (len<os.Length) 
+                        i=len;
+                    else
+                        i=os.Length;
+                    if (i>len-6)
+                    {
+                        AVcpy(cp,ip,(uint)(len-6));
+                        cp+=len-6;
+                        *cp++='.';
+                        *cp++='.';
+                        *cp++='.';
+                    }
+                    else
+                    {
+                        AVcpy(cp,ip,(uint)i);
+                        cp+=i;
+                    }
+                    *cp++='\'';
+                    FreeHGlobal(ip);
+                }
+            }
+            *cp=(char)(0);
+            FreeHGlobal(jp);
+            return 1;
+        }
+        return 0;
+    }
+
+
+    static Type GetTypeFromCurrentDomain(string name)
+    {
+        AppDomain domain = AppDomain.CurrentDomain;
+        Assembly[] assemblies;
+        Type t=null;
+
+        assemblies=domain.GetAssemblies();
+        for(int i=0;i<assemblies.Length;i++)
+        {
+            t=assemblies[i].GetType(name);
+            if (t!=null) break;
+        }
+        return t;
+    }
+
+    static int _IsTypeOrNamespace(String list)
+    {
+        char[] delimiter={';'};       
+        String[] typelist;
+        string[] swlist;
+        AppDomain domain;
+        Assembly[] assemblies;
+        Module[] modules;
+        int m,k,i,j;
+
+        typelist=list.Split(delimiter);
+
+        // first, check if it's a System.Type 
+        for(k=0;k<typelist.Length;k++)
+        {
+            if (null!=Type.GetType(typelist[k])) 
+            {
+                return k;
+            }
+        }
+        domain=AppDomain.CurrentDomain;
+
+        assemblies=domain.GetAssemblies();
+
+        m=typelist.Length;
+        swlist=new string[m];
+        for(i=0;i<typelist.Length;i++)
+        {
+            swlist[i]=typelist[i]+"*";
+        }
+
+        for(j=0;j<assemblies.Length;j++)
+        {
+            modules=assemblies[j].GetModules();
+
+            for(i=0;i<modules.Length;i++)
+            {
+                Module m1;
+                Type[] types;
+                m1=modules[i];
+                for (k=0;k<swlist.Length;k++)
+                {
+                    types=m1.FindTypes(Module.FilterTypeName,swlist[k]);
+                    if (types.Length!=0)
+                    {
+                        return k;
+                    }
+                }
+            }
+        }
+        return -1;
+    }
+
+    static Assembly FindLoadedAssembly(Assembly[] all,String name)
+    {
+        int i;
+        Assembly a;
+        String n1;
+
+        String n2=System.IO.Path.GetFileName(name);
+
+        for(i=0;i<all.Length;i++)
+        {
+            try
+            {
+                n1=System.IO.Path.GetFileName(all[i].CodeBase);
+                if(0==String.Compare(n2,n1,true))
+                {
+                    a=all[i];
+                    return a;
+                }
+            }
+            catch(Exception){}
+        }
+        return null;
+    }
+
+    static Assembly LoadSingleAssembly(string filename,ref Exception ep)
+    {
+        Assembly a=null;
+        try
+        {
+            a=Assembly.LoadFrom(filename);
+        }
+        catch(Exception e)
+        {
+            ep=e;
+        }
+        return a;
+    }
+
+    static unsafe void *_LoadAssemblies(sTelsalinInterfaces *sdyalog,void* domain,void *ass,char* names)
+    {
+        string[] str;
+        uint i;
+        String n,n1,s=new String(names);
+        char[] delimiter={','};
+        object assavV;
+        Exception e1=null,e2=null;
+
+        str=s.Split(delimiter);
+
+        i=(uint)str.Length;
+
+        if (ass!=null) i++;
+        if (i!=0)
+        {
+            Assembly[] as1;
+            Assembly[] as2;
+            string exePath=ExeFilePath()+"\\";
+            as1=new Assembly[i+1];
+
+            as2=AppDomain.CurrentDomain.GetAssemblies();
+            i=0;
+            if (ass!=null)
+            {
+                assavV=GetSavedObject(ass);
+                as1[0]=assavV as AssemblyBuilder;
+                if (null==as1[0])
+                    as1[0]=assavV as Assembly;
+
+                i=1;
+            }
+            as1[i]=Assembly.GetExecutingAssembly();
+	
+            i++;
+            foreach(String s1 in str)
+            {
+                try
+                {
+                    n=s1;
+                    n1=Path.GetFileName(n);
+                    as1[i]=FindLoadedAssembly(as2,n1);
+                    if (null == as1[i])
+                    {
+                        if (-1!=n.IndexOf("\\")) as1[i]=Assembly.LoadFrom(n);
+                        else
+                        {
+                            // first try looking in the DLL folder
+                            String fn= exePath+n;
+                            as1[i]=LoadSingleAssembly(fn,ref e1);
+                            if (null == as1[i]) 
+                            {
+                                fn = Utils.NetInstallDir()+ n;
+                                as1[i]=LoadSingleAssembly(fn,ref e2);
+                            }
+                        }
+                        if (null == as1[i])
+                        {
+                            // If we got an exception from both search paths
+                            // try printing both exceptions.
+                            OutputStringAsError(sdyalog,0,"Assembly load failed:");
+                            OutputStringAsError(sdyalog,0,e1.Message);
+                            if (String.Compare(e1.Message,e2.Message)!=0)
+                                OutputStringAsError(sdyalog,0,e2.Message);
+                        }
+                    }
+
+                    }
+                catch(Exception e)
+                {
+                    as1[i]=null;
+                    OutputStringAsError(sdyalog,0,e.Message);
+                }
+                i++;
+            } // foreach
+
+
+            return SaveObject(new AssemblyCache(as1));
+        }// if i!=0
+        return (void*)0;
+    }
+
+    static unsafe void* _GetBaseImplementation(sTelsalinInterfaces* sdyalog, void* handle, void* type)
+    {
+        Type t=GetSavedType(GetSavedObject(handle),type);
+        if (t!=null) 
+        {
+            t=t.BaseType;
+        }
+        return SaveObject(t);
+    }
+
+    static unsafe void _DisplayException(sTelsalinInterfaces* sdyalog, Exception e, int debug)
+    {
+        string s;
+        string msg;
+        int level=0;
+
+        while (e!=null)
+        {
+            s=e.GetType().ToString();
+            msg=e.Message;
+            if (msg!=null)
+            {
+                s=s+": "+msg;
+            }
+            OutputStringAsError(sdyalog,level,s);
+            if (debug!=0)
+            {
+                msg=e.StackTrace;
+                if (msg!=null)
+                {
+                    level++;
+                    OutputStringAsError(sdyalog,level,"("+msg+")");
+                }
+            }
+            e=e.InnerException;
+            level++;
+        }
+    }
+
+    static unsafe bool _IsNamespace(sTelsalinInterfaces* sdyalog, void* ac, char* name)
+    {
+        Object o;
+        string s;
+
+        try
+        {
+            o=GetSavedObject(ac);
+            s=new string(name);
+            if (o!=null && s.Length!=0 && ((AssemblyCache)GetSavedObject(ac)).ContainsNamespace(s))
+            {
+                return true;
+            }
+        }
+        catch(Exception)
+        {}
+        return false;
+    }
+
+    static Type _IsType(AssemblyCache ac, string s)
+    {
+        return ac.GetType(s);
+    }
+
+    static unsafe Type _IsType(void* ac, string s)
+    {
+        Object o;
+
+        try
+        {
+            o=GetSavedObject(ac);
+            if (ac!=(void*)0 && s.Length!=0)
+            {
+                return _IsType((AssemblyCache)GetSavedObject(ac),s);
+            }
+
+        }
+        catch(Exception)
+        {}
+        return null;
+    }
+
+    static unsafe Type _IsType(AssemblyCache ac,char *cp)
+    {
+        string s = new string(cp);
+
+        return _IsType(ac,s);
+    }
+
+    static unsafe Type _IsType(void* ac,char *cp)
+    {
+        string s = new string(cp);
+
+        return _IsType(ac,s);
+
+    }
+
+    static unsafe int __ToString(sTelsalinInterfaces* sdyalog, void* handle, void *type, LOCALP *lp)
+    {
+        Object o;
+        Type t;
+        MethodInfo mi;
+
+        try
+        {
+            o=GetSavedObject(handle);
+            t=GetSavedType(o,type);
+            mi=t.GetMethod("ToString",new Type[0]);
+            string s;
+            if (mi!=null)
+            {
+                s = mi.Invoke(o,null) as string;
+            } else
+            {
+                s = o.ToString();
+            }
+            lp->var=StringToPock(sdyalog,s);
+        }
+        catch(Exception e)
+        {
+            lp->var=StringToPock(sdyalog,GetInnerException(e).Message);
+        }
+        return 0;
+        
+    }
+
+    static unsafe void* _CreateTelsalinException(int error,char* msg,char* stack,char* source)
+    {
+        return SaveObject(new TelsalinException(error, AVToString(msg), AVToString(stack), AVToString(source)));
+    }
+
+    static unsafe void* _CreateException(LOCALP *lp)
+    {
+        return SaveObject(new System.Exception( PockToString(lp->var) ) );
+    }
+
+    static void _BridgeStop()
+    {
+    }
+
+    static void _ExitApplication(int n)
+    {
+        System.Environment.Exit(n);
+    }
+
+    static void ExitApplication(int n)
+    {
+        _ExitApplication(n);
+    }
+
+    static int IsDelegate(Type t)
+    {
+        Type d = typeof(System.Delegate);
+
+        while (t != null)
+        {
+            if (t.Equals(d))
+            {
+                return 1;
+            }
+            t = t.BaseType;
+        }
+        return 0;
+    }
+    static unsafe Pocket* _IsFunction(Pocket *p)
+    {
+        if ((uint)p>=512)
+        {
+            while ((p->flags & 15) == 9)
+            {
+                p=p->arrptr; // It's an index pointer, so follow it
+                if ((uint)p<512) break;
+            }
+        }
+
+        if ( !(((p->flags & 15)==3)||(((short)p->flags)==20805)) )
+        {
+            p=(Pocket*)0;
+        }
+        return p;
+    }
+
+    static unsafe Type GetSavedType(Object o, void *type)
+    {
+        Type t=null;
+
+        if (type!=(void*)0)
+        {
+            t=(Type)GetSavedObject(type);
+        } else if (o!=null)
+        {
+            t=o.GetType();
+        }
+        return t;
+       
+    }
+
+    static unsafe int _FindMethodMatch(sTelsalinInterfaces *sdyalog, tagNET_FROM_APL* from_apl)
+    {
+        MethodBase[] methods=(MethodBase[])GetSavedObject(from_apl->methods);
+
+        return _FindMethodMatch(sdyalog,from_apl,methods);
+    }
+
+    static unsafe char* StringToHGlobal(string s)
+    {
+        return (char*)Marshal.StringToHGlobalUni(s).ToPointer();
+    }
+
+    static unsafe void FreeHGlobal(char* gp)
+    {
+        Marshal.FreeHGlobal(new IntPtr((void*)gp));
+    }
+
+    static unsafe void StringToBuf(string s,char *buf)
+    {
+        char* ip;
+
+        ip = StringToHGlobal(s);
+        gstrcpy(buf,ip);
+        FreeHGlobal(ip);
+    }
+
+    static unsafe bool should_save_object(Object result, MethodInfo method, void **trslt)
+    {
+        bool saveobj=false;
+
+        *trslt=(void*)0;
+
+        if (Utils.ObjectIsArray(result))
+        {
+            if (String.Equals(method.Name,"CreateInstance") &&
+                    Utils.Type_IsSystemArray(method.ReflectedType))
+            {
+                saveobj=true;
+            } else if (String.Equals(method.Name,"ToStringVector") && 
+                       method.ReflectedType == typeof(Telsalin.ByRef))
+            {
+                saveobj=true;
+            }
+        } else if (method.ReturnType.IsInterface)
+        {
+            // treat cast object as an object ref
+            saveobj=true;
+            *trslt=SaveObject(method.ReturnType);
+        }
+        return saveobj;
+    }
+
+    static unsafe int _InvokeMethodMatch(sTelsalinInterfaces *sdyalog, tagNET_FROM_APL* from_apl, MethodBase method)
+    {
+        try
+        {
+            Object[] inargs;
+            Object instance;
+            Object result=null;
+            Type[] types;
+            ParameterInfo[] pib;
+            MethodInfo mi;
+            string mname;
+            void *byrefs;
+            ByRef[] brefs;
+
+            inargs=(object[])GetSavedObject(from_apl->args);
+            instance=GetSavedObject(from_apl->scanner);
+            byrefs=from_apl->byrefs;
+            brefs=(ByRef[])GetSavedObject(byrefs);
+            DeleteSavedObject(from_apl->args);
+            from_apl->args=(void*)0;
+            DeleteSavedObject(from_apl->byrefs);
+            from_apl->byrefs=(void*)0;
+
+            from_apl->is_object=0;
+
+            string decl=method.DeclaringType.ToString();
+            if (Utils.IsConstructor(method))
+            {
+                if (IsDelegate(method.DeclaringType)!=0)
+                {
+                    result=CreateDelegate(sdyalog,method.DeclaringType,inargs);
+                } else
+                {
+                    result=((ConstructorInfo)method).Invoke(inargs);
+                }
+                from_apl->is_object=1;
+            } else
+            {
+                // it must be a method. Can be:
+                // static method, or instance method.  If it's an interface
+                // we need to find the base.
+
+                if (from_apl->nbase!=0)
+                {
+                    pib=method.GetParameters();
+
+                    types=new Type[pib.Length];
+                    mname="$BASE"+method.Name;
+                    for(int k=0;k<types.Length;k++) types[k]=pib[k].ParameterType;
+                    method=method.DeclaringType.GetMethod(mname);
+                }
+
+                result=method.Invoke(instance,inargs);
+                if (result!=null)
+                {
+                    mi=(MethodInfo)method;
+                    from_apl->is_object=should_save_object(result,mi,&(from_apl->base_type)) ? 1 : 0;
+                }
+            }
+            if (byrefs!=null)
+                FillByRefs(brefs,inargs);
+            from_apl->result=SaveObject(result);
+        }
+        catch(Exception e)
+        {
+            HandleInvokeException(e,from_apl);
+        }
+        return 0;
+    }
+
+    static unsafe MethodBase GetMethodMatchMethod(tagNET_FROM_APL *from_apl)
+    {
+        object[] methods;
+        MethodBase method=null;
+        try
+        {
+            methods=(object[])GetSavedObject(from_apl->methods);
+            method=(MethodBase)methods[from_apl->me_idx];
+        }
+        catch(Exception)
+        {}
+        return method;
+    }
+
+    static unsafe int _InvokeMethodMatch(sTelsalinInterfaces *sdyalog, tagNET_FROM_APL* from_apl)
+    {
+        MethodBase method=GetMethodMatchMethod(from_apl);
+
+        return _InvokeMethodMatch(sdyalog,from_apl,method);
+    }
+
+    static unsafe int _InvokePropMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl)
+    {
+        try
+        {
+            Object[] inargs;
+            Object instance;
+            Object result=null;
+            MethodInfo mi;
+            void *byrefs;
+
+            object[] methods;
+            ByRef[] brefs;
+
+            inargs=(object[])GetSavedObject(from_apl->args);
+            methods=(object[])GetSavedObject(from_apl->methods);
+            MethodBase method=(MethodBase)methods[from_apl->me_idx];
+
+            instance=GetSavedObject(from_apl->scanner);
+            byrefs=from_apl->byrefs;
+            brefs=(ByRef[])GetSavedObject(byrefs);
+            DeleteSavedObject(from_apl->args);
+            from_apl->args=(void*)0;
+            DeleteSavedObject(from_apl->byrefs);
+            from_apl->byrefs=(void*)0;
+            DeleteSavedObject(from_apl->methods);
+            from_apl->methods=(void*)0;
+
+            from_apl->is_object=0;
+
+            result=method.Invoke(instance,inargs);
+
+            if (result!=null)
+            {
+                mi=(MethodInfo)method;
+                from_apl->is_object=should_save_object(result,mi,&(from_apl->base_type)) ? 1 : 0;
+            }
+            if (byrefs!=null)
+                FillByRefs(brefs,inargs);
+
+            from_apl->result=SaveObject(result);
+        }
+        catch(Exception e)
+        {
+            HandleInvokeException(e,from_apl);
+        }
+        return 0;
+    }
+    static unsafe string MethodName(void * methods)
+    {
+        Object o;
+        MethodBase[] mi;
+        try
+        {
+            o = GetSavedObject(methods);
+            mi = (MethodBase[])o;
+            if (o!=null)
+            {
+                return mi[0].Name;
+            }
+        } catch(Exception)
+        {}
+        return null;
+    }
+
+    static unsafe int _SetField(sTelsalinInterfaces* sdyalog, void *handle, void *method, LOCALP *args,ThreadMap *map)
+    {
+        Object o;
+        FieldInfo[] fia;
+        Object v;
+
+        try
+        {
+            string x;
+            o=GetSavedObject(handle);
+
+            fia=(FieldInfo[])GetSavedObject(method);
+            x = fia[0].Name;
+            v = PockToType(sdyalog,args->var,-1,fia[0].FieldType);
+            fia[0].SetValue(o,v);
+        }
+
+        catch(Exception e1)
+        {
+            Exception e=GetInnerException(e1);
+            if (map!=null)
+            {
+                if (Utils.IsThreadAbortException(e))
+                {
+                    SyncAbortThread(map);
+                } else
+                {
+                    SetRequestException(map,e);
+                }
+            } else
+            {
+                return ReturnException(sdyalog,e);
+            }
+        }
+        return 0;
+    }
+
+    static unsafe int _SetEventHandler(sTelsalinInterfaces* sdyalog, Type t, Object o, int idx,
+                                       Hashtable d,int inst, int cls, char* name, char* fn)
+    {
+        String name_s=null;
+        String fn_s=null;
+
+        if (name!=null)
+        {
+            name_s = new String(name);
+        }
+
+        if (fn!=null)
+        {
+            fn_s = new String(fn);
+        }
+
+        return AddEventHandler(sdyalog,t,o,idx,d,inst,cls,name_s, fn_s);
+    }
+
+    static MethodInfo[] FindMethods(Type t,BindingFlags binding,string name)
+    {
+        MemberInfo[] bmi=t.FindMembers(MemberTypes.Method,binding,
+            Type.FilterName,name);
+
+        MethodInfo[] mi;
+
+        int m=bmi.Length;
+
+        mi=new MethodInfo[m];
+        for(int i=0;i<bmi.Length;i++)
+        {
+            mi[i]=bmi[i] as MethodInfo;
+        }
+
+        return mi;
+    }
+    static MethodInfo[] GetOpExplicits(Type t,Type target)
+    {
+        return FindConversionOperators("op_Explicit",t,target);
+    }
+
+    static MethodInfo[] FindConversionOperators(String which, Type t, Type target)
+    {
+        int i,j,m;
+        int n;
+        MethodInfo[] mi;
+        MethodInfo[] m1;
+
+        m1=FindMethods(t,BindingFlags.Static|BindingFlags.Public|BindingFlags.Instance,which);
+
+        m=0;
+        for(i=0;i<m1.Length;i++)
+        {
+            if (m1[i].ReturnType.Equals(target)) m++;
+        }
+
+        mi=new MethodInfo[m];
+
+        for(n=0,j=0;n<m1.Length;n++)
+        {
+            if (m1[n].ReturnType.Equals(target))
+            {
+                mi[j++]=m1[n];
+            }
+        }
+        return mi;
+    }
+
+    // this will find implicit conversion operators that are defined
+    // by converting TO this object.
+    static MethodInfo[] GetOpImplicits(Type t)
+    {
+        return FindConversionOperators("op_Implicit",t,t);
+    }
+
+    static unsafe int _IsEvent(Type t, char* name)
+    {
+        string s = new string(name);
+
+        return t.FindMembers(MemberTypes.Event,BindingFlags.Instance|BindingFlags.Public,
+            Type.FilterName,s).Length;
+    }
+
+    static MemberInfo[] CheckBaseClasses(Type t,MemberInfo[] mInfo)
+    {
+        int i,idx,j;
+        MemberInfo[] rslt;
+
+        int n=mInfo.Length;
+  
+        for(i=0;i<n;i++)
+        {
+            if (mInfo[i]!=null && !mInfo[i].DeclaringType.Equals(t))
+            {
+                for(j=0;j<mInfo.Length;j++)
+                {
+                    // assume that all DeclaringTypes in an interface are
+                    // the same.
+                    if (i!=j && mInfo[j]!=null && mInfo[i]!=null && 
+                        0==String.Compare(mInfo[i].ToString(),mInfo[j].ToString()))
+                    {
+                        mInfo[j].DeclaringType.IsSubclassOf(
+                            mInfo[i].DeclaringType);
+                        mInfo[i]=null;
+                        n--;
+                    }
+                }
+            }
+
+        }
+        rslt=new MemberInfo[n];
+
+        for(i=0,idx=0;i<mInfo.Length;i++)
+        {
+            if (mInfo[i]!=null)
+            {
+                rslt[idx++]=mInfo[i];
+            }
+        }
+        return rslt;
+    }
+
+    static void CheckAssemblyAccess(Type t,MemberInfo[] info)
+    {
+        for(int i=0;i<info.Length;i++)
+        {
+            if (info[i].MemberType==MemberTypes.Method)
+            {
+                MethodInfo m1=info[i] as MethodInfo;
+                if (m1.IsAssembly && 
+                    !t.Assembly.Equals(m1.DeclaringType.Assembly))
+                {
+                    info[i]=null;
+                }
+            }
+        }
+    }
+    static unsafe int _IsMember(Type t, Object o, char* name,int * syn,void **lst,int flags)
+    {
+        int   ec=0;
+        int   i;
+        string s;
+        BindingFlags bf;
+        MemberInfo[] method;
+        MemberInfo m=null;
+        MethodInfo mw=null;
+        PropertyInfo m2=null;
+        ParameterInfo[] p=null;
+        MethodInfo met=null;
+        MemberInfo[] method1=null;
+        Type t1=null;
+
+        if (lst!=(void*)0) *(int*)lst=0;
+
+        *syn=0;
+
+        try
+        {
+            s=new string(name);
+            bf=BindingFlags.Static|BindingFlags.Public;
+
+            if ((flags & (int)SCANFLAGS.NET_SEARCH_INSTANCE)!=0) 
+                bf=BindingFlags.Instance|BindingFlags.Static|BindingFlags.Public;
+
+            if ((flags & (int)SCANFLAGS.NET_SEARCH_NONPUBLIC)!=0) 
+                bf |= BindingFlags.NonPublic;
+
+            if (o!=null)
+                bf |= BindingFlags.Instance;
+            else
+                bf |= BindingFlags.FlattenHierarchy;
+
+            method=null;
+
+            method = t.FindMembers(MemberTypes.Field|MemberTypes.Method|MemberTypes.Property,bf,Type.FilterName,s);
+
+            if (o!=null && t.IsInterface && method.Length==0)
+            {
+                t=o.GetType();
+                method = t.FindMembers(MemberTypes.Field|MemberTypes.Method|MemberTypes.Property,bf,Type.FilterName,s);
+            }
+
+            if ((((int)bf) & (int)BindingFlags.NonPublic)!=0)
+            {
+                CheckAssemblyAccess(t,method);
+            }
+
+            int leng=method.Length;
+
+            for(i=0;i<leng;i++)
+            {
+                m = method[i];
+                if (m!=null)
+                {
+                    if (m.MemberType==MemberTypes.Method)
+                    {
+                        // it's a method, or a constructor.
+                        mw = m as MethodInfo;
+
+                        if ((flags & (int)SCANFLAGS.NET_SEARCH_BASEMETHOD)!=0)
+                        {
+                            mw=mw.GetBaseDefinition();
+                        }
+
+                        p = mw.GetParameters();
+                        *syn |= (int)ScanFlags.NET_INVOKE;
+                        if (0==String.Compare("BaseConstructor",s))
+                            *syn |= (int)ScanFlags.NET_SETARGS;
+
+                        if (p.Length!=0) *syn |= (int)ScanFlags.NET_SETARGS;
+
+                        ec=3;
+                    }
+                    else if (m.MemberType==MemberTypes.Property)
+                    {
+
+                        m2=m as PropertyInfo;
+                        p = m2.GetIndexParameters();
+                        if (p.Length!=0)
+                        {
+                            *syn |= (int)ScanFlags.NET_SETARGS;
+                            if (0==(flags & (int)SCANFLAGS.NET_SEARCH_PROPERTY))
+                            {
+                                ec=3;
+                                method[i]=m2.GetGetMethod(true);
+                                met=m2.GetSetMethod(true);
+                                if (null!=met)
+                                {
+                                    int k;
+                                    k=leng+1;
+                                    method1=new MemberInfo[k];
+                                    Array.Copy(method,method1,leng);
+                                    method1[leng]=met;
+                                    leng=k;
+                                    method=method1;
+                                }
+                            }
+                        } 
+                        if(ec<3) ec=2;
+                    }
+                    else if (m.MemberType==MemberTypes.Field)
+                    {
+                        if(ec<3) ec=1;
+                        *syn |= (int)ScanFlags.NET_INVOKE;
+                    }
+                }
+            }
+            if (ec!=0)
+            {
+                if (lst!=(void*)0) 
+                {
+                    *lst=SaveObject(method);
+                }
+            } else
+            {
+                t1 = t.GetNestedType(s);
+                if (t1!=null)
+                {
+                    ec=10;
+                }
+                if (lst!=(void*)0) 
+                {
+                    *lst=SaveObject(t1);
+                }
+            }
+        }
+        catch(Exception )
+        {
+        }
+        return ec;
+    }
+
+
+    static unsafe void _GetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
+    {
+        string pname = Utils.FindDefaultProperty(t);
+        try
+        {
+            if (pname != null)
+            {
+                PropertyInfo pi = t.GetProperty(pname);
+                if (pi != null)
+                {
+                    Object ov=pi.GetValue(o, null);
+                    lp->var = ObjectToPock(sdyalog, ov);
+                }
+            }
+        }
+        catch (Exception)
+        {}
+     }
+
+    static unsafe void _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
+    {
+        string pname = Utils.FindDefaultProperty(t);
+        try
+        {
+            if (pname != null)
+            {
+                PropertyInfo pi = t.GetProperty(pname);
+                if (pi != null)
+                {
+                    Object ov=PockToObject(sdyalog, lp->var);
+                    pi.SetValue(o, ov, null);
+                }
+            }
+        }
+        catch (Exception)
+        {}
+    }
+
+    static unsafe int InitBridge(int sdyalog,char *name,void **idomain)
+    {
+        return _InitBridge(sdyalog,name,idomain);
+    }
+
+    static unsafe int BinAppDomain(int* sdyalog,void **domain)
+    {
+        int r=0;
+
+        if ((*domain)!=(void*)0)
+        {
+            try
+            {
+                AppDomain.Unload((AppDomain)DeleteSavedObject(*domain));
+                *domain=(void*)0;
+                r=1;
+            }
+            catch(Exception )
+            {
+            }
+        }
+        return r;
+    }
+
+    static  void _InSysError()
+    {
+        Debugger.Break();
+    }
+
+    static unsafe int AddEnum(sTelsalinInterfaces* sdyalog, LOCALP* args, void* hl, void* hr, LOCALP* rslt)
+    {
+       if (hl!=null && hr!=null)
+        {
+            Type t1,t2;
+            Object o1,o2;
+            int x;
+
+            o1=GetSavedObject(hl);
+            o2=GetSavedObject(hr);
+            t1=o1.GetType();
+            t2=o2.GetType();
+            if (t1.Equals(t2) && t1.IsEnum)
+            {
+                x=Convert.ToInt32(o2) | Convert.ToInt32(o1);
+                Object ox=Enum.ToObject(t1,x);
+                rslt->var=ObjectToPock(sdyalog,ox);
+                return 1;
+            }
+        }
+        return 0;
+    }
+
+    static unsafe int RunBinaryOperator(sTelsalinInterfaces* sdyalog, LOCALP* args,
+        void* hl, void* hr, LOCALP* rslt, char* name, int fn)
+    {
+        int ec = 0;
+        try
+        {
+            Object o = BinaryOperation(sdyalog, args, hl, hr, name, fn);
+            if (null == o)
+            {
+                ec = (int)ERRORS.NET_BINARY_OP;
+            } else
+            {
+                rslt->var = ObjectToPock(sdyalog, o);
+            }
+        }
+        catch(Exception e)
+        {
+            ec = ReturnException(sdyalog,e);
+        }
+        return ec;
+    }
+
+    static unsafe int RunBoolOperator(sTelsalinInterfaces* sdyalog, LOCALP* args, 
+        void* hl, void* hr, LOCALP* rslt, char * name, int fn)
+    {
+        int ec=0;
+        try
+        {
+            Object o = BinaryOperation(sdyalog,args,hl,hr,name,fn);
+            rslt->var=ObjectToPock(sdyalog,o);
+        }
+        catch(Exception e)
+        {
+            ec = ReturnException(sdyalog,e);
+        }
+        return ec;
+    }
+
+    static Exception GetInnerException(Exception e)
+    {
+        if (e.InnerException != null)
+        {
+            if (Utils.IsTargetInvocationException(e))
+            {
+                return e.InnerException;
+            }
+        }
+        return e;
+    }
+
+    static unsafe int GetDebugErrorCode(Exception e)
+    {
+        string m;
+
+        if (e!=null)
+        {
+            do
+            {
+                m=e.Message;
+                if (m.Contains("DEBUG CUTSTACK")) return 32774;
+                if (m.Contains("DEBUG RESET")) return 32775;
+                e = e.InnerException;
+            } while (e != null);
+        }
+        return 0;
+    }
+
+   
+    static unsafe void HandleInvokeException(Exception e, tagNET_FROM_APL *from_apl)
+    {
+        Exception e2=GetInnerException(e);
+
+        if (Utils.IsThreadAbortException(e2))
+        {
+            SyncAbortThread(from_apl->idx);
+        } else
+        {
+            int ec=GetDebugErrorCode(e2);
+            
+            if (ec!=0)
+            {
+                from_apl->el_code=ec;
+            } else
+            {
+                from_apl->result=SaveObject(e2);
+                from_apl->el_code=(int)ERRORS.ECNET;
+            }
+        }
+    }
+};

@@ -1,0 +1,722 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Security.Permissions; 
+using System.Windows.Forms;
+using System.Xml;
+
+namespace Telsalin 
+{
+    internal unsafe partial class Module1
+    {
+         //--------------------------------------------------------------- 
+         //  amemchr   ()                                                |
+         //  void *amemchr( void *buf, int ch, unsigned int count )       |
+         //                                                               |
+         //     Searches for ch in the first count 32-bit elements of     |
+         //      buf and returns a pointer to the first match, or null    |
+         //      if there is none.                                        |
+         //---------------------------------------------------------------|
+
+         internal static void* amemchr( uint* buf, uint ch, uint count )
+         {
+             for ( uint* pb = (uint *)buf ; count-- != 0 ; pb++ )
+                  if ( *pb == ch )
+                       return pb;
+             return null;
+         }
+
+         internal static void* smemchr(ushort *buf, ushort ch, uint count)
+         {
+             for ( ushort* pb = (ushort*)buf ; count-- != 0; pb++ ) 
+                 if ( *pb == ch ) return pb;
+             return null;
+         }
+
+         internal static char *gstrrchr(char *s1, char ch) { return wcsrchr(s1, ch); } 
+         internal static uint gstrspn(char *s1, char *s2) { return wcsspn(s1, s2); }
+         internal static uint gstrcspn(char *s1, char *s2) { return wcscspn(s1, s2); }
+         internal static char *gstrpbrk(char *s1, char *s2) { return wcspbrk(s1, s2); }
+         internal static char *gstrstr(char *s1, char *s2) { return wcsstr(s1, s2); }
+         internal static char *gstrtok(char *s1, char *s2, char **ptr) 
+         { 
+             char* token = wcstok(s1, s2); 
+             *ptr = token; 
+             return token; 
+         }
+
+         internal static char *gstrncat(char *s1, char *s2, uint count)
+         {
+             return wcsncat(s1, s2, count);
+         }
+
+         internal static uint astrcpy(uint* dst, uint* src)
+         {
+             uint* ptr;
+             for (ptr = dst; *src != 0; ptr++, src++)
+                 *ptr = *src;
+             *ptr = 0;
+             return (uint)(ptr - dst + 1);
+         }
+
+         internal static uint astrcat(uint* dst, uint* src)
+         {
+             uint* ptr;
+             uint* dst_start;
+             for (dst_start = dst; *dst_start != 0; dst_start++) ;
+             for (ptr = dst_start; *src != 0; ptr++, src++)
+                 *ptr = *src;
+             *ptr = 0;
+             return (uint)(ptr - dst + 1);
+         }
+
+         internal static char* gstrcat( char* s1, char* s2 )
+         {
+             char* p;
+             char* q;
+             char c;
+
+             for ( p = s1 ; *p != '\0' ; p++ );
+             q = s2;
+             c = *q;
+             *p = c;
+             while ( c != '\0' )  {
+                 q++;
+                 p++;
+                 *p = c = *q;
+             }
+             return( s1 );
+         }
+
+         internal static char* gstrcpy( char* s1, char* s2 )
+         {
+             char wc ;
+             char *p1 = s1 ;
+             char *p2 = s2 ;
+
+             do 
+              wc = *p2++; 
+             while ( (*p1++ = wc) != '\0' );
+             return s1;
+         }
+
+         internal static char* gstrncpy( char* s1, char* s2, uint count )
+         { 
+             return wcsncpy( s1, s2, count );
+         }
+
+         internal static char* gstrncpy0( char *dst, char *src, uint len )
+         { 
+             wcsncpy( dst, src, len );
+             dst[len-1] = '\0';
+             return dst;
+         }
+
+         internal static uint ss(char*fmt)
+         {
+             uint nfmts=0;
+             char gc;
+
+             for ( ; (gc = *fmt) != '\0' ; fmt++ )
+                 if ( gc == '%' )
+                     nfmts++;
+             return( nfmts );
+         }
+
+         internal static QUALIFIER st(char gc)
+         {
+             switch ( gc ) 
+             {
+                 case  '%': return( QUALIFIER.TYPE ); 
+                 case  'A': return( QUALIFIER.TYPE );
+                 case  'E': return( QUALIFIER.TYPE );
+                 case  'F': return( QUALIFIER.TYPE );
+                 case  'G': return( QUALIFIER.TYPE );
+                 case  'L': return( QUALIFIER.SIZE );
+                 case  'X': return( QUALIFIER.TYPE );
+                 case  'a': return( QUALIFIER.TYPE ); 
+                 case  'c': return( QUALIFIER.TYPE );
+                 case  'd': return( QUALIFIER.TYPE );
+                 case  'e': return( QUALIFIER.TYPE );
+                 case  'f': return( QUALIFIER.TYPE );
+                 case  'g': return( QUALIFIER.TYPE );
+                 case  'h': return( QUALIFIER.SIZE );
+                 case  'i': return( QUALIFIER.TYPE );
+                 case  'j': return( QUALIFIER.SIZE );
+                 case  'l': return( QUALIFIER.SIZE ); 
+                 case  'n': return( QUALIFIER.TYPE );
+                 case  'o': return( QUALIFIER.TYPE );
+                 case  'p': return( QUALIFIER.TYPE );
+                 case  's': return( QUALIFIER.TYPE );
+                 case  't': return( QUALIFIER.SIZE );
+                 case  'u': return( QUALIFIER.TYPE );
+                 case  'x': return( QUALIFIER.TYPE );
+                 case  'z': return( QUALIFIER.SIZE );
+             }
+             return( QUALIFIER.INVALID );
+         }
+
+         internal static void su(char* @out, char* from)
+         {
+             char *fp;
+             char *rp;
+             char gc;
+             char wc,yc;
+
+             fp = from;
+             wc = *fp;
+             *@out = wc;
+             while (wc != '\0')
+             {
+                 if ('%' == *fp)
+                 {
+                     bool done = false, size = false;
+                     rp = fp;
+                     while (!done)
+                     {
+                         rp++;
+                         @out++;
+                         gc = *rp;
+                         *@out = gc;
+                         if (gc == '\0')
+                             break;
+                         switch (gc)
+                         {
+                             case '%': case 'A': case 'E': case 'F': case 'G': case 'X':
+                             case 'a': case 'c': case 'd': case 'e': case 'f': case 'g':
+                             case 'i': case 'n': case 'o': case 'p': case 's': case 'u': case 'x':
+                                 done = true;
+                                 break;
+                             case 'L': case 'h': case 'j': case 'l': case 't': case 'z':
+                                 size = done = true;
+                                 break;
+                         }
+                     }
+                     if ( size && (yc = *rp) != *(rp + 1) && yc == 'j' )  
+                     {
+                         *@out = 'I';
+                         @out++;
+                         *@out = '6';
+                         @out++;
+                         *@out = '4';
+                     }
+                     fp = rp;
+                 }
+                 fp++;
+                 @out++;
+                 wc = *fp;
+                 *@out = wc;
+             }
+         }
+
+         internal static uint sv(char *fmt)
+         {
+             char *ep;
+             char gc;
+             uint len;
+             uint size;
+             for ( ep = fmt ; *ep != '\0' ; ep++ );
+             len = (uint)(ep - fmt) + 1 ;
+             for ( size = 0, ep = fmt ; (gc = *ep) != '\0' ; 
+                ep++ )
+                 if ( gc == '%' )
+                     size++ ;
+             return( len + size * 3 + 1);
+         }
+
+         internal static int gatol(char *cp)
+         {
+             return (int)gatoi( cp );
+         }
+         internal static int gatoi( char *cp )
+             { return wcstol(cp,null,10); }
+         internal static char* gitoa( int value, char* str, int radix )
+         { return _itow( (int)value, str, radix ); }
+         internal static char* gltoa( int value, char* str, int radix )
+         { return _ltow( value, str, radix ); }
+         internal static double gstrtod( char *cp, char **ep )
+         { *_errno() = 0; return wcstod( cp, ep ); }
+         internal static uint gstrtoul( char *cp, char **ep, int @base )
+         { return (uint)wcstoul( cp, ep, @base ); }
+         internal static int gstrtol( char *cp, char **ep, int @base )
+         { return wcstol( cp, ep, @base ); }
+         internal static ulong gstrtoumax( char *cp, char **ep, int @base )
+         { return wcstoul( cp, ep, @base ); }
+         internal static char* gstrdup( char *s )
+         {
+             char *ep, rp;
+             for (ep = s ; *ep != '\0' ; ep++ );
+             if ( ( rp = (char *)malloc((uint)((ep - s) * 2 + 4)) ) != null ) 
+             {
+                 char* tp;
+                 char wc;
+                 for (tp = rp, wc = *tp = *s; wc != '\0'; tp++, wc = *tp = *(++s));
+             } return( rp );
+         }
+
+         internal static void dummy(){} 
+         internal static uint sx() 
+         { 
+             return GetCurrentThreadId(); 
+         }
+
+        internal static void SetRequestResult( ThreadMap *map, object result )
+        {
+            if ( null != result ) { map->result = SaveObject(result); } else map->result = null;
+        }
+
+        internal static void SetRequestException( ThreadMap *map, Exception e )
+        {
+            if ( null != e ) {
+                map->excep = SaveObject(e); map->errno = 90; }
+            else {
+                map->excep = null; map->errno = 0; }
+        }
+
+        internal static int _CreateNetThread( sTelsalinInterfaces* sdyalog, void *vp/*ThreadMap*/ )
+        {
+            ThreadSync sync = new ThreadSync( sdyalog, (ThreadMap *)vp );
+            ((ThreadMap*)vp)->sync = SaveObject( sync ); 
+            return 1;
+        }
+
+        internal static int _AbortNetThread( void *vp, int del )  
+        {
+            object o = DeleteSavedObject( ((ThreadMap*)vp)->sync );
+            ((ThreadMap*)vp)->sync = null;
+            return ((ThreadSync)o).Abort(del);
+        }
+
+        internal static int _SortRefArray( sTelsalinInterfaces *sdyalog, void** handles,  uint len, int up )
+        {
+            try 
+            {
+                if ( len > 1 ) 
+                {
+                    object[] objs = new object[len]; 
+                    int[] indices = new int[len];
+                    Type[] typarray = new Type[2];
+                    for ( int i = 0; i < len; i++ ) 
+                    {
+                        indices[i] = i;
+                        objs[i] = GetSavedObject( handles[ i ] );
+                    }
+                    typarray[0] = objs[0].GetType(); 
+                    typarray[1] = typarray[0];
+
+                    MethodInfo lt = typarray[0].GetMethod( up != 0 ? "op_LessThan" : "op_GreaterThan", typarray  );
+                    MethodInfo gt = typarray[0].GetMethod( up == 0 ? "op_LessThan" : "op_GreaterThan", typarray );
+                    
+                    RefComparer ref_comparer = new RefComparer( objs, lt, gt );
+
+                    Array.Sort( (Array)indices, (IComparer)ref_comparer );
+                    IntPtr pt = (IntPtr)(void*)handles;
+                    Marshal.Copy( indices, 0, pt, (int)len );
+                } 
+                else if ( 1 == len ) 
+                    handles[0] = null;
+            } 
+            catch ( Exception e ) { return ReturnException( sdyalog, e ); }
+
+            return 0;
+        }
+
+         internal static void* _EnumeratorCreate( void* handle )
+         { 
+             object o = GetSavedObject( handle );
+             Type  t = typeof(IEnumerable);
+             void * r = null;
+             if ( t.IsInstanceOfType( o ) ) r = SaveObject( ((IEnumerable)o).GetEnumerator() );
+             return r;
+         }
+
+         internal static int _EnumeratorGetNext( sTelsalinInterfaces *sdyalog, void* handle, LOCALP* lp ) 
+         {       
+             try 
+             {
+                 IEnumerator ie = (IEnumerator)GetSavedObject( handle );
+                 if ( ie.MoveNext() ) 
+                 { 
+                     object o = ie.Current;
+                     lp->pock = ObjectToPock( sdyalog, o );
+                 }
+             }
+             catch ( Exception e  )   { return ReturnException( sdyalog, e ); }
+             return 0; // success 
+         } 
+
+         internal static int _EnumeratorGetAll( sTelsalinInterfaces *sdyalog, void* handle, LOCALP* lp )  
+         {
+             ArrayList list; 
+             IEnumerator ie = (IEnumerator)GetSavedObject( handle );
+
+             list = new ArrayList(16);
+             try 
+             {
+                 while( ie.MoveNext() )
+                 { 
+                     object o = ie.Current;
+                     list.Add( o );
+                 }
+             }
+             catch ( Exception e )   { return ReturnException( sdyalog, e ); }
+             
+             Array array = list.ToArray();
+             lp->pock  = ObjectToPock( sdyalog, array );
+             return 0;    
+         }
+
+         internal static XmlNode ta(XmlDocument Doc, XmlNode top, string name )
+         {
+             //top is given, find the element name if it exists. 
+             XmlNodeList children = top.ChildNodes;
+             int pos;
+
+             for (pos = 0 ; pos < children.Count ; pos++ ) 
+                 if ( 0 ==  string.Compare( children.Item(pos).Name,  name )  )
+                     return children.Item(pos);
+             
+             XmlNode nn = Doc.CreateElement( name );
+             top.AppendChild( nn );
+             return nn;
+         }
+
+         internal static XmlAttribute tc( XmlNode node, string name )
+         {
+             return node.Attributes[ name ];
+         }
+
+         internal static XmlNode GetConfigurationNode(XmlDocument Doc, string name)
+         {
+             return ta(Doc , ta(Doc, Doc, "configuration"), name );
+         }
+ 
+         internal static XmlNode GetCompilersNode(XmlDocument Doc, string root)
+         { 
+             XmlNode node = ta(Doc, Doc, "configuration");
+             XmlNode child = ta(Doc, node , root );
+             if ( 0 == string.Compare( root, "system.web" ) ) 
+                 child = ta(Doc, child, "compilation" );
+             return ta(Doc, child, "compilers" );
+         }
+
+         internal static int td( XmlDocument Doc, XmlNode compilers, XmlNode compiler, string extension )
+         {
+             if ( null == compiler ) 
+                 compiler = Doc.CreateElement( "compiler" );
+
+             XmlAttribute language = Doc.CreateAttribute( "language" );
+             XmlAttribute ext = Doc.CreateAttribute( "extension" );
+             XmlAttribute type = Doc.CreateAttribute( "type" );
+
+             language.Value = "telsalin";
+             compiler.Attributes.Append( language );
+             ext.Value = extension;
+             compiler.Attributes.Append( ext );
+             type.Value = "Telsalin.Compiler.TelsalinCodeProvider,dyalogprovider,Version=11.0.1.0,Culture=neutral,PublicKeyToken=eb5ebc232de94dcf";
+             compiler.Attributes.Append( type );
+             compilers.AppendChild( compiler );
+             return 1;
+         }
+
+         internal static int te( XmlDocument Doc, string root, string ext)
+         { 
+             XmlNodeList children;
+             XmlNode child;
+             int pos;
+
+             XmlNode compilers = GetCompilersNode( Doc, root );
+
+             for (children = compilers.ChildNodes, child = null, pos = 0 ; null == child && pos < children.Count ; pos++ ) 
+                 if ( 0 == string.Compare( children.Item(pos).Name,  "compiler" ) ) 
+                 {
+                     XmlAttribute language;
+                     XmlAttribute extension;
+                     language = children.Item( pos ).Attributes["language"];
+                     extension = children.Item( pos ).Attributes[ "extension" ];
+                     if ( 0 == string.Compare( language.Value, "telsalin" ) && 0 == string.Compare( extension.Value, ext ) )
+                         child = children.Item( pos ); 
+                 }
+                    
+             td( Doc, compilers, child, ext );
+
+             return 1;
+         }
+
+
+         internal static int tf( XmlDocument Doc)
+         { 
+         XmlNode system_web = GetCompilersNode( Doc, "system.web" ).ParentNode ;
+
+             XmlAttribute debug; 
+
+             debug = system_web.Attributes[ "debug" ]; 
+             if ( null == debug ) 
+             {
+                 debug = Doc.CreateAttribute( "debug" );
+                 system_web.Attributes.Append( debug );
+             }
+             debug.Value = "true"; 
+             return 1;
+         }
+
+         internal static int tg( XmlDocument Doc)
+         { 
+         XmlNode model = ta(Doc, ta(Doc, Doc, "configuration"), "system.web" ); 
+         XmlNode process = ta(Doc, model, "processModel" );
+
+             XmlAttribute process_ut; 
+
+             process_ut = process.Attributes[ "userName" ]; 
+             if ( null == process_ut ) 
+             {
+                 process_ut = Doc.CreateAttribute( "userName" );
+                 process.Attributes.Append( process_ut );
+             }
+             process_ut.Value = "SYSTEM"; 
+             return 1;
+         }
+
+         internal static int AddSupportToConfigFile( string file, int debug )
+         { 
+             XmlDocument Doc = new XmlDocument();
+
+             Doc.Load( file );
+
+             te( Doc, "system.web", ".apl" ); 
+             te( Doc, "system.web", ".dws" ); 
+             te( Doc, "system.codedom", ".apl" ); 
+             te( Doc, "system.codedom", ".dws" ); 
+
+             if ( debug != 0 ) 
+             {
+                 tf( Doc );
+                 tg( Doc );
+             }
+             Doc.Save( file );
+
+             return 1;
+         }
+
+         internal static System.IO.FileInfo[] GetInstalledConfigFiles(int is64bit)
+         { 
+             System.IO.FileInfo[] fi_ = new System.IO.FileInfo[0];
+             System.IO.FileInfo[] fi;
+             System.IO.DirectoryInfo[] dir = GetNetInstallDir(is64bit).GetDirectories("v2*");
+             System.IO.DirectoryInfo[] config;
+             System.IO.FileInfo[] file;
+             int pos;
+
+             for ( pos = 0 ; pos < dir.Length ; pos++ )  
+             { 
+                 config = dir[ pos ].GetDirectories( "config" );
+                 if ( 1 == config.Length ) 
+                 {
+                     file = config[0].GetFiles( "machine.config" );
+                     if ( 1 == file.Length ) 
+                     {     
+                         fi = new System.IO.FileInfo[ fi_.Length + 1 ];
+                         fi_.CopyTo( fi, 0 );
+                         fi[ fi_.Length ] = file[ 0 ];
+                         fi_ = fi;
+                     }
+                 }
+             }
+             return fi_;
+         }
+
+         internal static int _AddAPLSupport(int is64bit)
+         {
+             int pos;
+             System.IO.FileInfo[] fi;
+             try 
+             {
+                 fi = GetInstalledConfigFiles( is64bit );
+                 for ( pos = 0 ; pos < fi.Length ; pos++ ) AddSupportToConfigFile( fi[ pos ].FullName, 1 );
+             }
+             catch ( Exception )
+             { return 0; }
+            return 1;
+         }
+
+         internal static int AddAPLSupport(void *hInstall)
+         { return _AddAPLSupport(0); }
+
+         internal static int AddAPLSupport64(void *hInstall) 
+         { return _AddAPLSupport(1); }
+
+         /////////////////// Control Code...
+
+         internal static int WinFormsGetControlHandle( object o )
+         {
+             Control c = o as Control;
+             return ( c != null )? (int)c.Handle : 0 ;
+         }
+
+         internal static void WinForms_Init() 
+         { 
+             Application.SetUnhandledExceptionMode( UnhandledExceptionMode.ThrowException );
+         }
+
+         internal static void MBox( string s )
+         { 
+             MessageBox.Show(s);
+         }
+
+         internal static int GetDelegateThunks( sTelsalinInterfaces *sdyalog )
+         {
+             ToTelsalinDelegates obj = new ToTelsalinDelegates( sdyalog );
+             SaveObject(obj);
+             return obj.thunks;                           
+         }
+
+         internal static void* GetDelegate(sTelsalinInterfaces* sdyalog/*function pointers*/)
+         {
+             return (void*)(IntPtr)GCHandle.Alloc( new ToTelsalinDelegates( sdyalog ) );
+         }
+ 
+         internal static int GetThunksFromSavedDelegate(void* i)
+         {
+             GCHandle gch = (GCHandle)(IntPtr)i;
+             return (gch.Target as ToTelsalinDelegates).thunks;
+         }
+ 
+         internal static int _NetControlGetIUnknown( sTelsalinInterfaces *sdyalog, void* handle, IUnknown **ptr )         
+         {             
+             void* val;
+             IntPtr opaque = Marshal.GetIUnknownForObject( GetSavedObject( handle ) );
+             *ptr = (IUnknown*)(val = opaque.ToPointer());
+             return (val == null) ? unchecked((int)0x80004005) : 0;
+        } 
+
+         internal static void* _NetControlLoad( sTelsalinInterfaces *sdyalog, void *ac, char* name, LOCALP* args, void** pInner ) 
+         {
+             ConstructorInfo[] cons;
+             object base_ = null;
+             Type typeinfo;
+             void* result = null;     
+
+             typeinfo = _IsType(ac, name);
+             *pInner = null;
+             if ( typeinfo != null )
+                 try 
+                 {
+                     int index = -1;
+                     cons = typeinfo.GetConstructors();
+                     index = FindMatch(sdyalog, cons, args, 1 );
+                     if ( index >= 0 ) 
+                     {
+                         object[] arglist = CoerceParameters( sdyalog, cons[index], args );
+                         base_ = cons[index].Invoke(arglist);
+                     }
+                     TelsalinControlContainer dc = new TelsalinControlContainer( base_ as Control );
+                     void* ptr = SaveObject(base_);
+                     result =  SaveObject(dc);
+                     *pInner = ptr;
+                 }
+                 catch(Exception e) { GetInnerException(e); }
+            return result;
+         }
+
+         //Test whether d is finite
+
+         internal static int tp(double d)
+         {
+             return _finite(d);
+         }
+
+         internal static void debug_print_decf( byte* msg, apldecf128 x ){}
+         internal static void debug_decf( apldecf128 *p  ){ apldecf128 value = *p; }
+         internal static void tq( decf_thread_context* context) { TlsSetValue( decfTLSvar, (void*)context); }
+         [return: MarshalAs(UnmanagedType.U1)]internal static bool decf_thread_init() 
+         { if (decf_tls_on == 0) {
+             decf_tls_on = 1;
+             decfTLSvar = TlsAlloc();
+             if ( decfTLSvar == 0xFFFFFFFF ) return false; 
+         } return true; }
+         internal static void* tt(uint mp) { return null; }
+
+         internal static int tx(uint x)
+         {
+             int k = 0;
+             if ( 0 == (x & 0xffff0000) )  {  k += 16;  x <<= 16;  }
+             if ( 0 == (x & 0xff000000) )  {  k +=  8;  x <<=  8;  }
+             if ( 0 == (x & 0xf0000000) )  {  k +=  4;  x <<=  4;  }
+             if ( 0 == (x & 0xc0000000) )  {  k +=  2;  x <<=  2;  }
+             if ( 0 == (x & 0x80000000) ) {  k++; if ( 0 == (x & 0x40000000) ) return 32;  }
+             return k;
+         }
+
+         internal static int ty( uint* y ) 
+         {
+             int k;
+             uint b;
+             b = *y;
+             if ( 0 != (b & 0x07) )  
+             {
+                 if ( 0 == (b & 0x01) )
+                 {
+                     if ( 0 == (b & 0x02) )
+                     {
+                         k = 2;  b >>= 2;
+                     }
+                     else 
+                     {
+                         k = 1; b >>= 1;
+                     }
+                 }
+                 else 
+                     /* odd */
+                     return 0;
+                 *y = b;
+             }
+             else 
+             {
+                 k = 0;
+                 if ( 0 == (b & 0xffff) )  {  k = 16;   b >>= 16;  }
+                 if ( 0 == (b & 0xff) )  {  k +=  8;  b >>=  8;  }
+                 if ( 0 == (b & 0x0f) )  {  k +=  4;  b >>=  4;  }
+                 if ( 0 == (b & 0x03) )  {  k +=  2;  b >>=  2;  }
+                 if ( 0 == (b & 0x01) )
+                     {  k++; b >>= 1; if ( b == 0 ) return 32; }
+                 *y = b;
+             }
+             return k;
+         }
+
+         internal static int ud(Bigint *a, Bigint *b)
+         {
+             uint* xa, xa0, xb;
+             int i = b->wds;
+             int n = a->wds;
+             if ( n != i) 
+                 return n-i;
+
+             xa0 = &a->x[0];
+             xa = xa0 + i;
+             xb = &b->x[0] + i;
+             for (;;) 
+             {
+                 if ( *--xa != *--xb )
+                     return *xa < *xb ? -1 : 1;
+                 if ( xa <= xa0 )
+                     break;
+             }
+
+             return 0;
+         }
+
+         internal static int ug(Bigint* b, int p2)
+         {
+             int k;
+             k = tx(b->x[b->wds - 1] ) - 4 ;
+             if ( p2 > 0 )
+                 k-=p2;
+             return k & 0x1F;
+         }
+     }
+} 

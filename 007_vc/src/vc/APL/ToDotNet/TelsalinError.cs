@@ -1,0 +1,8 @@
+using System;
+
+class TelsalinErrorException:Exception
+{   public TelsalinErrorException(string msg)
+		:base(msg)
+	{
+	}
+}
