@@ -764,4 +764,114 @@ internal partial class Module1
         {
             return null;
         }
+
+    unsafe internal static void APLBOOLFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArraySByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArraySingle(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLDOUBFillArrayDouble(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArraySByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArraySingle(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayDouble(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayDecimal(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
+
+    unsafe internal static void APLPNTRFillArrayEnum(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
+    {
+        throw new System.NotImplementedException();
+    }
 }

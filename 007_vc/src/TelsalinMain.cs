@@ -10,6 +10,8 @@ using System.IO;
 using System.Text;
 using System.Security;
 
+namespace Telsalin
+{
 public unsafe struct sTelsalinInterfaces
 {
     public IDYALOG* telsalin;
@@ -20,6 +22,90 @@ public unsafe struct sTelsalinInterfaces
     public IDYALOGMETADATA* meta;
     public _RTL_CRITICAL_SECTION* semap;
 };
+
+// An APL array as the interpreter lays it out: the type word at +4
+// (kind, rank, element type), the shape from +8, then the data.
+[StructLayout(LayoutKind.Explicit)]
+public unsafe struct Pocket
+{
+    [FieldOffset(4)] public int t;
+    [FieldOffset(4)] public int typ;
+    [FieldOffset(4)] public int flags;
+    [FieldOffset(8)] public fixed int items[1];
+    public Pocket* arrptr { get { fixed (int* a = items) return (Pocket*)*a; } }
+}
+}
+
+// A local slot of the interpreter: the 4-byte address of its pocket.
+public unsafe struct LOCALP
+{
+    int _pock;
+    public Pocket* var { get { return (Pocket*)_pock; } set { _pock = (int)value; } }
+    public Pocket* pock { get { return (Pocket*)_pock; } set { _pock = (int)value; } }
+}
+
+// What the interpreter and the bridge exchange while matching and invoking a member.
+public unsafe struct tagNET_FROM_APL
+{
+    public void* methods;
+    public void* args;
+    public void* byrefs;
+    public void* scanner;
+    public int is_object;
+    public void* result;
+    public void* base_type;
+    public int el_code;
+    public int me_idx;
+    public int nbase;
+    public ThreadMap* idx;
+    public void* TypeId;
+    public void* ObjectId;
+    public void* ArgsId;
+    public void* ErrorId;
+    public int ErrorNumber;
+    public int selected_method_index;
+}
+
+public unsafe struct tagDYALOGWORKSPACEINFO
+{
+    public Pocket* verInfo;
+    public void* keyFile;
+}
+
+// An APL thread's link to the .NET thread that serves it.
+public unsafe struct ThreadMap
+{
+    public int key;
+    public int state;
+    public int thunks;
+    public int thread;
+    public void* sync;
+    public void* dotnet;
+    public void* result;
+    public void* excep;
+    public int errno;
+}
+
+public enum tagISOLATION { ISOLATION_NONE, ISOLATION_ASSEMBLY, ISOLATION_APPLICATION }
+[Flags] enum SCANFLAGS { NET_SEARCH_INSTANCE = 1, NET_SEARCH_NONPUBLIC = 2, NET_SEARCH_BASEMETHOD = 4, NET_SEARCH_PROPERTY = 8 }
+[Flags] enum ScanFlags { NET_INVOKE = 1, NET_SETARGS = 2 }
+enum ERRORS { NET_BINARY_OP = 11, ECNET = 90 }
+enum QUALIFIER { TYPE, SIZE, INVALID }
+
+// The interpreter's interfaces; each member is a function pointer into the interpreter.
+public unsafe struct IDYALOG { }
+public unsafe struct IDYALOGOBJECTS { }
+public unsafe struct IDYALOGMEMORYMANAGER { }
+public unsafe struct IDYALOGTRANSLATE { }
+public unsafe struct IDYALOGSYNC { }
+public unsafe struct IDYALOGMETADATA { }
+public struct _RTL_CRITICAL_SECTION { }
+public struct HINSTANCE__ { }
+public struct IUnknown { }
+public struct decf_thread_context { }
+// A decimal128 number: 16 bytes, as in an APLDECF element.
+public struct apldecf128 { public int i0, i1, i2, i3; }
+public unsafe struct Bigint { public int wds; public fixed uint x[1]; }
 
 // types of function pointers used in thunks
 unsafe delegate int del_GetExceptionMessage(sTelsalinInterfaces* sdyalog, void* handle, char* cp, Int32 mlen);
@@ -406,6 +492,21 @@ class TelsalinWorkspace
 
         resourceStream.Close();
     }
+
+    unsafe public TelsalinWorkspace(sTelsalinInterfaces* _sdyalog, tagDYALOGWORKSPACEINFO* info, int ptrs)
+    {
+        throw new NotImplementedException();
+    }
+
+    unsafe public TelsalinNamespace AddNamespace(LOCALP* Class, int id, char* name, char* __base, char* ints, char* file, void* hac, int dbg)
+    {
+        throw new NotImplementedException();
+    }
+
+    unsafe public void* FinalizeWorkspace(char* name, char* resource, char* wsid)
+    {
+        throw new NotImplementedException();
+    }
 }
 
 internal class TelsalinNoConversionException : Exception
@@ -553,7 +654,7 @@ public class ThreadSync
         if (del != 0)
         {
             _delegates.Free();
-            Module1.DeleteSavedObject(_map->state);
+            Module1.DeleteSavedObject((void*)_map->state);
         }
         if (!_thread.Join(2000))
         {
@@ -564,5 +665,38 @@ public class ThreadSync
             }
         }
         return ok;
+    }
+}
+
+namespace TelsalinNet
+{
+    public class Utils
+    {
+        public static bool IsThreadAbortException(Exception e) { return e is ThreadAbortException; }
+        public static bool IsTargetInvocationException(Exception e) { return e is TargetInvocationException; }
+        public static bool IsConstructor(MethodBase m) { return m is ConstructorInfo; }
+        public static bool IsVoid(Type t) { return t == typeof(void); }
+        public static bool ObjectIsArray(object o) { return o is Array; }
+        public static bool Type_IsArray(Type t) { return t.IsArray; }
+        public static bool Type_IsSystemArray(Type t) { return t == typeof(Array); }
+        public static Type typeof_Object() { return typeof(object); }
+
+        // The name given by the type's DefaultMemberAttribute, or null.
+        public static string FindDefaultProperty(Type t)
+        {
+            object[] atts = t.GetCustomAttributes(typeof(DefaultMemberAttribute), true);
+            return atts.Length == 1 ? ((DefaultMemberAttribute)atts[0]).MemberName : null;
+        }
+
+        public static string NetInstallDir() { throw new NotImplementedException(); }
+    }
+
+    // The interpreter's ⎕AV: 256 characters, set by the interpreter through SetUnicodeTable.
+    public class AV
+    {
+        static char[] table = new char[256];
+        static AV() { for (int i = 0; i < 256; i++) table[i] = (char)i; }
+        public static void SetUnicodeTable(char[] chars) { table = chars; }
+        public static char ToUnicode(int c) { return table[c & 255]; }
     }
 }

@@ -81,7 +81,7 @@ unsafe partial class TelsalinNamespace
 	{
 		this._NamespaceDictionary = new Hashtable();
 		this.sdyalog = _telsalin;
-		this._ac = Module1.rq(hac, null, 1);
+		this._ac = Module1.AssemblyCacheLoad(hac, null, 1);
 	}
 
 	
@@ -458,13 +458,13 @@ unsafe partial class TelsalinNamespace
 		    ( *(byte *)((int)(p)+9) )
 		);
 		if (lab < 112) lab = 4207 - lab;
-		return Module1.SymToString(*(int*)(int)(4*lab + (int)source - 440));
+		return Module1.SymToString((Pocket*)*(int*)(int)(4*lab + (int)source - 440));
 	}
 
 	public unsafe MethodBuilder DefineTriggeredGetter(LOCALP *fld, System.Type FieldType) {
 		ILGenerator il;
 		MethodBuilder fnBuilder;
-		string fname = Module1.SymToString(*(int*)fld);
+		string fname = Module1.SymToString((Pocket*)*(int*)fld);
 
 		fnBuilder
 		    = this._TypeBuilder.DefineMethod(
@@ -503,7 +503,7 @@ unsafe partial class TelsalinNamespace
 	public unsafe MethodBuilder DefineTriggeredSetter(LOCALP *fld, System.Type FieldType)  {
 		ILGenerator il;
 		MethodBuilder fnBuilder;
-		string fname = Module1.SymToString(*(int*)fld);
+		string fname = Module1.SymToString((Pocket*)*(int*)fld);
 
 		fnBuilder
 		    = _TypeBuilder.DefineMethod("set_" + fname, 
@@ -540,5 +540,40 @@ unsafe partial class TelsalinNamespace
 		il.Emit(OpCodes.Ret);
 
 		return fnBuilder;
+	}
+
+	public TelsalinNamespace AddNamespace(LOCALP *Class, int id, char *name, char *__base, char *ints, char *file, void *hac, int dbg)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void EmitFunctionOverloads(Hashtable _NamespaceDictionary, LOCALP *fn)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void EmitField(Hashtable _NamespaceDictionary, LOCALP *fld, uint flags)
+	{
+		throw new NotImplementedException();
+	}
+
+	public void EmitEvent(Hashtable _NamespaceDictionary, LOCALP *evt)
+	{
+		throw new NotImplementedException();
+	}
+
+	public int FinalizeNamespace()
+	{
+		throw new NotImplementedException();
+	}
+
+	internal FunctionDefinition[] GetFunctionDefinitions(LOCALP *fn)
+	{
+		throw new NotImplementedException();
+	}
+
+	public System.Type GetActiveType(Hashtable _NamespaceDictionary, Pocket *p, uint flags, System.Type tDefault, char * desc, int warn)
+	{
+		throw new NotImplementedException();
 	}
 }

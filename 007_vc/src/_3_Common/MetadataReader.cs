@@ -6,6 +6,14 @@ using System.Security.Policy;
 unsafe class MetadataReader:IDisposable
 {    public sTelsalinInterfaces*sdyalog;
 
+	public MetadataReader(sTelsalinInterfaces* _sdyalog)
+	{	throw new NotImplementedException();
+	}
+
+	public int ReadAssembly(Assembly Ass)
+	{	throw new NotImplementedException();
+	}
+
 	private void wt()
 	{	if(sdyalog!=(void*)0)
 			Module1.HeapFree(Module1.GetProcessHeap(),0,sdyalog);

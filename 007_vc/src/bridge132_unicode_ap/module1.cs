@@ -1298,4 +1298,24 @@ internal partial class Module1
     ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[4])));
     ilGen.Emit(OpCodes.Ret);
 }
+
+    static internal unsafe void* SaveObject (object @object)
+    {
+        throw new NotImplementedException();
+    }
+
+    static internal unsafe void* DupSavedObject (void* i)
+    {
+        throw new NotImplementedException();
+    }
+
+    static internal unsafe Pocket* _ObjectToPock (sTelsalinInterfaces* sdyalog, Object obj, int reuse)
+    {
+        throw new NotImplementedException();
+    }
+
+    static internal unsafe Pocket* StringToPock (sTelsalinInterfaces* sdyalog, String s)
+    {
+        throw new NotImplementedException();
+    }
 }

@@ -3,7 +3,6 @@ using VALUE = System.Object;
 using VALUES = System.Array;
 using ARRAY = System.Array;
 using System.Runtime.InteropServices;
-using Microsoft.VisualC;
 using Telsalin;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -15,13 +14,13 @@ using System.Diagnostics;
 
 partial class Module1
 {
-    static int _Compact()
+    internal static int _Compact()
     {
         GC.Collect();
         return 1;
     }
 
-    static unsafe int _GetDesc(void *handle, void *type, char* cp, int len, int full)
+    internal static unsafe int _GetDesc(void *handle, void *type, char* cp, int len, int full)
     {
         Object o;
         Type t;
@@ -104,7 +103,7 @@ partial class Module1
         return t;
     }
 
-    static int _IsTypeOrNamespace(String list)
+    internal static int _IsTypeOrNamespace(String list)
     {
         char[] delimiter={';'};       
         String[] typelist;
@@ -195,7 +194,7 @@ partial class Module1
         return a;
     }
 
-    static unsafe void *_LoadAssemblies(sTelsalinInterfaces *sdyalog,void* domain,void *ass,char* names)
+    internal static unsafe void *_LoadAssemblies(sTelsalinInterfaces *sdyalog,void* domain,void *ass,char* names)
     {
         string[] str;
         uint i;
@@ -277,7 +276,7 @@ partial class Module1
         return (void*)0;
     }
 
-    static unsafe void* _GetBaseImplementation(sTelsalinInterfaces* sdyalog, void* handle, void* type)
+    internal static unsafe void* _GetBaseImplementation(sTelsalinInterfaces* sdyalog, void* handle, void* type)
     {
         Type t=GetSavedType(GetSavedObject(handle),type);
         if (t!=null) 
@@ -287,7 +286,7 @@ partial class Module1
         return SaveObject(t);
     }
 
-    static unsafe void _DisplayException(sTelsalinInterfaces* sdyalog, Exception e, int debug)
+    internal static unsafe void _DisplayException(sTelsalinInterfaces* sdyalog, Exception e, int debug)
     {
         string s;
         string msg;
@@ -316,7 +315,7 @@ partial class Module1
         }
     }
 
-    static unsafe bool _IsNamespace(sTelsalinInterfaces* sdyalog, void* ac, char* name)
+    internal static unsafe bool _IsNamespace(sTelsalinInterfaces* sdyalog, void* ac, char* name)
     {
         Object o;
         string s;
@@ -335,12 +334,12 @@ partial class Module1
         return false;
     }
 
-    static Type _IsType(AssemblyCache ac, string s)
+    internal static Type _IsType(AssemblyCache ac, string s)
     {
         return ac.GetType(s);
     }
 
-    static unsafe Type _IsType(void* ac, string s)
+    internal static unsafe Type _IsType(void* ac, string s)
     {
         Object o;
 
@@ -358,14 +357,14 @@ partial class Module1
         return null;
     }
 
-    static unsafe Type _IsType(AssemblyCache ac,char *cp)
+    internal static unsafe Type _IsType(AssemblyCache ac,char *cp)
     {
         string s = new string(cp);
 
         return _IsType(ac,s);
     }
 
-    static unsafe Type _IsType(void* ac,char *cp)
+    internal static unsafe Type _IsType(void* ac,char *cp)
     {
         string s = new string(cp);
 
@@ -373,7 +372,7 @@ partial class Module1
 
     }
 
-    static unsafe int __ToString(sTelsalinInterfaces* sdyalog, void* handle, void *type, LOCALP *lp)
+    internal static unsafe int __ToString(sTelsalinInterfaces* sdyalog, void* handle, void *type, LOCALP *lp)
     {
         Object o;
         Type t;
@@ -402,17 +401,17 @@ partial class Module1
         
     }
 
-    static unsafe void* _CreateTelsalinException(int error,char* msg,char* stack,char* source)
+    internal static unsafe void* _CreateTelsalinException(int error,char* msg,char* stack,char* source)
     {
         return SaveObject(new TelsalinException(error, AVToString(msg), AVToString(stack), AVToString(source)));
     }
 
-    static unsafe void* _CreateException(LOCALP *lp)
+    internal static unsafe void* _CreateException(LOCALP *lp)
     {
         return SaveObject(new System.Exception( PockToString(lp->var) ) );
     }
 
-    static void _BridgeStop()
+    internal static void _BridgeStop()
     {
     }
 
@@ -458,7 +457,7 @@ partial class Module1
         return p;
     }
 
-    static unsafe Type GetSavedType(Object o, void *type)
+    internal static unsafe Type GetSavedType(Object o, void *type)
     {
         Type t=null;
 
@@ -473,19 +472,19 @@ partial class Module1
        
     }
 
-    static unsafe int _FindMethodMatch(sTelsalinInterfaces *sdyalog, tagNET_FROM_APL* from_apl)
+    internal static unsafe int _FindMethodMatch(sTelsalinInterfaces *sdyalog, tagNET_FROM_APL* from_apl)
     {
         MethodBase[] methods=(MethodBase[])GetSavedObject(from_apl->methods);
 
         return _FindMethodMatch(sdyalog,from_apl,methods);
     }
 
-    static unsafe char* StringToHGlobal(string s)
+    internal static unsafe char* StringToHGlobal(string s)
     {
         return (char*)Marshal.StringToHGlobalUni(s).ToPointer();
     }
 
-    static unsafe void FreeHGlobal(char* gp)
+    internal static unsafe void FreeHGlobal(char* gp)
     {
         Marshal.FreeHGlobal(new IntPtr((void*)gp));
     }
@@ -680,7 +679,7 @@ partial class Module1
         return null;
     }
 
-    static unsafe int _SetField(sTelsalinInterfaces* sdyalog, void *handle, void *method, LOCALP *args,ThreadMap *map)
+    internal static unsafe int _SetField(sTelsalinInterfaces* sdyalog, void *handle, void *method, LOCALP *args,ThreadMap *map)
     {
         Object o;
         FieldInfo[] fia;
@@ -717,7 +716,7 @@ partial class Module1
         return 0;
     }
 
-    static unsafe int _SetEventHandler(sTelsalinInterfaces* sdyalog, Type t, Object o, int idx,
+    internal static unsafe int _SetEventHandler(sTelsalinInterfaces* sdyalog, Type t, Object o, int idx,
                                        Hashtable d,int inst, int cls, char* name, char* fn)
     {
         String name_s=null;
@@ -792,7 +791,7 @@ partial class Module1
         return FindConversionOperators("op_Implicit",t,t);
     }
 
-    static unsafe int _IsEvent(Type t, char* name)
+    internal static unsafe int _IsEvent(Type t, char* name)
     {
         string s = new string(name);
 
@@ -854,7 +853,7 @@ partial class Module1
             }
         }
     }
-    static unsafe int _IsMember(Type t, Object o, char* name,int * syn,void **lst,int flags)
+    internal static unsafe int _IsMember(Type t, Object o, char* name,int * syn,void **lst,int flags)
     {
         int   ec=0;
         int   i;
@@ -990,7 +989,7 @@ partial class Module1
     }
 
 
-    static unsafe void _GetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
+    internal static unsafe void _GetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
     {
         string pname = Utils.FindDefaultProperty(t);
         try
@@ -1009,7 +1008,7 @@ partial class Module1
         {}
      }
 
-    static unsafe void _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
+    internal static unsafe void _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
     {
         string pname = Utils.FindDefaultProperty(t);
         try
@@ -1028,12 +1027,12 @@ partial class Module1
         {}
     }
 
-    static unsafe int InitBridge(int sdyalog,char *name,void **idomain)
+    internal static unsafe int InitBridge(int sdyalog,char *name,void **idomain)
     {
         return _InitBridge(sdyalog,name,idomain);
     }
 
-    static unsafe int BinAppDomain(int* sdyalog,void **domain)
+    internal static unsafe int BinAppDomain(int* sdyalog,void **domain)
     {
         int r=0;
 
@@ -1052,7 +1051,7 @@ partial class Module1
         return r;
     }
 
-    static  void _InSysError()
+    internal static  void _InSysError()
     {
         Debugger.Break();
     }
@@ -1168,5 +1167,100 @@ partial class Module1
                 from_apl->el_code=(int)ERRORS.ECNET;
             }
         }
+    }
+
+    internal static unsafe int _InitBridge(int sdyalog,char *name,void **idomain)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe void OutputStringAsError(sTelsalinInterfaces* sdyalog, int level, string s)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe void OutputStringAsWarning(sTelsalinInterfaces* sdyalog, int level, string s)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static string ExeFilePath()
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _LoadAssembly(sTelsalinInterfaces* sdyalog, char* file, int read, char* ebuf, uint elen)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Pocket* _GetMembers(sTelsalinInterfaces* sdyalog, void* handle, void* type, int classes, int NonPublic, char* cp)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Pocket* _SenseSearch(sTelsalinInterfaces* sdyalog, void* ac, char* quns, char* cp)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _GetClassTree(sTelsalinInterfaces* sdyalog, void* handle, void* type, LOCALP* rslt)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe void* _Load(sTelsalinInterfaces* sdyalog, void* ac, char* name, void* type, LOCALP* args, ThreadMap* map)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _CallMethod(sTelsalinInterfaces* sdyalog, void* handle, void* methods, LOCALP* args, int baseref, ThreadMap* map)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _GetProperty(sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args, ThreadMap* map)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _SetProperty(sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args, ThreadMap* map, int indexable)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _GetField(sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args, ThreadMap* map)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _FindPropMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int _FindMethodMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl, MethodBase[] methods)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe void* _GetConstructors(void* type, int* flags)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe void* _Cast(sTelsalinInterfaces* sdyalog, int code, void* type, void* handle, LOCALP* args)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe int ReturnException(sTelsalinInterfaces* sdyalog, Exception e)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe object BinaryOperation(sTelsalinInterfaces* sdyalog, LOCALP* args, void* hl, void* hr, char* name, int fn)
+    {
+        throw new NotImplementedException();
     }
 };

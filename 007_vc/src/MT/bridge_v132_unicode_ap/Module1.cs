@@ -631,7 +631,7 @@ unsafe partial class Module1
 
             rslt = md.Invoke(inst, Args);
 
-            *(Int32*)irslt = SaveObject(rslt);
+            *(Int32*)irslt = (int)SaveObject(rslt);
             DeleteSavedObject(imethod);
             DeleteSavedObject(iargs);
 
@@ -964,5 +964,55 @@ unsafe partial class Module1
                 }
             }
         }
+    }
+
+    internal static int CallCanCoerce(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static int rs(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static int FindMatch(sTelsalinInterfaces* sdyalog, MethodBase[] methods, LOCALP* args, int flags)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static Object[] CoerceParameters(sTelsalinInterfaces* sdyalog, MethodBase method, LOCALP* args)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static int _CallBaseConstructor(sTelsalinInterfaces* sdyalog, void* handle, void* type, Pocket** args)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static Delegate CreateNamedDelegate(sTelsalinInterfaces* sdyalog, int hac, int fn, Type t, String name)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static int AddEventHandler(sTelsalinInterfaces* sdyalog, Type t, Object o, int idx, Hashtable d, int inst, int cls, String name, String fn)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static int _RaiseEvent(sTelsalinInterfaces* sdyalog, void* handle, char* name, LOCALP* args)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static int _GetEventArgs(sTelsalinInterfaces* sdyalog, void* handle, char* name, LOCALP* args, void** iargs, void** imethod)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static Pocket* _GetNthStackSection(sTelsalinInterfaces* sdyalog, int n)
+    {
+        throw new NotImplementedException();
     }
 }

@@ -135,7 +135,7 @@ namespace Telsalin
 
 		public unsafe void SetValue(sTelsalinInterfaces* sdyalog, LOCALP* lp)
 		{
-			Value = Module1.PockToType(sdyalog,*(int*)lp,-1,_type);
+			Value = Module1.PockToType(sdyalog,(Pocket*)*(int*)lp,-1,_type);
 		}
 
 		public static string[] ToStringVector(object obj)

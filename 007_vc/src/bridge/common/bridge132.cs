@@ -51,26 +51,26 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 	}
 
 	public unsafe void* Load (sTelsalinInterfaces* sdyalog, void* ac, char *name, void* type, LOCALP *Args) {
-		return(Module1._Load (sdyalog, ac, name, type, Args, 0));
+		return(Module1._Load (sdyalog, ac, name, type, Args, null));
 	}
 	public unsafe int CallMethod (sTelsalinInterfaces* sdyalog, void* handle, void* methods, LOCALP *args, int baseref) {
-		return(Module1._CallMethod(sdyalog, handle, methods, args, baseref, 0));
+		return(Module1._CallMethod(sdyalog, handle, methods, args, baseref, null));
 	}
 
 	public unsafe int GetProperty (sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args) {
-		return(Module1._GetProperty(sdyalog, handle, method, args, 0));
+		return(Module1._GetProperty(sdyalog, handle, method, args, null));
 	}
 
 	public unsafe int SetProperty (sTelsalinInterfaces* sdyalog, void *handle, void* method, LOCALP* args, int indexable) {
-		return(Module1._SetProperty(sdyalog, handle, method, args, 0, indexable));
+		return(Module1._SetProperty(sdyalog, handle, method, args, null, indexable));
 	}
 
 	public unsafe int GetField (sTelsalinInterfaces* sdyalog, void *handle, void *method, LOCALP *args) {
-		return(Module1._GetField(sdyalog, handle, method, args, 0));
+		return(Module1._GetField(sdyalog, handle, method, args, null));
 	}
 
 	public unsafe int SetField (sTelsalinInterfaces* sdyalog, void *handle, void* method, LOCALP* args) {
-		return(Module1._SetField(sdyalog, handle, method, args, 0));
+		return(Module1._SetField(sdyalog, handle, method, args, null));
 	}
 
 	public unsafe int SetEventHandler (sTelsalinInterfaces *sdyalog, void *handle, int idx, void *events, int inst, int cls, char *name, char *fn) {
@@ -149,7 +149,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		Type t=Module1._IsType(ac,cp);
 		
 		if (handle!=null) {
-			if (t!=null) *(int *)handle=Module1.SaveObject(t);
+			if (t!=null) *(int *)handle=(int)Module1.SaveObject(t);
 		}
 		return((t!=null)? 1: 0);
 	}
@@ -364,7 +364,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 	}
 
 	public unsafe void* GetControlHandle (sTelsalinInterfaces *sdyalog, void *handle) {
-		return Module1.WinFormsGetControlHandle(Module1.GetSavedObject(handle));
+		return (void*)Module1.WinFormsGetControlHandle(Module1.GetSavedObject(handle));
 	}
 
 	public unsafe Pocket *SenseSearch (sTelsalinInterfaces *sdyalog, void *ac, char *quns, char *cp) {
@@ -452,6 +452,42 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 
 	public unsafe int SetDataTableContents(sTelsalinInterfaces *sdyalog, void *handle, LOCALP *data, LOCALP *flags) {
 		return Module1._SetDataTableContents(sdyalog, handle, data, flags);
+	}
+
+	public unsafe void SetThunks(sTelsalinInterfaces *sdyalog) {
+		throw new NotImplementedException();
+	}
+
+	public unsafe void SetThunks(int idyalog) {
+		throw new NotImplementedException();
+	}
+
+	public void Free() {
+		throw new NotImplementedException();
+	}
+
+	public unsafe void* GetTypeOf(sTelsalinInterfaces *sdyalog, void *ac, char *name) {
+		throw new NotImplementedException();
+	}
+
+	public unsafe int GetExceptionMessage(sTelsalinInterfaces *sdyalog, void *handle, char *cp, int mlen) {
+		throw new NotImplementedException();
+	}
+
+	public unsafe int RunOperator(sTelsalinInterfaces *sdyalog, LOCALP *args, void *hl, void *hr, LOCALP *res, int fn) {
+		throw new NotImplementedException();
+	}
+
+	public unsafe int RunmOperator(sTelsalinInterfaces *sdyalog, LOCALP *args, void *hr, int fn) {
+		throw new NotImplementedException();
+	}
+
+	public unsafe int CreateTypedDelegate(sTelsalinInterfaces *sdyalog, void *t, LOCALP *lp) {
+		throw new NotImplementedException();
+	}
+
+	public unsafe void* delPockToType(sTelsalinInterfaces *sdyalog, Pocket *p, void *type) {
+		throw new NotImplementedException();
 	}
 
 	////////////////////// START _ONLY_ IN 2012 BRIDGE

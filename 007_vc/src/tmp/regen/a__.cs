@@ -852,4 +852,59 @@ unsafe partial class Module1
         }
         return null;
     }
+
+    internal static unsafe object PockToType(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe object PockToObject(sTelsalinInterfaces* sdyalog, Pocket* p)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe object NSRtoObject(sTelsalinInterfaces* sdyalog, Pocket* p)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static Exception Error(int n)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static decimal DecfToDecimal(apldecf128 d)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static decimal DecfToDecimal(bool b)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static double DecfToDouble(apldecf128 d)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static double DecfToDouble(bool b)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static float DecfToSingle(apldecf128 d)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static float DecfToSingle(bool b)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Pocket* _ReadUnicodeFile(sTelsalinInterfaces* sdyalog, String file, int bytes_to_read)
+    {
+        throw new NotImplementedException();
+    }
 }

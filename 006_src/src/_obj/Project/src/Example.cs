@@ -1,4 +1,3 @@
-using Bridge;
 using System;
 using System.Reflection;
 using System.Web.Services;

@@ -1691,4 +1691,39 @@ internal partial class Module1
 
         return result;
     }
+
+    internal static unsafe Object APLBOOLToBoolean(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Object APLBOOLToInt16(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Object APLBOOLToUInt16(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Object APLBOOLToInt32(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Object APLBOOLToUInt32(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Object APLBOOLToSingle(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
+
+    internal static unsafe Object APLBOOLToDouble(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
+    {
+        throw new NotImplementedException();
+    }
 }

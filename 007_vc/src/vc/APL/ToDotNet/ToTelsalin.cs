@@ -72,6 +72,7 @@ public partial class ToTelsalin:IDisposable
 	string _AssemblyName;
 	tagISOLATION _isolation;
 	IntPtr _ptrs;
+	public int count;
 	
 	private unsafe void wu()
 	{	if(my_sdyalog!=(void*)0)
@@ -300,4 +301,16 @@ public partial class ToTelsalin:IDisposable
 		GC.SuppressFinalize(this);
 	}
 
+
+	private int _ToTelsalin(Assembly ass, string assName, string wsName, int dbg, Type t)
+	{	throw new NotImplementedException();
+	}
+
+	public void Load(byte[] ws, Assembly ass, Type type, string name, string WS)
+	{	throw new NotImplementedException();
+	}
+
+	public int InstanceCreate(object obj, object args)
+	{	throw new NotImplementedException();
+	}
 }

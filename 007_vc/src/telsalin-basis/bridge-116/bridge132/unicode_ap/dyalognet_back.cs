@@ -9,8 +9,6 @@ using System.Security.Permissions;
 using System.Windows.Forms;
 using System.Xml;
 
-namespace Telsalin 
-{
     internal unsafe partial class Module1
     {
          //--------------------------------------------------------------- 
@@ -718,5 +716,44 @@ namespace Telsalin
                  k-=p2;
              return k & 0x1F;
          }
-     }
-} 
+     
+         internal static void sy(sTelsalinInterfaces* sdyalog, ThreadMap* map, void* request, void* result)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static void SyncAbortThread(ThreadMap* map)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static object SyncCall(sTelsalinInterfaces* sdyalog, int idx, int idx_class, int thunks, string Name, string PropName, object args, Type RsltType)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static object SyncAccessField(sTelsalinInterfaces* sdyalog, int idx, int idx_class, int thunks, string FieldName, object Value, Type FieldType)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static void SyncUnloadDomain(sTelsalinInterfaces* sdyalog, int thunks, char* AppDomainName, char* AssemblyName)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static int _GetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static int _SetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
+         {
+             throw new NotImplementedException();
+         }
+
+         internal static System.IO.DirectoryInfo GetNetInstallDir(int is64bit)
+         {
+             throw new NotImplementedException();
+         }
+}

@@ -133,3 +133,27 @@ public class AssemblyCache
         }
     }
 }
+
+// The namespaces, types and members of one assembly, for lookups and completion.
+public class AssemblyMetaDataCache
+{
+    public AssemblyMetaDataCache(Assembly assembly)
+    {
+        throw new NotImplementedException();
+    }
+
+    public bool ContainsNamespace(string nsName)
+    {
+        throw new NotImplementedException();
+    }
+
+    public void SearchPartialMatch(string searchPattern, List<string> result)
+    {
+        throw new NotImplementedException();
+    }
+
+    public static void GetMembers(Type t, MemberTypes mTypes, BindingFlags bFlags, string sPattern, List<string> sRetn)
+    {
+        throw new NotImplementedException();
+    }
+}
