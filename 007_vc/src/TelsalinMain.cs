@@ -93,9 +93,17 @@ enum ERRORS { NET_BINARY_OP = 11, ECNET = 90 }
 enum QUALIFIER { TYPE, SIZE, INVALID }
 
 // The interpreter's interfaces; each member is a function pointer into the interpreter.
-public unsafe struct IDYALOG { }
+// A member is called as (delegate* unmanaged[Cdecl]<...>) with the signature its comment gives.
+public unsafe struct IDYALOG
+{
+    public void* OutputString;      // void (int level, int warning, char* text): a line of session output, an error or a warning
+}
 public unsafe struct IDYALOGOBJECTS { }
-public unsafe struct IDYALOGMEMORYMANAGER { }
+public unsafe struct IDYALOGMEMORYMANAGER
+{
+    public void* Alloc;             // void* (int bytes): zeroed memory in the workspace, below 2 GB
+    public void* Free;              // void (void* p)
+}
 public unsafe struct IDYALOGTRANSLATE { }
 public unsafe struct IDYALOGSYNC { }
 public unsafe struct IDYALOGMETADATA { }

@@ -908,6 +908,25 @@ internal partial class Module1
 }
 
 
+    // Save the .NET object pointed to by "object" and
+    // return an IntPtr to a GCHandle that keeps it alive; null for null
+    static internal unsafe void* SaveObject (object @object)
+ {
+    if (@object==null)
+ {
+        return null;
+    }
+    return ((void*)GCHandle.ToIntPtr(GCHandle.Alloc(@object)));
+}
+
+
+    // A second handle to the object of the handle "i"
+    static internal unsafe void* DupSavedObject (void* i)
+ {
+    return SaveObject(GetSavedObject(i));
+}
+
+
     static internal unsafe UInt32 IsAllocated(void* i)
  {
     GCHandle h;
@@ -1298,16 +1317,6 @@ internal partial class Module1
     ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[4])));
     ilGen.Emit(OpCodes.Ret);
 }
-
-    static internal unsafe void* SaveObject (object @object)
-    {
-        throw new NotImplementedException();
-    }
-
-    static internal unsafe void* DupSavedObject (void* i)
-    {
-        throw new NotImplementedException();
-    }
 
     static internal unsafe Pocket* _ObjectToPock (sTelsalinInterfaces* sdyalog, Object obj, int reuse)
     {

@@ -1169,24 +1169,46 @@ partial class Module1
         }
     }
 
+    // Makes the delegates the interpreter calls, in their own AppDomain when
+    // a name is given (its handle goes to *idomain), and returns their thunks
     internal static unsafe int _InitBridge(int sdyalog,char *name,void **idomain)
     {
-        throw new NotImplementedException();
+        ToTelsalinDelegates d;
+
+        if (name!=null && *name!=0)
+        {
+            AppDomain domain=AppDomain.CreateDomain(new string(name),null,AppDomain.CurrentDomain.SetupInformation);
+            *idomain=SaveObject(domain);
+            d=(ToTelsalinDelegates)domain.CreateInstanceAndUnwrap(typeof(ToTelsalinDelegates).Assembly.FullName,typeof(ToTelsalinDelegates).FullName);
+            d.SetThunks(sdyalog);
+        } else
+        {
+            d=new ToTelsalinDelegates((sTelsalinInterfaces*)sdyalog);
+        }
+        return d.GetThunksAndStick();
+    }
+
+    static unsafe void OutputString(sTelsalinInterfaces* sdyalog, int level, int warning, string s)
+    {
+        char* cp=StringToHGlobal(s);
+        ((delegate* unmanaged[Cdecl]<int,int,char*,void>)sdyalog->telsalin->OutputString)(level,warning,cp);
+        FreeHGlobal(cp);
     }
 
     internal static unsafe void OutputStringAsError(sTelsalinInterfaces* sdyalog, int level, string s)
     {
-        throw new NotImplementedException();
+        OutputString(sdyalog,level,0,s);
     }
 
     internal static unsafe void OutputStringAsWarning(sTelsalinInterfaces* sdyalog, int level, string s)
     {
-        throw new NotImplementedException();
+        OutputString(sdyalog,level,1,s);
     }
 
+    // The folder of the program
     internal static string ExeFilePath()
     {
-        throw new NotImplementedException();
+        return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/','\\');
     }
 
     internal static unsafe int _LoadAssembly(sTelsalinInterfaces* sdyalog, char* file, int read, char* ebuf, uint elen)

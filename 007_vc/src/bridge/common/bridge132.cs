@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Runtime.CompilerServices;
 using System.IO.Compression;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 
 public partial class ToTelsalinDelegates : MarshalByRefObject
 {
@@ -454,16 +455,31 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		return Module1._SetDataTableContents(sdyalog, handle, data, flags);
 	}
 
+	// Binds every Fns slot to the method of its name (as del_<name>) and puts their
+	// function pointers, in declaration order, into a table in the interpreter's memory
 	public unsafe void SetThunks(sTelsalinInterfaces *sdyalog) {
-		throw new NotImplementedException();
+		_sdyalog=sdyalog;
+		object fns=Fns;
+		FieldInfo[] slots=typeof(delegates_DotNetFns).GetFields();
+		IntPtr* table=(IntPtr*)((delegate* unmanaged[Cdecl]<int,void*>)sdyalog->memory->Alloc)(slots.Length*sizeof(IntPtr));
+		for (int i=0;i<slots.Length;i++) {
+			Delegate d=Delegate.CreateDelegate(GetType().Assembly.GetType("del_"+slots[i].Name),this,slots[i].Name);
+			slots[i].SetValue(fns,d);
+			table[i]=Marshal.GetFunctionPointerForDelegate(d);
+		}
+		Fns=(delegates_DotNetFns)fns;
+		thunks=(int)table;
 	}
 
 	public unsafe void SetThunks(int idyalog) {
-		throw new NotImplementedException();
+		SetThunks((sTelsalinInterfaces*)idyalog);
 	}
 
-	public void Free() {
-		throw new NotImplementedException();
+	public unsafe void Free() {
+		if (thunks!=0)
+			((delegate* unmanaged[Cdecl]<void*,void>)_sdyalog->memory->Free)((void*)thunks);
+		thunks=0;
+		Fns=new delegates_DotNetFns();
 	}
 
 	public unsafe void* GetTypeOf(sTelsalinInterfaces *sdyalog, void *ac, char *name) {
