@@ -11,7 +11,7 @@ using Telsalin;
 
 namespace TelsalinHost
 {
-    public unsafe class Interpreter
+    public unsafe partial class Interpreter
     {
         public sTelsalinInterfaces* sdyalog;
         public int thunks;
