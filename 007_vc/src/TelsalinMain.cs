@@ -97,6 +97,7 @@ enum QUALIFIER { TYPE, SIZE, INVALID }
 public unsafe struct IDYALOG
 {
     public void* OutputString;      // void (int level, int warning, char* text): a line of session output, an error or a warning
+    public void* SetException;      // void (void* handle): the .NET exception the last call failed with, kept as ⎕EXCEPTION
 }
 public unsafe struct IDYALOGOBJECTS { }
 public unsafe struct IDYALOGMEMORYMANAGER

@@ -44,6 +44,7 @@ namespace TelsalinHost
             sTelsalinInterfaces* s = Workspace.New<sTelsalinInterfaces>();
             s->telsalin = Workspace.New<IDYALOG>();
             s->telsalin->OutputString = Pointer(new OutputStringFn(OutputString));
+            s->telsalin->SetException = SetExceptionPointer();
             s->memory = Workspace.New<IDYALOGMEMORYMANAGER>();
             s->memory->Alloc = Pointer(new AllocFn(Workspace.Alloc));
             s->memory->Free = Pointer(new FreeFn(Workspace.Free));

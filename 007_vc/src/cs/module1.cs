@@ -474,7 +474,7 @@ partial class Module1
 
     internal static unsafe int _FindMethodMatch(sTelsalinInterfaces *sdyalog, tagNET_FROM_APL* from_apl)
     {
-        MethodBase[] methods=(MethodBase[])GetSavedObject(from_apl->methods);
+        MethodBase[] methods=Methods(GetSavedObject(from_apl->methods));
 
         return _FindMethodMatch(sdyalog,from_apl,methods);
     }
@@ -690,7 +690,7 @@ partial class Module1
             string x;
             o=GetSavedObject(handle);
 
-            fia=(FieldInfo[])GetSavedObject(method);
+            fia=Array.ConvertAll((MemberInfo[])GetSavedObject(method),m=>(FieldInfo)m);
             x = fia[0].Name;
             v = PockToType(sdyalog,args->var,-1,fia[0].FieldType);
             fia[0].SetValue(o,v);
@@ -1233,52 +1233,251 @@ partial class Module1
 
     internal static unsafe void* _Load(sTelsalinInterfaces* sdyalog, void* ac, char* name, void* type, LOCALP* args, ThreadMap* map)
     {
-        throw new NotImplementedException();
+        tagNET_FROM_APL from_apl=new tagNET_FROM_APL();
+
+        from_apl.args=args;
+        from_apl.idx=map;
+        try
+        {
+            Type t=(type!=(void*)0) ? GetSavedType(null,type) : _IsType(ac,name);
+            _FindMethodMatch(sdyalog,&from_apl,t.GetConstructors());
+        }
+        catch(Exception e)
+        {
+            HandleInvokeException(e,&from_apl);
+        }
+        return (MatchError(sdyalog,&from_apl,map)==0) ? from_apl.result : (void*)0;
     }
 
     internal static unsafe int _CallMethod(sTelsalinInterfaces* sdyalog, void* handle, void* methods, LOCALP* args, int baseref, ThreadMap* map)
     {
-        throw new NotImplementedException();
+        tagNET_FROM_APL from_apl=new tagNET_FROM_APL();
+        int ec;
+
+        from_apl.scanner=handle;
+        from_apl.args=args;
+        from_apl.nbase=baseref;
+        from_apl.idx=map;
+        try
+        {
+            _FindMethodMatch(sdyalog,&from_apl,Methods(GetSavedObject(methods)));
+        }
+        catch(Exception e)
+        {
+            HandleInvokeException(e,&from_apl);
+        }
+        ec=MatchError(sdyalog,&from_apl,map);
+        if (ec==0)
+            args->var=ObjectToPock(sdyalog,DeleteSavedObject(from_apl.result));
+        return ec;
     }
 
     internal static unsafe int _GetProperty(sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args, ThreadMap* map)
     {
-        throw new NotImplementedException();
+        try
+        {
+            args->var=ObjectToPock(sdyalog,InvokeMatch(sdyalog,Accessors(method,false),GetSavedObject(handle),args));
+        }
+        catch(Exception e)
+        {
+            return MapException(sdyalog,map,e);
+        }
+        return 0;
     }
 
     internal static unsafe int _SetProperty(sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args, ThreadMap* map, int indexable)
     {
-        throw new NotImplementedException();
+        try
+        {
+            Object o=GetSavedObject(handle);
+            if (indexable!=0)
+            {
+                InvokeMatch(sdyalog,Accessors(method,true),o,args);
+            } else
+            {
+                PropertyInfo pi=(PropertyInfo)((MemberInfo[])GetSavedObject(method))[0];
+                pi.SetValue(o,PockToType(sdyalog,args->var,-1,pi.PropertyType),null);
+            }
+        }
+        catch(Exception e)
+        {
+            return MapException(sdyalog,map,e);
+        }
+        return 0;
     }
 
     internal static unsafe int _GetField(sTelsalinInterfaces* sdyalog, void* handle, void* method, LOCALP* args, ThreadMap* map)
     {
-        throw new NotImplementedException();
+        try
+        {
+            FieldInfo fi=(FieldInfo)((MemberInfo[])GetSavedObject(method))[0];
+            args->var=ObjectToPock(sdyalog,fi.GetValue(GetSavedObject(handle)));
+        }
+        catch(Exception e)
+        {
+            return MapException(sdyalog,map,e);
+        }
+        return 0;
     }
 
     internal static unsafe int _FindPropMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl)
     {
-        throw new NotImplementedException();
+        int i=-1;
+        try
+        {
+            i=MatchArgs(sdyalog,from_apl,Methods(GetSavedObject(from_apl->methods)));
+        }
+        catch(Exception e)
+        {
+            HandleInvokeException(e,from_apl);
+        }
+        if (i>=0)
+            _InvokePropMatch(sdyalog,from_apl);
+        return i;
     }
 
     internal static unsafe int _FindMethodMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl, MethodBase[] methods)
     {
-        throw new NotImplementedException();
+        int i=MatchArgs(sdyalog,from_apl,methods);
+
+        if (i>=0)
+        {
+            if (from_apl->TypeId==(void*)0)
+            {
+                _InvokeMethodMatch(sdyalog,from_apl,methods[i]);
+            } else
+            {
+                // a base constructor: CallBaseConstructor invokes it with these arguments
+                from_apl->ArgsId=from_apl->args;
+                from_apl->args=(void*)0;
+            }
+        }
+        return i;
+    }
+
+    // Chooses the overload of methods that the APL arguments (the LOCALP in from_apl->args) fit
+    // best, and replaces them by its coerced arguments and the ByRefs given for its ref and out
+    // parameters; -1 and the error in from_apl when none fits
+    static unsafe int MatchArgs(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl, MethodBase[] methods)
+    {
+        int i=-1;
+        try
+        {
+            LOCALP* args=(LOCALP*)from_apl->args;
+            int m=Match(sdyalog,methods,args);
+            Object[] inargs=CoerceParameters(sdyalog,methods[m],args);
+            ParameterInfo[] pib=methods[m].GetParameters();
+            ByRef[] brefs=new ByRef[inargs.Length];
+
+            for (int k=0;k<inargs.Length;k++)
+            {
+                if (pib[k].ParameterType.IsByRef && (brefs[k]=ByRef.Convert(inargs[k]))!=null)
+                    inargs[k]=brefs[k].Value;
+            }
+            from_apl->args=SaveObject(inargs);
+            from_apl->byrefs=SaveObject(brefs);
+            from_apl->me_idx=from_apl->selected_method_index=i=m;
+        }
+        catch(Exception e)
+        {
+            HandleInvokeException(e,from_apl);
+        }
+        return i;
+    }
+
+    // The index of the overload the APL arguments fit best; an exception when none does
+    static unsafe int Match(sTelsalinInterfaces* sdyalog, MethodBase[] methods, LOCALP* args)
+    {
+        int i=FindMatch(sdyalog,methods,args,1);
+
+        if (i<0)
+            throw new MissingMethodException(methods[0].DeclaringType.FullName,methods[0].Name);
+        return i;
+    }
+
+    static unsafe Object InvokeMatch(sTelsalinInterfaces* sdyalog, MethodBase[] methods, Object o, LOCALP* args)
+    {
+        int i=Match(sdyalog,methods,args);
+
+        return methods[i].Invoke(o,CoerceParameters(sdyalog,methods[i],args));
+    }
+
+    // The methods of a member list (IsMember's lists are MemberInfo[])
+    static MethodBase[] Methods(Object o)
+    {
+        return Array.ConvertAll((MemberInfo[])o,m=>(MethodBase)m);
+    }
+
+    // The get or set accessors of a list of properties
+    static unsafe MethodBase[] Accessors(void* method, bool set)
+    {
+        return Array.ConvertAll((MemberInfo[])GetSavedObject(method),
+                                m=>(MethodBase)(set ? ((PropertyInfo)m).GetSetMethod(true) : ((PropertyInfo)m).GetGetMethod(true)));
+    }
+
+    // Hands the exception of a failed match or call to the interpreter, or to the thread's map
+    static unsafe int MatchError(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl, ThreadMap* map)
+    {
+        if (from_apl->el_code!=(int)ERRORS.ECNET)
+            return from_apl->el_code;
+        Exception e=(Exception)DeleteSavedObject(from_apl->result);
+        from_apl->result=(void*)0;
+        return MapException(sdyalog,map,e);
+    }
+
+    static unsafe int MapException(sTelsalinInterfaces* sdyalog, ThreadMap* map, Exception e1)
+    {
+        Exception e=GetInnerException(e1);
+
+        if (map==null)
+            return ReturnException(sdyalog,e);
+        if (Utils.IsThreadAbortException(e))
+            SyncAbortThread(map);
+        else
+            SetRequestException(map,e);
+        return 0;
     }
 
     internal static unsafe void* _GetConstructors(void* type, int* flags)
     {
-        throw new NotImplementedException();
+        ConstructorInfo[] cons=GetSavedType(null,type).GetConstructors();
+
+        // NET_INVOKE: one takes no arguments; NET_SETARGS: one takes some
+        *flags=0;
+        foreach (ConstructorInfo c in cons)
+            *flags|=(int)((c.GetParameters().Length==0) ? ScanFlags.NET_INVOKE : ScanFlags.NET_SETARGS);
+        return SaveObject(cons);
     }
 
     internal static unsafe void* _Cast(sTelsalinInterfaces* sdyalog, int code, void* type, void* handle, LOCALP* args)
     {
-        throw new NotImplementedException();
+        try
+        {
+            Type t=GetSavedType(null,type);
+            Object o=(handle!=(void*)0) ? GetSavedObject(handle) : PockToType(sdyalog,args->var,-1,t);
+
+            if (!t.IsInstanceOfType(o))
+                throw new InvalidCastException();
+            return SaveObject(o);
+        }
+        catch(Exception e)
+        {
+            ReturnException(sdyalog,e);
+        }
+        return (void*)0;
     }
 
     internal static unsafe int ReturnException(sTelsalinInterfaces* sdyalog, Exception e)
     {
-        throw new NotImplementedException();
+        Exception e2=GetInnerException(e);
+        int ec=GetDebugErrorCode(e2);
+
+        if (ec==0)
+        {
+            ((delegate* unmanaged[Cdecl]<void*,void>)sdyalog->telsalin->SetException)(SaveObject(e2));
+            ec=(int)ERRORS.ECNET;
+        }
+        return ec;
     }
 
     internal static unsafe object BinaryOperation(sTelsalinInterfaces* sdyalog, LOCALP* args, void* hl, void* hr, char* name, int fn)

@@ -968,27 +968,101 @@ unsafe partial class Module1
 
     internal static int CallCanCoerce(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode)
     {
-        throw new NotImplementedException();
+        int typ = p->typ;
+        int score = 0;
+
+        if ((typ & 15) == 9)
+            return sf(sdyalog, p->arrptr, t, tcode);    // index pointer: its array
+        if (_IsFunction(p) != null)
+            return rt(p, t, tcode);
+        if ((short)typ != 22741)                        // not an object reference
+        {
+            if (t.IsArray)
+            {
+                if ((typ & 240) == 0 && (typ & 3840) != 1536)
+                    return 0;                           // a simple scalar is no array
+                tcode = Type.GetTypeCode(t.GetElementType());
+            }
+            switch ((typ >> 8) & 15)
+            {
+                case 0: case 7: case 8: case 9: score = rv(p, t, tcode); break;
+                case 1: score = ru(p, t, tcode); break;
+                case 2: score = rw(p, t, tcode); break;
+                case 3: score = ry(p, t, tcode); break;
+                case 4: score = rz(p, t, tcode); break;
+                case 5: score = sa(p, t, tcode); break;
+                case 6:
+                    if (t.IsArray || (typ & 240) == 0)
+                        score = sc(sdyalog, p, t, tcode);
+                    break;
+                case 12: score = sb(p, t, tcode); break;
+            }
+        }
+        return score != 0 ? score : se(sdyalog, p, t, tcode);
     }
 
     internal static int rs(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode)
     {
-        throw new NotImplementedException();
+        int et = (p->typ >> 8) & 15;
+
+        return ((et >= 1 && et <= 5) || et == 12) && tcode >= TypeCode.SByte && tcode <= TypeCode.Decimal ? 1 : 0;
     }
 
     internal static int FindMatch(sTelsalinInterfaces* sdyalog, MethodBase[] methods, LOCALP* args, int flags)
     {
-        throw new NotImplementedException();
+        Pocket* p = (args == null) ? null : args->var;
+        uint typ = (p == null) ? 0 : (uint)p->typ;
+        int n = 0, best = -1, top = 0;
+
+        // A vector gives as many arguments as it has items, anything else one; a simple
+        // vector of another length may go whole to the one parameter that takes an array,
+        // a string or an object
+        if (p != null)
+            n = (((typ & 15) == 15 || (typ & 15) == 7) && ((typ >> 4) & 15) == 1) ? (int)Bound(p) : 1;
+        for (int i = 0; i < methods.Length; i++)
+        {
+            ParameterInfo[] Params = methods[i].GetParameters();
+            Type t = (Params.Length == 1) ? Params[0].ParameterType : null;
+            int score = 0;
+
+            if (Params.Length == 0)
+                score = (n == 0) ? 1 : 0;
+            else if (p != null && (Params.Length == n || (t != null && (typ & 3840) != 1536 && (t.IsArray || !t.IsValueType))))
+                score = sg(sdyalog, p, Params);
+            if (score > top)
+            {
+                top = score;
+                best = i;
+            }
+        }
+        return best;
     }
 
     internal static Object[] CoerceParameters(sTelsalinInterfaces* sdyalog, MethodBase method, LOCALP* args)
     {
-        throw new NotImplementedException();
+        ParameterInfo[] Params = method.GetParameters();
+
+        return (Params.Length == 0) ? new Object[0] : sh(sdyalog, args->var, Params);
     }
 
     internal static int _CallBaseConstructor(sTelsalinInterfaces* sdyalog, void* handle, void* type, Pocket** args)
     {
-        throw new NotImplementedException();
+        tagNET_FROM_APL from_apl = new tagNET_FROM_APL();
+
+        from_apl.TypeId = type;
+        from_apl.ObjectId = handle;
+        from_apl.args = args;
+        from_apl.selected_method_index = _FindBaseConstructorMatch(sdyalog, &from_apl);
+        if (from_apl.selected_method_index >= 0)
+            _CallBaseConstructor(sdyalog, &from_apl);
+        DeleteSavedObject(from_apl.ArgsId);
+        DeleteSavedObject(from_apl.byrefs);
+        if (from_apl.ErrorId != null)
+        {
+            from_apl.result = from_apl.ErrorId;
+            from_apl.el_code = from_apl.ErrorNumber;
+        }
+        return MatchError(sdyalog, &from_apl, null);
     }
 
     internal static Delegate CreateNamedDelegate(sTelsalinInterfaces* sdyalog, int hac, int fn, Type t, String name)

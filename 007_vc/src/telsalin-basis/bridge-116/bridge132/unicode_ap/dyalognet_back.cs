@@ -722,9 +722,10 @@ using System.Xml;
              throw new NotImplementedException();
          }
 
+         // The .NET side of an APL thread was aborted during a request: it leaves no result
          internal static void SyncAbortThread(ThreadMap* map)
          {
-             throw new NotImplementedException();
+             if ( map != null ) { SetRequestResult( map, null ); SetRequestException( map, null ); }
          }
 
          internal static object SyncCall(sTelsalinInterfaces* sdyalog, int idx, int idx_class, int thunks, string Name, string PropName, object args, Type RsltType)
