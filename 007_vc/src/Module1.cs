@@ -4,22 +4,22 @@ internal partial class Module1
 {
     unsafe internal static void APLDOUBFillArrayDecimal(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            double *pArray = (double*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            double *pArray = (double*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             decimal v;
             double d;
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     v = (0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
@@ -47,22 +47,22 @@ internal partial class Module1
 
     unsafe internal static void APLDOUBFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            double *pArray = (double*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            double *pArray = (double*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             Dec128 v;
             double d;
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
                     v = new Dec128(tmp);
@@ -91,21 +91,21 @@ internal partial class Module1
 
     unsafe internal static void APLDECFFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             Dec128 v;
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
                     v = new Dec128(tmp);
@@ -134,21 +134,21 @@ internal partial class Module1
 
     unsafe internal static void APLDECFFillArrayDecimal(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             decimal v;
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     v = DecfToDecimal(b!=0);
@@ -177,20 +177,20 @@ internal partial class Module1
 
     unsafe internal static void APLDECFFillArraySingle(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     arrayPtr.SetValue(DecfToSingle(b!=0),ii);
@@ -217,20 +217,20 @@ internal partial class Module1
 
     unsafe internal static void APLDECFFillArrayDouble(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            apldecf128 *pArray = (apldecf128*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     arrayPtr.SetValue(DecfToDouble(b!=0),ii);
@@ -257,21 +257,21 @@ internal partial class Module1
 
     unsafe internal static void APLPNTRFillArrayint(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            int *pArray = (int*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            int *pArray = (int*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             int v;
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     v = (0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
@@ -299,22 +299,22 @@ internal partial class Module1
 
     unsafe internal static void APLBOOLFillArrayBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr) 
     { 
-            byte *pArray = (byte*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 )) + 4 ) ;
+            byte *pArray = (byte*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 )) + 4 ) ;
             uint Size = Bound(p);
-            int n = (( *(int*) ( p + 1 ) ) >> 4 & 15);
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
             byte vb;
-            uint flag = *((uint*) ( p + 1 ) );
+            uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
-                bounds[j]=((int*) ( (int) ( p + 1 ) + 4 ) )[j];
+                bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
             }
             byte d;
             uint i;
             for (i=0;i!=Size;){
-                flag = (uint)(*(int*) ( p + 1 ) );
+                flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( p + 1 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     d = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     arrayPtr.SetValue((d!=0),ii);
@@ -349,7 +349,7 @@ internal partial class Module1
 				return arr;
 			}
 			else if (el >= 0)
-				return PockToType(sdyalog, (Pocket*) ( *(int*) ( ((( *(int*) ( p + 1 ) ) >> 4 & 15) + el) * 4 + (int) ( p + 1 ) + 4 ) ), 0, t);
+				return PockToType(sdyalog, (Pocket*) ( *(int*) ( ((( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15) + el) * 4 + (int) ( (byte*)p + 4 ) + 4 ) ), 0, t);
 			else
 				return PockToObject(sdyalog, p);
 	}
@@ -408,11 +408,11 @@ internal partial class Module1
     {
 		if (t.IsArray)
 		{
-			if ((*(int*)(p + 1) & 240) == 16)
+			if ((*(int*)((byte*)p + 4) & 240) == 16)
 			{
 				int count =  (int) Bound(p);
 				char[] rval = new char[count];
-				byte* pc = (byte*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+				byte* pc = (byte*)(((*(int*)((byte*)p + 4) >> 4 & 15) * 4 + (int)((byte*)p + 4)) + 4);
 				for (int k = 0; k < count; k++)
 				{
 					rval[k] = (char)(TelsalinNet.AV.ToUnicode(pc[k]));
@@ -422,20 +422,20 @@ internal partial class Module1
 			else return APLCHARToObject(sdyalog, p, el, t);
 		}
 		else if (el >= 0)
-			return (char)(TelsalinNet.AV.ToUnicode(((byte*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4))[el]));
+			return (char)(TelsalinNet.AV.ToUnicode(((byte*)(((*(int*)((byte*)p + 4) >> 4 & 15) * 4 + (int)((byte*)p + 4)) + 4))[el]));
 		else
-			return (char)(TelsalinNet.AV.ToUnicode(*(byte*)(((*(int*)(p + 1) >> 4 & 15)) * 4+ (int)(p + 1) + 4)));
+			return (char)(TelsalinNet.AV.ToUnicode(*(byte*)(((*(int*)((byte*)p + 4) >> 4 & 15)) * 4+ (int)((byte*)p + 4) + 4)));
     }
 
     unsafe internal static object APLWCHAR8ToChar(Telsalin.sTelsalinInterfaces* sdyalog, Telsalin.Pocket *p, int el, System.Type t)
     {
 		if (t.IsArray)
 		{
-			if ((*(int*)(p + 1) & 240) == 16)
+			if ((*(int*)((byte*)p + 4) & 240) == 16)
 			{
 				int count =  (int) Bound(p);
 				char[] rval = new char[count];
-				byte* pc = (byte*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+				byte* pc = (byte*)(((*(int*)((byte*)p + 4) >> 4 & 15) * 4 + (int)((byte*)p + 4)) + 4);
 				for (int k = 0; k < count; k++)
 				{
 					rval[k] = (char)(pc[k]);
@@ -446,7 +446,7 @@ internal partial class Module1
 		}
 		else 
         {
-            var start = ((byte*)((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+            var start = ((byte*)((*(int*)((byte*)p + 4) >> 4 & 15) * 4 + (int)((byte*)p + 4)) + 4);
             if (el<0) el=0;
 			return (char)(start[el]);
         }
@@ -456,11 +456,11 @@ internal partial class Module1
     {
 		if (t.IsArray)
 		{
-			if ((*(int*)(p + 1) & 240) == 16)
+			if ((*(int*)((byte*)p + 4) & 240) == 16)
 			{
 				int count =  (int) Bound(p);
 				char[] rval = new char[count];
-				var pc = (ushort*)(((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1)) + 4);
+				var pc = (ushort*)(((*(int*)((byte*)p + 4) >> 4 & 15) * 4 + (int)((byte*)p + 4)) + 4);
 				for (int k = 0; k < count; k++)
 				{
 					rval[k] = (char)(pc[k]);
@@ -471,7 +471,7 @@ internal partial class Module1
 		}
 		else 
         {
-            var start = (ushort*)((*(int*)(p + 1) >> 4 & 15) * 4 + (int)(p + 1) + 4) ;
+            var start = (ushort*)((*(int*)((byte*)p + 4) >> 4 & 15) * 4 + (int)((byte*)p + 4) + 4) ;
             if (el<0) el=0;
             return (char)(start[el]);
         }
@@ -487,7 +487,7 @@ internal partial class Module1
 		}
 		else 
         {
-            var start = (uint*) ( ((*(int*) ( p + 1 ) ) >> 4 & 15 ) * 4 + (int) ( p + 1 ) + 4 );
+            var start = (uint*) ( ((*(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 ) + 4 );
             if (el<0) el=0;
             uint val = (uint) (start[el]);
             if ( val <= 0xFFFF) rval = (char) val;
@@ -765,113 +765,130 @@ internal partial class Module1
             return null;
         }
 
+    // Fills arrayPtr from p in row-major order: a nested element through PockToType, any
+    // other (a boolean, an integer or a double, read as a double) through conv
+    unsafe internal static void FillArray(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr, System.Func<double, object> conv)
+    {
+            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
+            int *data = (int*) ( (byte*)p + 8 + n * 4 );
+            int[] ii = new int[n];
+            for (uint i = 0; i < Bound(p); i++) {
+                uint flag = (uint)(*(int*) ( (byte*)p + 4 ) );
+                if (((flag >> 8 & 15)) == 6)
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) data[i], -1, sj(t, p)), ii);
+                else
+                    arrayPtr.SetValue(conv(((flag >> 8 & 15)) == 5 ? ((double*)data)[i] : nthint(p, i, 0)), ii);
+                for (int k = n - 1; k >= 0 && ++ii[k] == ((int*) ( (byte*)p + 8 ))[k]; k--) ii[k] = 0;
+            }
+    }
+
     unsafe internal static void APLBOOLFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => new Dec128(d));
     }
 
     unsafe internal static void APLDOUBFillArrayBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => d != 0);
     }
 
     unsafe internal static void APLDOUBFillArrayByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Byte)d);
     }
 
     unsafe internal static void APLDOUBFillArraySByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.SByte)d);
     }
 
     unsafe internal static void APLDOUBFillArrayInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Int16)d);
     }
 
     unsafe internal static void APLDOUBFillArrayUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.UInt16)d);
     }
 
     unsafe internal static void APLDOUBFillArrayInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Int32)d);
     }
 
     unsafe internal static void APLDOUBFillArrayUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.UInt32)d);
     }
 
     unsafe internal static void APLDOUBFillArraySingle(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Single)d);
     }
 
     unsafe internal static void APLDOUBFillArrayDouble(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => d);
     }
 
     unsafe internal static void APLPNTRFillArrayBoolean(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => d != 0);
     }
 
     unsafe internal static void APLPNTRFillArrayByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Byte)d);
     }
 
     unsafe internal static void APLPNTRFillArraySByte(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.SByte)d);
     }
 
     unsafe internal static void APLPNTRFillArrayInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Int16)d);
     }
 
     unsafe internal static void APLPNTRFillArrayUInt16(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.UInt16)d);
     }
 
     unsafe internal static void APLPNTRFillArrayInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Int32)d);
     }
 
     unsafe internal static void APLPNTRFillArrayUInt32(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.UInt32)d);
     }
 
     unsafe internal static void APLPNTRFillArraySingle(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (System.Single)d);
     }
 
     unsafe internal static void APLPNTRFillArrayDouble(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => d);
     }
 
     unsafe internal static void APLPNTRFillArrayDecimal(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => (decimal)d);
     }
 
     unsafe internal static void APLPNTRFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => new Dec128(d));
     }
 
     unsafe internal static void APLPNTRFillArrayEnum(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        throw new System.NotImplementedException();
+        FillArray(sdyalog, p, t, arrayPtr, d => System.Enum.ToObject(sj(t, p), (long)d));
     }
 }

@@ -71,6 +71,16 @@ namespace TelsalinHost
 
         public static Pocket* Nested(params IntPtr[] items) { return Vector(APLPNTR, items); }
 
+        // A reference to a .NET object as the bridge makes one: type word 22741, the handle at +8.
+        public static Pocket* Ref(IntPtr handle)
+        {
+            Pocket* p = (Pocket*)Workspace.Alloc(12);
+            *(int*)p = 12;
+            p->t = 22741;
+            p->items[0] = (int)handle;
+            return p;
+        }
+
         // The element i, as a .NET value (a nested element as what Read gives for it).
         public static object Element(Pocket* p, int i)
         {
@@ -93,9 +103,11 @@ namespace TelsalinHost
         }
 
         // The array as .NET sees it in a test: a scalar as its element, a character vector
-        // as a string, any other array as a .NET array of its shape (object[] when nested).
+        // as a string, any other array as a .NET array of its shape (object[] when nested),
+        // a reference as its handle (IntPtr).
         public static object Read(Pocket* p)
         {
+            if (p->t == 22741) return (IntPtr)p->items[0];
             int rank = Rank(p), n = Count(p);
             if (rank == 0) return Element(p, 0);
             int[] shape = new int[rank];

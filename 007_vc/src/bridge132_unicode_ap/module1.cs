@@ -1318,13 +1318,86 @@ internal partial class Module1
     ilGen.Emit(OpCodes.Ret);
 }
 
-    static internal unsafe Pocket* _ObjectToPock (sTelsalinInterfaces* sdyalog, Object obj, int reuse)
+    // Bits per element of each element type of a pocket
+    static readonly int[] PockBits = { 8, 1, 8, 16, 32, 64, 32, 8, 16, 32, 0, 0, 128 };
+
+    // A new pocket in the interpreter's workspace (below 2 GB): an array of element type et
+    // and that shape, its data zeroed, its length in bytes at +0
+    static internal unsafe Pocket* NewPock (sTelsalinInterfaces* sdyalog, int et, int[] shape)
     {
-        throw new NotImplementedException();
+        long n = 1;
+        foreach (int d in shape) n *= d;
+        int bytes = 8 + 4 * shape.Length + (int)((n * PockBits[et] + 7) / 8);
+        Pocket* p = (Pocket*)((delegate* unmanaged[Cdecl]<int,void*>)sdyalog->memory->Alloc)(bytes);
+        *(int*)p = bytes;
+        p->t = 15 | shape.Length << 4 | et << 8;
+        for (int i = 0; i < shape.Length; i++) (&p->items[0])[i] = shape[i];
+        return p;
     }
 
+    // The element type of a pocket that holds values of type t; -1 for none (a reference)
+    static internal int PockElementType (Type t)
+    {
+        if (t == null || t.IsEnum) return -1;
+        if (t == typeof(Telsalin.Dec128)) return 12;
+        switch (Type.GetTypeCode(t))
+        {
+            case TypeCode.Boolean: return 1;
+            case TypeCode.SByte: return 2;
+            case TypeCode.Byte: case TypeCode.Int16: return 3;
+            case TypeCode.UInt16: case TypeCode.Int32: return 4;
+            case TypeCode.UInt32: case TypeCode.Int64: case TypeCode.UInt64: case TypeCode.Single: case TypeCode.Double: return 5;
+            case TypeCode.Char: return 8;
+            case TypeCode.Decimal: return 12;
+        }
+        return -1;
+    }
+
+    // Convert a .NET object to a new Telsalin array: a number, bool or char to a scalar, a string
+    // to a character vector, an array of any rank to an array of that shape (nested when its
+    // elements are not simple), and any other object (an enum, null) to a reference pocket:
+    // type word 22741, the object's handle at +8
+    static internal unsafe Pocket* _ObjectToPock (sTelsalinInterfaces* sdyalog, Object obj, int reuse)
+    {
+        Pocket* p;
+        if (obj is String) return StringToPock(sdyalog, (String)obj);
+        Array a = obj as Array;
+        int et = PockElementType(a != null ? a.GetType().GetElementType() : obj == null ? null : obj.GetType());
+        if (a == null && et < 0)
+        {
+            p = NewPock(sdyalog, 4, new int[0]);
+            p->t = 22741;
+            p->items[0] = (int)SaveObject(obj);
+            return p;
+        }
+        int[] shape = new int[a == null ? 0 : a.Rank];
+        for (int i = 0; i < shape.Length; i++) shape[i] = a.GetLength(i);
+        p = NewPock(sdyalog, et < 0 ? 6 : et, shape);
+        byte* d = (byte*)p + 8 + 4 * shape.Length;
+        int k = 0;
+        foreach (Object v in a ?? new Object[] { obj })
+        {
+            switch (et)
+            {
+                case 1: if ((bool)v) d[k >> 3] |= (byte)(128 >> (k & 7)); break;
+                case 2: ((sbyte*)d)[k] = (sbyte)v; break;
+                case 3: ((short*)d)[k] = Convert.ToInt16(v); break;
+                case 4: ((int*)d)[k] = Convert.ToInt32(v); break;
+                case 5: ((double*)d)[k] = Convert.ToDouble(v); break;
+                case 8: ((char*)d)[k] = (char)v; break;
+                case 12: ((Telsalin.Dec128*)d)[k] = v is Telsalin.Dec128 ? (Telsalin.Dec128)v : new Telsalin.Dec128((decimal)v); break;
+                default: ((int*)d)[k] = (int)_ObjectToPock(sdyalog, v, reuse); break;
+            }
+            k++;
+        }
+        return p;
+    }
+
+    // Convert a .NET string to a new character vector (APLWCHAR16)
     static internal unsafe Pocket* StringToPock (sTelsalinInterfaces* sdyalog, String s)
     {
-        throw new NotImplementedException();
+        Pocket* p = NewPock(sdyalog, 8, new int[] { s.Length });
+        Marshal.Copy(s.ToCharArray(), 0, (IntPtr)(&p->items[1]), s.Length);
+        return p;
     }
 }

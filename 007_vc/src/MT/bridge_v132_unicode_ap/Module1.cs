@@ -393,7 +393,7 @@ unsafe partial class Module1
 
         if (((int)p->typ & 240) == 0)
         {
-            isScalar = CallCanCoerce(sdyalog, *(Pocket**)((byte*)p + 8), t, tcode);
+            isScalar = CallCanCoerce(sdyalog, (Pocket*)*(int*)((byte*)p + 8), t, tcode);
         }
         else if (t.IsArray)
         {
@@ -401,7 +401,7 @@ unsafe partial class Module1
             Pocket* data;
             TypeCode etcode = Type.GetTypeCode(et);
 
-            data = *(Pocket**)((byte*)p + 8 + (((int)p->typ >> 4) & 15) * 4);
+            data = (Pocket*)*(int*)((byte*)p + 8 + (((int)p->typ >> 4) & 15) * 4);
             isScalar = CallCanCoerce(sdyalog, data, et, etcode);
         }
         return isScalar;
@@ -461,7 +461,7 @@ unsafe partial class Module1
                 {
                     if ((typ & 3840) == 1536)
                     {
-                        Try = CallCanCoerce(sdyalog, *(Pocket**)((byte*)p + 8 + (rank + (uint)i) * 4), tryType, tcode);
+                        Try = CallCanCoerce(sdyalog, (Pocket*)*(int*)((byte*)p + 8 + (rank + (uint)i) * 4), tryType, tcode);
                         if (Try == 0)
                             return 0;   // FAIL
                     }
@@ -502,7 +502,7 @@ unsafe partial class Module1
             uint typ = (uint)p->typ;
             uint rank = (typ >> 4) & 15;
             if ((typ & 3840) == 1536 && rank <= 1)
-                Args[i] = PockToType(sdyalog, *(Pocket**)((byte*)p + 8 + (rank + (uint)i) * 4), -1, Params[i].ParameterType);
+                Args[i] = PockToType(sdyalog, (Pocket*)*(int*)((byte*)p + 8 + (rank + (uint)i) * 4), -1, Params[i].ParameterType);
             else
                 Args[i] = PockToType(sdyalog, p, i, Params[i].ParameterType);
         }
@@ -732,6 +732,9 @@ unsafe partial class Module1
                 case 6:                     // Nested  APL_Array[]
                     idata = typeof(System.Object);
                     break;
+                case 12:                    // decimal128
+                    idata = typeof(Dec128);
+                    break;
             }
         }
         else
@@ -871,7 +874,7 @@ unsafe partial class Module1
 
             if (t2 == 6)                                            // Nested
             {
-                p1 = *(Pocket**)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
+                p1 = (Pocket*)*(int*)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
 
                 arrayPtr.SetValue(PockToType(sdyalog, p1, -1, sj(t, p)), loop);
             }
@@ -935,7 +938,7 @@ unsafe partial class Module1
             uint t2 = (PType >> 8) & 15;
             if (t2 == 6)
             {
-                p1 = *(Pocket**)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
+                p1 = (Pocket*)*(int*)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
 
                 arrayPtr.SetValue(PockToType(sdyalog, p1, -1, sj(t, p)), loop);
             }

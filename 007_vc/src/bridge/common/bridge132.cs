@@ -503,7 +503,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 	}
 
 	public unsafe void* delPockToType(sTelsalinInterfaces *sdyalog, Pocket *p, void *type) {
-		throw new NotImplementedException();
+		return Module1.SaveObject(Module1.PockToType(sdyalog, p, -1, (Type)Module1.GetSavedObject(type)));
 	}
 
 	////////////////////// START _ONLY_ IN 2012 BRIDGE

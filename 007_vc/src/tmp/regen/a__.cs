@@ -341,7 +341,7 @@ unsafe partial class Module1
             {
                 if ((t0 & 3840) == 1536 && el >= 0) // APLPNTR
                 {
-                    p = ((Pocket**)(&p->items[0]))[(int)((p->t >> 4) & 15) + el];
+                    p = (Pocket*)((int*)(&p->items[0]))[(int)((p->t >> 4) & 15) + el];
                     el = -1;
                 }
                 switch ((int)(p->t >> 8) & 15)
@@ -853,58 +853,102 @@ unsafe partial class Module1
         return null;
     }
 
+    // The .NET types of PockToSimpleValueType's t_index, in its order
+    static readonly System.Type[] SimpleValueTypes = { typeof(Char), typeof(SByte), typeof(Byte), typeof(Boolean),
+        typeof(Int16), typeof(UInt16), typeof(Int32), typeof(UInt32), typeof(Single), typeof(Double),
+        typeof(String), typeof(Object), typeof(Enum), typeof(Decimal), typeof(Dec128) };
+
+    // Converts the array p (or its element el, when el >= 0) to the .NET type t: a reference
+    // to its object, a simple target (or an array of one) through PockToSimpleValueType,
+    // any other array item by item and any other type from the natural value
     internal static unsafe object PockToType(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        object o = null;
+        if (t.IsByRef) t = t.GetElementType();
+        while ((p->t & 15) == 9) p = p->arrptr;
+        bool array = (p->t & 15) == 15 || (p->t & 15) == 7;
+        if (array && el >= 0 && (p->t & 0xF00) == 0x600)
+            return PockToType(sdyalog, (Pocket*)((int*)(&p->items[0]))[((p->t >> 4) & 15) + el], -1, t);
+        System.Type et = t.IsArray ? t.GetElementType() : t;
+        int t_index = array ? Array.IndexOf(SimpleValueTypes, et.IsEnum && !t.IsArray ? typeof(Enum) : et) : -1;
+        if (t_index >= 0)
+            o = PockToSimpleValueType(sdyalog, p, el, t, t_index);
+        else try
+        {
+            if (array && t.IsArray && (p->t & 0xF00) == 0x600) return APLPNTRToObject(sdyalog, p, el, t);
+            o = array ? PockToSimpleValueType(sdyalog, p, el, typeof(Object), 11) : NSRtoObject(sdyalog, p);
+            if (!array && o == null) return null;
+            if (array && t.IsArray && o is Array)
+            {
+                Array a = CreateSimpleArray(p, t);
+                Array.Copy((Array)o, a, a.Length);
+                o = a;
+            }
+            else if (!t.IsInstanceOfType(o)) o = Convert.ChangeType(o, t);
+        }
+        catch (Exception) { o = null; }
+        if (o == null) throw new TelsalinNoConversionException("Cannot convert to " + t);
+        return o;
     }
 
+    // The natural .NET value of p: a character vector as a String, a scalar as a value of its
+    // element type (sj's), any other array as an array of that type and rank (Object when nested)
     internal static unsafe object PockToObject(sTelsalinInterfaces* sdyalog, Pocket* p)
     {
-        throw new NotImplementedException();
+        while ((p->t & 15) == 9) p = p->arrptr;
+        int rank = (p->t >> 4) & 15;
+        if ((p->t & 15) != 15 && (p->t & 15) != 7) return NSRtoObject(sdyalog, p);
+        if (rank == 0 && (p->t & 0xF00) == 0x600) return PockToObject(sdyalog, (Pocket*)p->items[0]);
+        System.Type t = sj(typeof(Array), p);
+        if (rank > 0) t = rank > 1 ? t.MakeArrayType(rank) : t == typeof(Char) ? typeof(String) : t.MakeArrayType();
+        return PockToType(sdyalog, p, -1, t);
     }
 
+    // The object of a reference pocket (type word 22741, the handle at +8); null for any other
     internal static unsafe object NSRtoObject(sTelsalinInterfaces* sdyalog, Pocket* p)
     {
-        throw new NotImplementedException();
+        return (short)p->t == 22741 ? GetSavedObject((void*)p->items[0]) : null;
     }
 
     internal static Exception Error(int n)
     {
-        throw new NotImplementedException();
+        return new TelsalinNoConversionException("Cannot convert (" + n + ")");
     }
 
     internal static decimal DecfToDecimal(apldecf128 d)
     {
-        throw new NotImplementedException();
+        return new Dec128(d).ToDecimal(null);
     }
 
     internal static decimal DecfToDecimal(bool b)
     {
-        throw new NotImplementedException();
+        return b ? 1m : 0m;
     }
 
     internal static double DecfToDouble(apldecf128 d)
     {
-        throw new NotImplementedException();
+        return Dec128.ToDouble(new Dec128(d));
     }
 
     internal static double DecfToDouble(bool b)
     {
-        throw new NotImplementedException();
+        return b ? 1 : 0;
     }
 
     internal static float DecfToSingle(apldecf128 d)
     {
-        throw new NotImplementedException();
+        return Dec128.ToSingle(new Dec128(d));
     }
 
     internal static float DecfToSingle(bool b)
     {
-        throw new NotImplementedException();
+        return b ? 1 : 0;
     }
 
+    // The text of a UTF-8 or UTF-16 file with its mark, as a character vector; null if none
     internal static unsafe Pocket* _ReadUnicodeFile(sTelsalinInterfaces* sdyalog, String file, int bytes_to_read)
     {
-        throw new NotImplementedException();
+        char[] text = __ReadUnicodeFile(file, bytes_to_read);
+        return text == null ? null : StringToPock(sdyalog, new String(text));
     }
 }

@@ -1694,36 +1694,78 @@ internal partial class Module1
 
     internal static unsafe Object APLBOOLToBoolean(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLBOOLFillArrayBoolean(sdyalog, p, t, a);
+            return a;
+        }
+        return (Boolean)(0 != nthint(p, (uint)(el <= 0 ? 0 : el), 0));
     }
 
     internal static unsafe Object APLBOOLToInt16(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLINTGFillArrayInt16(sdyalog, p, t, a);
+            return a;
+        }
+        return (Int16)nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 
     internal static unsafe Object APLBOOLToUInt16(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLINTGFillArrayUInt16(sdyalog, p, t, a);
+            return a;
+        }
+        return (UInt16)nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 
     internal static unsafe Object APLBOOLToInt32(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLLONGFillArrayInt32(sdyalog, p, t, a);
+            return a;
+        }
+        return (Int32)nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 
     internal static unsafe Object APLBOOLToUInt32(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLLONGFillArrayUInt32(sdyalog, p, t, a);
+            return a;
+        }
+        return (UInt32)nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 
     internal static unsafe Object APLBOOLToSingle(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLDOUBFillArraySingle(sdyalog, p, t, a);
+            return a;
+        }
+        return (Single)nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 
     internal static unsafe Object APLBOOLToDouble(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        throw new NotImplementedException();
+        if (t.IsArray)
+        {
+            Array a = CreateSimpleArray(p, t);
+            APLDOUBFillArrayDouble(sdyalog, p, t, a);
+            return a;
+        }
+        return (Double)nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 }
