@@ -98,7 +98,12 @@ public unsafe struct IDYALOG
 {
     public void* OutputString;      // void (int level, int warning, char* text): a line of session output, an error or a warning
 }
-public unsafe struct IDYALOGOBJECTS { }
+public unsafe struct IDYALOGOBJECTS
+{
+    public void* Load;              // int (char* ws, byte* bytes, int length, char* cls, char* msg, int mlen): loads the workspace (from its file's bytes when given, else the one named ws) and returns the index (> 0) of its class cls, or 0 with the message in msg
+    public void* Call;              // int (int thunks, int idx, int cls, char* name, char* prop, Pocket* arg, LOCALP* result, char* msg, int mlen): runs function name of instance idx (or class cls) on arg (null: none), calling .NET back through thunks, the result (null: none) to result->pock; with no such function but a prop, reads that property or field (arg null) or assigns arg to it; returns 0, or an APL error number with its message in msg
+    public void* UnloadDomain;      // void (int thunks, char* domain, char* assembly): the AppDomain that loaded assembly's classes and made thunks is going
+}
 public unsafe struct IDYALOGMEMORYMANAGER
 {
     public void* Alloc;             // void* (int bytes): zeroed memory in the workspace, below 2 GB
@@ -107,7 +112,7 @@ public unsafe struct IDYALOGMEMORYMANAGER
 public unsafe struct IDYALOGTRANSLATE { }
 public unsafe struct IDYALOGSYNC { }
 public unsafe struct IDYALOGMETADATA { }
-public struct _RTL_CRITICAL_SECTION { }
+public struct _RTL_CRITICAL_SECTION { public int OwningThread, RecursionCount; }
 public struct HINSTANCE__ { }
 public struct IUnknown { }
 public struct decf_thread_context { }

@@ -60,6 +60,7 @@ namespace TelsalinHost
         {
             Interpreter i = new Interpreter();
             i.sdyalog = Interfaces();
+            i.Bind(true);
             void* d = null;
             i.thunks = Module1.InitBridge((int)i.sdyalog, Workspace.Text(domainName), &d);
             i.domain = d;

@@ -1,5 +1,5 @@
 // Stand-in for the Win32 (kernel32/user32) calls the bridge makes, compiled into bridge132.
-// Files, libraries, thread ids, semaphores, thread messages and thread-local slots are
+// Files, libraries, thread ids, critical sections, semaphores, thread messages and thread-local slots are
 // done with the .NET and POSIX facilities of this machine; a handle is a GCHandle.
 using System;
 using System.Collections.Generic;
@@ -74,6 +74,21 @@ unsafe partial class Module1
     }
 
     internal static uint GetCurrentThreadId() { return (uint)Thread.CurrentThread.ManagedThreadId; }
+
+    // A critical section lies in the interpreter's memory, which every AppDomain shares: its
+    // owner's thread id, taken with a compare-and-swap, and how often the owner entered it.
+    internal static void EnterCriticalSection(_RTL_CRITICAL_SECTION* cs)
+    {
+        int me = (int)GetCurrentThreadId();
+        if (cs->OwningThread != me)
+            while (Interlocked.CompareExchange(ref cs->OwningThread, me, 0) != 0) Thread.Yield();
+        cs->RecursionCount++;
+    }
+
+    internal static void LeaveCriticalSection(_RTL_CRITICAL_SECTION* cs)
+    {
+        if (--cs->RecursionCount == 0) Interlocked.Exchange(ref cs->OwningThread, 0);
+    }
 
     // The semaphore handle is a GCHandle to a System.Threading.Semaphore.
     internal static int ReleaseSemaphore(void* h, int count, int previous)

@@ -302,12 +302,46 @@ public partial class ToTelsalin:IDisposable
 	}
 
 
-	private int _ToTelsalin(Assembly ass, string assName, string wsName, int dbg, Type t)
-	{	throw new NotImplementedException();
+	// The interpreters this AppDomain reached, by isolation: the shared one, one per isolated
+	// assembly, one for the application; each with the delegates it calls back
+	static System.Collections.Hashtable interpreters=new System.Collections.Hashtable();
+
+	// Reaches the interpreter (the one the appSettings entry TelsalinInterpreter names starts it or
+	// gives the running one), loads the class's workspace and finds the class t in it
+	private unsafe int _ToTelsalin(Assembly ass, string assName, string wsName, int dbg, Type t)
+	{	_AssemblyName=assName;
+		debug=dbg;
+		_isolation=GetIsolationSetting(ass);
+		string key=(_isolation==tagISOLATION.ISOLATION_ASSEMBLY)?ass.FullName:_isolation.ToString();
+		lock(interpreters)
+		{	delegates=interpreters[key] as ToTelsalinDelegates;
+			if(delegates==null)
+			{	string host=System.Configuration.ConfigurationSettings.AppSettings["TelsalinInterpreter"];
+				int sd=(int)Type.GetType(host,true).GetMethod("Embed").Invoke(null,new object[]{(int)_isolation});
+				delegates=new ToTelsalinDelegates((sTelsalinInterfaces*)sd);
+				interpreters[key]=delegates;
+			}
+		}
+		sdyalog=delegates._sdyalog;
+		AppDomain.CurrentDomain.DomainUnload+=new EventHandler(unload_domain);
+		GetWorkspace(ass,t,assName,wsName);
+		if(idx_class==0)
+			Load(null,ass,t,assName,wsName);
+		return idx_class;
 	}
 
-	public void Load(byte[] ws, Assembly ass, Type type, string name, string WS)
-	{	throw new NotImplementedException();
+	// Loads the workspace from its file's bytes, or when there are none the workspace called
+	// name, and finds the class WS in it
+	public unsafe void Load(byte[] ws, Assembly ass, Type type, string name, string WS)
+	{	char*msg=stackalloc char[256];
+		char*wsname=Module1.StringToHGlobal(name);
+		char*cls=Module1.StringToHGlobal(WS);
+		fixed(byte*bytes=ws)
+			idx_class=((delegate* unmanaged[Cdecl]<char*,byte*,int,char*,char*,int,int>)sdyalog->objects->Load)(wsname,bytes,(ws==null)?0:ws.Length,cls,msg,256);
+		Module1.FreeHGlobal(wsname);
+		Module1.FreeHGlobal(cls);
+		if(idx_class==0)
+			throw new TelsalinLoadException(msg);
 	}
 
 	public int InstanceCreate(object obj, object args)

@@ -727,19 +727,36 @@ using System.Xml;
              throw new NotImplementedException();
          }
 
+         // Runs the APL function Name (an accessor of PropName, or with no Name the field PropName) of
+         // instance idx or class idx_class, one at a time through the interface's critical section: args
+         // (null for none, an object[] for several) in, the result converted to RsltType out (null if none)
          internal static object SyncCall(sTelsalinInterfaces* sdyalog, int idx, int idx_class, int thunks, string Name, string PropName, object args, Type RsltType)
          {
-             throw new NotImplementedException();
+             LOCALP rslt;
+             char* msg = stackalloc char[256];
+             char* name = StringToHGlobal(Name);
+             char* prop = StringToHGlobal(PropName);
+             Pocket* arg = (args == null) ? null : ObjectToPock(sdyalog, args);
+
+             EnterCriticalSection(sdyalog->semap);
+             int err = ((delegate* unmanaged[Cdecl]<int, int, int, char*, char*, Pocket*, LOCALP*, char*, int, int>)sdyalog->objects->Call)(thunks, idx, idx_class, name, prop, arg, &rslt, msg, 256);
+             LeaveCriticalSection(sdyalog->semap);
+             FreeHGlobal(name);
+             FreeHGlobal(prop);
+             if (err != 0)
+                 throw new TelsalinException(err, new string(msg), "", Name ?? PropName);
+             return (RsltType == null || rslt.pock == null) ? null : PockToType(sdyalog, rslt.pock, -1, RsltType);
          }
 
+         // Reads the triggered field (Value null) or assigns Value to it (the interpreter runs its trigger)
          internal static object SyncAccessField(sTelsalinInterfaces* sdyalog, int idx, int idx_class, int thunks, string FieldName, object Value, Type FieldType)
          {
-             throw new NotImplementedException();
+             return SyncCall(sdyalog, idx, idx_class, thunks, null, FieldName, Value, (Value == null) ? FieldType : null);
          }
 
          internal static void SyncUnloadDomain(sTelsalinInterfaces* sdyalog, int thunks, char* AppDomainName, char* AssemblyName)
          {
-             throw new NotImplementedException();
+             ((delegate* unmanaged[Cdecl]<int, char*, char*, void>)sdyalog->objects->UnloadDomain)(thunks, AppDomainName, AssemblyName);
          }
 
          internal static int _GetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
