@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using TelsalinHost;
 using Xunit;
@@ -6,24 +7,26 @@ using Xunit;
 // Jobs 17 and 20: .NET programs call APL through ToTelsalin, as the exported classes do.
 public unsafe class ToTelsalinTests
 {
-    // An exported assembly, built beside the tests: tests/bin/<config>/net48 → <part>/bin/<config>/net48
-    static Type Primitives(string part, string name)
+    const string P = "APLClasses.Primitives";
+
+    // An exported class, from its assembly built beside the tests (<part>/bin/<config>/net48).
+    static dynamic New(string part, string name)
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/", "/" + part + "/");
-        return Assembly.LoadFrom(System.IO.Path.Combine(dir, name + ".dll")).GetType("APLClasses.Primitives");
+        return Activator.CreateInstance(Assembly.LoadFrom(Path.Combine(dir, name + ".dll")).GetType(P));
     }
 
     [Fact]
     public void AnAplErrorOrAMissingClassIsAnException()
     {
-        ToTelsalin ws = new ToTelsalin(GetType().Assembly, "aplclasses3", "APLClasses.Primitives", 1, GetType(), null, null);
+        ToTelsalin ws = new ToTelsalin(GetType().Assembly, "aplclasses3", P, 1, GetType(), null, null);
         TelsalinException e = Assert.Throws<TelsalinException>(() => ws.Call("Nope", null, 0, null, null));
         Assert.Equal(6, e.error);
         Assert.Equal("VALUE ERROR: Nope", e.Message);
         Assert.Throws<TelsalinLoadException>(() => new ToTelsalin(GetType().Assembly, "aplclasses3", "Nope", 1, GetType(), null, null));
     }
 
-    static void LoadPrimitives() { Activator.CreateInstance(Primitives("001_part", "aplclasses3")); }
+    static void LoadPrimitives() { New("001_part", "aplclasses3"); }
 
     [Fact]
     public void UnloadingTheDomainOfAnExportedClassTellsTheInterpreter()

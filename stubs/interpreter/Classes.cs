@@ -80,6 +80,13 @@ namespace TelsalinHost
             return number;
         }
 
+        // The index of class cls of workspace ws, loaded in this interpreter (0: none).
+        public int Class(string ws, string cls)
+        {
+            char* msg = stackalloc char[256];
+            return Load(Workspace.Text(ws), null, 0, Workspace.Text(cls), msg, 256);
+        }
+
         // A stand-in workspace's file holds its name, in UTF-8.
         int Load(char* ws, byte* bytes, int length, char* cls, char* msg, int mlen)
         {
