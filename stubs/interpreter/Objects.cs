@@ -10,32 +10,25 @@ namespace TelsalinHost
     {
         public const int NET_SEARCH_INSTANCE = 1, NET_SEARCH_PROPERTY = 8;
 
-        // ⎕EXCEPTION: the handle of the .NET exception the last failing call reported.
-        public static void* Exception;
+        // ⎕EXCEPTION: the handle of the .NET exception the last failing call on this thread reported.
+        [ThreadStatic] public static void* Exception;
         delegate void SetExceptionFn(void* handle);
         static void SetException(void* handle) { Exception = handle; }
         static void* SetExceptionPointer() { return Pointer(new SetExceptionFn(SetException)); }
 
-        public void* ac;        // the assembly cache of ⎕USING
-        public int Error;       // the error code of the last call: 0, or 90 for a .NET exception
+        public int Errno;       // the error code of the last call: 0, or 90 for a .NET exception
 
-        public void Using(string assemblies)
+        // ⎕USING: the assemblies TypeHandle and New look in.
+        public void Using(string names)
         {
-            ac = Thunk<del_LoadAssemblies>("LoadAssemblies")(sdyalog, null, null, Workspace.Text(assemblies));
-        }
-
-        public void* Type(string name)
-        {
-            void* t = null;
-            Thunk<del_IsType>("IsType")(sdyalog, ac, Workspace.Text(name), &t);
-            return t;
+            assemblies = Thunk<del_LoadAssemblies>("LoadAssemblies")(sdyalog, null, null, Workspace.Text(names));
         }
 
         // ⎕NEW name args: a handle, or null and the error in ⎕EXCEPTION.
         public void* New(string name, Pocket* args = null)
         {
-            void* h = Thunk<del_Load>("Load")(sdyalog, ac, Workspace.Text(name), Type(name), Workspace.Local(args));
-            Error = h == null ? 90 : 0;
+            void* h = Thunk<del_Load>("Load")(sdyalog, assemblies, Workspace.Text(name), TypeHandle(name), Workspace.Local(args));
+            Errno = h == null ? 90 : 0;
             return h;
         }
 
@@ -59,8 +52,8 @@ namespace TelsalinHost
             f->scanner = obj;
             f->args = Workspace.Local(args);
             Thunk<del_FindMethodMatch>(property ? "FindPropMatch" : "FindMethodMatch")(sdyalog, f);
-            Error = f->el_code;
-            if (Error != 0) { Exception = f->result; return null; }
+            Errno = f->el_code;
+            if (Errno != 0) { Exception = f->result; return null; }
             return f->result == null ? null : Thunk<del_delObjectToPock>("delObjectToPock")(sdyalog, f->result, 1);
         }
 
@@ -70,7 +63,7 @@ namespace TelsalinHost
             void* list;
             LOCALP* lp = Workspace.Local();
             bool field = Member(obj, type, name, out list, NET_SEARCH_INSTANCE | NET_SEARCH_PROPERTY) == 1;
-            Error = field ? Thunk<del_GetField>("GetField")(sdyalog, obj, list, lp) : Thunk<del_GetProperty>("GetProperty")(sdyalog, obj, list, lp);
+            Errno = field ? Thunk<del_GetField>("GetField")(sdyalog, obj, list, lp) : Thunk<del_GetProperty>("GetProperty")(sdyalog, obj, list, lp);
             return lp->pock;
         }
 
@@ -80,7 +73,7 @@ namespace TelsalinHost
             void* list;
             LOCALP* lp = Workspace.Local(value);
             bool field = Member(obj, type, name, out list, NET_SEARCH_INSTANCE | NET_SEARCH_PROPERTY) == 1;
-            Error = field ? Thunk<del_SetField>("SetField")(sdyalog, obj, list, lp) : Thunk<del_SetProperty>("SetProperty")(sdyalog, obj, list, lp, 0);
+            Errno = field ? Thunk<del_SetField>("SetField")(sdyalog, obj, list, lp) : Thunk<del_SetProperty>("SetProperty")(sdyalog, obj, list, lp, 0);
         }
     }
 }

@@ -1015,23 +1015,23 @@ unsafe partial class Module1
     {
         Pocket* p = (args == null) ? null : args->var;
         uint typ = (p == null) ? 0 : (uint)p->typ;
-        int n = 0, best = -1, top = 0;
+        uint rank = (typ >> 4) & 15;
+        bool array = (typ & 15) == 15 || (typ & 15) == 7;
+        bool nested = array && (typ & 3840) == 1536 && rank <= 1;
+        int n = (p == null) ? 0 : (array && rank == 1) ? (int)Bound(p) : 1;
+        int best = -1, top = 0;
 
-        // A vector gives as many arguments as it has items, anything else one; a simple
-        // vector of another length may go whole to the one parameter that takes an array,
-        // a string or an object
-        if (p != null)
-            n = (((typ & 15) == 15 || (typ & 15) == 7) && ((typ >> 4) & 15) == 1) ? (int)Bound(p) : 1;
+        // A vector gives as many arguments as it has items, anything else one; a simple vector
+        // of another length may go whole to the one parameter that can take it
         for (int i = 0; i < methods.Length; i++)
         {
             ParameterInfo[] Params = methods[i].GetParameters();
-            Type t = (Params.Length == 1) ? Params[0].ParameterType : null;
-            int score = 0;
+            bool fits = Params.Length == n || (p != null && Params.Length == 1 && !nested && Whole(p, Params[0].ParameterType));
+            int score;
 
-            if (Params.Length == 0)
-                score = (n == 0) ? 1 : 0;
-            else if (p != null && (Params.Length == n || (t != null && (typ & 3840) != 1536 && (t.IsArray || !t.IsValueType))))
-                score = sg(sdyalog, p, Params);
+            for (int j = 0; fits && nested && j < n; j++)
+                fits = Whole((Pocket*)*(int*)((byte*)p + 8 + (rank + (uint)j) * 4), Params[j].ParameterType);
+            score = !fits ? 0 : (Params.Length == 0) ? 1 : sg(sdyalog, p, Params);
             if (score > top)
             {
                 top = score;
@@ -1039,6 +1039,17 @@ unsafe partial class Module1
             }
         }
         return best;
+    }
+
+    // Whether the array p can be the one argument of type t: a simple vector of other than
+    // one item is only an array, a string or an object
+    static bool Whole(Pocket* p, Type t)
+    {
+        uint typ = (uint)p->typ;
+
+        if (((typ & 15) != 15 && (typ & 15) != 7) || ((typ >> 4) & 15) != 1 || Bound(p) == 1)
+            return true;
+        return t.IsArray || !t.IsValueType;
     }
 
     internal static Object[] CoerceParameters(sTelsalinInterfaces* sdyalog, MethodBase method, LOCALP* args)

@@ -864,6 +864,7 @@ unsafe partial class Module1
     internal static unsafe object PockToType(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
         object o = null;
+        if (t.IsByRef && ByRef.Convert(NSRtoObject(sdyalog, p)) != null) return NSRtoObject(sdyalog, p);
         if (t.IsByRef) t = t.GetElementType();
         while ((p->t & 15) == 9) p = p->arrptr;
         bool array = (p->t & 15) == 15 || (p->t & 15) == 7;
@@ -904,10 +905,11 @@ unsafe partial class Module1
         return PockToType(sdyalog, p, -1, t);
     }
 
-    // The object of a reference pocket (type word 22741, the handle at +8); null for any other
+    // The object of a reference pocket (type word 22741, the handle at +8); for an array its
+    // natural value (PockToObject), as se weighs it against a parameter type; null for any other
     internal static unsafe object NSRtoObject(sTelsalinInterfaces* sdyalog, Pocket* p)
     {
-        return (short)p->t == 22741 ? GetSavedObject((void*)p->items[0]) : null;
+        return (short)p->t == 22741 ? GetSavedObject((void*)p->items[0]) : (p->t & 7) == 7 ? PockToObject(sdyalog, p) : null;
     }
 
     internal static Exception Error(int n)
