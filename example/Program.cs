@@ -10,6 +10,11 @@ unsafe class Program
         Interpreter apl = Interpreter.Start("Example");
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
+        apl.Using("mscorlib.dll");
+        void* sb = apl.New("System.Text.StringBuilder", Pockets.Chars("abc"));
+        apl.Call(sb, null, "Append", Pockets.Scalar(Pockets.APLLONG, 42));
+        Console.WriteLine("⎕NEW StringBuilder 'abc', Append 42: " + Pockets.Read(apl.Call(sb, null, "ToString")) + ", its Length " +
+            Pockets.Read(apl.Get(sb, null, "Length")) + ", Int32.MaxValue " + Pockets.Read(apl.Get(null, apl.TypeHandle("System.Int32"), "MaxValue")));
         apl.Stop();
     }
 }

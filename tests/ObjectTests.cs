@@ -74,12 +74,18 @@ public unsafe class ObjectTests
         void* int32 = apl.TypeHandle("System.Int32");
         Assert.Equal(1, Read(apl.Call(null, int32, "TryParse", Pockets.Nested(P(Pockets.Chars("42")), P(Ref(r))))));
         Assert.Equal(42, Read(apl.Get(r, null, "Value")));
+        ByRef b = new ByRef(0, typeof(int));
+        b.SetValue(apl.sdyalog, Workspace.Local(Pockets.Ints(9)));
+        Assert.Equal(9, b.Value);
 
         void* max;
         Assert.Equal(3, apl.Member(null, apl.TypeHandle("System.Math"), "Max", out max));
         LOCALP* lp = Workspace.Local(Pockets.Ints(3, 7));
         Assert.Equal(0, apl.Thunk<del_CallMethod>("CallMethod")(apl.sdyalog, null, max, lp, 0));
         Assert.Equal(7, Read(lp->pock));
+        Assert.Equal(1, apl.Thunk<del_Equality>("Equality")(apl.sdyalog, apl.TypeHandle("System.Object"),
+            apl.Thunk<del_GetBaseImplementation>("GetBaseImplementation")(apl.sdyalog, sb, null)));
+        Assert.Equal(1, apl.Thunk<del_IsInterfaceMethod>("IsInterfaceMethod")(apl.sdyalog, apl.TypeHandle("System.IDisposable"), Workspace.Text("Dispose")));
         apl.Stop();
     }
 
