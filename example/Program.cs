@@ -15,6 +15,8 @@ unsafe class Program
         apl.Call(sb, null, "Append", Pockets.Scalar(Pockets.APLLONG, 42));
         Console.WriteLine("⎕NEW StringBuilder 'abc', Append 42: " + Pockets.Read(apl.Call(sb, null, "ToString")) + ", its Length " +
             Pockets.Read(apl.Get(sb, null, "Length")) + ", Int32.MaxValue " + Pockets.Read(apl.Get(null, apl.TypeHandle("System.Int32"), "MaxValue")));
+        Console.WriteLine("Example.asmx/Add?arg1=2&arg2=3: " + Site.Make("006_src", "eg2").Serve("Example.asmx/Add", "arg1=2&arg2=3"));
+        Console.WriteLine("index.aspx: " + Site.Make("005_UC", "tutorial").Serve("index.aspx", ""));
         apl.Stop();
     }
 }

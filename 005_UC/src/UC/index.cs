@@ -28,64 +28,64 @@ namespace Tutorial
             base.Render(writer);
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public string get_Directory()
+        public string Directory
         {
-            return (string)telsalin.Call("get_Directory", "Directory", instanceId, null, typeof(string));
+            get
+            {
+                return (string)telsalin.Call("get_Directory", "Directory", instanceId, null, typeof(string));
+            }
+            set
+            {
+                telsalin.Call("set_Directory", "Directory", instanceId, value, null);
+            }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public void set_Directory(object value)
+        public string ExplanationFile
         {
-            telsalin.Call("set_Directory", "Directory", instanceId, value, null);
+            get
+            {
+                return (string)telsalin.Call("get_ExplanationFile", "ExplanationFile", instanceId, null, typeof(string));
+            }
+            set
+            {
+                telsalin.Call("set_ExplanationFile", "ExplanationFile", instanceId, value, null);
+            }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public string get_ExplanationFile()
+        public string PageBack
         {
-            return (string)telsalin.Call("get_ExplanationFile", "ExplanationFile", instanceId, null, typeof(string));
+            get
+            {
+                return (string)telsalin.Call("get_PageBack", "PageBack", instanceId, null, typeof(string));
+            }
+            set
+            {
+                telsalin.Call("set_PageBack", "PageBack", instanceId, value, null);
+            }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public void set_ExplanationFile(object value)
+        public string PageFile
         {
-            telsalin.Call("set_ExplanationFile", "ExplanationFile", instanceId, value, null);
+            get
+            {
+                return (string)telsalin.Call("get_PageFile", "PageFile", instanceId, null, typeof(string));
+            }
+            set
+            {
+                telsalin.Call("set_PageFile", "PageFile", instanceId, value, null);
+            }
         }
 
-        [System.Runtime.CompilerServices.SpecialName]
-        public string get_PageBack()
+        public string bgcolor
         {
-            return (string)telsalin.Call("get_PageBack", "PageBack", instanceId, null, typeof(string));
-        }
-
-        [System.Runtime.CompilerServices.SpecialName]
-        public void set_PageBack(object value)
-        {
-            telsalin.Call("set_PageBack", "PageBack", instanceId, value, null);
-        }
-
-        [System.Runtime.CompilerServices.SpecialName]
-        public string get_PageFile()
-        {
-            return (string)telsalin.Call("get_PageFile", "PageFile", instanceId, null, typeof(string));
-        }
-
-        [System.Runtime.CompilerServices.SpecialName]
-        public void set_PageFile(object value)
-        {
-            telsalin.Call("set_PageFile", "PageFile", instanceId, value, null);
-        }
-
-        [System.Runtime.CompilerServices.SpecialName]
-        public string get_bgcolor()
-        {
-            return (string)telsalin.Call("get_bgcolor", "bgcolor", instanceId, null, typeof(string));
-        }
-
-        [System.Runtime.CompilerServices.SpecialName]
-        public void set_bgcolor(object value)
-        {
-            telsalin.Call("set_bgcolor", "bgcolor", instanceId, value, null);
+            get
+            {
+                return (string)telsalin.Call("get_bgcolor", "bgcolor", instanceId, null, typeof(string));
+            }
+            set
+            {
+                telsalin.Call("set_bgcolor", "bgcolor", instanceId, value, null);
+            }
         }
 
         static index()

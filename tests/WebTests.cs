@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using TelsalinHost;
+using Xunit;
+
+// Jobs 18 and 19: the ASP.NET parts answer in Mono's ASP.NET runtime, whose AppDomain reaches
+// the running interpreter through the web.config's appSettings.
+public class WebTests
+{
+    [Fact]
+    public void TheWebServiceAddsInApl()
+    {
+        Interpreter.Start();
+        Assert.Contains("<int xmlns=\"http://tempuri.org/\">5</int>", Site.Make("006_src", "eg2").Serve("Example.asmx/Add", "arg1=2&arg2=3"));
+    }
+
+    [Fact]
+    public void TheTutorialControlRendersThroughAplWithThePagesProperties()
+    {
+        Interpreter.Start();
+        string page = Site.Make("005_UC", "tutorial").Serve("index.aspx", "");
+        Assert.Contains("<body bgcolor=\"#eeeeee\"><h1>Tutorial</h1>", page);
+        Assert.Contains("<p>Render writes this page through the bridge.</p>", page);
+        Assert.Contains("<a href=\"default.aspx\">Back</a></body>", page);
+
+        dynamic index = Activator.CreateInstance(Type.GetType("Tutorial.index, tutorial", true));
+        index.bgcolor = "#123456";
+        Assert.Equal("#123456", index.bgcolor);
+    }
+}
