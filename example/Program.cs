@@ -10,6 +10,12 @@ unsafe class Program
         Interpreter apl = Interpreter.Start("Example");
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
+        ThreadMap* map = apl.NewThread(1);
+        Console.WriteLine("CreateNetThread, then AbortNetThread: " + apl.Thunk<del_AbortNetThread>("AbortNetThread")(map, 1));
+        string config = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(config, "<configuration/>");
+        Console.WriteLine("AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
+        System.IO.File.Delete(config);
         apl.Stop();
     }
 }

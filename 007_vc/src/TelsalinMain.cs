@@ -105,7 +105,12 @@ public unsafe struct IDYALOGMEMORYMANAGER
     public void* Free;              // void (void* p)
 }
 public unsafe struct IDYALOGTRANSLATE { }
-public unsafe struct IDYALOGSYNC { }
+// An APL thread's requests to its .NET thread (ThreadMap, run by Module1.sy on that thread).
+public unsafe struct IDYALOGSYNC
+{
+    public void* WaitRequest;       // void* (ThreadMap* map): waits on map->dotnet for the APL thread's next request, a tagNET_FROM_APL* (methods[me_idx] called on scanner with args); the first call tells that the map is filled
+    public void* RequestDone;       // void (ThreadMap* map): the request is served: map->result holds its result, or map->excep its exception with map->errno 90
+}
 public unsafe struct IDYALOGMETADATA { }
 public struct _RTL_CRITICAL_SECTION { }
 public struct HINSTANCE__ { }
@@ -696,7 +701,7 @@ namespace TelsalinNet
             return atts.Length == 1 ? ((DefaultMemberAttribute)atts[0]).MemberName : null;
         }
 
-        public static string NetInstallDir() { throw new NotImplementedException(); }
+        public static string NetInstallDir() { return Module1.GetNetInstallDir(IntPtr.Size == 8 ? 1 : 0).FullName; }
     }
 
     // The interpreter's ⎕AV: 256 characters, set by the interpreter through SetUnicodeTable.

@@ -50,6 +50,8 @@ namespace TelsalinHost
             s->objects = Workspace.New<IDYALOGOBJECTS>();
             s->trans = Workspace.New<IDYALOGTRANSLATE>();
             s->sync = Workspace.New<IDYALOGSYNC>();
+            s->sync->WaitRequest = Pointer(new WaitRequestFn(WaitRequest));
+            s->sync->RequestDone = Pointer(new RequestDoneFn(RequestDone));
             s->meta = Workspace.New<IDYALOGMETADATA>();
             s->semap = Workspace.New<_RTL_CRITICAL_SECTION>();
             return s;

@@ -717,9 +717,24 @@ using System.Xml;
              return k & 0x1F;
          }
      
+         // The .NET thread of an APL thread: serves the requests the APL thread posts
+         // to its map until the thread is aborted.
          internal static void sy(sTelsalinInterfaces* sdyalog, ThreadMap* map, void* request, void* result)
          {
-             throw new NotImplementedException();
+             for (;;)
+             {
+                 request = ((delegate* unmanaged[Cdecl]<ThreadMap*,void*>)sdyalog->sync->WaitRequest)(map);
+                 tagNET_FROM_APL* from_apl = (tagNET_FROM_APL*)request;
+                 try
+                 {
+                     MethodBase method = (MethodBase)((object[])GetSavedObject(from_apl->methods))[from_apl->me_idx];
+                     SetRequestResult(map, method.Invoke(GetSavedObject(from_apl->scanner), (object[])GetSavedObject(from_apl->args)));
+                     SetRequestException(map, null);
+                 }
+                 catch (Exception e)
+                 { SetRequestException(map, GetInnerException(e)); }
+                 ((delegate* unmanaged[Cdecl]<ThreadMap*,void>)sdyalog->sync->RequestDone)(map);
+             }
          }
 
          internal static void SyncAbortThread(ThreadMap* map)
@@ -752,8 +767,11 @@ using System.Xml;
              throw new NotImplementedException();
          }
 
+         // The .NET Framework folder: the registry's InstallRoot, in the 64- or 32-bit view.
          internal static System.IO.DirectoryInfo GetNetInstallDir(int is64bit)
          {
-             throw new NotImplementedException();
+             Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
+                 is64bit != 0 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\.NETFramework");
+             return new System.IO.DirectoryInfo((string)key.GetValue("InstallRoot"));
          }
 }
