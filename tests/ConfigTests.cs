@@ -33,7 +33,6 @@ public unsafe class ConfigTests
         foreach (string v in new[] { "v2.0.50727", "v4.0.30319" })
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(fw + v + "/config").FullName, "machine.config"), "<configuration/>");
         Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\.NETFramework").SetValue("InstallRoot", fw);
-        Assert.Equal(fw, TelsalinNet.Utils.NetInstallDir());
         Assert.Equal(1, Module1.AddAPLSupport(null));
         XmlDocument doc = Load(fw + "v2.0.50727/config/machine.config");
         Assert.Equal(4, Compilers(doc));

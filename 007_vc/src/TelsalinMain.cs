@@ -701,7 +701,8 @@ namespace TelsalinNet
             return atts.Length == 1 ? ((DefaultMemberAttribute)atts[0]).MemberName : null;
         }
 
-        public static string NetInstallDir() { return Module1.GetNetInstallDir(IntPtr.Size == 8 ? 1 : 0).FullName; }
+        // The folder of the running .NET Framework's assemblies, ending in a separator (LoadAssemblies appends a file name).
+        public static string NetInstallDir() { return RuntimeEnvironment.GetRuntimeDirectory().TrimEnd('/', '\\') + Path.DirectorySeparatorChar; }
     }
 
     // The interpreter's ⎕AV: 256 characters, set by the interpreter through SetUnicodeTable.

@@ -757,14 +757,63 @@ using System.Xml;
              throw new NotImplementedException();
          }
 
-         internal static int _GetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
+         // The flags of the DataTable functions: when given, a vector with the value that stands
+         // for DBNull in each column.
+         internal static object[] DataTableNulls(sTelsalinInterfaces* sdyalog, LOCALP* flags)
          {
-             throw new NotImplementedException();
+             return flags->pock != null ? (object[])PockToType(sdyalog, flags->pock, -1, typeof(object[])) : null;
          }
 
+         // The rows of the DataTable as a matrix, a null cell as its column's null value.
+         internal static int _GetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
+         {
+             try
+             {
+                 System.Data.DataTable dt = (System.Data.DataTable)GetSavedObject(handle);
+                 object[] nulls = DataTableNulls(sdyalog, flags);
+                 object[,] m = new object[dt.Rows.Count, dt.Columns.Count];
+                 for (int r = 0; r < dt.Rows.Count; r++)
+                     for (int c = 0; c < dt.Columns.Count; c++)
+                         m[r, c] = (nulls != null && dt.Rows[r].IsNull(c)) ? nulls[c] : dt.Rows[r][c];
+                 data->pock = ObjectToPock(sdyalog, m);
+             }
+             catch (Exception e)
+             { return ReturnException(sdyalog, GetInnerException(e)); }
+             return 0;
+         }
+
+         // Adds the rows of the matrix data to the DataTable or, when data is (matrix rows),
+         // replaces the rows of those indices (from 0); each column is converted to its type
+         // and a column's null value is stored as DBNull.
          internal static int _SetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
          {
-             throw new NotImplementedException();
+             try
+             {
+                 System.Data.DataTable dt = (System.Data.DataTable)GetSavedObject(handle);
+                 object[] nulls = DataTableNulls(sdyalog, flags);
+                 Pocket* p = data->pock;
+                 int[] at = null;
+                 if (((p->t >> 4) & 15) == 1)
+                 {
+                     at = (int[])PockToType(sdyalog, (Pocket*)p->items[2], -1, typeof(int[]));
+                     p = (Pocket*)p->items[1];
+                 }
+                 object[,] m = (object[,])PockToType(sdyalog, p, -1, typeof(object[,]));
+                 for (int r = 0; r < m.GetLength(0); r++)
+                 {
+                     System.Data.DataRow row = at != null ? dt.Rows[at[r]] : dt.NewRow();
+                     for (int c = 0; c < dt.Columns.Count; c++)
+                     {
+                         Type t = dt.Columns[c].DataType;
+                         object v = m[r, c] is DBNull ? m[r, c] : Convert.ChangeType(m[r, c], t);
+                         row[c] = (nulls != null && v.Equals(Convert.ChangeType(nulls[c], t))) ? DBNull.Value : v;
+                     }
+                     if (at == null) dt.Rows.Add(row);
+                 }
+             }
+             catch (Exception e)
+             { return ReturnException(sdyalog, GetInnerException(e)); }
+             return 0;
          }
 
          // The .NET Framework folder: the registry's InstallRoot, in the 64- or 32-bit view.
