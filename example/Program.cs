@@ -10,6 +10,22 @@ unsafe class Program
         Interpreter apl = Interpreter.Start("Example");
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
+        Console.WriteLine("Job 6, 2 3⍴⍳6 as Int32[,] and back: " + Show(Pockets.Read(apl.ToPock(apl.ToType(
+            Pockets.Make(Pockets.APLLONG, new[] { 2, 3 }, new[] { 1, 2, 3, 4, 5, 6 }), "System.Int32[,]")))));
+        LOCALP* lp = Workspace.Local();
+        apl.Thunk<del_EnumeratorGetAll>("EnumeratorGetAll")(apl.sdyalog, apl.Thunk<del_EnumeratorCreate>("EnumeratorCreate")(
+            apl.sdyalog, apl.ToType(Pockets.Chars("abc"), "System.String")), lp);
+        Console.WriteLine("Job 9, the items of the String 'abc': " + Show(Pockets.Read(lp->pock)));
+        string file = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(file, "π ≠ 3", new System.Text.UTF8Encoding(true));
+        Console.WriteLine("Job 15, a UTF-8 file read: " +
+            Pockets.Read(apl.Thunk<del_ReadUnicodeFile>("ReadUnicodeFile")(apl.sdyalog, Workspace.Text(file), -1)));
+        System.IO.File.Delete(file);
         apl.Stop();
+    }
+
+    static string Show(object o)
+    {
+        return o is Array a ? a.GetType().Name + " " + string.Join(" ", System.Linq.Enumerable.Cast<object>(a)) : "" + o;
     }
 }

@@ -524,7 +524,10 @@ internal partial class Module1
      {
             case(0)  :
                 UInt32 len = Bound(p);
-                return new String((char*)((((code>>4)&15)) *4 +(byte*)p+2*4),0,(int)len);
+                byte* np=(byte*)((((code>>4)&15)) *4 +(byte*)p+2*4);
+                char[] nbuf = new char[len];
+                for (UInt32 n=0;(n<len);n++) nbuf[n]=TelsalinNet.AV.ToUnicode(np[n]);
+                return new String(nbuf);
             case(1)  :
                 break;
             case(2) :

@@ -891,15 +891,24 @@ unsafe partial class Module1
         return o;
     }
 
-    // The natural .NET value of p: a character vector as a String, a scalar as a value of its
-    // element type (sj's), any other array as an array of that type and rank (Object when nested)
+    // The natural .NET value of p (null for none): a character vector as a String, a scalar as
+    // a value of its element type (sj's), any other array as an array of that type and rank;
+    // a nested one of String when its items are all character vectors, else of Object
     internal static unsafe object PockToObject(sTelsalinInterfaces* sdyalog, Pocket* p)
     {
+        if (p == null) return null;
         while ((p->t & 15) == 9) p = p->arrptr;
         int rank = (p->t >> 4) & 15;
         if ((p->t & 15) != 15 && (p->t & 15) != 7) return NSRtoObject(sdyalog, p);
         if (rank == 0 && (p->t & 0xF00) == 0x600) return PockToObject(sdyalog, (Pocket*)p->items[0]);
         System.Type t = sj(typeof(Array), p);
+        bool text = t == typeof(Object) && Bound(p) > 0;
+        for (uint i = 0; text && i < Bound(p); i++)
+        {
+            int it = ((Pocket*)(&p->items[rank])[i])->t, et = (it >> 8) & 15;
+            text = (it & 0xF0) == 0x10 && (et == 0 || et >= 7 && et <= 9);
+        }
+        if (text) t = typeof(String);
         if (rank > 0) t = rank > 1 ? t.MakeArrayType(rank) : t == typeof(Char) ? typeof(String) : t.MakeArrayType();
         return PockToType(sdyalog, p, -1, t);
     }
