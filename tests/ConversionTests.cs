@@ -92,7 +92,7 @@ public unsafe class ConversionRuleTests
         Assert.Equal(DayOfWeek.Friday, To(Scalar(APLLONG, 5), typeof(DayOfWeek)));
         Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Sunday }, To(Vector(APLSINT, new[] { 1, 0 }), typeof(DayOfWeek[])));
         Assert.Equal(9000000000L, To(Scalar(APLDOUB, 9e9), typeof(long)));
-        Assert.Equal(new long[,] { { 4, 5 } }, To(Make(APLLONG, new[] { 1, 2 }, new[] { 4, 5 }), typeof(long[,])));
+        Assert.Equal(new long[,] { { 4, 5 } }, To(Make(APLDECF, new[] { 1, 2 }, new[] { new Dec128(4), new Dec128(5) }), typeof(long[,])));
         Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3 } }, To(Nested((IntPtr)Ints(1, 2), (IntPtr)Ints(3)), typeof(int[][])));
         Assert.Equal(new[] { "ab", "c" }, To(Nested((IntPtr)Chars("ab"), (IntPtr)Chars("c")), typeof(string[])));
         Assert.Equal(20, To(Ints(10, 20), typeof(int), 1));
@@ -127,8 +127,9 @@ public unsafe class ConversionRuleTests
     public void ConversionsWithoutARuleFail()
     {
         Assert.Throws<TelsalinNoConversionException>(() => To(Chars("12"), typeof(int)));
-        Assert.Throws<TelsalinNoConversionException>(() => To(Vector(APLDOUB, new[] { 1.5 }), typeof(long[])));
+        Assert.Throws<TelsalinNoConversionException>(() => To(Chars("12"), typeof(long[])));
         Assert.Throws<TelsalinNoConversionException>(() => To(Module1.ObjectToPock(s, new object()), typeof(int)));
         Assert.Throws<TelsalinNoConversionException>(() => To(Nested((IntPtr)Chars("ab")), typeof(int[])));
+        Assert.Throws<TelsalinNoConversionException>(() => To(Nested((IntPtr)Ints(1), (IntPtr)Chars("ab")), typeof(string)));
     }
 }

@@ -765,21 +765,24 @@ internal partial class Module1
             return null;
         }
 
-    // Fills arrayPtr from p in row-major order: a nested element through PockToType, any
-    // other (a boolean, an integer or a double, read as a double) through conv
+    // Sets the elements of arrayPtr, in row-major order, to item(0), item(1), ...
+    internal static void FillArray(System.Array arrayPtr, System.Func<int, object> item)
+    {
+            int[] ii = new int[arrayPtr.Rank];
+            for (int i = 0; i < arrayPtr.Length; i++) {
+                arrayPtr.SetValue(item(i), ii);
+                for (int k = ii.Length - 1; k >= 0 && ++ii[k] == arrayPtr.GetLength(k); k--) ii[k] = 0;
+            }
+    }
+
+    // Fills arrayPtr from p: a nested element through PockToType, any other (a boolean, an
+    // integer or a double, read as a double) through conv
     unsafe internal static void FillArray(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr, System.Func<double, object> conv)
     {
-            int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
-            int *data = (int*) ( (byte*)p + 8 + n * 4 );
-            int[] ii = new int[n];
-            for (uint i = 0; i < Bound(p); i++) {
-                uint flag = (uint)(*(int*) ( (byte*)p + 4 ) );
-                if (((flag >> 8 & 15)) == 6)
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) data[i], -1, sj(t, p)), ii);
-                else
-                    arrayPtr.SetValue(conv(((flag >> 8 & 15)) == 5 ? ((double*)data)[i] : nthint(p, i, 0)), ii);
-                for (int k = n - 1; k >= 0 && ++ii[k] == ((int*) ( (byte*)p + 8 ))[k]; k--) ii[k] = 0;
-            }
+            uint flag = (uint)(*(int*) ( (byte*)p + 4 ) );
+            int *data = (int*) ( (byte*)p + 8 + (flag >> 4 & 15) * 4 );
+            FillArray(arrayPtr, i => ((flag >> 8 & 15)) == 6 ? PockToType(sdyalog, (Pocket*) data[i], -1, sj(t, p))
+                : conv(((flag >> 8 & 15)) == 5 ? ((double*)data)[i] : nthint(p, (uint)i, 0)));
     }
 
     unsafe internal static void APLBOOLFillArrayDec128(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)

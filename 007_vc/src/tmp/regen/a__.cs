@@ -128,7 +128,7 @@ unsafe partial class Module1
 
     internal static unsafe object APLDECFToObject(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
-        return PockToObject(sdyalog, p);
+        return t.IsArray || el >= 0 ? APLDECFToDec128(sdyalog, p, el, t) : PockToObject(sdyalog, p);
     }
 
     internal static unsafe object APLCHARToObject(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
@@ -570,7 +570,7 @@ unsafe partial class Module1
                             case 8: o = APLDECFToSingle(sdyalog, p, el, t); break;  /* APLDECFToSingle, */
                             case 9: o = APLDECFToDouble(sdyalog, p, el, t); break;  /* APLDECFToDouble, */
                             case 10: o = null; break; /* APLDECFToString, */
-                            case 11: o = PockToObject(sdyalog, p); break;  /* APLDECFToObject, */
+                            case 11: o = APLDECFToObject(sdyalog, p, el, t); break;  /* APLDECFToObject, */
                             case 12: o = null; break; /* APLDECFToEnum, */
                             case 13: o = APLDECFToDecimal(sdyalog, p, el, t); break; /* APLDECFToDecimal, */
                             case 14: o = APLDECFToDec128(sdyalog, p, el, t); break; /* APLDECFToDec128, */
@@ -860,7 +860,8 @@ unsafe partial class Module1
 
     // Converts the array p (or its element el, when el >= 0) to the .NET type t: a reference
     // to its object, a simple target (or an array of one) through PockToSimpleValueType,
-    // any other array item by item and any other type from the natural value
+    // any other array item by item and any other type from the natural value (characters
+    // become no numbers)
     internal static unsafe object PockToType(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
     {
         object o = null;
@@ -872,19 +873,21 @@ unsafe partial class Module1
         System.Type et = t.IsArray ? t.GetElementType() : t;
         int t_index = array ? Array.IndexOf(SimpleValueTypes, et.IsEnum && !t.IsArray ? typeof(Enum) : et) : -1;
         if (t_index >= 0)
+        {
             o = PockToSimpleValueType(sdyalog, p, el, t, t_index);
+            if (!t.IsInstanceOfType(o)) o = null;
+        }
         else try
         {
-            if (array && t.IsArray && (p->t & 0xF00) == 0x600) return APLPNTRToObject(sdyalog, p, el, t);
-            o = array ? PockToSimpleValueType(sdyalog, p, el, typeof(Object), 11) : NSRtoObject(sdyalog, p);
-            if (!array && o == null) return null;
-            if (array && t.IsArray && o is Array)
+            if (array && t.IsArray)
             {
                 Array a = CreateSimpleArray(p, t);
-                Array.Copy((Array)o, a, a.Length);
-                o = a;
+                FillArray(a, i => PockToType(sdyalog, p, i, et));
+                return a;
             }
-            else if (!t.IsInstanceOfType(o)) o = Convert.ChangeType(o, t);
+            o = array ? PockToSimpleValueType(sdyalog, p, el, typeof(Object), 11) : NSRtoObject(sdyalog, p);
+            if (!array && o == null) return null;
+            if (!t.IsInstanceOfType(o)) o = o is Char || o is String ? null : Convert.ChangeType(o, t);
         }
         catch (Exception) { o = null; }
         if (o == null) throw new TelsalinNoConversionException("Cannot convert to " + t);
