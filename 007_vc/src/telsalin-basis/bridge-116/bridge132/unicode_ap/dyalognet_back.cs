@@ -731,8 +731,11 @@ using System.Xml;
                      SetRequestResult(map, method.Invoke(GetSavedObject(from_apl->scanner), (object[])GetSavedObject(from_apl->args)));
                      SetRequestException(map, null);
                  }
-                 catch (Exception e)
-                 { SetRequestException(map, GetInnerException(e)); }
+                 catch (Exception e1)
+                 {
+                     Exception e = GetInnerException(e1);
+                     if (TelsalinNet.Utils.IsThreadAbortException(e)) SyncAbortThread(map); else SetRequestException(map, e);
+                 }
                  ((delegate* unmanaged[Cdecl]<ThreadMap*,void>)sdyalog->sync->RequestDone)(map);
              }
          }
@@ -796,7 +799,7 @@ using System.Xml;
                  data->pock = ObjectToPock(sdyalog, m);
              }
              catch (Exception e)
-             { return ReturnException(sdyalog, GetInnerException(e)); }
+             { return ReturnException(sdyalog, e); }
              return 0;
          }
 
@@ -830,7 +833,7 @@ using System.Xml;
                  }
              }
              catch (Exception e)
-             { return ReturnException(sdyalog, GetInnerException(e)); }
+             { return ReturnException(sdyalog, e); }
              return 0;
          }
 
