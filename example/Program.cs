@@ -27,12 +27,24 @@ unsafe class Program
             Pockets.Read(apl.Thunk<del_ReadUnicodeFile>("ReadUnicodeFile")(apl.sdyalog, Workspace.Text(file), -1)));
         System.IO.File.Delete(file);
         ThreadMap* map = apl.NewThread(1);
-        Console.WriteLine("CreateNetThread, then AbortNetThread: " + apl.Thunk<del_AbortNetThread>("AbortNetThread")(map, 1));
+        Console.WriteLine("Job 13, CreateNetThread, then AbortNetThread: " + apl.Thunk<del_AbortNetThread>("AbortNetThread")(map, 1));
         string config = System.IO.Path.GetTempFileName();
         System.IO.File.WriteAllText(config, "<configuration/>");
-        Console.WriteLine("AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
+        Console.WriteLine("Job 23, AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
         System.IO.File.Delete(config);
         apl.Stop();
+
+        Interpreter own = Interpreter.Start();  // in the host's AppDomain, whose DataTable it reads below
+        own.WinFormsInit();
+        own.Using("System.Windows.Forms.dll");
+        void* inner;
+        Console.WriteLine("Job 14, a Button in its container, window handle " +
+            (long)own.Thunk<del_GetControlHandle>("GetControlHandle")(own.sdyalog, own.NetControl("System.Windows.Forms.Button", out inner)));
+        System.Data.DataTable dt = new System.Data.DataTable();
+        dt.Columns.Add("N", typeof(int)).Table.Rows.Add(1);
+        LOCALP* rows = Workspace.Local();
+        own.Thunk<del_GetDataTableContents>("GetDataTableContents")(own.sdyalog, Module1.SaveObject(dt), rows, Workspace.Local());
+        Console.WriteLine("Job 12, a DataTable's rows: " + Show(Pockets.Read(rows->pock)));
     }
 
     static string Show(object o)
