@@ -106,7 +106,11 @@ public unsafe struct IDYALOGMEMORYMANAGER
 }
 public unsafe struct IDYALOGTRANSLATE { }
 public unsafe struct IDYALOGSYNC { }
-public unsafe struct IDYALOGMETADATA { }
+public unsafe struct IDYALOGMETADATA
+{
+    public void* AddType;           // void (char* assembly, char* type): a public type of that assembly, by its full name
+    public void* AddMember;         // void (char* type, char* member, int kind): a member the type declares; kind its MemberTypes value
+}
 public struct _RTL_CRITICAL_SECTION { }
 public struct HINSTANCE__ { }
 public struct IUnknown { }

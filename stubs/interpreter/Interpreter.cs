@@ -51,6 +51,8 @@ namespace TelsalinHost
             s->trans = Workspace.New<IDYALOGTRANSLATE>();
             s->sync = Workspace.New<IDYALOGSYNC>();
             s->meta = Workspace.New<IDYALOGMETADATA>();
+            s->meta->AddType = Pointer(new AddTypeFn(AddType));
+            s->meta->AddMember = Pointer(new AddMemberFn(AddMember));
             s->semap = Workspace.New<_RTL_CRITICAL_SECTION>();
             return s;
         }

@@ -6,12 +6,33 @@ using System.Security.Policy;
 unsafe class MetadataReader:IDisposable
 {    public sTelsalinInterfaces*sdyalog;
 
+	// Keeps its own copy of the interfaces (freed by Dispose or the finalizer)
 	public MetadataReader(sTelsalinInterfaces* _sdyalog)
-	{	throw new NotImplementedException();
+	{	sdyalog=(sTelsalinInterfaces*)Module1.malloc((uint)sizeof(sTelsalinInterfaces));
+		*sdyalog=*_sdyalog;
 	}
 
+	~MetadataReader()
+	{	wt();
+	}
+
+	// Hands the interpreter each public type of the assembly and the members the type declares;
+	// returns how many types it handed over
 	public int ReadAssembly(Assembly Ass)
-	{	throw new NotImplementedException();
+	{	int n=0;
+		if(Ass.IsDynamic)
+			return 0;
+		fixed(char* an=GetAssemblyName(Ass))
+		foreach(Type t in Ass.GetExportedTypes())
+		{	fixed(char* tn=t.FullName)
+			{	((delegate* unmanaged[Cdecl]<char*,char*,void>)sdyalog->meta->AddType)(an,tn);
+				foreach(MemberInfo m in t.GetMembers(BindingFlags.Public|BindingFlags.Instance|BindingFlags.Static|BindingFlags.DeclaredOnly))
+					fixed(char* mn=m.Name)
+						((delegate* unmanaged[Cdecl]<char*,char*,int,void>)sdyalog->meta->AddMember)(tn,mn,(int)m.MemberType);
+			}
+			n++;
+		}
+		return n;
 	}
 
 	private void wt()

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.IO;
 using System.Collections;
+using System.Collections.Generic;
 using TelsalinNet;
 using System.Diagnostics;
 
@@ -88,7 +89,7 @@ partial class Module1
     }
 
 
-    static Type GetTypeFromCurrentDomain(string name)
+    internal static Type GetTypeFromCurrentDomain(string name)
     {
         AppDomain domain = AppDomain.CurrentDomain;
         Assembly[] assemblies;
@@ -1211,24 +1212,70 @@ partial class Module1
         return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/','\\');
     }
 
+    // Loads one assembly file (and hands its metadata to the interpreter when read is set);
+    // on failure puts the message into ebuf (elen characters with its 0) and returns 0
     internal static unsafe int _LoadAssembly(sTelsalinInterfaces* sdyalog, char* file, int read, char* ebuf, uint elen)
     {
-        throw new NotImplementedException();
+        try
+        {
+            Assembly a=Assembly.LoadFrom(new String(file));
+            if (read!=0) ReadAssembly(sdyalog,a);
+            return 1;
+        }
+        catch(Exception e)
+        {
+            string msg=GetInnerException(e).Message;
+            if (elen!=0) StringToBuf(msg.Substring(0,Math.Min(msg.Length,(int)elen-1)),ebuf);
+        }
+        return 0;
     }
 
+    // The names of the members of the object or type, as a vector of names;
+    // nested types too when classes is set, and non-public members when NonPublic is
     internal static unsafe Pocket* _GetMembers(sTelsalinInterfaces* sdyalog, void* handle, void* type, int classes, int NonPublic, char* cp)
     {
-        throw new NotImplementedException();
+        List<string> names=new List<string>();
+        MemberTypes mt=MemberTypes.Field|MemberTypes.Property|MemberTypes.Method|MemberTypes.Event;
+        BindingFlags bf=BindingFlags.Public|BindingFlags.Instance|BindingFlags.Static|BindingFlags.FlattenHierarchy;
+
+        if (classes!=0) mt|=MemberTypes.NestedType;
+        if (NonPublic!=0) bf|=BindingFlags.NonPublic;
+        AssemblyMetaDataCache.GetMembers(GetSavedType(GetSavedObject(handle),type),mt,bf,new String(cp),names);
+        names.Sort(StringComparer.Ordinal);
+        return ObjectToPock(sdyalog,names.ToArray());
     }
 
+    // The namespaces and types of the cache whose names start with cp, taken as it is and
+    // within each of the namespaces quns lists (separated by ';'), named as they were sought
     internal static unsafe Pocket* _SenseSearch(sTelsalinInterfaces* sdyalog, void* ac, char* quns, char* cp)
     {
-        throw new NotImplementedException();
+        List<string> names=new List<string>();
+        string s=new String(cp);
+
+        foreach (string ns in new String(quns).Split(';'))
+        {
+            List<string> found=new List<string>();
+            string prefix=(ns.Length==0)? ns : ns+".";
+            ((AssemblyCache)GetSavedObject(ac)).SearchPartialMatch(prefix+s,found);
+            foreach (string f in found)
+                if (!names.Contains(f.Substring(prefix.Length))) names.Add(f.Substring(prefix.Length));
+        }
+        names.Sort(StringComparer.Ordinal);
+        return ObjectToPock(sdyalog,names.ToArray());
     }
 
+    // The class tree of the object or type into rslt: for the type and each of its base
+    // classes, a vector of that class and the interfaces it adds to those of its base
     internal static unsafe int _GetClassTree(sTelsalinInterfaces* sdyalog, void* handle, void* type, LOCALP* rslt)
     {
-        throw new NotImplementedException();
+        List<Type[]> tree=new List<Type[]>();
+
+        for (Type t=GetSavedType(GetSavedObject(handle),type); t!=null; t=t.BaseType)
+        {
+            tree.Add(TypeUnion(new Type[]{t},TypeDifference((t.BaseType==null)? Type.EmptyTypes : t.BaseType.GetInterfaces(),t.GetInterfaces())));
+        }
+        rslt->var=ObjectToPock(sdyalog,tree.ToArray());
+        return 1;
     }
 
     internal static unsafe void* _Load(sTelsalinInterfaces* sdyalog, void* ac, char* name, void* type, LOCALP* args, ThreadMap* map)

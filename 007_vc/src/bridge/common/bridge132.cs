@@ -482,8 +482,10 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		Fns=new delegates_DotNetFns();
 	}
 
+	// The type of that name in the assembly cache, else in any assembly of the domain
 	public unsafe void* GetTypeOf(sTelsalinInterfaces *sdyalog, void *ac, char *name) {
-		throw new NotImplementedException();
+		Type t=Module1._IsType(ac,name);
+		return(Module1.SaveObject((t!=null)? t : Module1.GetTypeFromCurrentDomain(new String(name))));
 	}
 
 	public unsafe int GetExceptionMessage(sTelsalinInterfaces *sdyalog, void *handle, char *cp, int mlen) {

@@ -88,6 +88,7 @@ public class AssemblyCache
         this.InitMetaDataCache();
         foreach (AssemblyMetaDataCache cache in this.assemblyDict.Values)
         {
+            cache.SearchExactMatch(searchPattern, result);
         }
     }
 
@@ -137,23 +138,64 @@ public class AssemblyCache
 // The namespaces, types and members of one assembly, for lookups and completion.
 public class AssemblyMetaDataCache
 {
+    // The assembly's namespaces (with the namespaces that hold them) and its public types, by full name
+    protected HashSet<string> namespaces = new HashSet<string>();
+    protected HashSet<string> names = new HashSet<string>();
+
     public AssemblyMetaDataCache(Assembly assembly)
     {
-        throw new NotImplementedException();
+        foreach (Module m in assembly.GetModules())    // a module being built gives its types so far
+        {
+            foreach (Type t in m.GetTypes())
+            {
+                if (t.IsPublic)
+                {
+                    this.names.Add(t.FullName);
+                    for (string ns = t.Namespace; !string.IsNullOrEmpty(ns) && this.namespaces.Add(ns); ns = ns.Substring(0, Math.Max(0, ns.LastIndexOf('.'))))
+                    {
+                        this.names.Add(ns);
+                    }
+                }
+            }
+        }
     }
 
     public bool ContainsNamespace(string nsName)
     {
-        throw new NotImplementedException();
+        return this.namespaces.Contains(nsName);
     }
 
+    public void SearchExactMatch(string searchPattern, List<string> result)
+    {
+        if (this.names.Contains(searchPattern) && !result.Contains(searchPattern))
+        {
+            result.Add(searchPattern);
+        }
+    }
+
+    // The names that start with the pattern and go no deeper than its last part
     public void SearchPartialMatch(string searchPattern, List<string> result)
     {
-        throw new NotImplementedException();
+        int last = searchPattern.LastIndexOf('.') + 1;
+        foreach (string name in this.names)
+        {
+            if (name.StartsWith(searchPattern, StringComparison.Ordinal) && name.IndexOf('.', last) < 0 && !result.Contains(name))
+            {
+                result.Add(name);
+            }
+        }
     }
 
+    // The names of the members of t that start with the pattern (all when it is empty), without accessors and operators
     public static void GetMembers(Type t, MemberTypes mTypes, BindingFlags bFlags, string sPattern, List<string> sRetn)
     {
-        throw new NotImplementedException();
+        foreach (MemberInfo m in t.FindMembers(mTypes, bFlags, Type.FilterName, sPattern + "*"))
+        {
+            MethodBase mb = m as MethodBase;
+            if ((mb == null || !mb.IsSpecialName) && !sRetn.Contains(m.Name))
+            {
+                sRetn.Add(m.Name);
+            }
+        }
     }
 }
