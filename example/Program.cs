@@ -11,13 +11,12 @@ unsafe class Program
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
         void* ac = apl.Thunk<del_LoadAssemblies>("LoadAssemblies")(apl.sdyalog, null, null, Workspace.Text("mscorlib.dll,System.dll"));
-        Console.WriteLine("IsNamespace System.Collections, IsType System.Collections.ArrayList, IsNamespace System.Nope: " +
-            apl.Thunk<del_IsNamespace>("IsNamespace")(apl.sdyalog, ac, Workspace.Text("System.Collections")) + " " +
-            apl.Thunk<del_IsType>("IsType")(apl.sdyalog, ac, Workspace.Text("System.Collections.ArrayList"), null) + " " +
-            apl.Thunk<del_IsNamespace>("IsNamespace")(apl.sdyalog, ac, Workspace.Text("System.Nope")));
-        Console.WriteLine("InstallMetaDataForType System.Uri: " +
+        Console.WriteLine("Job 2, IsType System.Collections.ArrayList: " +
+            apl.Thunk<del_IsType>("IsType")(apl.sdyalog, ac, Workspace.Text("System.Collections.ArrayList"), null));
+        Console.WriteLine("Job 11, SenseSearch System.Collections.Arr: " + string.Join(" ", (object[])Pockets.Read(apl.Thunk<del_SenseSearch>("SenseSearch")(
+            apl.sdyalog, ac, Workspace.Text(""), Workspace.Text("System.Collections.Arr")))) + "; metadata of System.Uri's assembly: " +
             apl.Thunk<del_InstallMetaDataForType>("InstallMetaDataForType")(apl.sdyalog, Workspace.Text("System.Uri, System")) +
-            " types received " + Interpreter.MetaTypes.Count + ", members " + Interpreter.MetaMembers.Count);
+            " types, " + Interpreter.MetaMembers.Count + " members received");
         apl.Stop();
     }
 }

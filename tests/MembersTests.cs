@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Reflection.Emit;
 using TelsalinHost;
 using Xunit;
@@ -8,6 +10,55 @@ using Xunit;
 public unsafe class MembersTests
 {
     static readonly Interpreter apl = Interpreter.Start();
+    static readonly void* ac = apl.Thunk<del_LoadAssemblies>("LoadAssemblies")(apl.sdyalog, null, null, Workspace.Text("mscorlib.dll,System.dll"));
+
+    static object Search(string usings, string typed)
+    {
+        return Pockets.Read(apl.Thunk<del_SenseSearch>("SenseSearch")(apl.sdyalog, ac, Workspace.Text(usings), Workspace.Text(typed)));
+    }
+
+    static object[] Members(object o, Type t, int classes, int nonPublic, string typed)
+    {
+        return (object[])Pockets.Read(apl.Thunk<del_GetMembers>("GetMembers")(apl.sdyalog, Module1.SaveObject(o), Module1.SaveObject(t), classes, nonPublic, Workspace.Text(typed)));
+    }
+
+    static object[] Types(object refs)
+    {
+        return Array.ConvertAll((object[])refs, h => Module1.GetSavedObject((void*)(IntPtr)h));
+    }
+
+    [Fact]
+    public void SessionCompletesNamesListsMembersAndShowsTheClassTree()
+    {
+        Assert.Equal(new object[] { "System.Collections.ArrayList" }, Search("", "System.Collections.Arr"));
+        object[] members = Members(new ArrayList(), null, 0, 0, "");
+        Assert.Contains("Add", members);
+        Assert.Contains("Count", members);
+        LOCALP* lp = Workspace.Local();
+        Assert.Equal(1, apl.Thunk<del_GetClassTree>("GetClassTree")(apl.sdyalog, Module1.SaveObject(new ArrayList()), null, lp));
+        object[] tree = (object[])Pockets.Read(lp->pock);
+        Assert.Equal(typeof(ArrayList), Types(tree[0])[0]);
+        Assert.Equal(new HashSet<object> { typeof(ArrayList), typeof(IList), typeof(ICollection), typeof(IEnumerable), typeof(ICloneable) }, new HashSet<object>(Types(tree[0])));
+        Assert.Equal(new object[] { typeof(object) }, Types(tree[1]));
+    }
+
+    [Fact]
+    public void CompletionGoesOnePartDeepWithinEachUsingAndMembersFollowTheFlags()
+    {
+        Assert.Equal(new object[] { "System.Collections" }, Search("", "System.Col"));
+        object[] names = (object[])Search("System;System.Collections", "Arr");
+        Assert.Contains("Array", names);
+        Assert.Contains("ArrayList", names);
+
+        object[] members = Members(null, typeof(ArrayList), 0, 0, "");
+        Assert.Contains("Adapter", members);
+        Assert.DoesNotContain("get_Count", members);
+        Assert.DoesNotContain("_items", members);
+        Assert.Contains("_items", Members(new ArrayList(), null, 0, 1, ""));
+        Assert.Equal(new object[] { "Add", "AddRange" }, Members(new ArrayList(), null, 0, 0, "Add"));
+        Assert.DoesNotContain("SpecialFolder", Members(null, typeof(Environment), 0, 0, ""));
+        Assert.Contains("SpecialFolder", Members(null, typeof(Environment), 1, 0, ""));
+    }
 
     [Fact]
     public void InterpreterReceivesTheMetadataOfATypesAssembly()

@@ -605,14 +605,17 @@ public class Globals
     public static AssemblyMetaDataCache CCCheck(Assembly ass)
     {
         AssemblyMetaDataCache result = null;
-        if (createdCaches == null)
+        lock (typeof(Globals))    // caches are made from any thread the interpreter calls on
         {
-            createdCaches = new Dictionary<Assembly, AssemblyMetaDataCache>();
-        }
-        if (!createdCaches.TryGetValue(ass, out result))
-        {
-            result = new AssemblyMetaDataCache(ass);
-            createdCaches.Add(ass, result);
+            if (createdCaches == null)
+            {
+                createdCaches = new Dictionary<Assembly, AssemblyMetaDataCache>();
+            }
+            if (!createdCaches.TryGetValue(ass, out result))
+            {
+                result = new AssemblyMetaDataCache(ass);
+                createdCaches.Add(ass, result);
+            }
         }
         return result;
     }
