@@ -43,7 +43,7 @@ public unsafe class MembersTests
     }
 
     [Fact]
-    public void CompletionGoesOnePartDeepWithinEachUsingAndMembersFollowTheFlags()
+    public void CompletionMemberListsAndMemberFlagsFollowTheirRules()
     {
         Assert.Equal(new object[] { "System.Collections" }, Search("", "System.Col"));
         object[] names = (object[])Search("System;System.Collections", "Arr");
@@ -58,6 +58,13 @@ public unsafe class MembersTests
         Assert.Equal(new object[] { "Add", "AddRange" }, Members(new ArrayList(), null, 0, 0, "Add"));
         Assert.DoesNotContain("SpecialFolder", Members(null, typeof(Environment), 0, 0, ""));
         Assert.Contains("SpecialFolder", Members(null, typeof(Environment), 1, 0, ""));
+
+        var flags = apl.Thunk<del_GetMemberFlags>("GetMemberFlags");
+        Assert.Equal(0x8001u, flags(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Workspace.Text("Add"), 3));
+        Assert.Equal(0x41u, flags(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Workspace.Text("Adapter"), 7));
+        var implements = apl.Thunk<del_ClassImplementsMember>("ClassImplementsMember");
+        Assert.True(implements(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Module1.SaveObject(typeof(IList)), Workspace.Text("Add"), 3));
+        Assert.False(implements(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Module1.SaveObject(typeof(IDisposable)), Workspace.Text("Dispose"), 7));
     }
 
     [Fact]

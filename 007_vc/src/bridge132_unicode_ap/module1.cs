@@ -254,7 +254,7 @@ internal partial class Module1
     s=AVToString(name,nlen);
     t=GetSavedObject(type);
     mType=0;
-    methods=((Type)t).FindMembers(MemberTypes.Method,BindingFlags.Public |BindingFlags.Instance |BindingFlags.NonPublic,Type.FilterName,s);
+    methods=((Type)t).FindMembers(MemberTypes.Method,BindingFlags.Public |BindingFlags.Instance |BindingFlags.Static |BindingFlags.NonPublic,Type.FilterName,s);
 
     if (methods.Length > 0)
  {
