@@ -10,6 +10,13 @@ unsafe class Program
         Interpreter apl = Interpreter.Start("Example");
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
+        void* ac = apl.Thunk<del_LoadAssemblies>("LoadAssemblies")(apl.sdyalog, null, null, Workspace.Text("mscorlib.dll,System.dll"));
+        Console.WriteLine("Job 2, IsType System.Collections.ArrayList: " +
+            apl.Thunk<del_IsType>("IsType")(apl.sdyalog, ac, Workspace.Text("System.Collections.ArrayList"), null));
+        Console.WriteLine("Job 11, SenseSearch System.Collections.Arr: " + string.Join(" ", (object[])Pockets.Read(apl.Thunk<del_SenseSearch>("SenseSearch")(
+            apl.sdyalog, ac, Workspace.Text(""), Workspace.Text("System.Collections.Arr")))) + "; metadata of System.Uri's assembly: " +
+            apl.Thunk<del_InstallMetaDataForType>("InstallMetaDataForType")(apl.sdyalog, Workspace.Text("System.Uri, System")) +
+            " types, " + Interpreter.MetaMembers.Count + " members received");
         apl.Using("mscorlib.dll");
         void* sb = apl.New("System.Text.StringBuilder", Pockets.Chars("abc"));
         apl.Call(sb, null, "Append", Pockets.Scalar(Pockets.APLLONG, 42));

@@ -117,7 +117,11 @@ public unsafe struct IDYALOGSYNC
     public void* WaitRequest;       // void* (ThreadMap* map): waits on map->dotnet for the APL thread's next request, a tagNET_FROM_APL* (methods[me_idx] called on scanner with args); the first call tells that the map is filled
     public void* RequestDone;       // void (ThreadMap* map): the request is served: map->result holds its result, or map->excep its exception with map->errno 90
 }
-public unsafe struct IDYALOGMETADATA { }
+public unsafe struct IDYALOGMETADATA
+{
+    public void* AddType;           // void (char* assembly, char* type): a public type of that assembly, by its full name
+    public void* AddMember;         // void (char* type, char* member, int kind): a member the type declares; kind its MemberTypes value
+}
 public struct _RTL_CRITICAL_SECTION { public int OwningThread, RecursionCount; }
 public struct HINSTANCE__ { }
 public struct IUnknown { }
@@ -607,14 +611,17 @@ public class Globals
     public static AssemblyMetaDataCache CCCheck(Assembly ass)
     {
         AssemblyMetaDataCache result = null;
-        if (createdCaches == null)
+        lock (typeof(Globals))    // caches are made from any thread the interpreter calls on
         {
-            createdCaches = new Dictionary<Assembly, AssemblyMetaDataCache>();
-        }
-        if (!createdCaches.TryGetValue(ass, out result))
-        {
-            result = new AssemblyMetaDataCache(ass);
-            createdCaches.Add(ass, result);
+            if (createdCaches == null)
+            {
+                createdCaches = new Dictionary<Assembly, AssemblyMetaDataCache>();
+            }
+            if (!createdCaches.TryGetValue(ass, out result))
+            {
+                result = new AssemblyMetaDataCache(ass);
+                createdCaches.Add(ass, result);
+            }
         }
         return result;
     }

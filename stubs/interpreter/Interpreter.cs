@@ -54,6 +54,8 @@ namespace TelsalinHost
             s->sync->WaitRequest = Pointer(new WaitRequestFn(WaitRequest));
             s->sync->RequestDone = Pointer(new RequestDoneFn(RequestDone));
             s->meta = Workspace.New<IDYALOGMETADATA>();
+            s->meta->AddType = Pointer(new AddTypeFn(AddType));
+            s->meta->AddMember = Pointer(new AddMemberFn(AddMember));
             s->semap = Workspace.New<_RTL_CRITICAL_SECTION>();
             return s;
         }
