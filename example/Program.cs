@@ -39,7 +39,7 @@ unsafe class Program
         System.IO.File.WriteAllText(config, "<configuration/>");
         Console.WriteLine("Job 23, AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
         System.IO.File.Delete(config);
-        Console.WriteLine("Job 18, Example.asmx/Add?arg1=2&arg2=3: " + Site.Make("006_src", "eg2").Serve("Job 18, Example.asmx/Add", "arg1=2&arg2=3"));
+        Console.WriteLine("Job 18, Example.asmx/Add?arg1=2&arg2=3: " + Site.Make("006_src", "eg2").Serve("Example.asmx/Add", "arg1=2&arg2=3"));
         Console.WriteLine("Job 19, index.aspx: " + Site.Make("005_UC", "tutorial").Serve("index.aspx", ""));
         apl.Stop();
 
