@@ -69,7 +69,10 @@ namespace TelsalinHost
             sdyalog->objects->Load = Pointer(new LoadFn(Load));
             sdyalog->objects->Call = Pointer(new CallFn(Call));
             sdyalog->objects->UnloadDomain = Pointer(new UnloadDomainFn(UnloadDomain));
-            if (run) Environment.SetEnvironmentVariable(RunningVar, ((int)sdyalog).ToString());
+            if (!run) return;
+            string me = ((int)sdyalog).ToString();
+            Environment.SetEnvironmentVariable(RunningVar, me);
+            AppDomain.CurrentDomain.DomainUnload += delegate { if (Environment.GetEnvironmentVariable(RunningVar) == me) Environment.SetEnvironmentVariable(RunningVar, null); };
         }
 
         static int Error(char* msg, int mlen, int number, string text)

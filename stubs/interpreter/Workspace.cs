@@ -4,6 +4,7 @@
 // at a low address, from which pockets, LOCALPs, structures and tables are allocated.
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Telsalin;
 
 namespace TelsalinHost
@@ -11,31 +12,30 @@ namespace TelsalinHost
     public static unsafe class Workspace
     {
         const long Size = 512L << 20;
-        static readonly byte* start;
-        static long used;
+        static readonly byte* start;    // its first 8 bytes count the bytes used
 
         [DllImport("libc", SetLastError = true)]
         static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, IntPtr offset);
 
+        // One workspace for the process: an AppDomain after the first finds it in the environment.
         static Workspace()
         {
+            string mapped = Environment.GetEnvironmentVariable("TELSALIN_WORKSPACE");
             // PROT_READ|PROT_WRITE, MAP_PRIVATE|MAP_ANONYMOUS|MAP_NORESERVE|MAP_FIXED_NOREPLACE
-            IntPtr p = mmap((IntPtr)0x10000000, (UIntPtr)(ulong)Size, 3, 0x02 | 0x20 | 0x4000 | 0x100000, -1, IntPtr.Zero);
+            IntPtr p = mapped != null ? (IntPtr)long.Parse(mapped) : mmap((IntPtr)0x10000000, (UIntPtr)(ulong)Size, 3, 0x02 | 0x20 | 0x4000 | 0x100000, -1, IntPtr.Zero);
             if (p == (IntPtr)(-1) || (ulong)p + (ulong)Size > 0x80000000UL)
                 throw new OutOfMemoryException("no workspace below 2 GB (mmap gave " + p.ToString("x") + ")");
             start = (byte*)p;
+            Environment.SetEnvironmentVariable("TELSALIN_WORKSPACE", ((long)p).ToString());
         }
 
         // Zeroed memory, 8-byte aligned; the workspace is not compacted, so nothing is reused.
         public static void* Alloc(int bytes)
         {
-            lock (typeof(Workspace))
-            {
-                if (used + bytes > Size) throw new OutOfMemoryException("workspace full");
-                byte* p = start + used;
-                used += (bytes + 7) & ~7;
-                return p;
-            }
+            int size = (bytes + 7) & ~7;
+            long end = 8 + Interlocked.Add(ref *(long*)start, size);
+            if (end > Size) throw new OutOfMemoryException("workspace full");
+            return start + end - size;
         }
 
         public static void Free(void* p) { }

@@ -336,8 +336,10 @@ public partial class ToTelsalin:IDisposable
 	{	char*msg=stackalloc char[256];
 		char*wsname=Module1.StringToHGlobal(name);
 		char*cls=Module1.StringToHGlobal(WS);
+		Module1.EnterCriticalSection(sdyalog->semap);
 		fixed(byte*bytes=ws)
 			idx_class=((delegate* unmanaged[Cdecl]<char*,byte*,int,char*,char*,int,int>)sdyalog->objects->Load)(wsname,bytes,(ws==null)?0:ws.Length,cls,msg,256);
+		Module1.LeaveCriticalSection(sdyalog->semap);
 		Module1.FreeHGlobal(wsname);
 		Module1.FreeHGlobal(cls);
 		if(idx_class==0)

@@ -756,7 +756,9 @@ using System.Xml;
 
          internal static void SyncUnloadDomain(sTelsalinInterfaces* sdyalog, int thunks, char* AppDomainName, char* AssemblyName)
          {
+             EnterCriticalSection(sdyalog->semap);
              ((delegate* unmanaged[Cdecl]<int, char*, char*, void>)sdyalog->objects->UnloadDomain)(thunks, AppDomainName, AssemblyName);
+             LeaveCriticalSection(sdyalog->semap);
          }
 
          internal static int _GetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
