@@ -1,5 +1,9 @@
 // The example does the interpreter's part: it starts the bridge inside the interpreter's
-// stand-in (stubs/interpreter) and calls thunks as an APL session would.
+// stand-in (stubs/interpreter) and calls thunks as an APL session would; .NET code then calls
+// the APL of the exported classes.
+extern alias aplclasses3;
+extern alias aplclasses4;
+extern alias aplclasses5;
 using System;
 using TelsalinHost;
 
@@ -10,6 +14,13 @@ unsafe class Program
         Interpreter apl = Interpreter.Start("Example");
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
+        aplclasses5::APLClasses.Primitives p5 = new aplclasses5::APLClasses.Primitives();
+        Console.WriteLine("IndexGen 5 (aplclasses3, 4, 5): " + string.Join(" ", new aplclasses3::APLClasses.Primitives().IndexGen(5)) + ", "
+            + string.Join(" ", new aplclasses4::APLClasses.Primitives().IndexGen(5)) + ", " + string.Join(" ", p5.IndexGen(5)));
+        Console.WriteLine("GetIOML: " + string.Join(" ", p5.GetIOML()) + "; IndexGen 2 3, last: " + string.Join(" ", p5.IndexGen(2, 3)[1, 2])
+            + "; IndexGen (2 2): " + p5.IndexGen(new[] { 2, 2 }).Length + " items");
+        try { new ToTelsalin(typeof(Program).Assembly, "aplclasses3", "APLClasses.Primitives", 1, typeof(Program), null, null).Call("Nope", null, 0, null, null); }
+        catch (TelsalinException e) { Console.WriteLine("Nope: " + e.Message); }
         apl.Stop();
     }
 }

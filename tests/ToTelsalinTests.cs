@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using TelsalinHost;
 using Xunit;
 
@@ -14,6 +17,63 @@ public unsafe class ToTelsalinTests
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/", "/" + part + "/");
         return Activator.CreateInstance(Assembly.LoadFrom(Path.Combine(dir, name + ".dll")).GetType(P));
+    }
+
+    [Fact]
+    public void ExportedPrimitivesRunTheirApl()
+    {
+        foreach (dynamic p in new[] { New("001_part", "aplclasses3"), New("003_part", "aplclasses4"), New("002_aplclasses5", "aplclasses5") })
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, p.IndexGen(5));
+        dynamic p5 = New("002_aplclasses5", "aplclasses5");
+        Assert.Equal(new[] { 1, 1 }, p5.GetIOML());
+        int[,][] m = p5.IndexGen(2, 3);
+        Assert.Equal(new[] { 2, 3 }, new[] { m.GetLength(0), m.GetLength(1) });
+        Assert.Equal(new[] { 2, 3 }, m[1, 2]);
+        Array a = p5.IndexGen(new[] { 2, 2 });
+        Assert.Equal(new short[] { 2, 1 }, a.GetValue(1, 0));
+    }
+
+    static void Field(TypeBuilder tb, string name, FieldAttributes static_, byte[] initial)
+    {
+        tb.DefineField(name, typeof(object), FieldAttributes.Public | static_).SetCustomAttribute(
+            new CustomAttributeBuilder(typeof(InitialFieldValue).GetConstructor(new[] { typeof(byte[]) }), new object[] { initial }));
+    }
+
+    [Fact]
+    public void ExportedClassesHaveInitialAndTriggeredFieldsIsolationAndDelegates()
+    {
+        AssemblyBuilder ab = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Job20"), AssemblyBuilderAccess.Run);
+        ab.SetCustomAttribute(new CustomAttributeBuilder(typeof(TelsalinIsolationAttribute).GetConstructor(new[] { typeof(int) }), new object[] { 1 }));
+        ab.SetCustomAttribute(new CustomAttributeBuilder(typeof(BinaryAttribute).GetConstructor(new[] { typeof(byte[]) }), new object[] { Encoding.UTF8.GetBytes("aplclasses5") }));
+        MemoryStream bytes = new MemoryStream();
+        new BinaryFormatter().Serialize(bytes, "⍳5");
+        TypeBuilder tb = ab.DefineDynamicModule("Job20").DefineType("Fields", TypeAttributes.Public);
+        Field(tb, "I", 0, bytes.ToArray());
+        Field(tb, "S", FieldAttributes.Static, bytes.ToArray());
+        Field(tb, "Bad", 0, new byte[] { 1, 2, 3 });
+        Type t = tb.CreateType();
+        object o = Activator.CreateInstance(t);
+
+        ToTelsalin own = new ToTelsalin(ab, "nowhere", P, 1, t, null, null);
+        own.InitializeInstanceField(o, t, "I");
+        own.InitializeSharedField(t, "S");
+        Assert.Equal("⍳5", t.GetField("I").GetValue(o));
+        Assert.Equal("⍳5", t.GetField("S").GetValue(null));
+        Assert.Throws<TelsalinInitFieldException>(() => own.InitializeInstanceField(o, t, "Bad"));
+
+        // an isolated assembly's interpreter holds its own fields
+        ToTelsalin shared = new ToTelsalin(GetType().Assembly, "aplclasses5", P, 1, t, null, null);
+        shared.SetTriggeredField(0, "Count", 3, typeof(int));
+        own.SetTriggeredField(0, "Count", 4, typeof(int));
+        Assert.Equal(3, shared.GetTriggeredField(0, "Count", typeof(int)));
+        Assert.Equal(4, own.GetTriggeredField(0, "Count", typeof(int)));
+
+        // a delegate to an APL function, as APL makes one
+        Interpreter apl = Interpreter.Start();
+        Type d = Module1.CreateDelegateType("IndexGenFn", "IndexGen1", typeof(Func<int, int[]>).GetMethod("Invoke"));
+        object target = Activator.CreateInstance(d, (IntPtr)apl.sdyalog, (IntPtr)apl.thunks, apl.Class("aplclasses5", P), 0, "IndexGen1", null);
+        Func<int, int[]> f = (Func<int, int[]>)Delegate.CreateDelegate(typeof(Func<int, int[]>), target, d.GetMethod("Invoke", BindingFlags.NonPublic | BindingFlags.Instance));
+        Assert.Equal(new[] { 1, 2, 3 }, f(3));
     }
 
     [Fact]
