@@ -722,9 +722,10 @@ using System.Xml;
              throw new NotImplementedException();
          }
 
+         // The .NET side of an APL thread was aborted during a request: it leaves no result
          internal static void SyncAbortThread(ThreadMap* map)
          {
-             throw new NotImplementedException();
+             if ( map != null ) { SetRequestResult( map, null ); SetRequestException( map, null ); }
          }
 
          // Runs the APL function Name (an accessor of PropName, or with no Name the field PropName) of
