@@ -254,7 +254,7 @@ internal partial class Module1
     s=AVToString(name,nlen);
     t=GetSavedObject(type);
     mType=0;
-    methods=((Type)t).FindMembers(MemberTypes.Method,BindingFlags.Public |BindingFlags.Instance |BindingFlags.NonPublic,Type.FilterName,s);
+    methods=((Type)t).FindMembers(MemberTypes.Method,BindingFlags.Public |BindingFlags.Instance |BindingFlags.Static |BindingFlags.NonPublic,Type.FilterName,s);
 
     if (methods.Length > 0)
  {
@@ -524,7 +524,10 @@ internal partial class Module1
      {
             case(0)  :
                 UInt32 len = Bound(p);
-                return new String((char*)((((code>>4)&15)) *4 +(byte*)p+2*4),0,(int)len);
+                byte* np=(byte*)((((code>>4)&15)) *4 +(byte*)p+2*4);
+                char[] nbuf = new char[len];
+                for (UInt32 n=0;(n<len);n++) nbuf[n]=TelsalinNet.AV.ToUnicode(np[n]);
+                return new String(nbuf);
             case(1)  :
                 break;
             case(2) :
