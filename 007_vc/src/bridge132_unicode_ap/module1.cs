@@ -44,7 +44,7 @@ internal partial class Module1
      {
             if (s[i1]!=null)
          {
-                s[i1]=s[i1].Remove(0,6);
+                s[i1]=s[i1].TrimStart().Remove(0,3).Replace(" (","(");
                 if (s[i1].StartsWith($"ToTelsalin.Call("))
              {
                     if ((i1 >= 6))

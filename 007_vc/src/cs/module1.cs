@@ -1117,6 +1117,30 @@ partial class Module1
         return ec;
     }
 
+    static string[] Operators = { "op_Addition", "op_Subtraction", "op_Multiply", "op_Division", "op_BitwiseOr", "op_BitwiseAnd",
+        "op_Equality", "op_Inequality", "op_LessThan", "op_LessThanOrEqual", "op_GreaterThanOrEqual", "op_GreaterThan",
+        "op_UnaryNegation", "op_UnaryPlus", "op_LogicalNot" };
+
+    // Runs the operator of the APL primitive fn (its character) on the objects hl and hr;
+    // ∨ of two values of one enum is their or
+    internal static unsafe int _RunOperator(sTelsalinInterfaces* sdyalog, LOCALP* args, void* hl, void* hr, LOCALP* rslt, int fn)
+    {
+        int i = "+-×÷∨∧=≠<≤≥>".IndexOf((char)fn);
+        if (i < 0) return (int)ERRORS.NET_BINARY_OP;
+        if (fn == '∨' && AddEnum(sdyalog, args, hl, hr, rslt) != 0) return 0;
+        fixed (char* name = Operators[i])
+            return (i < 6) ? RunBinaryOperator(sdyalog, args, hl, hr, rslt, name, fn) : RunBoolOperator(sdyalog, args, hl, hr, rslt, name, fn);
+    }
+
+    // The same for the monadic primitive fn of the object hr, its result in args
+    internal static unsafe int _RunmOperator(sTelsalinInterfaces* sdyalog, LOCALP* args, void* hr, int fn)
+    {
+        int i = "-+~".IndexOf((char)fn);
+        if (i < 0) return (int)ERRORS.NET_BINARY_OP;
+        fixed (char* name = Operators[12 + i])
+            return RunBinaryOperator(sdyalog, args, null, hr, args, name, fn);
+    }
+
     static Exception GetInnerException(Exception e)
     {
         if (e.InnerException != null)
@@ -1281,8 +1305,23 @@ partial class Module1
         throw new NotImplementedException();
     }
 
+    // The operator name of the objects hl and hr (hr alone when hl is null); with no such
+    // operator, a comparison fn compares them by Equals or IComparable, others give null
     internal static unsafe object BinaryOperation(sTelsalinInterfaces* sdyalog, LOCALP* args, void* hl, void* hr, char* name, int fn)
     {
-        throw new NotImplementedException();
+        Object[] o = (hl == null) ? new Object[] { GetSavedObject(hr) } : new Object[] { GetSavedObject(hl), GetSavedObject(hr) };
+        Type[] types = Type.GetTypeArray(o);
+        string s = new string(name);
+
+        foreach (Type t in types)
+        {
+            MethodInfo mi = t.GetMethod(s, BindingFlags.Static | BindingFlags.Public, null, types, null);
+            if (mi != null) return mi.Invoke(null, o);
+        }
+        if (fn == '=' || fn == '≠') return Equals(o[0], o[1]) == (fn == '=');
+        int i = "<≤≥>".IndexOf((char)fn);
+        if (i < 0) return null;
+        int c = ((IComparable)o[0]).CompareTo(o[1]);
+        return (i < 2) ? c < i : c > i - 3;
     }
 };

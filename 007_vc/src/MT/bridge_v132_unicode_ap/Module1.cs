@@ -991,28 +991,89 @@ unsafe partial class Module1
         throw new NotImplementedException();
     }
 
+    // A delegate of type t whose Invoke calls the APL function name in the space fn, through
+    // the bridge's thunks hac
     internal static Delegate CreateNamedDelegate(sTelsalinInterfaces* sdyalog, int hac, int fn, Type t, String name)
     {
-        throw new NotImplementedException();
+        return CreateNamedDelegate(sdyalog, hac, fn, 0, t, name, null);
     }
 
+    // The same for the APL function fn of the instance inst of the class cls, its owner o
+    internal static Delegate CreateNamedDelegate(sTelsalinInterfaces* sdyalog, int ptrs, int cls, int inst, Type t, String fn, Object o)
+    {
+        Type dt = CreateDelegateType(t.Name + "$" + t.TypeHandle.Value, fn, t.GetMethod("Invoke"));
+        Object target = Activator.CreateInstance(dt, (IntPtr)sdyalog, (IntPtr)ptrs, cls, inst, fn, o);
+        return Delegate.CreateDelegate(t, target, "Invoke");
+    }
+
+    // Sets the APL function fn (none: no function) as the handler of the event name of o,
+    // replacing the one recorded in d; idx is the bridge's thunks
     internal static int AddEventHandler(sTelsalinInterfaces* sdyalog, Type t, Object o, int idx, Hashtable d, int inst, int cls, String name, String fn)
     {
-        throw new NotImplementedException();
+        EventInfo ei = t.GetEvent(name);
+        if (ei == null) return 0;
+        Delegate dg = d[name] as Delegate;
+        if (dg != null)
+        {
+            ei.RemoveEventHandler(o, dg);
+            d.Remove(name);
+        }
+        if (fn != null && fn.Length != 0)
+        {
+            dg = CreateNamedDelegate(sdyalog, idx, cls, inst, ei.EventHandlerType, fn, o);
+            ei.AddEventHandler(o, dg);
+            d[name] = dg;
+        }
+        return 1;
     }
 
+    // Raises the event name of the object handle with the arguments args
     internal static int _RaiseEvent(sTelsalinInterfaces* sdyalog, void* handle, char* name, LOCALP* args)
     {
-        throw new NotImplementedException();
+        void* iargs, imethod, irslt = null;
+        try
+        {
+            void* h = (void*)_GetEventArgs(sdyalog, handle, name, args, &iargs, &imethod);
+            if (h == null) return 0;
+            int ec = CallEvent(sdyalog, h, iargs, imethod, &irslt);
+            DeleteSavedObject(h);
+            DeleteSavedObject(irslt);
+            return ec;
+        }
+        catch (Exception e)
+        {
+            return ReturnException(sdyalog, e);
+        }
     }
 
+    // Readies the event name of the object handle to be raised with the arguments args:
+    // handles to them, converted, and to the Invoke of its handlers go to *iargs and *imethod,
+    // and it returns a handle to its handlers (CallEvent's), or 0 when it has none
     internal static int _GetEventArgs(sTelsalinInterfaces* sdyalog, void* handle, char* name, LOCALP* args, void** iargs, void** imethod)
     {
-        throw new NotImplementedException();
+        Object o = GetSavedObject(handle);
+        String s = new String(name);
+        FieldInfo f = null;
+        for (Type t = o.GetType(); f == null && t != null; t = t.BaseType)
+            f = t.GetField(s, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+        Delegate dg = (f == null) ? null : f.GetValue(o) as Delegate;
+        if (dg == null) return 0;
+        MethodInfo mi = dg.GetType().GetMethod("Invoke");
+        *iargs = SaveObject(sh(sdyalog, args->var, mi.GetParameters()));
+        *imethod = SaveObject(mi);
+        return (int)SaveObject(dg);
     }
 
+    // The lines of the .NET stack from the n+1th call into APL (counted from the innermost)
+    // to the next one, as a vector of strings
     internal static Pocket* _GetNthStackSection(sTelsalinInterfaces* sdyalog, int n)
     {
-        throw new NotImplementedException();
+        ArrayList section = new ArrayList();
+        foreach (String line in GenerateStack())
+        {
+            if (line.StartsWith("ToTelsalin.Call(")) n--;
+            else if (n == -1) section.Add(line);
+        }
+        return ObjectToPock(sdyalog, section.ToArray(typeof(String)));
     }
 }

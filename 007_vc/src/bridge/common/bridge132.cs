@@ -486,20 +486,34 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		throw new NotImplementedException();
 	}
 
+	// Copies the message of the exception handle, cut to mlen-1 characters and ended by 0, to cp
 	public unsafe int GetExceptionMessage(sTelsalinInterfaces *sdyalog, void *handle, char *cp, int mlen) {
-		throw new NotImplementedException();
+		Exception e=Module1.GetSavedObject(handle) as Exception;
+		if (e==null) return(0);
+		string s=e.Message;
+		int n=Math.Min(s.Length,mlen-1);
+		fixed (char *m=s) Module1.AVcpy(cp,m,(uint)n);
+		cp[n]='\0';
+		return(n);
 	}
 
 	public unsafe int RunOperator(sTelsalinInterfaces *sdyalog, LOCALP *args, void *hl, void *hr, LOCALP *res, int fn) {
-		throw new NotImplementedException();
+		return(Module1._RunOperator(sdyalog, args, hl, hr, res, fn));
 	}
 
 	public unsafe int RunmOperator(sTelsalinInterfaces *sdyalog, LOCALP *args, void *hr, int fn) {
-		throw new NotImplementedException();
+		return(Module1._RunmOperator(sdyalog, args, hr, fn));
 	}
 
+	// A delegate of the type t that calls APL, made from lp's 3 items (thunks, space, function
+	// name) as ⎕NEW makes one; it replaces them in lp
 	public unsafe int CreateTypedDelegate(sTelsalinInterfaces *sdyalog, void *t, LOCALP *lp) {
-		throw new NotImplementedException();
+		try {
+			lp->var=Module1.ObjectToPock(sdyalog, Module1.CreateDelegate(sdyalog, Module1.GetSavedObject(t) as Type, (object[])Module1.PockToObject(sdyalog, lp->var)));
+		} catch (Exception e) {
+			return(Module1.ReturnException(sdyalog, e));
+		}
+		return(0);
 	}
 
 	public unsafe void* delPockToType(sTelsalinInterfaces *sdyalog, Pocket *p, void *type) {

@@ -301,7 +301,7 @@ using System.Xml;
                     for ( int i = 0; i < len; i++ ) 
                     {
                         indices[i] = i;
-                        objs[i] = GetSavedObject( handles[ i ] );
+                        objs[i] = GetSavedObject( (void*)((int*)handles)[ i ] );
                     }
                     typarray[0] = objs[0].GetType(); 
                     typarray[1] = typarray[0];
@@ -316,7 +316,7 @@ using System.Xml;
                     Marshal.Copy( indices, 0, pt, (int)len );
                 } 
                 else if ( 1 == len ) 
-                    handles[0] = null;
+                    *(int*)handles = 0;
             } 
             catch ( Exception e ) { return ReturnException( sdyalog, e ); }
 
