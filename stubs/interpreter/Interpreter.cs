@@ -44,13 +44,18 @@ namespace TelsalinHost
             sTelsalinInterfaces* s = Workspace.New<sTelsalinInterfaces>();
             s->telsalin = Workspace.New<IDYALOG>();
             s->telsalin->OutputString = Pointer(new OutputStringFn(OutputString));
+            s->telsalin->SetException = SetExceptionPointer();
             s->memory = Workspace.New<IDYALOGMEMORYMANAGER>();
             s->memory->Alloc = Pointer(new AllocFn(Workspace.Alloc));
             s->memory->Free = Pointer(new FreeFn(Workspace.Free));
             s->objects = Workspace.New<IDYALOGOBJECTS>();
             s->trans = Workspace.New<IDYALOGTRANSLATE>();
             s->sync = Workspace.New<IDYALOGSYNC>();
+            s->sync->WaitRequest = Pointer(new WaitRequestFn(WaitRequest));
+            s->sync->RequestDone = Pointer(new RequestDoneFn(RequestDone));
             s->meta = Workspace.New<IDYALOGMETADATA>();
+            s->meta->AddType = Pointer(new AddTypeFn(AddType));
+            s->meta->AddMember = Pointer(new AddMemberFn(AddMember));
             s->semap = Workspace.New<_RTL_CRITICAL_SECTION>();
             return s;
         }

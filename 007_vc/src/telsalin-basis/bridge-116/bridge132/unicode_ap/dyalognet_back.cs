@@ -717,14 +717,33 @@ using System.Xml;
              return k & 0x1F;
          }
      
+         // The .NET thread of an APL thread: serves the requests the APL thread posts
+         // to its map until the thread is aborted.
          internal static void sy(sTelsalinInterfaces* sdyalog, ThreadMap* map, void* request, void* result)
          {
-             throw new NotImplementedException();
+             for (;;)
+             {
+                 request = ((delegate* unmanaged[Cdecl]<ThreadMap*,void*>)sdyalog->sync->WaitRequest)(map);
+                 tagNET_FROM_APL* from_apl = (tagNET_FROM_APL*)request;
+                 try
+                 {
+                     MethodBase method = (MethodBase)((object[])GetSavedObject(from_apl->methods))[from_apl->me_idx];
+                     SetRequestResult(map, method.Invoke(GetSavedObject(from_apl->scanner), (object[])GetSavedObject(from_apl->args)));
+                     SetRequestException(map, null);
+                 }
+                 catch (Exception e1)
+                 {
+                     Exception e = GetInnerException(e1);
+                     if (TelsalinNet.Utils.IsThreadAbortException(e)) SyncAbortThread(map); else SetRequestException(map, e);
+                 }
+                 ((delegate* unmanaged[Cdecl]<ThreadMap*,void>)sdyalog->sync->RequestDone)(map);
+             }
          }
 
+         // The .NET side of an APL thread was aborted during a request: it leaves no result
          internal static void SyncAbortThread(ThreadMap* map)
          {
-             throw new NotImplementedException();
+             if ( map != null ) { SetRequestResult( map, null ); SetRequestException( map, null ); }
          }
 
          // Runs the APL function Name (an accessor of PropName, or with no Name the field PropName) of
@@ -759,18 +778,70 @@ using System.Xml;
              ((delegate* unmanaged[Cdecl]<int, char*, char*, void>)sdyalog->objects->UnloadDomain)(thunks, AppDomainName, AssemblyName);
          }
 
+         // The flags of the DataTable functions: when given, a vector with the value that stands
+         // for DBNull in each column.
+         internal static object[] DataTableNulls(sTelsalinInterfaces* sdyalog, LOCALP* flags)
+         {
+             return flags->pock != null ? (object[])PockToType(sdyalog, flags->pock, -1, typeof(object[])) : null;
+         }
+
+         // The rows of the DataTable as a matrix, a null cell as its column's null value.
          internal static int _GetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
          {
-             throw new NotImplementedException();
+             try
+             {
+                 System.Data.DataTable dt = (System.Data.DataTable)GetSavedObject(handle);
+                 object[] nulls = DataTableNulls(sdyalog, flags);
+                 object[,] m = new object[dt.Rows.Count, dt.Columns.Count];
+                 for (int r = 0; r < dt.Rows.Count; r++)
+                     for (int c = 0; c < dt.Columns.Count; c++)
+                         m[r, c] = (nulls != null && dt.Rows[r].IsNull(c)) ? nulls[c] : dt.Rows[r][c];
+                 data->pock = ObjectToPock(sdyalog, m);
+             }
+             catch (Exception e)
+             { return ReturnException(sdyalog, e); }
+             return 0;
          }
 
+         // Adds the rows of the matrix data to the DataTable or, when data is (matrix rows),
+         // replaces the rows of those indices (from 0); each column is converted to its type
+         // and a column's null value is stored as DBNull.
          internal static int _SetDataTableContents(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* data, LOCALP* flags)
          {
-             throw new NotImplementedException();
+             try
+             {
+                 System.Data.DataTable dt = (System.Data.DataTable)GetSavedObject(handle);
+                 object[] nulls = DataTableNulls(sdyalog, flags);
+                 Pocket* p = data->pock;
+                 int[] at = null;
+                 if (((p->t >> 4) & 15) == 1)
+                 {
+                     at = (int[])PockToType(sdyalog, (Pocket*)p->items[2], -1, typeof(int[]));
+                     p = (Pocket*)p->items[1];
+                 }
+                 object[,] m = (object[,])PockToType(sdyalog, p, -1, typeof(object[,]));
+                 for (int r = 0; r < m.GetLength(0); r++)
+                 {
+                     System.Data.DataRow row = at != null ? dt.Rows[at[r]] : dt.NewRow();
+                     for (int c = 0; c < dt.Columns.Count; c++)
+                     {
+                         Type t = dt.Columns[c].DataType;
+                         object v = m[r, c] is DBNull ? m[r, c] : Convert.ChangeType(m[r, c], t);
+                         row[c] = (nulls != null && v.Equals(Convert.ChangeType(nulls[c], t))) ? DBNull.Value : v;
+                     }
+                     if (at == null) dt.Rows.Add(row);
+                 }
+             }
+             catch (Exception e)
+             { return ReturnException(sdyalog, e); }
+             return 0;
          }
 
+         // The .NET Framework folder: the registry's InstallRoot, in the 64- or 32-bit view.
          internal static System.IO.DirectoryInfo GetNetInstallDir(int is64bit)
          {
-             throw new NotImplementedException();
+             Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
+                 is64bit != 0 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\.NETFramework");
+             return new System.IO.DirectoryInfo((string)key.GetValue("InstallRoot"));
          }
 }
