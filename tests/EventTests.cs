@@ -59,10 +59,13 @@ public unsafe class EventTests
         Assert.Same(Module1.GetSavedObject(dg), typeof(Source).GetField("Fired", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(src));
         Assert.Equal(new object[] { 5, "from APL" }, Module1.GetSavedObject(iargs));
 
+        set(apl.sdyalog, h, apl.thunks, events, 0, cls, T("Fired"), T("Nope"));
+        Assert.Equal(90, apl.Thunk<del_RaiseEvent>("RaiseEvent")(apl.sdyalog, h, T("Fired"), args));
+        Assert.Equal("VALUE ERROR: Nope", ((TelsalinException)Module1.GetSavedObject(Interpreter.Exception)).Message);
         set(apl.sdyalog, h, apl.thunks, events, 0, cls, T("Fired"), T(""));
         Assert.Equal(0, apl.Thunk<del_GetEventArgs>("GetEventArgs")(apl.sdyalog, h, T("Fired"), args, &iargs, &imethod));
         Assert.Equal(0, apl.Thunk<del_RaiseEvent>("RaiseEvent")(apl.sdyalog, h, T("Fired"), args));
-        Assert.Equal(0, ((Hashtable)Module1.GetSavedObject(events)).Count);
+        Assert.Empty((Hashtable)Module1.GetSavedObject(events));
 
         LOCALP* lp = Workspace.Local(Pockets.Nested((IntPtr)Pockets.Scalar(Pockets.APLLONG, apl.thunks), (IntPtr)Pockets.Scalar(Pockets.APLLONG, cls), (IntPtr)Pockets.Chars("Where")));
         Assert.Equal(0, apl.Thunk<del_CreateTypedDelegate>("CreateTypedDelegate")(apl.sdyalog, apl.TypeHandle("System.Threading.WaitCallback"), lp));

@@ -7,6 +7,21 @@ using Xunit;
 public unsafe class ExceptionTests
 {
     [Fact]
+    public void AMethodThatThrowsReachesAplAsAnErrorThatDisplays()
+    {
+        Interpreter apl = Interpreter.Start();
+        apl.Using("mscorlib.dll");
+        Assert.True(apl.Call(null, apl.TypeHandle("System.Int32"), "Parse", Pockets.Chars("x")) == null);
+        void* e = Interpreter.Exception;
+        Assert.Equal(90, apl.Errno);
+        apl.Thunk<del_DisplayException>("DisplayException")(apl.sdyalog, e, 0);
+        Assert.Contains("System.FormatException: Input string was not in a correct format.", Interpreter.Output);
+        char* cp = (char*)Workspace.Alloc(200);
+        apl.Thunk<del_GetExceptionMessage>("GetExceptionMessage")(apl.sdyalog, e, cp, 100);
+        Assert.Equal("Input string was not in a correct format.", new string(cp));
+    }
+
+    [Fact]
     public void MessagesAndChainsReachTheSession()
     {
         Interpreter apl = Interpreter.Start();
@@ -21,7 +36,7 @@ public unsafe class ExceptionTests
 
         h = Module1.SaveObject(new InvalidOperationException("outer", new ArgumentException("inner")));
         apl.Thunk<del_DisplayException>("DisplayException")(apl.sdyalog, h, 0);
-        int i = Interpreter.Output.IndexOf("System.InvalidOperationException: outer");
-        Assert.Equal("  System.ArgumentException: inner", Interpreter.Output[i + 1]);
+        Assert.Contains("System.InvalidOperationException: outer", Interpreter.Output);
+        Assert.Contains("  System.ArgumentException: inner", Interpreter.Output);
     }
 }

@@ -60,6 +60,11 @@ public unsafe class OperatorTests
         Assert.Equal(11, run(apl.sdyalog, null, (void*)h[3], (void*)h[3], res, '+'));
         Assert.Equal(11, run(apl.sdyalog, null, (void*)h[0], (void*)h[1], res, '⍟'));
         Assert.Equal(11, runm(apl.sdyalog, res, (void*)h[3], '-'));
+        Assert.Equal(90, run(apl.sdyalog, null, (void*)h[3], (void*)h[3], res, '<'));
+        Assert.IsType<InvalidCastException>(Module1.GetSavedObject(Interpreter.Exception));
+        int* max = Handles(DateTime.MaxValue, TimeSpan.FromDays(1));
+        Assert.Equal(90, run(apl.sdyalog, null, (void*)max[0], (void*)max[1], res, '+'));
+        Assert.IsType<ArgumentOutOfRangeException>(Module1.GetSavedObject(Interpreter.Exception));
         Assert.Equal(1, apl.Thunk<del_Equality>("Equality")(apl.sdyalog, (void*)h[3], (void*)h[3]));
         Assert.Equal(0, apl.Thunk<del_Equality>("Equality")(apl.sdyalog, (void*)h[0], (void*)h[1]));
 
