@@ -68,12 +68,10 @@ public unsafe class ToTelsalinTests
         Assert.Equal(3, shared.GetTriggeredField(0, "Count", typeof(int)));
         Assert.Equal(4, own.GetTriggeredField(0, "Count", typeof(int)));
 
-        // a delegate to an APL function, as APL makes one
+        // delegates to an APL function, as APL makes them: of two types, the second one twice (its type found again)
         Interpreter apl = Interpreter.Start();
-        Type d = Module1.CreateDelegateType("IndexGenFn", "IndexGen1", typeof(Func<int, int[]>).GetMethod("Invoke"));
-        object target = Activator.CreateInstance(d, (IntPtr)apl.sdyalog, (IntPtr)apl.thunks, apl.Class("aplclasses5", P), 0, "IndexGen1", null);
-        Func<int, int[]> f = (Func<int, int[]>)Delegate.CreateDelegate(typeof(Func<int, int[]>), target, d.GetMethod("Invoke", BindingFlags.NonPublic | BindingFlags.Instance));
-        Assert.Equal(new[] { 1, 2, 3 }, f(3));
+        foreach (Type dt in new[] { typeof(Func<int, int[]>), typeof(Converter<int, int[]>), typeof(Converter<int, int[]>) })
+            Assert.Equal(new[] { 1, 2, 3 }, (int[])Module1.CreateNamedDelegate(apl.sdyalog, apl.thunks, apl.Class("aplclasses5", P), dt, "IndexGen1").DynamicInvoke(3));
     }
 
     [Fact]

@@ -1276,7 +1276,11 @@ internal partial class Module1
     Type[] types;
     int i;
 
-    types=assembly.GetTypes();
+    // every module's types (Mono's AssemblyBuilder.GetTypes gives its first module's only)
+    List<Type> all=new List<Type>();
+    foreach (Module m in assembly.GetModules())
+        all.AddRange(m.GetTypes());
+    types=all.ToArray();
     for (i=0;(i<types.Length);i++)
  {
         if (0==String.Compare(types[i].Name,Name))
