@@ -70,6 +70,8 @@ public unsafe struct tagDYALOGWORKSPACEINFO
 {
     public Pocket* verInfo;
     public void* keyFile;
+    public char* name;  // the assembly's file: folder, name and .dll
+    public int flags;   // 1-2 the isolation (tagISOLATION), 64 strong-name it, 128 delay-sign
 }
 
 // An APL thread's link to the .NET thread that serves it.
@@ -503,17 +505,36 @@ class TelsalinWorkspace
 
     unsafe public TelsalinWorkspace(sTelsalinInterfaces* _sdyalog, tagDYALOGWORKSPACEINFO* info, int ptrs)
     {
-        throw new NotImplementedException();
+        sdyalog = _sdyalog;
+        _ptrs = ptrs;
+        _flags = info->flags;
+        _NamespaceDictionary = new Hashtable();
+        _File = new string(info->name);
+        BuildAssemblyName(Path.GetFileNameWithoutExtension(_File), info);
+        _AssemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(_AssemblyName,
+            0 != ptrs ? AssemblyBuilderAccess.Run : AssemblyBuilderAccess.RunAndSave, Path.GetDirectoryName(Path.GetFullPath(_File)));
+        _ModuleBuilder = 0 != ptrs ? _AssemblyBuilder.DefineDynamicModule(_AssemblyName.Name)
+            : _AssemblyBuilder.DefineDynamicModule(_AssemblyName.Name, Path.GetFileName(_File));
+        if (0 != (_flags & 3)) AddIsolationAttribute(_flags & 3);
     }
 
     unsafe public TelsalinNamespace AddNamespace(LOCALP* Class, int id, char* name, char* __base, char* ints, char* file, void* hac, int dbg)
     {
-        throw new NotImplementedException();
+        AddSourceFileAttribute(file);
+        TelsalinNamespace ns = new TelsalinNamespace(sdyalog, hac);
+        ns._NamespaceDictionary = _NamespaceDictionary;
+        return ns.DefineType(_AssemblyBuilder, _ModuleBuilder, null, _ptrs, Class, id, name, __base, ints, dbg);
     }
 
+    // Adds the version attributes (or the Win32 resource file given), the workspace and,
+    // unless the types serve the session (ptrs), saves the DLL as name.
     unsafe public void* FinalizeWorkspace(char* name, char* resource, char* wsid)
     {
-        throw new NotImplementedException();
+        if (null != resource && 0 != *resource) _AssemblyBuilder.DefineUnmanagedResource(new string(resource));
+        else AddVersionAttributes();
+        if (null != wsid && 0 != *wsid) CreateResource(wsid);
+        if (0 == _ptrs) _AssemblyBuilder.Save(new string(name));
+        return Module1.SaveObject(_AssemblyBuilder);
     }
 }
 

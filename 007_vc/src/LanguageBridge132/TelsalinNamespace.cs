@@ -3,6 +3,8 @@ using System.Collections;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.InteropServices;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 
 
 
@@ -36,6 +38,8 @@ unsafe partial class TelsalinNamespace
 	const uint NRS_STRUCTURE = 1 << 16;
 	const uint DYNATYPE_PROP_OBJECT_SETTER = 8;
 	const uint DYNATYPE_PROP_OBJECT_GETTER = 16;
+	const uint DYNATYPE_SHARED = 1;      // a shared function or field
+	const uint DYNATYPE_TRIGGERED = 2;   // a triggered field
 	
 	/// <summary>
 	/// Get the interface flag
@@ -493,7 +497,7 @@ unsafe partial class TelsalinNamespace
 
 		il.Emit(OpCodes.Call, fn1);
 		if (FieldType.IsValueType) { 
-			il.Emit(OpCodes.Unbox, FieldType);
+			il.Emit(OpCodes.Unbox_Any, FieldType);
 		}
 		il.Emit(OpCodes.Ret);
 
@@ -521,6 +525,10 @@ unsafe partial class TelsalinNamespace
 
 		il.Emit(OpCodes.Ldarg_1);
 
+		if (FieldType.IsValueType) { 
+			il.Emit(OpCodes.Box, FieldType);
+		}
+
 		Type ct = typeof(System.Type);
 		
 		MethodInfo getTypeMth = ct.GetMethod("GetTypeFromHandle");
@@ -528,10 +536,6 @@ unsafe partial class TelsalinNamespace
 		il.Emit(OpCodes.Ldtoken, FieldType);
 
 		il.Emit(OpCodes.Call, getTypeMth);
-
-		if (FieldType.IsValueType) { 
-			il.Emit(OpCodes.Box, FieldType);
-		}
 		Type TelsalinType = typeof(ToTelsalin); 
 
 		MethodInfo fn1 = TelsalinType.GetMethod("SetTriggeredField");
@@ -544,36 +548,196 @@ unsafe partial class TelsalinNamespace
 
 	public TelsalinNamespace AddNamespace(LOCALP *Class, int id, char *name, char *__base, char *ints, char *file, void *hac, int dbg)
 	{
-		throw new NotImplementedException();
+		TelsalinNamespace ns = new TelsalinNamespace(sdyalog, hac);
+		ns._NamespaceDictionary = _NamespaceDictionary;
+		return ns.DefineType(_AssemblyBuilder, null, _TypeBuilder, _ptrs, Class, id, name, __base, ints, dbg);
 	}
 
+	// The class: a type in the module, or nested in outer, with its base class and interfaces
+	// (names, separated by commas); the interpreter's type word of the class tells an interface.
+	public TelsalinNamespace DefineType(AssemblyBuilder ab, ModuleBuilder mb, TypeBuilder outer, int ptrs, LOCALP *Class, int id, char *name, char *__base, char *ints, int dbg)
+	{
+		_AssemblyBuilder = ab;
+		_ptrs = ptrs;
+		_idxTemplate = id;
+		_debug = dbg;
+		_Name = new string(name);
+		_nsr_flags = (uint)Class->pock->flags;
+		TypeAttributes ta = 0 != IsInterface() ? TypeAttributes.Interface | TypeAttributes.Abstract : TypeAttributes.Class;
+		System.Type bt = null == __base || 0 == *__base || 0 != IsInterface() ? null : FindType(_NamespaceDictionary, new string(__base));
+		_TypeBuilder = null == outer ? mb.DefineType(_Name, ta | TypeAttributes.Public, bt)
+			: outer.DefineNestedType(_Name.Substring(_Name.LastIndexOf('.') + 1), ta | TypeAttributes.NestedPublic, bt);
+		if (null != ints) foreach (string s in new string(ints).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)) _TypeBuilder.AddInterfaceImplementation(FindType(_NamespaceDictionary, s.Trim()));
+		_NamespaceDictionary[_Name] = _TypeBuilder;
+		_PropDictionary = new Hashtable();
+		_EventTypes = new ArrayList();
+		_InitializedInstanceFields = new ArrayList();
+		_InitializedSharedFields = new ArrayList();
+		if (0 == IsInterface()) {
+			_ToTelsalinBuilder = _TypeBuilder.DefineField("$ToTelsalin", typeof(ToTelsalin), FieldAttributes.Private | FieldAttributes.Static);
+			_idxBuilder = _TypeBuilder.DefineField("$idx", typeof(int), FieldAttributes.Private);
+			DefineIDXGetter();
+			DefineFieldInitializers();
+		}
+		return this;
+	}
+
+	// A type of the classes being made, else of the assemblies in use.
+	System.Type FindType(Hashtable d, string name)
+	{
+		System.Type t = d[name] as System.Type;
+		return null != t ? t : Module1._IsType(_ac, name);
+	}
+
+	// Each overload: a method calling ToTelsalin.Call with the function's name, the instance
+	// (0 when shared), its arguments (none, one, or an object[]) and the declared result type.
 	public void EmitFunctionOverloads(Hashtable _NamespaceDictionary, LOCALP *fn)
 	{
-		throw new NotImplementedException();
+		foreach (FunctionDefinition d in GetFunctionDefinitions(fn)) {
+			MethodInfo bm = _TypeBuilder.BaseType == null ? null : _TypeBuilder.BaseType.GetMethod(d.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, d.ArgTypes, null);
+			bool over = bm != null && bm.IsVirtual && !bm.IsFinal;
+			foreach (System.Type i in _TypeBuilder.GetInterfaces()) over |= null != i.GetMethod(d.Name, d.ArgTypes);
+			MethodBuilder mb = 0 != (d.atts & MethodAttributes.Static) ? TypeBuilder_DefineStaticMethod(_TypeBuilder, d.Name, d.ReturnType, d.ArgTypes)
+				: over && bm != null && bm.IsFamily ? TypeBuilder_DefineFamilyMethod(_TypeBuilder, d.Name, d.ReturnType, d.ArgTypes)
+				: over || 0 != IsInterface() ? TypeBuilder_DefineVirtualMethod(_TypeBuilder, d.Name, d.ReturnType, d.ArgTypes)
+				: TypeBuilder_DefineMethod(_TypeBuilder, d.Name, d.ReturnType, d.ArgTypes);
+			for (int i = 0; i < d.ArgTypes.Length; i++) mb.DefineParameter(i + 1, ParameterAttributes.None, d.ArgNames[i]);
+			if (0 != IsInterface()) continue;
+			if (over) EmitBaseDefinitionCall(mb, d.ArgTypes);
+			ILGenerator IL = mb.GetILGenerator();
+			IL.Emit(OpCodes.Ldsfld, _ToTelsalinBuilder);
+			IL.Emit(OpCodes.Ldstr, d.Name);
+			IL.Emit(OpCodes.Ldnull);
+			if (mb.IsStatic) IL.Emit(OpCodes.Ldc_I4_0);
+			else { IL.Emit(OpCodes.Ldarg_0); IL.Emit(OpCodes.Ldfld, _idxBuilder); }
+			int a0 = mb.IsStatic ? 0 : 1, n = d.ArgTypes.Length;
+			if (n == 0) IL.Emit(OpCodes.Ldnull);
+			if (n > 1) { IL.Emit(OpCodes.Ldc_I4, n); IL.Emit(OpCodes.Newarr, typeof(object)); }
+			for (int i = 0; i < n; i++) {
+				if (n > 1) { IL.Emit(OpCodes.Dup); IL.Emit(OpCodes.Ldc_I4, i); }
+				IL.Emit(OpCodes.Ldarg, (short)(a0 + i));
+				if (d.ArgTypes[i].IsValueType) IL.Emit(OpCodes.Box, d.ArgTypes[i]);
+				if (n > 1) IL.Emit(OpCodes.Stelem_Ref);
+			}
+			bool v = d.ReturnType == typeof(void);
+			if (v) IL.Emit(OpCodes.Ldnull);
+			else { IL.Emit(OpCodes.Ldtoken, d.ReturnType); IL.Emit(OpCodes.Call, typeof(System.Type).GetMethod("GetTypeFromHandle")); }
+			IL.Emit(OpCodes.Call, typeof(ToTelsalin).GetMethod("Call"));
+			if (v) IL.Emit(OpCodes.Pop);
+			else IL.Emit(OpCodes.Unbox_Any, d.ReturnType);
+			IL.Emit(OpCodes.Ret);
+		}
 	}
-
+	// A field (fld: its symbol, its type's name, its initial value or 0), or a property whose
+	// accessors run the APL when the field is triggered.
 	public void EmitField(Hashtable _NamespaceDictionary, LOCALP *fld, uint flags)
 	{
-		throw new NotImplementedException();
+		string name = Module1.SymToString(fld->pock);
+		System.Type ft;
+		fixed (char *c = "the field " + name) ft = GetActiveType(_NamespaceDictionary, fld[1].pock, flags, typeof(object), c);
+		if (0 != (flags & DYNATYPE_TRIGGERED)) {
+			PropertyBuilder pb = _TypeBuilder.DefineProperty(name, PropertyAttributes.None, ft, null);
+			pb.SetGetMethod(DefineTriggeredGetter(fld, ft));
+			pb.SetSetMethod(DefineTriggeredSetter(fld, ft));
+			return;
+		}
+		FieldBuilder fb = _TypeBuilder.DefineField(name, ft, FieldAttributes.Public | (0 != (flags & DYNATYPE_SHARED) ? FieldAttributes.Static : 0));
+		if (null == fld[2].pock) return;
+		MemoryStream m = new MemoryStream();
+		new BinaryFormatter().Serialize(m, Module1.PockToType(sdyalog, fld[2].pock, -1, ft));
+		fb.SetCustomAttribute(new CustomAttributeBuilder(typeof(InitialFieldValue).GetConstructor(new System.Type[] { typeof(byte[]) }), new object[] { m.ToArray() }));
+		(fb.IsStatic ? _InitializedSharedFields : _InitializedInstanceFields).Add(fb);
 	}
 
+	// An event (evt: its symbol, its delegate type's name) kept, as C# does, in a private field of its name.
 	public void EmitEvent(Hashtable _NamespaceDictionary, LOCALP *evt)
 	{
-		throw new NotImplementedException();
+		string name = Module1.SymToString(evt->pock);
+		System.Type et;
+		fixed (char *c = "the event " + name) et = GetActiveType(_NamespaceDictionary, evt[1].pock, 0, typeof(EventHandler), c);
+		FieldBuilder fb = _TypeBuilder.DefineField(name, et, FieldAttributes.Private);
+		EventBuilder eb = _TypeBuilder.DefineEvent(name, EventAttributes.None, et);
+		eb.SetAddOnMethod(DefineEventAccessor("add_", fb, "Combine"));
+		eb.SetRemoveOnMethod(DefineEventAccessor("remove_", fb, "Remove"));
+		_EventTypes.Add(et);
 	}
 
+	MethodBuilder DefineEventAccessor(string prefix, FieldBuilder fb, string op)
+	{
+		MethodBuilder mb = _TypeBuilder.DefineMethod(prefix + fb.Name, MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, null, new System.Type[] { fb.FieldType });
+		ILGenerator IL = mb.GetILGenerator();
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Ldarg_0);
+		IL.Emit(OpCodes.Ldfld, fb);
+		IL.Emit(OpCodes.Ldarg_1);
+		IL.Emit(OpCodes.Call, typeof(Delegate).GetMethod(op, new System.Type[] { typeof(Delegate), typeof(Delegate) }));
+		IL.Emit(OpCodes.Castclass, fb.FieldType);
+		IL.Emit(OpCodes.Stfld, fb);
+		IL.Emit(OpCodes.Ret);
+		return mb;
+	}
+
+	// The class constructor (exports only), the instance constructor, the field initialisers; then the type.
 	public int FinalizeNamespace()
 	{
-		throw new NotImplementedException();
+		if (0 == IsInterface()) {
+			ILGenerator IL;
+			if (0 == _ptrs) {
+				IL = _TypeBuilder.DefineTypeInitializer().GetILGenerator();
+				EmitClassConstructorBody(IL, null);
+				IL.Emit(OpCodes.Ret);
+			}
+			IL = TypeBuilder_DefineConstructor(_TypeBuilder, System.Type.EmptyTypes).GetILGenerator();
+			EmitBaseConstructor(_TypeBuilder, IL);
+			EmitConstructorBody(IL);
+			IL.Emit(OpCodes.Ret);
+			DefineInstanceFieldInitializers();
+			DefineSharedFieldInitializers();
+		}
+		_TypeBuilder.CreateType();
+		return 1;
 	}
 
+	static Pocket *Item(Pocket *p, uint i)
+	{
+		return (Pocket*)((int*)((byte*)p + 8 + 4 * ((p->typ >> 4) & 15)))[i];
+	}
+
+	// fn: the function at +8 its symbols, at +12 its tokens (token 0 its name, token k the name of
+	// argument k), at +16 its signatures (each the names of its result type and argument types),
+	// at +20 its flags.
 	internal FunctionDefinition[] GetFunctionDefinitions(LOCALP *fn)
 	{
-		throw new NotImplementedException();
+		Pocket *f = fn->pock;
+		Pocket *code = (Pocket*)*(int*)((int)f + 12);
+		Pocket *sigs = (Pocket*)*(int*)((int)f + 16);
+		string name = FunctionName(f);
+		FunctionDefinition[] all = new FunctionDefinition[0];
+		for (uint i = 0; i < Module1.Bound(sigs); i++) {
+			Pocket *sig = Item(sigs, i);
+			FunctionDefinition d = new FunctionDefinition();
+			int n = (int)Module1.Bound(sig) - 1;
+			d.Name = name;
+			d.atts = 0 != (*(uint*)((int)f + 20) & DYNATYPE_SHARED) ? MethodAttributes.Static : 0;
+			d.ArgTypes = new System.Type[n];
+			d.ArgNames = new string[n];
+			fixed (char *c = "the result of " + name) d.ReturnType = GetActiveType(_NamespaceDictionary, Item(sig, 0), 0, typeof(void), c);
+			for (int k = 0; k < n; k++) {
+				d.ArgNames[k] = Module1.SymToString((Pocket*)*(int*)(*(int*)((int)f + 8) + 8 + 4 * get_lab(code, (uint)k + 1)));
+				fixed (char *c = d.ArgNames[k] + " of " + name) d.ArgTypes[k] = GetActiveType(_NamespaceDictionary, Item(sig, (uint)k + 1), 0, typeof(object), c);
+			}
+			all = d.Append(all);
+		}
+		return all;
 	}
 
+	// The type named by the text p, or tDefault when p is empty or (with a warning) names none.
 	public System.Type GetActiveType(Hashtable _NamespaceDictionary, Pocket *p, uint flags, System.Type tDefault, char * desc, int warn)
 	{
-		throw new NotImplementedException();
+		string s = null == p ? null : Module1.PockToString(p);
+		if (null == s || 0 == s.Length) return tDefault;
+		System.Type t = FindType(_NamespaceDictionary, s);
+		if (null == t && 0 != warn) Module1.OutputStringAsWarning(sdyalog, 0, "The type \"" + s + "\" of " + new string(desc) + " could not be found; " + tDefault + " is used.");
+		return null == t ? tDefault : t;
 	}
 }
