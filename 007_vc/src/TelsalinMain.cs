@@ -105,6 +105,7 @@ public unsafe struct IDYALOGOBJECTS
     public void* Load;              // int (char* ws, byte* bytes, int length, char* cls, char* msg, int mlen): loads the workspace (from its file's bytes when given, else the one named ws) and returns the index (> 0) of its class cls, or 0 with the message in msg
     public void* Call;              // int (int thunks, int idx, int cls, char* name, char* prop, Pocket* arg, LOCALP* result, char* msg, int mlen): runs function name of instance idx (or class cls) on arg (null: none), calling .NET back through thunks, the result (null: none) to result->pock; with no such function but a prop, reads that property or field (arg null) or assigns arg to it; returns 0, or an APL error number with its message in msg
     public void* UnloadDomain;      // void (int thunks, char* domain, char* assembly): the AppDomain that loaded assembly's classes and made thunks is going
+    public void* New;               // int (int thunks, int cls, void* obj, Pocket* arg, char* msg, int mlen): a new instance of class cls for the .NET object whose handle is obj, its constructor run on arg (null: none); returns its index (not 0), or 0 with the message in msg
 }
 public unsafe struct IDYALOGMEMORYMANAGER
 {
@@ -347,7 +348,7 @@ class TelsalinWorkspace
 
     unsafe public void BuildVersionInfoCache(tagDYALOGWORKSPACEINFO *info)
     {
-        _verInfo = (string[,])Module1.PockToObject(sdyalog, info->verInfo);
+        _verInfo = (string[,])Module1.PockToType(sdyalog, info->verInfo, -1, typeof(string[,]));
     }
 
     unsafe public void AddAssemblyNameVersion()
@@ -458,7 +459,7 @@ class TelsalinWorkspace
         _AssemblyName = new AssemblyName();
         _AssemblyName.Name = Name;
 
-        _verInfo = (string[,])Module1.PockToObject(sdyalog, info->verInfo);
+        _verInfo = (string[,])Module1.PockToType(sdyalog, info->verInfo, -1, typeof(string[,]));
         AddAssemblyNameVersion(); // pull out AssemblyVersion
         // into AssemblyName.Version
         AttachStrongNameKeyInfo(info);

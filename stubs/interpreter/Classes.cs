@@ -69,6 +69,7 @@ namespace TelsalinHost
             sdyalog->objects->Load = Pointer(new LoadFn(Load));
             sdyalog->objects->Call = Pointer(new CallFn(Call));
             sdyalog->objects->UnloadDomain = Pointer(new UnloadDomainFn(UnloadDomain));
+            sdyalog->objects->New = Pointer(new NewFn(New));
             if (run) Environment.SetEnvironmentVariable(RunningVar, ((int)sdyalog).ToString());
         }
 

@@ -2,14 +2,28 @@
 // its function, field, event and class objects laid out as the bridge reads them
 // (TelsalinNamespace: FunctionName, get_lab, SymToString, DefineTriggeredGetter), and the calls
 // it makes: NewWorkspace, NewNamespace, EmitFunction, EmitField, EmitEvent, FinalizeNamespace,
-// FinalizeWorkspace, EmitDestroy.
+// FinalizeWorkspace, EmitDestroy; and the instances that the exported classes make (InstanceCreate).
 using System;
+using System.Collections;
 using Telsalin;
 
 namespace TelsalinHost
 {
     public unsafe partial class Interpreter
     {
+        delegate int NewFn(int thunks, int cls, void* obj, Pocket* arg, char* msg, int mlen);
+        int instances;
+
+        // A new instance of class cls for the .NET object obj, whose handle its state keeps as
+        // ⎕THIS; its index is negative (the class's own is its index). No stand-in class has a constructor.
+        int New(int thunks, int cls, void* obj, Pocket* arg, char* msg, int mlen)
+        {
+            if (cls < 1 || cls > classes.Count) return Error(msg, mlen, 0, "No class " + cls);
+            int idx = -++instances;
+            states[(long)cls << 32 | (uint)idx] = new Hashtable { { "⎕THIS", (IntPtr)obj } };
+            return idx;
+        }
+
         // A symbol: its name, UTF-16 and zero-terminated, at +24.
         public static Pocket* Symbol(string name)
         {

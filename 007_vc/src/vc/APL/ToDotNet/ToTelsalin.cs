@@ -344,7 +344,15 @@ public partial class ToTelsalin:IDisposable
 			throw new TelsalinLoadException(msg);
 	}
 
-	public int InstanceCreate(object obj, object args)
-	{	throw new NotImplementedException();
+	// Makes the APL instance of the .NET object obj (its constructor run on args) and returns its index
+	public unsafe int InstanceCreate(object obj, object args)
+	{	char*msg=stackalloc char[256];
+		Pocket*arg=(args==null)?null:Module1.ObjectToPock(sdyalog,args);
+		Module1.EnterCriticalSection(sdyalog->semap);
+		int idx=((delegate* unmanaged[Cdecl]<int,int,void*,Pocket*,char*,int,int>)sdyalog->objects->New)(delegates.GetThunks(),idx_class,Module1.SaveObject(obj),arg,msg,256);
+		Module1.LeaveCriticalSection(sdyalog->semap);
+		if(idx==0)
+			throw new TelsalinCreateInstanceException(new string(msg));
+		return idx;
 	}
 }

@@ -1,0 +1,32 @@
+// Stand-in for the APL workspace calc and its class Samples.Calc, which job 16 exports as a .NET
+// assembly: Add (Int32←Int32 a, Int32 b) adds, the field Total starts as 42.
+using System;
+using System.Collections;
+using System.IO;
+using Telsalin;
+
+namespace TelsalinHost
+{
+    public static unsafe class Calc
+    {
+        // r←Add(a b): a+b
+        [Apl("calc", "Samples.Calc")]
+        static Pocket* Add(Interpreter apl, Hashtable state, Pocket* arg)
+        {
+            Array ab = (Array)Pockets.Read(arg);
+            return Pockets.Scalar(Pockets.APLLONG, Convert.ToInt32(ab.GetValue(0)) + Convert.ToInt32(ab.GetValue(1)));
+        }
+
+        // The interpreter exports the workspace (saved as calc.dws, its file holding its name) as
+        // calc.dll, version 1.2.3.4, in the folder dir; the DLL's path.
+        public static string Export(Interpreter apl, string dir)
+        {
+            File.WriteAllText(Path.Combine(dir, "calc.dws"), "calc");
+            apl.Export(Path.Combine(dir, "calc.dll"), Path.Combine(dir, "calc.dws"), new[,] { { "AssemblyVersionAttribute", "1.2.3.4" } }, 0, "Samples.Calc", 1, "", "",
+                new[] { Interpreter.Function("Add", new[] { "a", "b" }, 0, new[] { "System.Int32", "System.Int32", "System.Int32" }) },
+                new[] { Interpreter.Member("Total", "System.Int32", Pockets.Scalar(Pockets.APLLONG, 42)) }, new uint[] { 0 },
+                new[] { Interpreter.Member("Added", "System.Action`1[System.Int32]") });
+            return Path.Combine(dir, "calc.dll");
+        }
+    }
+}
