@@ -18,7 +18,7 @@ public unsafe class ExportTests
     }
 
     // A .NET program makes a Calc of the saved DLL, calls Add, which runs the workspace's APL,
-    // and reads the field that the DLL gives its initial value.
+    // reads the field that the DLL gives its initial value, and sets and reads a triggered field.
     [Fact]
     public void ADotNetProgramCallsTheExportedClass()
     {
@@ -27,6 +27,8 @@ public unsafe class ExportTests
         dynamic calc = Activator.CreateInstance(a.GetType("Samples.Calc"));
         Assert.Equal(5, calc.Add(2, 3));
         Assert.Equal(42, calc.Total);
+        calc.Memory = 7;
+        Assert.Equal(7, calc.Memory);
     }
 
     // Overrides, interfaces, shared members, triggered fields and unknown type names each

@@ -1,5 +1,6 @@
 // Stand-in for the APL workspace calc and its class Samples.Calc, which job 16 exports as a .NET
-// assembly: Add (Int32←Int32 a, Int32 b) adds, the field Total starts as 42.
+// assembly: Add (Int32←Int32 a, Int32 b) adds, the field Total starts as 42, the
+// triggered field Memory lives in the interpreter.
 using System;
 using System.Collections;
 using System.IO;
@@ -24,7 +25,7 @@ namespace TelsalinHost
             File.WriteAllText(Path.Combine(dir, "calc.dws"), "calc");
             apl.Export(Path.Combine(dir, "calc.dll"), Path.Combine(dir, "calc.dws"), new[,] { { "AssemblyVersionAttribute", "1.2.3.4" } }, 0, "Samples.Calc", 1, "", "",
                 new[] { Interpreter.Function("Add", new[] { "a", "b" }, 0, new[] { "System.Int32", "System.Int32", "System.Int32" }) },
-                new[] { Interpreter.Member("Total", "System.Int32", Pockets.Scalar(Pockets.APLLONG, 42)) }, new uint[] { 0 },
+                new[] { Interpreter.Member("Total", "System.Int32", Pockets.Scalar(Pockets.APLLONG, 42)), Interpreter.Member("Memory", "System.Int32") }, new uint[] { 0, 2 },
                 new[] { Interpreter.Member("Added", "System.Action`1[System.Int32]") });
             return Path.Combine(dir, "calc.dll");
         }
