@@ -10,6 +10,13 @@ unsafe class Program
         Interpreter apl = Interpreter.Start("Example");
         Console.WriteLine("IsTypeOrNamespace Nope;System.String: " +
             apl.Thunk<del_IsTypeOrNamespace>("IsTypeOrNamespace")(apl.sdyalog, Workspace.Text("Nope;System.String")));
+        void* ac = apl.Thunk<del_LoadAssemblies>("LoadAssemblies")(apl.sdyalog, null, null, Workspace.Text("mscorlib.dll,System.dll"));
+        Console.WriteLine("Job 2, IsType System.Collections.ArrayList: " +
+            apl.Thunk<del_IsType>("IsType")(apl.sdyalog, ac, Workspace.Text("System.Collections.ArrayList"), null));
+        Console.WriteLine("Job 11, SenseSearch System.Collections.Arr: " + string.Join(" ", (object[])Pockets.Read(apl.Thunk<del_SenseSearch>("SenseSearch")(
+            apl.sdyalog, ac, Workspace.Text(""), Workspace.Text("System.Collections.Arr")))) + "; metadata of System.Uri's assembly: " +
+            apl.Thunk<del_InstallMetaDataForType>("InstallMetaDataForType")(apl.sdyalog, Workspace.Text("System.Uri, System")) +
+            " types, " + Interpreter.MetaMembers.Count + " members received");
         apl.Using("mscorlib.dll");
         void* sb = apl.New("System.Text.StringBuilder", Pockets.Chars("abc"));
         apl.Call(sb, null, "Append", Pockets.Scalar(Pockets.APLLONG, 42));
@@ -26,9 +33,27 @@ unsafe class Program
         Console.WriteLine("Job 15, a UTF-8 file read: " +
             Pockets.Read(apl.Thunk<del_ReadUnicodeFile>("ReadUnicodeFile")(apl.sdyalog, Workspace.Text(file), -1)));
         System.IO.File.Delete(file);
+        ThreadMap* map = apl.NewThread(1);
+        Console.WriteLine("Job 13, CreateNetThread, then AbortNetThread: " + apl.Thunk<del_AbortNetThread>("AbortNetThread")(map, 1));
+        string config = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(config, "<configuration/>");
+        Console.WriteLine("Job 23, AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
+        System.IO.File.Delete(config);
         Type calc = System.Reflection.Assembly.LoadFile(Calc.Export(apl, System.IO.Path.GetTempPath())).GetType("Samples.Calc");
-        Console.WriteLine("Export Samples.Calc as calc.dll, then Add 2 3: " + calc.GetMethod("Add").Invoke(Activator.CreateInstance(calc), new object[] { 2, 3 }));
+        Console.WriteLine("Job 16, Samples.Calc exported as calc.dll, then Add 2 3: " + calc.GetMethod("Add").Invoke(Activator.CreateInstance(calc), new object[] { 2, 3 }));
         apl.Stop();
+
+        Interpreter own = Interpreter.Start();  // in the host's AppDomain, whose DataTable it reads below
+        own.WinFormsInit();
+        own.Using("System.Windows.Forms.dll");
+        void* inner;
+        Console.WriteLine("Job 14, a Button in its container, window handle " +
+            (long)own.Thunk<del_GetControlHandle>("GetControlHandle")(own.sdyalog, own.NetControl("System.Windows.Forms.Button", out inner)));
+        System.Data.DataTable dt = new System.Data.DataTable();
+        dt.Columns.Add("N", typeof(int)).Table.Rows.Add(1);
+        LOCALP* rows = Workspace.Local();
+        own.Thunk<del_GetDataTableContents>("GetDataTableContents")(own.sdyalog, Module1.SaveObject(dt), rows, Workspace.Local());
+        Console.WriteLine("Job 12, a DataTable's rows: " + Show(Pockets.Read(rows->pock)));
     }
 
     static string Show(object o)

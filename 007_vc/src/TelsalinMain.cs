@@ -114,8 +114,17 @@ public unsafe struct IDYALOGMEMORYMANAGER
     public void* Free;              // void (void* p)
 }
 public unsafe struct IDYALOGTRANSLATE { }
-public unsafe struct IDYALOGSYNC { }
-public unsafe struct IDYALOGMETADATA { }
+// An APL thread's requests to its .NET thread (ThreadMap, run by Module1.sy on that thread).
+public unsafe struct IDYALOGSYNC
+{
+    public void* WaitRequest;       // void* (ThreadMap* map): waits on map->dotnet for the APL thread's next request, a tagNET_FROM_APL* (methods[me_idx] called on scanner with args); the first call tells that the map is filled
+    public void* RequestDone;       // void (ThreadMap* map): the request is served: map->result holds its result, or map->excep its exception with map->errno 90
+}
+public unsafe struct IDYALOGMETADATA
+{
+    public void* AddType;           // void (char* assembly, char* type): a public type of that assembly, by its full name
+    public void* AddMember;         // void (char* type, char* member, int kind): a member the type declares; kind its MemberTypes value
+}
 public struct _RTL_CRITICAL_SECTION { public int OwningThread, RecursionCount; }
 public struct HINSTANCE__ { }
 public struct IUnknown { }
@@ -624,14 +633,17 @@ public class Globals
     public static AssemblyMetaDataCache CCCheck(Assembly ass)
     {
         AssemblyMetaDataCache result = null;
-        if (createdCaches == null)
+        lock (typeof(Globals))    // caches are made from any thread the interpreter calls on
         {
-            createdCaches = new Dictionary<Assembly, AssemblyMetaDataCache>();
-        }
-        if (!createdCaches.TryGetValue(ass, out result))
-        {
-            result = new AssemblyMetaDataCache(ass);
-            createdCaches.Add(ass, result);
+            if (createdCaches == null)
+            {
+                createdCaches = new Dictionary<Assembly, AssemblyMetaDataCache>();
+            }
+            if (!createdCaches.TryGetValue(ass, out result))
+            {
+                result = new AssemblyMetaDataCache(ass);
+                createdCaches.Add(ass, result);
+            }
         }
         return result;
     }
@@ -724,7 +736,8 @@ namespace TelsalinNet
             return atts.Length == 1 ? ((DefaultMemberAttribute)atts[0]).MemberName : null;
         }
 
-        public static string NetInstallDir() { throw new NotImplementedException(); }
+        // The folder of the running .NET Framework's assemblies, ending in a separator (LoadAssemblies appends a file name).
+        public static string NetInstallDir() { return RuntimeEnvironment.GetRuntimeDirectory().TrimEnd('/', '\\') + Path.DirectorySeparatorChar; }
     }
 
     // The interpreter's ⎕AV: 256 characters, set by the interpreter through SetUnicodeTable.
