@@ -39,6 +39,21 @@ unsafe class Program
         System.IO.File.WriteAllText(config, "<configuration/>");
         Console.WriteLine("Job 23, AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
         System.IO.File.Delete(config);
+        void* ts = apl.New("System.TimeSpan", Pockets.Ints(1, 30, 0));
+        LOCALP* r = Workspace.Local();
+        apl.Thunk<del_RunOperator>("RunOperator")(apl.sdyalog, null, ts, ts, r, '+');
+        apl.Thunk<del__ToString>("_ToString")(apl.sdyalog, (void*)r->pock->items[0], null, r);
+        Console.WriteLine("Job 8, TimeSpan 1:30:00 + itself: " + Pockets.Read(r->pock));
+        apl.Using("mscorlib.dll,System.dll");
+        void* c = apl.New("System.ComponentModel.Component");
+        apl.Thunk<del_SetEventHandler>("SetEventHandler")(apl.sdyalog, c, apl.thunks, apl.New("System.Collections.Hashtable"), 0,
+            apl.Class("events", "Handlers"), Workspace.Text("Disposed"), Workspace.Text("Show"));
+        apl.Call(c, null, "Dispose");
+        Console.WriteLine("Job 7, Component.Disposed runs APL: " + Interpreter.Output[Interpreter.Output.Count - 1]);
+        char* cp = (char*)Workspace.Alloc(200);
+        apl.Call(null, apl.TypeHandle("System.Int32"), "Parse", Pockets.Chars("x"));
+        apl.Thunk<del_GetExceptionMessage>("GetExceptionMessage")(apl.sdyalog, Interpreter.Exception, cp, 100);
+        Console.WriteLine("Job 10, Int32.Parse 'x' fails: " + new string(cp));
         Type calc = System.Reflection.Assembly.LoadFile(Calc.Export(apl, System.IO.Path.GetTempPath())).GetType("Samples.Calc");
         Console.WriteLine("Job 16, Samples.Calc exported as calc.dll, then Add 2 3: " + calc.GetMethod("Add").Invoke(Activator.CreateInstance(calc), new object[] { 2, 3 }));
         apl.Stop();
