@@ -17,7 +17,8 @@ public unsafe class ExportTests
         return dir;
     }
 
-    // A .NET program makes a Calc of the saved DLL, calls Add, which runs the workspace's APL,
+    // A .NET program makes a Calc of the saved DLL, calls Add, which runs the workspace's APL
+    // and raises the event the program handles,
     // reads the field that the DLL gives its initial value, and sets and reads a triggered field.
     [Fact]
     public void ADotNetProgramCallsTheExportedClass()
@@ -25,7 +26,10 @@ public unsafe class ExportTests
         Assembly a = Assembly.LoadFile(Calc.Export(Interpreter.Start(), Dir()));
         Assert.Equal(new Version(1, 2, 3, 4), a.GetName().Version);
         dynamic calc = Activator.CreateInstance(a.GetType("Samples.Calc"));
+        int added = 0;
+        calc.Added += new Action<int>(n => added = n);
         Assert.Equal(5, calc.Add(2, 3));
+        Assert.Equal(5, added);
         Assert.Equal(42, calc.Total);
         calc.Memory = 7;
         Assert.Equal(7, calc.Memory);

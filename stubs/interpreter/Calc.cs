@@ -1,6 +1,6 @@
 // Stand-in for the APL workspace calc and its class Samples.Calc, which job 16 exports as a .NET
-// assembly: Add (Int32←Int32 a, Int32 b) adds, the field Total starts as 42, the
-// triggered field Memory lives in the interpreter.
+// assembly: Add (Int32←Int32 a, Int32 b) adds and raises the event Added (an Action<Int32>) with
+// the sum, the field Total starts as 42, the triggered field Memory lives in the interpreter.
 using System;
 using System.Collections;
 using System.IO;
@@ -10,12 +10,14 @@ namespace TelsalinHost
 {
     public static unsafe class Calc
     {
-        // r←Add(a b): a+b
+        // r←Add(a b): r←a+b ⋄ ⎕NQ ⎕THIS 'Added' r
         [Apl("calc", "Samples.Calc")]
         static Pocket* Add(Interpreter apl, Hashtable state, Pocket* arg)
         {
             Array ab = (Array)Pockets.Read(arg);
-            return Pockets.Scalar(Pockets.APLLONG, Convert.ToInt32(ab.GetValue(0)) + Convert.ToInt32(ab.GetValue(1)));
+            Pocket* r = Pockets.Scalar(Pockets.APLLONG, Convert.ToInt32(ab.GetValue(0)) + Convert.ToInt32(ab.GetValue(1)));
+            apl.Thunk<del_RaiseEvent>("RaiseEvent")(apl.sdyalog, (void*)(IntPtr)state["⎕THIS"], Workspace.Text("Added"), Workspace.Local(r));
+            return r;
         }
 
         // The interpreter exports the workspace (saved as calc.dws, its file holding its name) as
