@@ -58,6 +58,8 @@ unsafe class Program
         apl.Call(null, apl.TypeHandle("System.Int32"), "Parse", Pockets.Chars("x"));
         apl.Thunk<del_GetExceptionMessage>("GetExceptionMessage")(apl.sdyalog, Interpreter.Exception, cp, 100);
         Console.WriteLine("Job 10, Int32.Parse 'x' fails: " + new string(cp));
+        Type calc = System.Reflection.Assembly.LoadFile(Calc.Export(apl, System.IO.Path.GetTempPath())).GetType("Samples.Calc");
+        Console.WriteLine("Job 16, Samples.Calc exported as calc.dll, then Add 2 3: " + calc.GetMethod("Add").Invoke(Activator.CreateInstance(calc), new object[] { 2, 3 }));
         aplclasses5::APLClasses.Primitives p5 = new aplclasses5::APLClasses.Primitives();
         Console.WriteLine("Job 17, IndexGen 5 of aplclasses3, 4, 5: " + string.Join(" ", new aplclasses3::APLClasses.Primitives().IndexGen(5)) + ", "
             + string.Join(" ", new aplclasses4::APLClasses.Primitives().IndexGen(5)) + ", " + string.Join(" ", p5.IndexGen(5)));
