@@ -1,5 +1,9 @@
 // The example does the interpreter's part: it starts the bridge inside the interpreter's
-// stand-in (stubs/interpreter) and calls thunks as an APL session would.
+// stand-in (stubs/interpreter) and calls thunks as an APL session would; .NET code then calls
+// the APL of the exported classes.
+extern alias aplclasses3;
+extern alias aplclasses4;
+extern alias aplclasses5;
 using System;
 using TelsalinHost;
 
@@ -39,6 +43,30 @@ unsafe class Program
         System.IO.File.WriteAllText(config, "<configuration/>");
         Console.WriteLine("Job 23, AddSupportToConfigFile: " + Module1.AddSupportToConfigFile(config, 0) + " " + System.IO.File.ReadAllText(config).Length + " bytes");
         System.IO.File.Delete(config);
+        void* ts = apl.New("System.TimeSpan", Pockets.Ints(1, 30, 0));
+        LOCALP* r = Workspace.Local();
+        apl.Thunk<del_RunOperator>("RunOperator")(apl.sdyalog, null, ts, ts, r, '+');
+        apl.Thunk<del__ToString>("_ToString")(apl.sdyalog, (void*)r->pock->items[0], null, r);
+        Console.WriteLine("Job 8, TimeSpan 1:30:00 + itself: " + Pockets.Read(r->pock));
+        apl.Using("mscorlib.dll,System.dll");
+        void* c = apl.New("System.ComponentModel.Component");
+        apl.Thunk<del_SetEventHandler>("SetEventHandler")(apl.sdyalog, c, apl.thunks, apl.New("System.Collections.Hashtable"), 0,
+            apl.Class("events", "Handlers"), Workspace.Text("Disposed"), Workspace.Text("Show"));
+        apl.Call(c, null, "Dispose");
+        Console.WriteLine("Job 7, Component.Disposed runs APL: " + Interpreter.Output[Interpreter.Output.Count - 1]);
+        char* cp = (char*)Workspace.Alloc(200);
+        apl.Call(null, apl.TypeHandle("System.Int32"), "Parse", Pockets.Chars("x"));
+        apl.Thunk<del_GetExceptionMessage>("GetExceptionMessage")(apl.sdyalog, Interpreter.Exception, cp, 100);
+        Console.WriteLine("Job 10, Int32.Parse 'x' fails: " + new string(cp));
+        Type calc = System.Reflection.Assembly.LoadFile(Calc.Export(apl, System.IO.Path.GetTempPath())).GetType("Samples.Calc");
+        Console.WriteLine("Job 16, Samples.Calc exported as calc.dll, then Add 2 3: " + calc.GetMethod("Add").Invoke(Activator.CreateInstance(calc), new object[] { 2, 3 }));
+        aplclasses5::APLClasses.Primitives p5 = new aplclasses5::APLClasses.Primitives();
+        Console.WriteLine("Job 17, IndexGen 5 of aplclasses3, 4, 5: " + string.Join(" ", new aplclasses3::APLClasses.Primitives().IndexGen(5)) + ", "
+            + string.Join(" ", new aplclasses4::APLClasses.Primitives().IndexGen(5)) + ", " + string.Join(" ", p5.IndexGen(5)));
+        Console.WriteLine("Job 17, GetIOML: " + string.Join(" ", p5.GetIOML()) + "; IndexGen 2 3, last: " + string.Join(" ", p5.IndexGen(2, 3)[1, 2])
+            + "; IndexGen (2 2): " + p5.IndexGen(new[] { 2, 2 }).Length + " items");
+        try { new ToTelsalin(typeof(Program).Assembly, "aplclasses3", "APLClasses.Primitives", 1, typeof(Program), null, null).Call("Nope", null, 0, null, null); }
+        catch (TelsalinException e) { Console.WriteLine("Job 17, a function not in the workspace: " + e.Message); }
         Console.WriteLine("Job 18, Example.asmx/Add?arg1=2&arg2=3: " + Site.Make("006_src", "eg2").Serve("Example.asmx/Add", "arg1=2&arg2=3"));
         Console.WriteLine("Job 19, index.aspx: " + Site.Make("005_UC", "tutorial").Serve("index.aspx", ""));
         apl.Stop();

@@ -70,6 +70,8 @@ public unsafe struct tagDYALOGWORKSPACEINFO
 {
     public Pocket* verInfo;
     public void* keyFile;
+    public char* name;  // the assembly's file: folder, name and .dll
+    public int flags;   // 1-2 the isolation (tagISOLATION), 64 strong-name it, 128 delay-sign
 }
 
 // An APL thread's link to the .NET thread that serves it.
@@ -104,6 +106,7 @@ public unsafe struct IDYALOGOBJECTS
     public void* Load;              // int (char* ws, byte* bytes, int length, char* cls, char* msg, int mlen): loads the workspace (from its file's bytes when given, else the one named ws) and returns the index (> 0) of its class cls, or 0 with the message in msg
     public void* Call;              // int (int thunks, int idx, int cls, char* name, char* prop, Pocket* arg, LOCALP* result, char* msg, int mlen): runs function name of instance idx (or class cls) on arg (null: none), calling .NET back through thunks, the result (null: none) to result->pock; with no such function but a prop, reads that property or field (arg null) or assigns arg to it; returns 0, or an APL error number with its message in msg
     public void* UnloadDomain;      // void (int thunks, char* domain, char* assembly): the AppDomain that loaded assembly's classes and made thunks is going
+    public void* New;               // int (int thunks, int cls, void* obj, Pocket* arg, char* msg, int mlen): a new instance of class cls for the .NET object whose handle is obj, its constructor run on arg (null: none); returns its index (not 0), or 0 with the message in msg
 }
 public unsafe struct IDYALOGMEMORYMANAGER
 {
@@ -355,7 +358,7 @@ class TelsalinWorkspace
 
     unsafe public void BuildVersionInfoCache(tagDYALOGWORKSPACEINFO *info)
     {
-        _verInfo = (string[,])Module1.PockToObject(sdyalog, info->verInfo);
+        _verInfo = (string[,])Module1.PockToType(sdyalog, info->verInfo, -1, typeof(string[,]));
     }
 
     unsafe public void AddAssemblyNameVersion()
@@ -466,7 +469,7 @@ class TelsalinWorkspace
         _AssemblyName = new AssemblyName();
         _AssemblyName.Name = Name;
 
-        _verInfo = (string[,])Module1.PockToObject(sdyalog, info->verInfo);
+        _verInfo = (string[,])Module1.PockToType(sdyalog, info->verInfo, -1, typeof(string[,]));
         AddAssemblyNameVersion(); // pull out AssemblyVersion
         // into AssemblyName.Version
         AttachStrongNameKeyInfo(info);
@@ -518,17 +521,36 @@ class TelsalinWorkspace
 
     unsafe public TelsalinWorkspace(sTelsalinInterfaces* _sdyalog, tagDYALOGWORKSPACEINFO* info, int ptrs)
     {
-        throw new NotImplementedException();
+        sdyalog = _sdyalog;
+        _ptrs = ptrs;
+        _flags = info->flags;
+        _NamespaceDictionary = new Hashtable();
+        _File = new string(info->name);
+        BuildAssemblyName(Path.GetFileNameWithoutExtension(_File), info);
+        _AssemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(_AssemblyName,
+            0 != ptrs ? AssemblyBuilderAccess.Run : AssemblyBuilderAccess.RunAndSave, Path.GetDirectoryName(Path.GetFullPath(_File)));
+        _ModuleBuilder = 0 != ptrs ? _AssemblyBuilder.DefineDynamicModule(_AssemblyName.Name)
+            : _AssemblyBuilder.DefineDynamicModule(_AssemblyName.Name, Path.GetFileName(_File));
+        if (0 != (_flags & 3)) AddIsolationAttribute(_flags & 3);
     }
 
     unsafe public TelsalinNamespace AddNamespace(LOCALP* Class, int id, char* name, char* __base, char* ints, char* file, void* hac, int dbg)
     {
-        throw new NotImplementedException();
+        AddSourceFileAttribute(file);
+        TelsalinNamespace ns = new TelsalinNamespace(sdyalog, hac);
+        ns._NamespaceDictionary = _NamespaceDictionary;
+        return ns.DefineType(_AssemblyBuilder, _ModuleBuilder, null, _ptrs, Class, id, name, __base, ints, dbg);
     }
 
+    // Adds the version attributes (or the Win32 resource file given), the workspace and,
+    // unless the types serve the session (ptrs), saves the DLL as name.
     unsafe public void* FinalizeWorkspace(char* name, char* resource, char* wsid)
     {
-        throw new NotImplementedException();
+        if (null != resource && 0 != *resource) _AssemblyBuilder.DefineUnmanagedResource(new string(resource));
+        else AddVersionAttributes();
+        if (null != wsid && 0 != *wsid) CreateResource(wsid);
+        if (0 == _ptrs) _AssemblyBuilder.Save(new string(name));
+        return Module1.SaveObject(_AssemblyBuilder);
     }
 }
 

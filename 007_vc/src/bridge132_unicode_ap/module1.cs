@@ -44,7 +44,7 @@ internal partial class Module1
      {
             if (s[i1]!=null)
          {
-                s[i1]=s[i1].Remove(0,6);
+                s[i1]=s[i1].TrimStart().Remove(0,3).Replace(" (","(");
                 if (s[i1].StartsWith($"ToTelsalin.Call("))
              {
                     if ((i1 >= 6))
@@ -1276,7 +1276,11 @@ internal partial class Module1
     Type[] types;
     int i;
 
-    types=assembly.GetTypes();
+    // every module's types (Mono's AssemblyBuilder.GetTypes gives its first module's only)
+    List<Type> all=new List<Type>();
+    foreach (Module m in assembly.GetModules())
+        all.AddRange(m.GetTypes());
+    types=all.ToArray();
     for (i=0;(i<types.Length);i++)
  {
         if (0==String.Compare(types[i].Name,Name))

@@ -336,15 +336,25 @@ public partial class ToTelsalin:IDisposable
 	{	char*msg=stackalloc char[256];
 		char*wsname=Module1.StringToHGlobal(name);
 		char*cls=Module1.StringToHGlobal(WS);
+		Module1.EnterCriticalSection(sdyalog->semap);
 		fixed(byte*bytes=ws)
 			idx_class=((delegate* unmanaged[Cdecl]<char*,byte*,int,char*,char*,int,int>)sdyalog->objects->Load)(wsname,bytes,(ws==null)?0:ws.Length,cls,msg,256);
+		Module1.LeaveCriticalSection(sdyalog->semap);
 		Module1.FreeHGlobal(wsname);
 		Module1.FreeHGlobal(cls);
 		if(idx_class==0)
 			throw new TelsalinLoadException(msg);
 	}
 
-	public int InstanceCreate(object obj, object args)
-	{	throw new NotImplementedException();
+	// Makes the APL instance of the .NET object obj (its constructor run on args) and returns its index
+	public unsafe int InstanceCreate(object obj, object args)
+	{	char*msg=stackalloc char[256];
+		Pocket*arg=(args==null)?null:Module1.ObjectToPock(sdyalog,args);
+		Module1.EnterCriticalSection(sdyalog->semap);
+		int idx=((delegate* unmanaged[Cdecl]<int,int,void*,Pocket*,char*,int,int>)sdyalog->objects->New)(delegates.GetThunks(),idx_class,Module1.SaveObject(obj),arg,msg,256);
+		Module1.LeaveCriticalSection(sdyalog->semap);
+		if(idx==0)
+			throw new TelsalinCreateInstanceException(new string(msg));
+		return idx;
 	}
 }
