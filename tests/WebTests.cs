@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using TelsalinHost;
 using Xunit;
 
@@ -25,8 +24,11 @@ public class WebTests
         Assert.Contains("<p>Render writes this page through the bridge.</p>", page);
         Assert.Contains("<a href=\"default.aspx\">Back</a></body>", page);
 
-        dynamic index = Activator.CreateInstance(Type.GetType("Tutorial.index, tutorial", true));
+        Type t = Type.GetType("Tutorial.index, tutorial", true);
+        dynamic index = Activator.CreateInstance(t), other = Activator.CreateInstance(t);
         index.bgcolor = "#123456";
+        other.bgcolor = "#654321";
         Assert.Equal("#123456", index.bgcolor);
+        Assert.Equal(6, Assert.Throws<TelsalinException>(() => other.PageBack).error);
     }
 }

@@ -88,6 +88,12 @@ namespace Tutorial
             }
         }
 
+        public index()
+        {
+            __I__();
+            instanceId = telsalin.InstanceCreate(this, null);
+        }
+
         static index()
         {
             telsalin = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "tutorial", "Tutorial.index", 1, typeof(index), null, null);
