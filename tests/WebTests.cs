@@ -3,8 +3,8 @@ using TelsalinHost;
 using Xunit;
 
 // Jobs 18 and 19: the ASP.NET parts answer in Mono's ASP.NET runtime, whose AppDomain reaches
-// the running interpreter through the web.config's appSettings. Render calls back into the
-// bridge through that interpreter, whose thunks another test's calls must not share meanwhile.
+// the running interpreter through the web.config's appSettings. A request sets the process's
+// current folder to the site's, as xsp4 does, so these tests run alone.
 [CollectionDefinition("Web", DisableParallelization = true), Collection("Web")]
 public class WebTests
 {

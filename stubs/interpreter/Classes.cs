@@ -12,7 +12,8 @@ using Telsalin;
 
 namespace TelsalinHost
 {
-    // An APL function: it runs in the interpreter apl (whose thunks reach the caller's .NET side),
+    // An APL function: it runs in the interpreter apl (whose thunks reach the caller's .NET side:
+    // a copy of the interpreter, so that calls from elsewhere keep theirs),
     // with the state (fields and properties) of the instance or class it runs in, on arg (null:
     // none), and returns its result (null: none); an APL error is a TelsalinException.
     public unsafe delegate Pocket* AplFunction(Interpreter apl, Hashtable state, Pocket* arg);
@@ -110,11 +111,11 @@ namespace TelsalinHost
             Hashtable state;
             long key = (long)cls << 32 | (uint)idx;
             if (!states.TryGetValue(key, out state)) states[key] = state = new Hashtable();
-            int saved = this.thunks;
-            if (thunks != 0) this.thunks = thunks;
+            Interpreter self = this;
+            if (thunks != 0) { self = (Interpreter)MemberwiseClone(); self.thunks = thunks; }
             try
             {
-                if (f != null) result->pock = f(this, state, arg);
+                if (f != null) result->pock = f(self, state, arg);
                 else if (arg != null) { state[p] = (IntPtr)arg; result->pock = null; }
                 else if (state.Contains(p)) result->pock = (Pocket*)(IntPtr)state[p];
                 else throw new TelsalinException(6, "VALUE ERROR: " + p, "", p);
@@ -125,7 +126,6 @@ namespace TelsalinHost
                 TelsalinException t = e as TelsalinException;
                 return Error(msg, mlen, t == null ? 11 : t.error, e.Message);
             }
-            finally { this.thunks = saved; }
         }
 
         void UnloadDomain(int thunks, char* domain, char* assembly)
