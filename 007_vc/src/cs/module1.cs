@@ -213,7 +213,7 @@ partial class Module1
         {
             Assembly[] as1;
             Assembly[] as2;
-            string exePath=ExeFilePath()+"\\";
+            string exePath=ExeFilePath()+Path.DirectorySeparatorChar;
             as1=new Assembly[i+1];
 
             as2=AppDomain.CurrentDomain.GetAssemblies();

@@ -736,7 +736,10 @@ using System.Xml;
                      Exception e = GetInnerException(e1);
                      if (TelsalinNet.Utils.IsThreadAbortException(e)) SyncAbortThread(map); else SetRequestException(map, e);
                  }
-                 ((delegate* unmanaged[Cdecl]<ThreadMap*,void>)sdyalog->sync->RequestDone)(map);
+                 finally
+                 {
+                     ((delegate* unmanaged[Cdecl]<ThreadMap*,void>)sdyalog->sync->RequestDone)(map);
+                 }
              }
          }
 
