@@ -130,7 +130,7 @@ namespace TelsalinHost
 
         void UnloadDomain(int thunks, char* domain, char* assembly)
         {
-            lock (Output) Output.Add("AppDomain " + new string(domain) + " unloads " + new string(assembly));
+            Print("AppDomain " + new string(domain) + " unloads " + new string(assembly));
         }
     }
 }

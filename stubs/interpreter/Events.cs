@@ -12,7 +12,7 @@ namespace TelsalinHost
         static void Print(string fn, object v)
         {
             object[] a = v as object[] ?? new[] { v };
-            lock (Interpreter.Output) Interpreter.Output.Add(fn + " " + string.Join(" ", a));
+            Interpreter.Print(fn + " " + string.Join(" ", a));
         }
 
         [Apl("events", "Handlers")]

@@ -18,7 +18,10 @@ namespace TelsalinHost
         void* domain;
 
         // The lines the bridge printed to the session (errors and warnings).
-        public static readonly List<string> Output = new List<string>();
+        // A copy, as they stand now: lines come from any thread.
+        public static List<string> Output { get { lock (output) return new List<string>(output); } }
+        static readonly List<string> output = new List<string>();
+        public static void Print(string line) { lock (output) output.Add(line); }
 
         delegate void OutputStringFn(int level, int warning, char* text);
         delegate void* AllocFn(int bytes);
@@ -35,7 +38,7 @@ namespace TelsalinHost
 
         static void OutputString(int level, int warning, char* text)
         {
-            lock (Output) Output.Add(new string(' ', 2 * level) + (warning != 0 ? "WARNING: " : "") + new string(text));
+            Print(new string(' ', 2 * level) + (warning != 0 ? "WARNING: " : "") + new string(text));
         }
 
         // The interfaces the bridge is handed, in workspace memory.
