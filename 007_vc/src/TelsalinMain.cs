@@ -10,6 +10,7 @@ using System.IO;
 using System.Text;
 using System.Security;
 
+// The code names these two both bare and as Telsalin.X (a global using makes the bare names work).
 namespace Telsalin
 {
 public unsafe struct sTelsalinInterfaces

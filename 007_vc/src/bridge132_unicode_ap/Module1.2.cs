@@ -739,86 +739,86 @@ internal partial class Module1
 
 	internal static unsafe void APLINTGFillArrayInt32(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (Int32)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (Int32)d);
 	}
 
 	internal static unsafe void APLINTGFillArrayUInt16(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (UInt16)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (UInt16)d);
 	}
 
 	internal static unsafe void APLINTGFillArrayUInt32(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (UInt32)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (UInt32)d);
 	}
 
 	internal static unsafe void APLINTGFillArraySingle(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (Single)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (Single)d);
 	}
 
 	internal static unsafe void APLINTGFillArrayDouble(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => d);
+		FillArray(sdyalog, p, t, arrayPtr, d => d);
 	}
 
 	internal static unsafe void APLINTGFillArrayDecimal(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (decimal)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (decimal)d);
 	}
 
 	internal static unsafe void APLINTGFillArrayDec128(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => new Telsalin.Dec128(d));
+		FillArray(sdyalog, p, t, arrayPtr, d => new Telsalin.Dec128(d));
 	}
 
 	internal static unsafe void APLLONGFillArrayByte(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (Byte)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (Byte)d);
 	}
 
 	internal static unsafe void APLLONGFillArraySByte(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (SByte)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (SByte)d);
 	}
 
 	internal static unsafe void APLLONGFillArrayInt16(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (Int16)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (Int16)d);
 	}
 
 	internal static unsafe void APLLONGFillArrayUInt16(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (UInt16)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (UInt16)d);
 	}
 
 	internal static unsafe void APLLONGFillArrayInt32(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (Int32)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (Int32)d);
 	}
 
 	internal static unsafe void APLLONGFillArrayUInt32(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (UInt32)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (UInt32)d);
 	}
 
 	internal static unsafe void APLLONGFillArraySingle(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (Single)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (Single)d);
 	}
 
 	internal static unsafe void APLLONGFillArrayDouble(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => d);
+		FillArray(sdyalog, p, t, arrayPtr, d => d);
 	}
 
 	internal static unsafe void APLLONGFillArrayDecimal(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => (decimal)d);
+		FillArray(sdyalog, p, t, arrayPtr, d => (decimal)d);
 	}
 
 	internal static unsafe void APLLONGFillArrayDec128(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, Array arrayPtr)
 	{
-	    FillArray(sdyalog, p, t, arrayPtr, d => new Telsalin.Dec128(d));
+		FillArray(sdyalog, p, t, arrayPtr, d => new Telsalin.Dec128(d));
 	}
 }
