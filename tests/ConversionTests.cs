@@ -96,6 +96,7 @@ public unsafe class ConversionRuleTests
         Assert.Equal(new[] { new[] { 1, 2 }, new[] { 3 } }, To(Nested((IntPtr)Ints(1, 2), (IntPtr)Ints(3)), typeof(int[][])));
         Assert.Equal(new[] { "ab", "c" }, To(Nested((IntPtr)Chars("ab"), (IntPtr)Chars("c")), typeof(string[])));
         Assert.Equal(20, To(Ints(10, 20), typeof(int), 1));
+        Assert.Equal((short)-7, To(Vector(APLSINT, new[] { -7, 5 }), typeof(object), 0));
         Assert.Equal("c", To(Nested((IntPtr)Chars("ab"), (IntPtr)Chars("c")), typeof(string), 1));
     }
 

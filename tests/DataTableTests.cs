@@ -39,5 +39,15 @@ public unsafe class DataTableTests
         Assert.Equal(90, set(apl.sdyalog, h, Workspace.Local(Pockets.Make(Pockets.APLPNTR, new[] { 1, 2 }, new[] { (IntPtr)Pockets.Chars("x"), (IntPtr)Pockets.Chars("y") })), nulls));
         Assert.IsType<FormatException>(Module1.GetSavedObject(Interpreter.Exception));
         Assert.Equal(4, dt.Rows.Count);
+
+        // a cell is null when it is the null value as APL gave it, before it is converted
+        DataTable bd = new DataTable();
+        bd.Columns.Add("Flag", typeof(bool));
+        bd.Columns.Add("When", typeof(DateTime));
+        Pocket* rows = Pockets.Make(Pockets.APLPNTR, new[] { 2, 2 }, new[] { (IntPtr)Pockets.Scalar(Pockets.APLBOOL, 1), (IntPtr)Pockets.Scalar(Pockets.APLBOOL, 0),
+            (IntPtr)Pockets.Scalar(Pockets.APLSINT, -1), (IntPtr)Pockets.Scalar(Pockets.APLBOOL, 0) });
+        Assert.Equal(0, set(apl.sdyalog, Module1.SaveObject(bd), Workspace.Local(rows),
+            Workspace.Local(Pockets.Nested((IntPtr)Pockets.Scalar(Pockets.APLLONG, -1), (IntPtr)Pockets.Scalar(Pockets.APLBOOL, 0)))));
+        Assert.Equal(new object[] { true, DBNull.Value, DBNull.Value, DBNull.Value }, bd.Rows.Cast<DataRow>().SelectMany(r => r.ItemArray));
     }
 }

@@ -18,6 +18,10 @@ public class Dec128Tests
         Assert.Throws<OverflowException>(() => (int)new Dec128(1e20));
         Assert.Equal(1.25m, D(1.25m).ToDecimal(null));
         Assert.Equal(0.1, (double)new Dec128(0.1));
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(-12.5m, D(-12.5m).ToDecimal(null)); Assert.Equal(1.5, (double)D(1.5m)); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -23,7 +23,8 @@ public unsafe class ExportTests
     [Fact]
     public void ADotNetProgramCallsTheExportedClass()
     {
-        Assembly a = Assembly.LoadFile(Calc.Export(Interpreter.Start(), Dir()));
+        string dll = Calc.Export(Interpreter.Start(), Dir());
+        Assembly a = Assembly.LoadFile(dll);
         Assert.Equal(new Version(1, 2, 3, 4), a.GetName().Version);
         dynamic calc = Activator.CreateInstance(a.GetType("Samples.Calc"));
         int added = 0;
@@ -33,6 +34,16 @@ public unsafe class ExportTests
         Assert.Equal(42, calc.Total);
         calc.Memory = 7;
         Assert.Equal(7, calc.Memory);
+
+        // a program this one starts has its own interpreter
+        string dir = Path.GetDirectoryName(dll), exe = Path.Combine(dir, "child.exe");
+        new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters(new string[0], exe, false) { GenerateExecutable = true },
+            "class P { static void Main(string[] a) { var t = System.Reflection.Assembly.LoadFile(a[0]).GetType(\"Samples.Calc\");"
+            + " System.Console.Write(t.GetMethod(\"Add\").Invoke(System.Activator.CreateInstance(t), new object[] { 19, 23 })); } }");
+        File.WriteAllText(exe + ".config", "<configuration><appSettings><add key=\"TelsalinInterpreter\" value=\"TelsalinHost.Interpreter, TelsalinHost\"/></appSettings></configuration>");
+        foreach (string f in new[] { "bridge132.dll", "TelsalinHost.dll" }) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, f), Path.Combine(dir, f));
+        var child = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", exe + " " + dll) { UseShellExecute = false, RedirectStandardOutput = true });
+        Assert.Equal("42", child.StandardOutput.ReadToEnd());
     }
 
     // Overrides, interfaces, shared members, triggered fields and unknown type names each

@@ -62,6 +62,7 @@ public unsafe class MembersTests
         var flags = apl.Thunk<del_GetMemberFlags>("GetMemberFlags");
         Assert.Equal(0x8001u, flags(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Workspace.Text("Add"), 3));
         Assert.Equal(0x41u, flags(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Workspace.Text("Adapter"), 7));
+        Assert.Equal(0x8000u, flags(apl.sdyalog, Module1.SaveObject(typeof(object)), Workspace.Text("Finalize"), 8));
         var implements = apl.Thunk<del_ClassImplementsMember>("ClassImplementsMember");
         Assert.True(implements(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Module1.SaveObject(typeof(IList)), Workspace.Text("Add"), 3));
         Assert.False(implements(apl.sdyalog, Module1.SaveObject(typeof(ArrayList)), Module1.SaveObject(typeof(IDisposable)), Workspace.Text("Dispose"), 7));

@@ -70,7 +70,7 @@ public unsafe class ObjectTests
         apl.Call(sb, null, "Append", Pockets.Chars("xyz"));
         Assert.Equal("abc5xyz", Read(apl.Call(sb, null, "ToString")));
 
-        void* r = apl.New("Telsalin.ByRef", Pockets.Scalar(Pockets.APLLONG, 0));
+        void* r = apl.New("Telsalin.ByRef", Pockets.Scalar(Pockets.APLSINT, 0));
         void* int32 = apl.TypeHandle("System.Int32");
         Assert.Equal(1, Read(apl.Call(null, int32, "TryParse", Pockets.Nested(P(Pockets.Chars("42")), P(Ref(r))))));
         Assert.Equal(42, Read(apl.Get(r, null, "Value")));
@@ -175,6 +175,10 @@ public unsafe class ObjectTests
         apl.Member(sb, null, "Remove", out remove);
         Assert.Equal(90, apl.Thunk<del_CallMethod>("CallMethod")(apl.sdyalog, sb, remove, Workspace.Local(Pockets.Chars("no")), 0));
         Assert.Equal(typeof(MissingMethodException), Thrown());
+
+        void* r = apl.New("Telsalin.ByRef", Pockets.Chars("no"));
+        apl.Call(null, apl.TypeHandle("System.Int32"), "TryParse", Pockets.Nested(P(Pockets.Chars("4")), P(Ref(r))));
+        Assert.Equal(typeof(FormatException), Thrown());
 
         Assert.True(apl.New("System.Text.StringBuilder", Pockets.Nested(P(Pockets.Chars("a")), P(Pockets.Chars("b")))) == null);
         Assert.Equal(typeof(MissingMethodException), Thrown());

@@ -57,7 +57,7 @@ namespace TelsalinHost
         // for an isolated caller) a new one, which runs from then on unless it is isolated.
         public static int Embed(int isolation)
         {
-            string running = Environment.GetEnvironmentVariable(RunningVar);
+            string running = Workspace.Recorded(RunningVar);
             if (isolation == 0 && running != null) return int.Parse(running);
             Interpreter i = new Interpreter();
             i.sdyalog = Interfaces();
@@ -73,8 +73,8 @@ namespace TelsalinHost
             sdyalog->objects->New = Pointer(new NewFn(New));
             if (!run) return;
             string me = ((int)sdyalog).ToString();
-            Environment.SetEnvironmentVariable(RunningVar, me);
-            AppDomain.CurrentDomain.DomainUnload += delegate { if (Environment.GetEnvironmentVariable(RunningVar) == me) Environment.SetEnvironmentVariable(RunningVar, null); };
+            Workspace.Record(RunningVar, me);
+            AppDomain.CurrentDomain.DomainUnload += delegate { if (Workspace.Recorded(RunningVar) == me) Workspace.Record(RunningVar, null); };
         }
 
         static int Error(char* msg, int mlen, int number, string text)

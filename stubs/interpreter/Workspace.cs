@@ -20,13 +20,26 @@ namespace TelsalinHost
         // One workspace for the process: an AppDomain after the first finds it in the environment.
         static Workspace()
         {
-            string mapped = Environment.GetEnvironmentVariable("TELSALIN_WORKSPACE");
+            string mapped = Recorded("TELSALIN_WORKSPACE");
             // PROT_READ|PROT_WRITE, MAP_PRIVATE|MAP_ANONYMOUS|MAP_NORESERVE|MAP_FIXED_NOREPLACE
             IntPtr p = mapped != null ? (IntPtr)long.Parse(mapped) : mmap((IntPtr)0x10000000, (UIntPtr)(ulong)Size, 3, 0x02 | 0x20 | 0x4000 | 0x100000, -1, IntPtr.Zero);
             if (p == (IntPtr)(-1) || (ulong)p + (ulong)Size > 0x80000000UL)
                 throw new OutOfMemoryException("no workspace below 2 GB (mmap gave " + p.ToString("x") + ")");
             start = (byte*)p;
-            Environment.SetEnvironmentVariable("TELSALIN_WORKSPACE", ((long)p).ToString());
+            Record("TELSALIN_WORKSPACE", ((long)p).ToString());
+        }
+
+        // A value the environment holds for this process (null: none); a child process inherits
+        // the environment but not the parent's memory, so what it finds there is not its own.
+        public static string Recorded(string name)
+        {
+            string v = Environment.GetEnvironmentVariable(name), me = System.Diagnostics.Process.GetCurrentProcess().Id + ":";
+            return v != null && v.StartsWith(me) ? v.Substring(me.Length) : null;
+        }
+
+        public static void Record(string name, string value)
+        {
+            Environment.SetEnvironmentVariable(name, value == null ? null : System.Diagnostics.Process.GetCurrentProcess().Id + ":" + value);
         }
 
         // Zeroed memory, 8-byte aligned; the workspace is not compacted, so nothing is reused.

@@ -270,7 +270,7 @@ internal partial class Module1
             mType|=0x00000040;
         }
         // is_public
-        if ((((MethodBase)methods[0]).Attributes & MethodAttributes.Public)!=0)
+        if ((((MethodBase)methods[0]).Attributes & MethodAttributes.MemberAccessMask)==MethodAttributes.Public)
      {
             mType|=0x00000001;
         }

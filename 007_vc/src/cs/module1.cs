@@ -239,7 +239,7 @@ partial class Module1
                     as1[i]=FindLoadedAssembly(as2,n1);
                     if (null == as1[i])
                     {
-                        if (-1!=n.IndexOf("\\")) as1[i]=Assembly.LoadFrom(n);
+                        if (-1!=n.IndexOf(Path.DirectorySeparatorChar)) as1[i]=Assembly.LoadFrom(n);
                         else
                         {
                             // first try looking in the DLL folder
@@ -1443,7 +1443,10 @@ partial class Module1
             for (int k=0;k<inargs.Length;k++)
             {
                 if (pib[k].ParameterType.IsByRef && (brefs[k]=ByRef.Convert(inargs[k]))!=null)
-                    inargs[k]=brefs[k].Value;
+                {
+                    Type et=pib[k].ParameterType.GetElementType();
+                    inargs[k]=(brefs[k].Value==null || et.IsInstanceOfType(brefs[k].Value)) ? brefs[k].Value : Convert.ChangeType(brefs[k].Value,et);
+                }
             }
             from_apl->args=SaveObject(inargs);
             from_apl->byrefs=SaveObject(brefs);

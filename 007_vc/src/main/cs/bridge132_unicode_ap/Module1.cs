@@ -892,7 +892,7 @@ internal partial class Module1
             }
             else
             {
-                result = (Int16)(*((byte*)p + 8 + el + ((((type & 0xF0) >> 4) * sizeof(double)) / 2)));
+                result = (Int16)(*((sbyte*)p + 8 + el + ((((type & 0xF0) >> 4) * sizeof(double)) / 2)));
             }
         }
         else

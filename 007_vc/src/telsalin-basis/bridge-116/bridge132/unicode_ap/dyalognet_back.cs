@@ -831,8 +831,8 @@ using System.Xml;
                      for (int c = 0; c < dt.Columns.Count; c++)
                      {
                          Type t = dt.Columns[c].DataType;
-                         object v = m[r, c] is DBNull ? m[r, c] : Convert.ChangeType(m[r, c], t);
-                         row[c] = (nulls != null && v.Equals(Convert.ChangeType(nulls[c], t))) ? DBNull.Value : v;
+                         object v = m[r, c];
+                         row[c] = (nulls != null && IsValue(v, nulls[c])) ? DBNull.Value : v is DBNull ? v : Convert.ChangeType(v, t);
                      }
                      if (at == null) dt.Rows.Add(row);
                  }
@@ -840,6 +840,13 @@ using System.Xml;
              catch (Exception e)
              { return ReturnException(sdyalog, e); }
              return 0;
+         }
+
+         // Whether the cell v is the null value n as APL gave it: numbers by value, whatever their type
+         static bool IsValue(object v, object n)
+         {
+             Func<object, bool> number = o => o is bool || o is short || o is int || o is double || o is Dec128;
+             return Equals(v, n) || (number(v) && number(n) && Convert.ToDouble(v) == Convert.ToDouble(n));
          }
 
          // The .NET Framework folder: the registry's InstallRoot, in the 64- or 32-bit view.
