@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using TelsalinHost;
@@ -24,8 +25,8 @@ public unsafe class AssemblyTests
         void* t;
         Assert.Equal(1, apl.Thunk<del_IsType>("IsType")(apl.sdyalog, ac, Workspace.Text("System.Collections.ArrayList"), &t));
         Assert.Equal(typeof(System.Collections.ArrayList), Module1.GetSavedObject(t));
-        string copy = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eg2-copy.dll");
-        System.IO.File.Copy(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eg2.dll"), copy, true);
+        string copy = Path.Combine(Path.GetTempPath(), "eg2-copy.dll");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "eg2.dll"), copy, true);
         Assert.Equal(1, apl.Thunk<del_IsType>("IsType")(apl.sdyalog, Cache(copy), Workspace.Text("APLServices.Example"), &t));
         Assert.Equal(typeof(Uri), Module1.GetSavedObject(apl.Thunk<del_GetMyType>("GetMyType")(apl.sdyalog, null, ac, Workspace.Text("System.Uri"))));
         Assert.Equal(2u, apl.Thunk<del_GetTypeFlags>("GetTypeFlags")(apl.sdyalog, apl.Thunk<del_GetTypeOf>("GetTypeOf")(apl.sdyalog, ac, Workspace.Text("System.String"))));

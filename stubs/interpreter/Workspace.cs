@@ -13,6 +13,7 @@ namespace TelsalinHost
     {
         const long Size = 512L << 20;
         static readonly byte* start;    // its first 8 bytes count the bytes used
+        static readonly string Me = System.Diagnostics.Process.GetCurrentProcess().Id + ":";  // what this process's records begin with
 
         [DllImport("libc", SetLastError = true)]
         static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, IntPtr offset);
@@ -33,13 +34,13 @@ namespace TelsalinHost
         // the environment but not the parent's memory, so what it finds there is not its own.
         public static string Recorded(string name)
         {
-            string v = Environment.GetEnvironmentVariable(name), me = System.Diagnostics.Process.GetCurrentProcess().Id + ":";
-            return v != null && v.StartsWith(me) ? v.Substring(me.Length) : null;
+            string v = Environment.GetEnvironmentVariable(name);
+            return v != null && v.StartsWith(Me) ? v.Substring(Me.Length) : null;
         }
 
         public static void Record(string name, string value)
         {
-            Environment.SetEnvironmentVariable(name, value == null ? null : System.Diagnostics.Process.GetCurrentProcess().Id + ":" + value);
+            Environment.SetEnvironmentVariable(name, value == null ? null : Me + value);
         }
 
         // Zeroed memory, 8-byte aligned; the workspace is not compacted, so nothing is reused.
