@@ -36,7 +36,7 @@ public unsafe class ConfigTests
         Assert.Equal(1, Module1.AddAPLSupport(null));
         XmlDocument doc = Load(fw + "v2.0.50727/config/machine.config");
         Assert.Equal(4, Compilers(doc));
-        Assert.Equal("true", doc.SelectSingleNode("/configuration/system.web/compilation/@debug").Value);
+        Assert.Null(doc.SelectSingleNode("//@debug | //processModel"));     // no debug build, no worker run as SYSTEM
         Assert.Equal(0, Compilers(Load(fw + "v4.0.30319/config/machine.config")));
         Directory.Delete(dir, true);
     }

@@ -75,6 +75,9 @@ public unsafe class MembersTests
         Assert.Equal(typeof(Uri).Assembly.GetExportedTypes().Length, n);
         Assert.Contains("System System.Uri", Interpreter.MetaTypes);
         Assert.Contains("System.Uri.AbsoluteUri 16", Interpreter.MetaMembers);
+        MetadataReader reader = new MetadataReader(apl.sdyalog);
+        reader.Dispose();
+        reader.Dispose();   // its copy of the interfaces is freed once
     }
 
     [Fact]

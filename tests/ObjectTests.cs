@@ -151,6 +151,7 @@ public unsafe class ObjectTests
         Assert.Equal("Int64", Chosen(typeof(TimeSpan), "FromTicks", Pockets.Scalar(Pockets.APLLONG, 5)));
         Assert.Equal("none", Chosen(math, "Max", Pockets.Ints(1, 2, 3)));
         Assert.Equal("none", Chosen(math, "Abs", Pockets.Make(Pockets.APLLONG, new[] { 1, 2 }, new[] { 1, 2 })));
+        Assert.Equal("Object", Chosen(typeof(System.Collections.ArrayList), "Add", Pockets.Make(Pockets.APLLONG, new[] { 2, 2 }, new[] { 1, 2, 3, 4 })));
         Assert.Equal("none", Chosen(typeof(int), "TryParse", Pockets.Nested(P(Pockets.Chars("1")), P(Pockets.Ints(0)))));
     }
 

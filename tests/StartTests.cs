@@ -26,6 +26,7 @@ public unsafe class StartTests
         apl.Thunk<del_DisplayException>("DisplayException")(apl.sdyalog, h, 0);
         Assert.Contains("TelsalinException: DOMAIN ERROR", Interpreter.Output);
 
+        new ToTelsalinDelegates(apl.thunks).Free();   // the table it was handed is not its own
         apl.Stop();
         Assert.False(apl.InOwnDomain);
     }

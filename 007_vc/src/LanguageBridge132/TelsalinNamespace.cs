@@ -182,7 +182,7 @@ unsafe partial class TelsalinNamespace
 		IL.Emit(OpCodes.Ldarg_0);
 
 		for (i=1; i <= pil.Length; i++ ) {
-			IL.Emit(OpCodes.Ldarg, i);
+			IL.Emit(OpCodes.Ldarg, (short)i);
 		}
 		
 		IL.Emit(OpCodes.Call, con);
@@ -205,7 +205,7 @@ unsafe partial class TelsalinNamespace
 		if (null != con) {
 			IL.Emit(OpCodes.Ldarg_0);
 
-			IL.Emit(OpCodes.Callvirt, con);
+			IL.Emit(OpCodes.Call, con);
 			
 			return 1;
 		} else {
@@ -434,7 +434,7 @@ unsafe partial class TelsalinNamespace
 					ArgTypes).GetILGenerator();
 
 				for (i=0; i <= ArgTypes.Length; i += 1 ) {
-					IL.Emit(OpCodes.Ldarg, i);
+					IL.Emit(OpCodes.Ldarg, (short)i);
 				}
 				
 				IL.Emit(OpCodes.Call, mi);

@@ -55,6 +55,7 @@ unsafe class MetadataReader:IDisposable
         {
 			if (sdyalog != (void*)0)
              Module1.HeapFree(Module1.GetProcessHeap(), 0, sdyalog);
+			sdyalog = null;
         }
 	}
               

@@ -1145,7 +1145,7 @@ internal partial class Module1
     AssemblyCache ax;
     if (0==(long)hac)
  {
-        System.Reflection.Assembly[] assemblies=new System.Reflection.Assembly[]{System.Reflection.Assembly.Load("mscorlib.dll")};
+        System.Reflection.Assembly[] assemblies=new System.Reflection.Assembly[]{System.Reflection.Assembly.Load("mscorlib")};
         ax= new AssemblyCache(assemblies);
     }
     else
@@ -1310,7 +1310,7 @@ internal partial class Module1
     ilGen.Emit(OpCodes.Ldarg_1);
     ilGen.Emit(OpCodes.Ldarg_2);
     ilGen.Emit(OpCodes.Ldarg_3);
-    ilGen.Emit(OpCodes.Ldc_I4, 0);
+    ilGen.Emit(OpCodes.Ldarg, ((short)(4)));
     ilGen.Emit(OpCodes.Newobj,ci);
     ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[0])));
     ilGen.Emit(OpCodes.Ldarg_0);

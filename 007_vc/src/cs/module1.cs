@@ -451,7 +451,7 @@ partial class Module1
             }
         }
 
-        if ( !(((p->flags & 15)==3)||(((short)p->flags)==20805)) )
+        if ( (uint)p<512 || !(((p->flags & 15)==3)||(((short)p->flags)==20805)) )
         {
             p=(Pocket*)0;
         }
@@ -574,7 +574,7 @@ partial class Module1
                     types=new Type[pib.Length];
                     mname="$BASE"+method.Name;
                     for(int k=0;k<types.Length;k++) types[k]=pib[k].ParameterType;
-                    method=method.DeclaringType.GetMethod(mname);
+                    method=method.DeclaringType.GetMethod(mname,types);
                 }
 
                 result=method.Invoke(instance,inargs);

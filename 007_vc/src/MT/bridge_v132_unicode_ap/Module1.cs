@@ -73,7 +73,7 @@ unsafe partial class Module1
                     case 1:
                         if (ArgTypes[0].IsValueType)
                         {
-                            gen.Emit(OpCodes.Ldarg, 1);
+                            gen.Emit(OpCodes.Ldarg, (short)1);
                             gen.Emit(OpCodes.Box, ArgTypes[0]);
                         }
                         else
@@ -90,12 +90,12 @@ unsafe partial class Module1
                             gen.Emit(OpCodes.Ldc_I4, i);
                             if (ArgTypes[i].IsValueType)
                             {
-                                gen.Emit(OpCodes.Ldarg, (i + 1));
+                                gen.Emit(OpCodes.Ldarg, (short)(i + 1));
                                 gen.Emit(OpCodes.Box, ArgTypes[i]);
                             }
                             else
                             {
-                                gen.Emit(OpCodes.Ldarg, (i + 1));
+                                gen.Emit(OpCodes.Ldarg, (short)(i + 1));
                             }
                             gen.Emit(OpCodes.Stelem_Ref);
                         }
@@ -443,8 +443,8 @@ unsafe partial class Module1
 
         if ((typ & 15) == 15 || (typ & 15) == 7)
         {
-            if ((typ & 240) > 16)
-                return 0; // FAIL.. too many arguments
+            if ((typ & 240) > 16 && (Params.Length != 1 || !(Params[0].ParameterType.IsArray || Params[0].ParameterType == typeof(Object))))
+                return 0; // FAIL.. too many arguments, unless one array or object takes them whole
         }
 
         for (int i = 0; i < Params.Length; i++)
@@ -794,12 +794,12 @@ unsafe partial class Module1
         for (i = 0; i < rank; i++)
         {
             int High;
-            High = 1 - old.GetLowerBound(i);
+            High = 1;
             dims[i] = old.GetUpperBound(i) + High;
         }
         for (i = 0; i < rank; i++)
         {
-            index[i] = 0;
+            index[i] = old.GetLowerBound(i);
         }
         i = 0;
         while (i < total)
@@ -816,7 +816,7 @@ unsafe partial class Module1
                     if (index[j] >= dims[j])
                     {
                         index[j - 1] = index[j - 1] + 1;
-                        index[j] = 0;
+                        index[j] = old.GetLowerBound(j);
                     }
                 }
             }

@@ -476,7 +476,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 	}
 
 	public unsafe void Free() {
-		if (thunks!=0)
+		if (thunks!=0 && _sdyalog!=null)	// a table handed in (ToTelsalinDelegates(int)) is not ours
 			((delegate* unmanaged[Cdecl]<void*,void>)_sdyalog->memory->Free)((void*)thunks);
 		thunks=0;
 		Fns=new delegates_DotNetFns();

@@ -10,7 +10,7 @@ internal partial class Module1
         {
             Array a = CreateSimpleArray(p, t);
             result = a;
-            APLBOOLFillArrayBoolean(sdyalog, p, t, a);
+            APLINTGFillArrayDecimal(sdyalog, p, t, a);
         }
         else if (el >= 0)
         {
@@ -94,7 +94,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Char)(*((SByte*)p + 8 + delta1 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 4)));
+            result = (Char)(*((SByte*)p + 8 + delta1 + (((*((int*)p + 1) & 0xF0) >> 4) * sizeof(Int32))));
         }
 
         return result;
@@ -143,7 +143,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (SByte)(*(SByte*)((*((int*)p + 1) >> 4 & 0xF) * sizeof(SByte) + delta1 + 8 + (byte*)p));
+            result = (SByte)(*(Int16*)((*((int*)p + 1) >> 4 & 0xF) * sizeof(Int32) + delta1 * sizeof(Int16) + 8 + (byte*)p));
         }
 
         return result;
@@ -227,7 +227,8 @@ internal partial class Module1
             if (a.Rank == 1)
             {
                 // Fast lane 1D
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2)), (Int16[])(Object)a, 0, a.Length);
+                Int32* d = (Int32*)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2));
+                for (int i = 0; i < a.Length; i++) ((Int16[])(Object)a)[i] = (Int16)d[i];
             }
             else
             {
@@ -254,7 +255,8 @@ internal partial class Module1
             if (a.Rank == 1)
             {
                 // Fast lane 1D
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2)), (Int16[])(Object)a, 0, a.Length);
+                Int32* d = (Int32*)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2));
+                for (int i = 0; i < a.Length; i++) ((UInt16[])(Object)a)[i] = (UInt16)d[i];
             }
             else
             {
@@ -646,7 +648,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Byte)((*(Int32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p) != 0) ? 1 : 0);
+            result = (Boolean)(*(Int32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p) != 0);
         }
 
         return result;

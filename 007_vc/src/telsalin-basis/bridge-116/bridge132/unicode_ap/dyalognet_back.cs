@@ -203,6 +203,8 @@ using System.Xml;
                          *@out = '4';
                      }
                      fp = rp;
+                     if (*fp == '\0')
+                         break;
                  }
                  fp++;
                  @out++;
@@ -534,7 +536,7 @@ using System.Xml;
              try 
              {
                  fi = GetInstalledConfigFiles( is64bit );
-                 for ( pos = 0 ; pos < fi.Length ; pos++ ) AddSupportToConfigFile( fi[ pos ].FullName, 1 );
+                 for ( pos = 0 ; pos < fi.Length ; pos++ ) AddSupportToConfigFile( fi[ pos ].FullName, 0 );
              }
              catch ( Exception )
              { return 0; }

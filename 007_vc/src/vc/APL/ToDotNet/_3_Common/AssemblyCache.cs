@@ -118,7 +118,7 @@ public class AssemblyCache
             List<Assembly> list = new List<Assembly>();
             foreach (Assembly assembly2 in this.assemblyDict.Keys)
             {
-                if (null == assembly2.CodeBase)
+                if (assembly2.IsDynamic || null == assembly2.CodeBase)
                 {
                     list.Add(assembly2);
                 }
@@ -130,7 +130,7 @@ public class AssemblyCache
         }
         if (null != assemblyBuilder)
         {
-            this.assemblyDict.Add((Assembly) assemblyBuilder, null);
+            this.assemblyDict.Add((Assembly) assemblyBuilder, this.metaDataCacheInitialised ? Globals.CCCheck(assemblyBuilder) : null);
         }
     }
 }
