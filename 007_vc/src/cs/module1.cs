@@ -807,7 +807,7 @@ partial class Module1
 
         int n=mInfo.Length;
   
-        for(i=0;i<n;i++)
+        for(i=0;i<mInfo.Length;i++)
         {
             if (mInfo[i]!=null && !mInfo[i].DeclaringType.Equals(t))
             {
@@ -818,10 +818,12 @@ partial class Module1
                     if (i!=j && mInfo[j]!=null && mInfo[i]!=null && 
                         0==String.Compare(mInfo[i].ToString(),mInfo[j].ToString()))
                     {
-                        mInfo[j].DeclaringType.IsSubclassOf(
-                            mInfo[i].DeclaringType);
-                        mInfo[i]=null;
-                        n--;
+                        if (mInfo[j].DeclaringType.IsSubclassOf(
+                            mInfo[i].DeclaringType))
+                        {
+                            mInfo[i]=null;
+                            n--;
+                        }
                     }
                 }
             }
@@ -869,7 +871,7 @@ partial class Module1
         MemberInfo[] method1=null;
         Type t1=null;
 
-        if (lst!=(void*)0) *(int*)lst=0;
+        if (lst!=(void*)0) *lst=(void*)0;
 
         *syn=0;
 
@@ -990,7 +992,7 @@ partial class Module1
     }
 
 
-    internal static unsafe void _GetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
+    internal static unsafe int _GetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
     {
         string pname = Utils.FindDefaultProperty(t);
         try
@@ -1005,11 +1007,12 @@ partial class Module1
                 }
             }
         }
-        catch (Exception)
-        {}
+        catch (Exception e)
+        { return ReturnException(sdyalog, e); }
+        return 0;
      }
 
-    internal static unsafe void _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
+    internal static unsafe int _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, System.Type t, LOCALP* lp)
     {
         string pname = Utils.FindDefaultProperty(t);
         try
@@ -1024,8 +1027,9 @@ partial class Module1
                 }
             }
         }
-        catch (Exception)
-        {}
+        catch (Exception e)
+        { return ReturnException(sdyalog, e); }
+        return 0;
     }
 
     internal static unsafe int InitBridge(int sdyalog,char *name,void **idomain)
@@ -1041,7 +1045,8 @@ partial class Module1
         {
             try
             {
-                AppDomain.Unload((AppDomain)DeleteSavedObject(*domain));
+                AppDomain.Unload((AppDomain)GetSavedObject(*domain));
+                DeleteSavedObject(*domain);
                 *domain=(void*)0;
                 r=1;
             }

@@ -628,12 +628,12 @@ unsafe partial class Module1
             MethodInfo md = (MethodInfo)GetSavedObject(imethod);
             inst = GetSavedObject(handle);
             Args = (Object[])GetSavedObject(iargs);
+            DeleteSavedObject(imethod);
+            DeleteSavedObject(iargs);
 
             rslt = md.Invoke(inst, Args);
 
             *(Int32*)irslt = (int)SaveObject(rslt);
-            DeleteSavedObject(imethod);
-            DeleteSavedObject(iargs);
 
 
         }

@@ -381,8 +381,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		Object o=Module1.GetSavedObject(handle);
 		
 		t=Module1.GetSavedType(o,type);
-		Module1._GetDefaultProperty (sdyalog, o, t, lp);
-		return(0);
+		return(Module1._GetDefaultProperty (sdyalog, o, t, lp));
 	}
 
 	public unsafe int SetDefaultProperty(sTelsalinInterfaces *sdyalog, void *handle, void *type, LOCALP *lp) {
@@ -390,8 +389,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		Object o=Module1.GetSavedObject(handle);
 		
 		t=Module1.GetSavedType(o,type);
-		Module1._SetDefaultProperty (sdyalog, o, t, lp);
-		return(0);
+		return(Module1._SetDefaultProperty (sdyalog, o, t, lp));
 	}
 
 	public unsafe void* FindNetDefaultProp(sTelsalinInterfaces *sdyalog, void *handle, void *type, uint *fnsyn) {

@@ -594,7 +594,7 @@ unsafe partial class Module1
 
         try
         {
-            filein = File.Open(file, FileMode.Open, FileAccess.Read);
+            using (filein = File.Open(file, FileMode.Open, FileAccess.Read))
             if (filein != null)
             {
                 bom[0] = 0; bom[1] = 0;
@@ -609,7 +609,7 @@ unsafe partial class Module1
                     last -= 3;
                     if (bytes_to_read == -1) bytes_to_read = last;
                     bytes = new byte[bytes_to_read];
-                    filein.Read(bytes, 0, bytes_to_read);
+                    bytes_to_read = filein.Read(bytes, 0, bytes_to_read);
                     UTF8Encoding d = new UTF8Encoding();
                     int chars = d.GetCharCount(bytes, 0, bytes_to_read);
                     ret = new char[chars];
@@ -620,7 +620,7 @@ unsafe partial class Module1
                     last -= 2;
                     if (bytes_to_read == -1) bytes_to_read = last;
                     bytes = new byte[bytes_to_read];
-                    filein.Read(bytes, 0, bytes_to_read);
+                    bytes_to_read = filein.Read(bytes, 0, bytes_to_read);
                     UnicodeEncoding d = new UnicodeEncoding();
                     int chars = d.GetCharCount(bytes, 0, bytes_to_read);
                     ret = new char[chars];
@@ -806,11 +806,11 @@ unsafe partial class Module1
 
     internal static unsafe int gstrcmp(char* s1, char* s2)
     {
-        short ch1;
-        short ch2;
+        ushort ch1;
+        ushort ch2;
         char* p = s2;
-        ch1 = *(short*)s1;
-        ch2 = *(short*)s2;
+        ch1 = *(ushort*)s1;
+        ch2 = *(ushort*)s2;
         if (ch1 >= ch2)
         {
             int tsr1 = (int)((uint)s1 - (uint)s2);
@@ -819,8 +819,8 @@ unsafe partial class Module1
                 if (ch1 > ch2) return 1;
                 if (ch1 == 0) return 0;
                 p += 1;
-                ch1 = *(short*)((byte*)p + tsr1);
-                ch2 = *(short*)p;
+                ch1 = *(ushort*)((byte*)p + tsr1);
+                ch2 = *(ushort*)p;
             } while (ch1 >= ch2);
         }
         return -1;

@@ -613,12 +613,13 @@ using System.Xml;
                          object[] arglist = CoerceParameters( sdyalog, cons[index], args );
                          base_ = cons[index].Invoke(arglist);
                      }
+                     else throw new MissingMethodException(typeinfo.FullName, ".ctor");
                      TelsalinControlContainer dc = new TelsalinControlContainer( base_ as Control );
                      void* ptr = SaveObject(base_);
                      result =  SaveObject(dc);
                      *pInner = ptr;
                  }
-                 catch(Exception e) { GetInnerException(e); }
+                 catch(Exception e) { ReturnException(sdyalog, e); }
             return result;
          }
 
@@ -854,8 +855,8 @@ using System.Xml;
          // The .NET Framework folder: the registry's InstallRoot, in the 64- or 32-bit view.
          internal static System.IO.DirectoryInfo GetNetInstallDir(int is64bit)
          {
-             Microsoft.Win32.RegistryKey key = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
-                 is64bit != 0 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\.NETFramework");
-             return new System.IO.DirectoryInfo((string)key.GetValue("InstallRoot"));
+             using (Microsoft.Win32.RegistryKey root = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine,
+                 is64bit != 0 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32), key = root.OpenSubKey("SOFTWARE\\Microsoft\\.NETFramework"))
+                 return new System.IO.DirectoryInfo((string)key.GetValue("InstallRoot"));
          }
 }
