@@ -4,8 +4,8 @@ namespace APLClasses
 	public class Primitives
 	{
 		private static ToTelsalin __ns = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "aplclasses3", "APLClasses.Primitives", 1, typeof(Primitives), null, null);
-		private int __mustFillLater_d1be384809fa49cfa3ef807a795c7179 = -(__ns.count++);
-		private int ID { get { return __mustFillLater_d1be384809fa49cfa3ef807a795c7179; } }
+		private int instanceId = -(__ns.count++);
+		private int ID { get { return instanceId; } }
 		static Primitives()
 		{
 			__cctor();
