@@ -14,7 +14,7 @@ namespace APLClasses
 			Initialize();
 		}
 
-		private int __nb4e08a37812e71d5a920cacb()
+		private int GetInstanceId()
 		{
 			return _ref_;
 		}
