@@ -4,21 +4,21 @@ using Telsalin;
 
 namespace APLClasses{
   public partial class Primitives {
-    private int _mlo;
+    private int instanceId;
     public int[] GetIOML(){
-      return (int[]) ToD.Call("GetIOML", null, _mlo, null, typeof(int[]));
+      return (int[]) bridge.Call("GetIOML", null, instanceId, null, typeof(int[]));
     }
     public int[] IndexGen(int N){
-      return (int[]) ToD.Call("IndexGen", null, _mlo, N, typeof(int[]));
+      return (int[]) bridge.Call("IndexGen", null, instanceId, N, typeof(int[]));
     }
 
     #region Boilerplate: Leave this alone
-    private static ToTelsalin ToD;
-    private int GetMyIO(){
-      return _mlo;
+    private static ToTelsalin bridge;
+    private int GetInstanceId(){
+      return instanceId;
     }
     static Primitives(){
-      ToD = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "aplclasses4",  "APLClasses.Primitives", 1, typeof(Primitives), null, null);
+      bridge = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "aplclasses4",  "APLClasses.Primitives", 1, typeof(Primitives), null, null);
       StaticInit();
     }
     #endregion
