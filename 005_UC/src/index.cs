@@ -7,14 +7,14 @@ namespace Tutorial
         private static ToTelsalin telsalin;
         private int instanceId;
 
-        private int __nb4e08a37812e71d5a920cacb()
+        private int GetInstanceId()
         {
             return instanceId;
         }
-        private void __I__()
+        private void InitializeInstance()
         {
         }
-        private static void __SI__()
+        private static void InitializeStatic()
         {
         }
 
@@ -23,7 +23,7 @@ namespace Tutorial
             telsalin.Call("Render", null, instanceId, output, null);
         }
 
-        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter writer)
+        public virtual void BaseRender(System.Web.UI.HtmlTextWriter writer)
         {
             base.Render(writer);
         }
@@ -90,14 +90,14 @@ namespace Tutorial
 
         public index()
         {
-            __I__();
+            InitializeInstance();
             instanceId = telsalin.InstanceCreate(this, null);
         }
 
         static index()
         {
             telsalin = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "tutorial", "Tutorial.index", 1, typeof(index), null, null);
-            __SI__();
+            InitializeStatic();
         }
     }
 }
