@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Web.Services;
-using APLServices;
 
 namespace APLServices
 {
@@ -9,7 +8,7 @@ namespace APLServices
     {
         private static ToTelsalin aplBridge;
         private int aplInstance;
-        private int __nb4e08a37812e71d5a920cacb()
+        private int GetInstanceId()
         {
             return aplInstance;
         }
