@@ -114,7 +114,7 @@ using System.Xml;
              return dst;
          }
 
-         internal static uint ss(char*fmt)
+         internal static uint CountPercents(char*fmt)
          {
              uint nfmts=0;
              char gc;
@@ -125,7 +125,7 @@ using System.Xml;
              return( nfmts );
          }
 
-         internal static QUALIFIER st(char gc)
+         internal static QUALIFIER FormatQualifier(char gc)
          {
              switch ( gc ) 
              {
@@ -158,7 +158,7 @@ using System.Xml;
              return( QUALIFIER.INVALID );
          }
 
-         internal static void su(char* @out, char* from)
+         internal static void ConvertFormatToI64(char* @out, char* from)
          {
              char *fp;
              char *rp;
@@ -213,7 +213,7 @@ using System.Xml;
              }
          }
 
-         internal static uint sv(char *fmt)
+         internal static uint ConvertedFormatSize(char *fmt)
          {
              char *ep;
              char gc;
@@ -259,7 +259,7 @@ using System.Xml;
          }
 
          internal static void dummy(){} 
-         internal static uint sx() 
+         internal static uint CurrentThreadId() 
          { 
              return GetCurrentThreadId(); 
          }
@@ -370,7 +370,7 @@ using System.Xml;
              return 0;    
          }
 
-         internal static XmlNode ta(XmlDocument Doc, XmlNode top, string name )
+         internal static XmlNode GetChildNode(XmlDocument Doc, XmlNode top, string name )
          {
              //top is given, find the element name if it exists. 
              XmlNodeList children = top.ChildNodes;
@@ -385,26 +385,26 @@ using System.Xml;
              return nn;
          }
 
-         internal static XmlAttribute tc( XmlNode node, string name )
+         internal static XmlAttribute GetAttribute( XmlNode node, string name )
          {
              return node.Attributes[ name ];
          }
 
          internal static XmlNode GetConfigurationNode(XmlDocument Doc, string name)
          {
-             return ta(Doc , ta(Doc, Doc, "configuration"), name );
+             return GetChildNode(Doc , GetChildNode(Doc, Doc, "configuration"), name );
          }
  
          internal static XmlNode GetCompilersNode(XmlDocument Doc, string root)
          { 
-             XmlNode node = ta(Doc, Doc, "configuration");
-             XmlNode child = ta(Doc, node , root );
+             XmlNode node = GetChildNode(Doc, Doc, "configuration");
+             XmlNode child = GetChildNode(Doc, node , root );
              if ( 0 == string.Compare( root, "system.web" ) ) 
-                 child = ta(Doc, child, "compilation" );
-             return ta(Doc, child, "compilers" );
+                 child = GetChildNode(Doc, child, "compilation" );
+             return GetChildNode(Doc, child, "compilers" );
          }
 
-         internal static int td( XmlDocument Doc, XmlNode compilers, XmlNode compiler, string extension )
+         internal static int SetCompilerNode( XmlDocument Doc, XmlNode compilers, XmlNode compiler, string extension )
          {
              if ( null == compiler ) 
                  compiler = Doc.CreateElement( "compiler" );
@@ -423,7 +423,7 @@ using System.Xml;
              return 1;
          }
 
-         internal static int te( XmlDocument Doc, string root, string ext)
+         internal static int AddCompiler( XmlDocument Doc, string root, string ext)
          { 
              XmlNodeList children;
              XmlNode child;
@@ -442,13 +442,13 @@ using System.Xml;
                          child = children.Item( pos ); 
                  }
                     
-             td( Doc, compilers, child, ext );
+             SetCompilerNode( Doc, compilers, child, ext );
 
              return 1;
          }
 
 
-         internal static int tf( XmlDocument Doc)
+         internal static int SetWebDebug( XmlDocument Doc)
          { 
          XmlNode system_web = GetCompilersNode( Doc, "system.web" ).ParentNode ;
 
@@ -464,20 +464,20 @@ using System.Xml;
              return 1;
          }
 
-         internal static int tg( XmlDocument Doc)
+         internal static int SetProcessUserName( XmlDocument Doc)
          { 
-         XmlNode model = ta(Doc, ta(Doc, Doc, "configuration"), "system.web" ); 
-         XmlNode process = ta(Doc, model, "processModel" );
+         XmlNode system_web = GetChildNode(Doc, GetChildNode(Doc, Doc, "configuration"), "system.web" ); 
+         XmlNode process = GetChildNode(Doc, system_web, "processModel" );
 
-             XmlAttribute process_ut; 
+             XmlAttribute user_name; 
 
-             process_ut = process.Attributes[ "userName" ]; 
-             if ( null == process_ut ) 
+             user_name = process.Attributes[ "userName" ]; 
+             if ( null == user_name ) 
              {
-                 process_ut = Doc.CreateAttribute( "userName" );
-                 process.Attributes.Append( process_ut );
+                 user_name = Doc.CreateAttribute( "userName" );
+                 process.Attributes.Append( user_name );
              }
-             process_ut.Value = "SYSTEM"; 
+             user_name.Value = "SYSTEM"; 
              return 1;
          }
 
@@ -487,15 +487,15 @@ using System.Xml;
 
              Doc.Load( file );
 
-             te( Doc, "system.web", ".apl" ); 
-             te( Doc, "system.web", ".dws" ); 
-             te( Doc, "system.codedom", ".apl" ); 
-             te( Doc, "system.codedom", ".dws" ); 
+             AddCompiler( Doc, "system.web", ".apl" ); 
+             AddCompiler( Doc, "system.web", ".dws" ); 
+             AddCompiler( Doc, "system.codedom", ".apl" ); 
+             AddCompiler( Doc, "system.codedom", ".dws" ); 
 
              if ( debug != 0 ) 
              {
-                 tf( Doc );
-                 tg( Doc );
+                 SetWebDebug( Doc );
+                 SetProcessUserName( Doc );
              }
              Doc.Save( file );
 
@@ -625,14 +625,14 @@ using System.Xml;
 
          //Test whether d is finite
 
-         internal static int tp(double d)
+         internal static int IsFinite(double d)
          {
              return _finite(d);
          }
 
          internal static void debug_print_decf( byte* msg, apldecf128 x ){}
          internal static void debug_decf( apldecf128 *p  ){ apldecf128 value = *p; }
-         internal static void tq( decf_thread_context* context) { TlsSetValue( decfTLSvar, (void*)context); }
+         internal static void decf_thread_set_context( decf_thread_context* context) { TlsSetValue( decfTLSvar, (void*)context); }
          [return: MarshalAs(UnmanagedType.U1)]internal static bool decf_thread_init() 
          { if (decf_tls_on == 0) {
              decf_tls_on = 1;
@@ -641,7 +641,7 @@ using System.Xml;
          } return true; }
          internal static void* tt(uint mp) { return null; }
 
-         internal static int tx(uint x)
+         internal static int HighZeroBits(uint x)
          {
              int k = 0;
              if ( 0 == (x & 0xffff0000) )  {  k += 16;  x <<= 16;  }
@@ -652,7 +652,7 @@ using System.Xml;
              return k;
          }
 
-         internal static int ty( uint* y ) 
+         internal static int LowZeroBits( uint* y ) 
          {
              int k;
              uint b;
@@ -689,7 +689,7 @@ using System.Xml;
              return k;
          }
 
-         internal static int ud(Bigint *a, Bigint *b)
+         internal static int CompareBigints(Bigint *a, Bigint *b)
          {
              uint* xa, xa0, xb;
              int i = b->wds;
@@ -711,10 +711,10 @@ using System.Xml;
              return 0;
          }
 
-         internal static int ug(Bigint* b, int p2)
+         internal static int DivisorShift(Bigint* b, int p2)
          {
              int k;
-             k = tx(b->x[b->wds - 1] ) - 4 ;
+             k = HighZeroBits(b->x[b->wds - 1] ) - 4 ;
              if ( p2 > 0 )
                  k-=p2;
              return k & 0x1F;
@@ -722,7 +722,7 @@ using System.Xml;
      
          // The .NET thread of an APL thread: serves the requests the APL thread posts
          // to its map until the thread is aborted.
-         internal static void sy(sTelsalinInterfaces* sdyalog, ThreadMap* map, void* request, void* result)
+         internal static void SyncServeRequests(sTelsalinInterfaces* sdyalog, ThreadMap* map, void* request, void* result)
          {
              for (;;)
              {

@@ -115,7 +115,7 @@ public unsafe struct IDYALOGMEMORYMANAGER
     public void* Free;              // void (void* p)
 }
 public unsafe struct IDYALOGTRANSLATE { }
-// An APL thread's requests to its .NET thread (ThreadMap, run by Module1.sy on that thread).
+// An APL thread's requests to its .NET thread (ThreadMap, run by Module1.SyncServeRequests on that thread).
 public unsafe struct IDYALOGSYNC
 {
     public void* WaitRequest;       // void* (ThreadMap* map): waits on map->dotnet for the APL thread's next request, a tagNET_FROM_APL* (methods[me_idx] called on scanner with args); the first call tells that the map is filled
@@ -668,7 +668,7 @@ public class ThreadSync
         _map->thread = (int)Module1.GetCurrentThreadId();
         try
         {
-            Module1.sy(_sdyalog, _map, null, null);
+            Module1.SyncServeRequests(_sdyalog, _map, null, null);
         }
         catch (Exception e)
         {
