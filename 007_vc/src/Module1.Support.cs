@@ -22,7 +22,7 @@ using System.Xml;
 
          internal static void* amemchr( uint* buf, uint ch, uint count )
          {
-             for ( uint* pb = (uint *)buf ; count-- != 0 ; pb++ )
+             for ( uint* pb = buf ; count-- != 0 ; pb++ )
                   if ( *pb == ch )
                        return pb;
              return null;
@@ -30,7 +30,7 @@ using System.Xml;
 
          internal static void* smemchr(ushort *buf, ushort ch, uint count)
          {
-             for ( ushort* pb = (ushort*)buf ; count-- != 0; pb++ ) 
+             for ( ushort* pb = buf ; count-- != 0; pb++ ) 
                  if ( *pb == ch ) return pb;
              return null;
          }
@@ -230,18 +230,18 @@ using System.Xml;
 
          internal static int gatol(char *cp)
          {
-             return (int)gatoi( cp );
+             return gatoi( cp );
          }
          internal static int gatoi( char *cp )
              { return wcstol(cp,null,10); }
          internal static char* gitoa( int value, char* str, int radix )
-         { return _itow( (int)value, str, radix ); }
+         { return _itow( value, str, radix ); }
          internal static char* gltoa( int value, char* str, int radix )
          { return _ltow( value, str, radix ); }
          internal static double gstrtod( char *cp, char **ep )
          { *_errno() = 0; return wcstod( cp, ep ); }
          internal static uint gstrtoul( char *cp, char **ep, int @base )
-         { return (uint)wcstoul( cp, ep, @base ); }
+         { return wcstoul( cp, ep, @base ); }
          internal static int gstrtol( char *cp, char **ep, int @base )
          { return wcstol( cp, ep, @base ); }
          internal static ulong gstrtoumax( char *cp, char **ep, int @base )
@@ -272,7 +272,7 @@ using System.Xml;
         internal static void SetRequestException( ThreadMap *map, Exception e )
         {
             if ( null != e ) {
-                map->excep = SaveObject(e); map->errno = 90; }
+                map->excep = SaveObject(e); map->errno = (int)ERRORS.ECNET; }
             else {
                 map->excep = null; map->errno = 0; }
         }
@@ -311,11 +311,8 @@ using System.Xml;
                     MethodInfo lt = typarray[0].GetMethod( up != 0 ? "op_LessThan" : "op_GreaterThan", typarray  );
                     MethodInfo gt = typarray[0].GetMethod( up == 0 ? "op_LessThan" : "op_GreaterThan", typarray );
                     
-                    RefComparer ref_comparer = new RefComparer( objs, lt, gt );
-
-                    Array.Sort( (Array)indices, (IComparer)ref_comparer );
-                    IntPtr pt = (IntPtr)(void*)handles;
-                    Marshal.Copy( indices, 0, pt, (int)len );
+                    Array.Sort( indices, new RefComparer( objs, lt, gt ) );
+                    Marshal.Copy( indices, 0, (IntPtr)handles, (int)len );
                 } 
                 else if ( 1 == len ) 
                     *(int*)handles = 0;
@@ -328,9 +325,8 @@ using System.Xml;
          internal static void* _EnumeratorCreate( void* handle )
          { 
              object o = GetSavedObject( handle );
-             Type  t = typeof(IEnumerable);
              void * r = null;
-             if ( t.IsInstanceOfType( o ) ) r = SaveObject( ((IEnumerable)o).GetEnumerator() );
+             if ( o is IEnumerable ) r = SaveObject( ((IEnumerable)o).GetEnumerator() );
              return r;
          }
 
@@ -341,8 +337,7 @@ using System.Xml;
                  IEnumerator ie = (IEnumerator)GetSavedObject( handle );
                  if ( ie.MoveNext() ) 
                  { 
-                     object o = ie.Current;
-                     lp->pock = ObjectToPock( sdyalog, o );
+                     lp->pock = ObjectToPock( sdyalog, ie.Current );
                  }
              }
              catch ( Exception e  )   { return ReturnException( sdyalog, e ); }
@@ -359,14 +354,12 @@ using System.Xml;
              {
                  while( ie.MoveNext() )
                  { 
-                     object o = ie.Current;
-                     list.Add( o );
+                     list.Add( ie.Current );
                  }
              }
              catch ( Exception e )   { return ReturnException( sdyalog, e ); }
              
-             Array array = list.ToArray();
-             lp->pock  = ObjectToPock( sdyalog, array );
+             lp->pock  = ObjectToPock( sdyalog, list.ToArray() );
              return 0;    
          }
 
@@ -632,7 +625,7 @@ using System.Xml;
 
          internal static void debug_print_decf( byte* msg, apldecf128 x ){}
          internal static void debug_decf( apldecf128 *p  ){ apldecf128 value = *p; }
-         internal static void decf_thread_set_context( decf_thread_context* context) { TlsSetValue( decfTLSvar, (void*)context); }
+         internal static void decf_thread_set_context( decf_thread_context* context) { TlsSetValue( decfTLSvar, context); }
          [return: MarshalAs(UnmanagedType.U1)]internal static bool decf_thread_init() 
          { if (decf_tls_on == 0) {
              decf_tls_on = 1;
