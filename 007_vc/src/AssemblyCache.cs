@@ -15,7 +15,7 @@ public class AssemblyCache
             Dictionary<Assembly, AssemblyMetaDataCache> dictionary = new Dictionary<Assembly, AssemblyMetaDataCache>();
             foreach (Assembly key in this.assemblyDict.Keys)
             {
-                dictionary.Add(key, Globals.CCCheck(key));
+                dictionary.Add(key, Globals.GetMetaDataCache(key));
             }
             this.metaDataCacheInitialised = true;
             this.assemblyDict = dictionary;
@@ -37,7 +37,7 @@ public class AssemblyCache
                 }
                 else
                 {
-                    this.assemblyDict.Add(key, Globals.CCCheck(key));
+                    this.assemblyDict.Add(key, Globals.GetMetaDataCache(key));
                 }
             }
         }
@@ -130,7 +130,7 @@ public class AssemblyCache
         }
         if (null != assemblyBuilder)
         {
-            this.assemblyDict.Add((Assembly) assemblyBuilder, this.metaDataCacheInitialised ? Globals.CCCheck(assemblyBuilder) : null);
+            this.assemblyDict.Add((Assembly) assemblyBuilder, this.metaDataCacheInitialised ? Globals.GetMetaDataCache(assemblyBuilder) : null);
         }
     }
 }

@@ -13,7 +13,7 @@ unsafe class MetadataReader:IDisposable
 	}
 
 	~MetadataReader()
-	{	wt();
+	{	FreeInterfaces();
 	}
 
 	// Hands the interpreter each public type of the assembly and the members the type declares;
@@ -35,7 +35,7 @@ unsafe class MetadataReader:IDisposable
 		return n;
 	}
 
-	private void wt()
+	private void FreeInterfaces()
 	{	if(sdyalog!=(void*)0)
 			Module1.HeapFree(Module1.GetProcessHeap(),0,sdyalog);
 	}

@@ -631,7 +631,7 @@ public class TelsalinControlContainer : System.Windows.Forms.ContainerControl
 public class Globals
 {
     static Dictionary<Assembly, AssemblyMetaDataCache> createdCaches;
-    public static AssemblyMetaDataCache CCCheck(Assembly ass)
+    public static AssemblyMetaDataCache GetMetaDataCache(Assembly ass)
     {
         AssemblyMetaDataCache result = null;
         lock (typeof(Globals))    // caches are made from any thread the interpreter calls on

@@ -443,7 +443,7 @@ unsafe partial class TelsalinNamespace
 		}
 	}
 	
-	public unsafe uint get_lab(Pocket *p  , uint line) { 
+	public unsafe uint TokenSymbolIndex(Pocket *p  , uint line) { 
 		uint lab = (uint)( 
 		   ( *(int*)(4*line+(int)p+8) & 0xf0) << 4 |
 		   ( *(   byte *)(4*line+(int)p+9) )
@@ -723,7 +723,7 @@ unsafe partial class TelsalinNamespace
 			d.ArgNames = new string[n];
 			fixed (char *c = "the result of " + name) d.ReturnType = GetActiveType(_NamespaceDictionary, Item(sig, 0), 0, typeof(void), c);
 			for (int k = 0; k < n; k++) {
-				d.ArgNames[k] = Module1.SymToString((Pocket*)*(int*)(*(int*)((int)f + 8) + 8 + 4 * get_lab(code, (uint)k + 1)));
+				d.ArgNames[k] = Module1.SymToString((Pocket*)*(int*)(*(int*)((int)f + 8) + 8 + 4 * TokenSymbolIndex(code, (uint)k + 1)));
 				fixed (char *c = d.ArgNames[k] + " of " + name) d.ArgTypes[k] = GetActiveType(_NamespaceDictionary, Item(sig, (uint)k + 1), 0, typeof(object), c);
 			}
 			all = d.Append(all);

@@ -74,7 +74,7 @@ public partial class ToTelsalin:IDisposable
 	IntPtr _ptrs;
 	public int count;
 	
-	private unsafe void wu()
+	private unsafe void FreeInterfaces()
 	{	if(my_sdyalog!=(void*)0)
 		{	Module1.HeapFree((void*)Module1.GetProcessHeap(),
 			                 0,

@@ -1,6 +1,6 @@
 // Stand-in for the Telsalin APL interpreter's export of classes as a .NET assembly (job 16):
 // its function, field, event and class objects laid out as the bridge reads them
-// (TelsalinNamespace: FunctionName, get_lab, SymToString, DefineTriggeredGetter), and the calls
+// (TelsalinNamespace: FunctionName, TokenSymbolIndex, SymToString, DefineTriggeredGetter), and the calls
 // it makes: NewWorkspace, NewNamespace, EmitFunction, EmitField, EmitEvent, FinalizeNamespace,
 // FinalizeWorkspace, EmitDestroy; and the instances that the exported classes make (InstanceCreate).
 using System;
