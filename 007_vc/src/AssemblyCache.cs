@@ -130,7 +130,7 @@ public class AssemblyCache
         }
         if (null != assemblyBuilder)
         {
-            this.assemblyDict.Add((Assembly) assemblyBuilder, this.metaDataCacheInitialised ? Globals.GetMetaDataCache(assemblyBuilder) : null);
+            this.assemblyDict.Add(assemblyBuilder, this.metaDataCacheInitialised ? Globals.GetMetaDataCache(assemblyBuilder) : null);
         }
     }
 }

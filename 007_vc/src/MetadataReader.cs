@@ -45,7 +45,7 @@ unsafe class MetadataReader:IDisposable
 		AssemblyName an;
 		an=Ass.GetName(false);
 		nam=an.Name;
-		if(((string)null) == nam)
+		if(null == nam)
 			nam=an.ToString();
 		return nam;
 	}

@@ -659,11 +659,9 @@ public class ThreadSync
 
     public unsafe void StartSync()
     {
-        ToTelsalinDelegates delegates = new ToTelsalinDelegates(_sdyalog);
-        _delegates = delegates;
+        _delegates = new ToTelsalinDelegates(_sdyalog);
 
-        int state = (int)GCHandle.ToIntPtr(GCHandle.Alloc(delegates));
-        _map->state = state;
+        _map->state = (int)GCHandle.ToIntPtr(GCHandle.Alloc(_delegates));
         _map->thunks = _delegates.thunks;
         _map->thread = (int)Module1.GetCurrentThreadId();
         try

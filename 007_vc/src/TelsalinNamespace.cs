@@ -95,9 +95,9 @@ unsafe partial class TelsalinNamespace
 	}
 
 	public MethodAttributes InterfaceAttributes() {
-		int result = 0;
-		if (0 != (_nsr_flags & NRS_STRUCTURE) ) result = (int)MethodAttributes.Abstract;
-		return (MethodAttributes)result;
+		MethodAttributes result = 0;
+		if (0 != (_nsr_flags & NRS_STRUCTURE) ) result = MethodAttributes.Abstract;
+		return result;
 	}
 	
 	
@@ -198,8 +198,6 @@ unsafe partial class TelsalinNamespace
 
 		Type[] ArgTypes = new Type[0];
 
-		bt.ToString();
-
 		ConstructorInfo con = bt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,null,ArgTypes,pm);
 
 		if (null != con) {
@@ -217,8 +215,6 @@ unsafe partial class TelsalinNamespace
 	public void EmitClassConstructorBody(ILGenerator IL, string FnName) { 
 		if (0 == _ptrs ) {
 			System.Type TelsalinType = typeof(ToTelsalin);
-
-			MethodInfo ToString = typeof(object).GetMethod("ToString");
 
 			Type[] ArgTypes = new Type[7];
 			
@@ -262,8 +258,6 @@ unsafe partial class TelsalinNamespace
 
 	public void EmitConstructorBody(ILGenerator IL) {
 		System.Type TelsalinType = typeof(ToTelsalin);
-
-		MethodInfo ToString = typeof(object).GetMethod("ToString");
 
 		if (0 != _ptrs ) { 
 			Type[] ArgTypes = new Type[4];

@@ -76,7 +76,7 @@ public partial class ToTelsalin:IDisposable
 	
 	private unsafe void FreeInterfaces()
 	{	if(my_sdyalog!=(void*)0)
-		{	Module1.HeapFree((void*)Module1.GetProcessHeap(),
+		{	Module1.HeapFree(Module1.GetProcessHeap(),
 			                 0,
 			                 my_sdyalog);
 			my_sdyalog=null;
@@ -157,10 +157,9 @@ public partial class ToTelsalin:IDisposable
 			Setting=tagISOLATION.ISOLATION_NONE;
 
 		tagISOLATION IsolationAttribute=GetIsolationAttribute(ass);
-		tagISOLATION ret=(IsolationAttribute>Setting)
+		return (IsolationAttribute>Setting)
 		                      ?IsolationAttribute
 		                      :Setting;
-		return(ret);
 	}
 
 	public unsafe ToTelsalin(IntPtr sd,
@@ -288,7 +287,7 @@ public partial class ToTelsalin:IDisposable
 	protected unsafe virtual void Dispose(bool a)
 	{	if(a)
 		{	if(my_sdyalog!=(void*)0)
-			{	Module1.HeapFree((void*)Module1.GetProcessHeap(),
+			{	Module1.HeapFree(Module1.GetProcessHeap(),
 				                 0,
 				                 my_sdyalog);
 				my_sdyalog=null;

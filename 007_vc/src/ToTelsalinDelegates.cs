@@ -242,7 +242,6 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 	}
 
 	public unsafe int Break(sTelsalinInterfaces *sdyalog, char *str) {
-		string s=new String(str);
 		System.Diagnostics.Debugger.Break();
 		return(1);
 	}
@@ -423,7 +422,7 @@ public partial class ToTelsalinDelegates : MarshalByRefObject
 		int i;
 		
 		for (i=0;i<256;i++)
-			chars[i]=(Char)u[i];
+			chars[i]=u[i];
 			
 		TelsalinNet.AV.SetUnicodeTable (chars);
 		return 0;
