@@ -124,8 +124,8 @@ public unsafe class ObjectTests
         apl.Stop();
     }
 
-    // Which overload FindMatch chooses for an APL argument: the highest score of sg, by the
-    // argument's element type, the count of its items and rs for other CLR numbers.
+    // Which overload FindMatch chooses for an APL argument: the highest score of CanCoerceArguments, by the
+    // argument's element type, the count of its items and CanCoerceNumber for other CLR numbers.
     static string Chosen(Type t, string name, Pocket* p)
     {
         MethodBase[] ms = t.GetMethods().Where(m => m.Name == name).ToArray();

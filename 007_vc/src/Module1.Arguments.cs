@@ -213,12 +213,12 @@ unsafe partial class Module1
     }
 
     // Array conversions ...
-    internal static int rt(Pocket* P, Type t, TypeCode tcode) // *x arg to Node
+    internal static int CanCoerceFunction(Pocket* P, Type t, TypeCode tcode) // *x arg to Node
     {
         return IsDelegate(t);
     }
 
-    internal static int ru(Pocket* p, Type t, TypeCode tcode) // int /double arg to Node
+    internal static int CanCoerceBool(Pocket* p, Type t, TypeCode tcode) // int /double arg to Node
     {
 
         int rslt = 0;
@@ -241,7 +241,7 @@ unsafe partial class Module1
         return rslt;
     }
 
-    internal static int rv(Pocket* p, Type t, TypeCode tcode) // Char / [X.] X_Vector
+    internal static int CanCoerceChar(Pocket* p, Type t, TypeCode tcode) // Char / [X.] X_Vector
     {
 
         int rslt = 0;
@@ -267,7 +267,7 @@ unsafe partial class Module1
         return rslt;
     }
 
-    internal static int rw(Pocket* p, Type t, TypeCode tcode) // Char => Byte
+    internal static int CanCoerceInt8(Pocket* p, Type t, TypeCode tcode) // Char => Byte
     {
         if (tcode == TypeCode.SByte)
             return 200;
@@ -294,7 +294,7 @@ unsafe partial class Module1
                     return 0;
         }
     }
-    internal static int rx(Pocket* p)  // Char vector containing no 16-bit chars
+    internal static int FitsInBytes(Pocket* p)  // Char vector containing no 16-bit chars
     {
         uint n;
         short* idata;
@@ -312,7 +312,7 @@ unsafe partial class Module1
         }
         return 1;
     }
-    internal static int ry(Pocket* p, Type t, TypeCode tcode)  // Char / 16-bit / Byte(*rx) => Int16
+    internal static int CanCoerceInt16(Pocket* p, Type t, TypeCode tcode)  // Char / 16-bit / Byte(*FitsInBytes) => Int16
     {
         if (tcode == TypeCode.Int16)
             return 200;
@@ -328,7 +328,7 @@ unsafe partial class Module1
                 return 50;
         }
         if (tcode == TypeCode.Byte)
-            return rx(p) == 0 ? 0 : 150;
+            return FitsInBytes(p) == 0 ? 0 : 150;
 
         switch (tcode)
         {
@@ -343,7 +343,7 @@ unsafe partial class Module1
                     return 0;
         }
     }
-    internal static int rz(Pocket* p, Type t, TypeCode tcode) // Char/ 16bit/ 8bit / 32bit => Int32
+    internal static int CanCoerceInt32(Pocket* p, Type t, TypeCode tcode) // Char/ 16bit/ 8bit / 32bit => Int32
     {
         if (t.IsEnum)
             return 75;              // enum support
@@ -366,7 +366,7 @@ unsafe partial class Module1
                     return 0;
         }
     }
-    internal static int sa(Pocket* p, Type t, TypeCode tcode)    // Char / Complex,C8 => Double
+    internal static int CanCoerceDouble(Pocket* p, Type t, TypeCode tcode)    // Char / Complex,C8 => Double
     {
         if (tcode == TypeCode.Double)  // CANT TURN INTO DECIMAL
             return 210;
@@ -376,7 +376,7 @@ unsafe partial class Module1
 
         return tcode == TypeCode.Single ? 60 : 0;
     }
-    internal static int sb(Pocket* p, Type t, TypeCode tcode) // C8,Complex,Numeric => Decimal
+    internal static int CanCoerceDecimal(Pocket* p, Type t, TypeCode tcode) // C8,Complex,Numeric => Decimal
     {
 
         if (tcode == TypeCode.Decimal)
@@ -387,7 +387,7 @@ unsafe partial class Module1
 
         return t == typeof(Dec128) ? 210 : 0;
     }
-    internal static int sc(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // []Foo => Foo[]
+    internal static int CanCoerceNested(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // []Foo => Foo[]
     {
         int isScalar = 0;
 
@@ -407,7 +407,7 @@ unsafe partial class Module1
         return isScalar;
     }
 
-    internal static int se(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // Object covariance
+    internal static int CanCoerceObject(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // Object covariance
     {
         object value = NSRtoObject(sdyalog, p);
         if (t.IsByRef || Utils.Type_IsArray(t))
@@ -423,7 +423,7 @@ unsafe partial class Module1
             return 200;
         if (t.IsInstanceOfType(value))
             return Utils.typeof_Object().Equals(t) ? 4 : 200;
-        if (0 != rs(sdyalog, p, t, tcode))                  // Yes, you can coerce APL nos <=> CLR nos
+        if (0 != CanCoerceNumber(sdyalog, p, t, tcode))                  // Yes, you can coerce APL nos <=> CLR nos
             return 2;
         if (!t.IsEnum && tcode == TypeCode.Int32 && value != null && value.GetType().IsEnum)
             return 75;
@@ -431,12 +431,12 @@ unsafe partial class Module1
         return 0;
     }
 
-    internal static int sf(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // Pocket -> Pocket
+    internal static int CanCoerceIndexed(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode) // Pocket -> Pocket
     {
         return CallCanCoerce(sdyalog, p, t, tcode);
     }
 
-    internal static int sg(sTelsalinInterfaces* sdyalog, Pocket* p, ParameterInfo[] Params) // supports function overloads
+    internal static int CanCoerceArguments(sTelsalinInterfaces* sdyalog, Pocket* p, ParameterInfo[] Params) // supports function overloads
     {
         int Score = 0;
         uint typ = (uint)p->typ;
@@ -492,7 +492,7 @@ unsafe partial class Module1
         return Score;
     }
 
-    internal static Object[] sh(sTelsalinInterfaces* sdyalog, Pocket* p, ParameterInfo[] Params)
+    internal static Object[] PockToArguments(sTelsalinInterfaces* sdyalog, Pocket* p, ParameterInfo[] Params)
     {
         int i;
         int sz = Params.Length;
@@ -518,7 +518,7 @@ unsafe partial class Module1
         }
     }
 
-    internal static ConstructorInfo[] si(System.Type t)
+    internal static ConstructorInfo[] GetAccessibleConstructors(System.Type t)
     {
         ConstructorInfo[] all_ctors;
 
@@ -557,7 +557,7 @@ unsafe partial class Module1
         Int32 rslt = -11;
         try
         {
-            ConstructorInfo[] bases = si(
+            ConstructorInfo[] bases = GetAccessibleConstructors(
                 GetSavedType(null, from_apl->TypeId).BaseType);
 
             rslt = _FindMethodMatch(sdyalog, from_apl, bases);
@@ -580,7 +580,7 @@ unsafe partial class Module1
             inst = GetSavedObject(from_apl->ObjectId);
             Args = (Object[])GetSavedObject(from_apl->ArgsId);
 
-            Object rslt = (si(caller))[from_apl->selected_method_index].Invoke(inst, Args);
+            Object rslt = (GetAccessibleConstructors(caller))[from_apl->selected_method_index].Invoke(inst, Args);
         }
         catch (Exception anything)
         {
@@ -698,7 +698,7 @@ unsafe partial class Module1
         return def;
     }
 
-    internal static Type sj(Type t, Pocket* p)
+    internal static Type ArrayElementType(Type t, Pocket* p)
     {
         Type idata = null;
 
@@ -836,7 +836,7 @@ unsafe partial class Module1
         for (int i = 0; i < rank; i++)
             dims[i] = (int)(((int*)p + 2)[i]);
 
-        return Array.CreateInstance(sj(t, p), dims);
+        return Array.CreateInstance(ArrayElementType(t, p), dims);
     }
 
     internal static void APLNCHARFillArrayChar(
@@ -876,7 +876,7 @@ unsafe partial class Module1
             {
                 p1 = (Pocket*)*(int*)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
 
-                arrayPtr.SetValue(PockToType(sdyalog, p1, -1, sj(t, p)), loop);
+                arrayPtr.SetValue(PockToType(sdyalog, p1, -1, ArrayElementType(t, p)), loop);
             }
             else if (t2 == 1)
             {                                   // Bool in NChar
@@ -940,7 +940,7 @@ unsafe partial class Module1
             {
                 p1 = (Pocket*)*(int*)((byte*)p + 8 + (((PType >> 4) & 15) + (uint)i) * 4);
 
-                arrayPtr.SetValue(PockToType(sdyalog, p1, -1, sj(t, p)), loop);
+                arrayPtr.SetValue(PockToType(sdyalog, p1, -1, ArrayElementType(t, p)), loop);
             }
             else if (t2 == 1)
             {
@@ -975,9 +975,9 @@ unsafe partial class Module1
         int score = 0;
 
         if ((typ & 15) == 9)
-            return sf(sdyalog, p->arrptr, t, tcode);    // index pointer: its array
+            return CanCoerceIndexed(sdyalog, p->arrptr, t, tcode);    // index pointer: its array
         if (_IsFunction(p) != null)
-            return rt(p, t, tcode);
+            return CanCoerceFunction(p, t, tcode);
         if ((short)typ != 22741)                        // not an object reference
         {
             if (t.IsArray)
@@ -988,23 +988,23 @@ unsafe partial class Module1
             }
             switch ((typ >> 8) & 15)
             {
-                case 0: case 7: case 8: case 9: score = rv(p, t, tcode); break;
-                case 1: score = ru(p, t, tcode); break;
-                case 2: score = rw(p, t, tcode); break;
-                case 3: score = ry(p, t, tcode); break;
-                case 4: score = rz(p, t, tcode); break;
-                case 5: score = sa(p, t, tcode); break;
+                case 0: case 7: case 8: case 9: score = CanCoerceChar(p, t, tcode); break;
+                case 1: score = CanCoerceBool(p, t, tcode); break;
+                case 2: score = CanCoerceInt8(p, t, tcode); break;
+                case 3: score = CanCoerceInt16(p, t, tcode); break;
+                case 4: score = CanCoerceInt32(p, t, tcode); break;
+                case 5: score = CanCoerceDouble(p, t, tcode); break;
                 case 6:
                     if (t.IsArray || (typ & 240) == 0)
-                        score = sc(sdyalog, p, t, tcode);
+                        score = CanCoerceNested(sdyalog, p, t, tcode);
                     break;
-                case 12: score = sb(p, t, tcode); break;
+                case 12: score = CanCoerceDecimal(p, t, tcode); break;
             }
         }
-        return score != 0 ? score : se(sdyalog, p, t, tcode);
+        return score != 0 ? score : CanCoerceObject(sdyalog, p, t, tcode);
     }
 
-    internal static int rs(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode)
+    internal static int CanCoerceNumber(sTelsalinInterfaces* sdyalog, Pocket* p, Type t, TypeCode tcode)
     {
         int et = (p->typ >> 8) & 15;
 
@@ -1031,7 +1031,7 @@ unsafe partial class Module1
 
             for (int j = 0; fits && nested && j < n; j++)
                 fits = Whole((Pocket*)*(int*)((byte*)p + 8 + (rank + (uint)j) * 4), Params[j].ParameterType);
-            score = !fits ? 0 : (Params.Length == 0) ? 1 : sg(sdyalog, p, Params);
+            score = !fits ? 0 : (Params.Length == 0) ? 1 : CanCoerceArguments(sdyalog, p, Params);
             if (score > top)
             {
                 top = score;
@@ -1056,7 +1056,7 @@ unsafe partial class Module1
     {
         ParameterInfo[] Params = method.GetParameters();
 
-        return (Params.Length == 0) ? new Object[0] : sh(sdyalog, args->var, Params);
+        return (Params.Length == 0) ? new Object[0] : PockToArguments(sdyalog, args->var, Params);
     }
 
     internal static int _CallBaseConstructor(sTelsalinInterfaces* sdyalog, void* handle, void* type, Pocket** args)
@@ -1147,7 +1147,7 @@ unsafe partial class Module1
         Delegate dg = (f == null) ? null : f.GetValue(o) as Delegate;
         if (dg == null) return 0;
         MethodInfo mi = dg.GetType().GetMethod("Invoke");
-        *iargs = SaveObject(sh(sdyalog, args->var, mi.GetParameters()));
+        *iargs = SaveObject(PockToArguments(sdyalog, args->var, mi.GetParameters()));
         *imethod = SaveObject(mi);
         return (int)SaveObject(dg);
     }

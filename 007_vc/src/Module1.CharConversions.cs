@@ -19,7 +19,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     v = (0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
@@ -62,7 +62,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
                     v = new Dec128(tmp);
@@ -105,7 +105,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
                     v = new Dec128(tmp);
@@ -148,7 +148,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     v = DecfToDecimal(b!=0);
@@ -190,7 +190,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     arrayPtr.SetValue(DecfToSingle(b!=0),ii);
@@ -230,7 +230,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     arrayPtr.SetValue(DecfToDouble(b!=0),ii);
@@ -271,7 +271,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     v = (0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
@@ -314,7 +314,7 @@ internal partial class Module1
             for (i=0;i!=Size;){
                 flag = (uint)(*(int*) ( (byte*)p + 4 ) );
                 if (((flag >> 8 & 15)) == 6) {
-                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, sj(t, p)), ii);
+                    arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
                     d = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
                     arrayPtr.SetValue((d!=0),ii);
@@ -781,7 +781,7 @@ internal partial class Module1
     {
             uint flag = (uint)(*(int*) ( (byte*)p + 4 ) );
             int *data = (int*) ( (byte*)p + 8 + (flag >> 4 & 15) * 4 );
-            FillArray(arrayPtr, i => ((flag >> 8 & 15)) == 6 ? PockToType(sdyalog, (Pocket*) data[i], -1, sj(t, p))
+            FillArray(arrayPtr, i => ((flag >> 8 & 15)) == 6 ? PockToType(sdyalog, (Pocket*) data[i], -1, ArrayElementType(t, p))
                 : conv(((flag >> 8 & 15)) == 5 ? ((double*)data)[i] : nthint(p, (uint)i, 0)));
     }
 
@@ -892,6 +892,6 @@ internal partial class Module1
 
     unsafe internal static void APLPNTRFillArrayEnum(Telsalin.sTelsalinInterfaces* sdyalog, Pocket*p, System.Type t, System.Array arrayPtr)
     {
-        FillArray(sdyalog, p, t, arrayPtr, d => System.Enum.ToObject(sj(t, p), (long)d));
+        FillArray(sdyalog, p, t, arrayPtr, d => System.Enum.ToObject(ArrayElementType(t, p), (long)d));
     }
 }

@@ -22,7 +22,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -71,7 +71,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -120,7 +120,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -169,7 +169,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -218,7 +218,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -267,7 +267,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -316,7 +316,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -365,7 +365,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -414,7 +414,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -463,7 +463,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -512,7 +512,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -561,7 +561,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -610,7 +610,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -659,7 +659,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{
@@ -708,7 +708,7 @@ internal partial class Module1
 			if (elementType == 6)
 			{
 				Pocket* nested = (Pocket*)(*(int*)(bytes + 8 + (int)((((header >> 4) & 0xF) + element) * 4)));
-				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, sj(t, p)), index);
+				arrayPtr.SetValue(PockToType(sdyalog, nested, -1, ArrayElementType(t, p)), index);
 			}
 			else if (elementType == 1)
 			{

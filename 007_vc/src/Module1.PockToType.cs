@@ -896,7 +896,7 @@ unsafe partial class Module1
     }
 
     // The natural .NET value of p (null for none): a character vector as a String, a scalar as
-    // a value of its element type (sj's), any other array as an array of that type and rank;
+    // a value of its element type (ArrayElementType's), any other array as an array of that type and rank;
     // a nested one of String when its items are all character vectors, else of Object
     internal static unsafe object PockToObject(sTelsalinInterfaces* sdyalog, Pocket* p)
     {
@@ -905,7 +905,7 @@ unsafe partial class Module1
         int rank = (p->t >> 4) & 15;
         if ((p->t & 15) != 15 && (p->t & 15) != 7) return NSRtoObject(sdyalog, p);
         if (rank == 0 && (p->t & 0xF00) == 0x600) return PockToObject(sdyalog, (Pocket*)p->items[0]);
-        System.Type t = sj(typeof(Array), p);
+        System.Type t = ArrayElementType(typeof(Array), p);
         bool text = t == typeof(Object) && Bound(p) > 0;
         for (uint i = 0; text && i < Bound(p); i++)
         {
@@ -918,7 +918,7 @@ unsafe partial class Module1
     }
 
     // The object of a reference pocket (type word 22741, the handle at +8); for an array its
-    // natural value (PockToObject), as se weighs it against a parameter type; null for any other
+    // natural value (PockToObject), as CanCoerceObject weighs it against a parameter type; null for any other
     internal static unsafe object NSRtoObject(sTelsalinInterfaces* sdyalog, Pocket* p)
     {
         return (short)p->t == 22741 ? GetSavedObject((void*)p->items[0]) : (p->t & 7) == 7 ? PockToObject(sdyalog, p) : null;
