@@ -136,9 +136,9 @@ unsafe partial class Module1
 
     internal static Delegate CreateDelegate(sTelsalinInterfaces* sdyalog, Type t, Object[] Args)
     {
-        int hac = Convert.ToInt32(Args[0]);
-        int fn = Convert.ToInt32(Args[1]);
-        return CreateNamedDelegate(sdyalog, hac, fn, t, (String)Args[2]);
+        int ptrs = Convert.ToInt32(Args[0]);
+        int cls = Convert.ToInt32(Args[1]);
+        return CreateNamedDelegate(sdyalog, ptrs, cls, t, (String)Args[2]);
     }
 
     internal static void _EmitClearAppDomain()
@@ -218,7 +218,7 @@ unsafe partial class Module1
         return IsDelegate(t);
     }
 
-    internal static int CanCoerceBool(Pocket* p, Type t, TypeCode tcode) // int /double arg to Node
+    internal static int CanCoerceBool(Pocket* p, Type t, TypeCode tcode) // Bool => Boolean
     {
 
         int rslt = 0;
@@ -267,7 +267,7 @@ unsafe partial class Module1
         return rslt;
     }
 
-    internal static int CanCoerceInt8(Pocket* p, Type t, TypeCode tcode) // Char => Byte
+    internal static int CanCoerceInt8(Pocket* p, Type t, TypeCode tcode) // 8-bit => SByte
     {
         if (tcode == TypeCode.SByte)
             return 200;
@@ -294,7 +294,7 @@ unsafe partial class Module1
                     return 0;
         }
     }
-    internal static int FitsInBytes(Pocket* p)  // Char vector containing no 16-bit chars
+    internal static int FitsInBytes(Pocket* p)  // 16-bit vector whose items all fit in a byte
     {
         uint n;
         short* idata;
@@ -700,46 +700,46 @@ unsafe partial class Module1
 
     internal static Type ArrayElementType(Type t, Pocket* p)
     {
-        Type idata = null;
+        Type et = null;
 
         if (t.Equals(typeof(System.Array)))
         {
             switch ((int)p->typ >> 8 & 15)
             {
                 case 0:
-                    idata = System.Type.GetType("System.Char");
+                    et = System.Type.GetType("System.Char");
                     break;
                 case 1:
-                    idata = System.Type.GetType("System.Boolean");
+                    et = System.Type.GetType("System.Boolean");
                     break;
-                case 2:                     // 16-bit
-                    idata = System.Type.GetType("System.Int16");
+                case 2:                     // 8-bit
+                    et = System.Type.GetType("System.Int16");
                     break;
-                case 3:                     // 8-bit
-                    idata = System.Type.GetType("System.Int16");
+                case 3:                     // 16-bit
+                    et = System.Type.GetType("System.Int16");
                     break;
                 case 4:
-                    idata = System.Type.GetType("System.Int32");
+                    et = System.Type.GetType("System.Int32");
                     break;
                 case 5:
-                    idata = System.Type.GetType("System.Double");
+                    et = System.Type.GetType("System.Double");
                     break;
-                case 7:                     // Char16
-                case 8:                     // Char8
+                case 7:                     // Char8
+                case 8:                     // Char16
                 case 9:                     // Char32
-                    idata = System.Type.GetType("System.Char");
+                    et = System.Type.GetType("System.Char");
                     break;
                 case 6:                     // Nested  APL_Array[]
-                    idata = typeof(System.Object);
+                    et = typeof(System.Object);
                     break;
                 case 12:                    // decimal128
-                    idata = typeof(Dec128);
+                    et = typeof(Dec128);
                     break;
             }
         }
         else
-            idata = t.GetElementType();
-        return idata;
+            et = t.GetElementType();
+        return et;
     }
     internal static int IsObjectType(System.Type t)
     {
@@ -1079,11 +1079,11 @@ unsafe partial class Module1
         return MatchError(sdyalog, &from_apl, null);
     }
 
-    // A delegate of type t whose Invoke calls the APL function name in the space fn, through
-    // the bridge's thunks hac
-    internal static Delegate CreateNamedDelegate(sTelsalinInterfaces* sdyalog, int hac, int fn, Type t, String name)
+    // A delegate of type t whose Invoke calls the APL function name in the space cls, through
+    // the bridge's thunks ptrs
+    internal static Delegate CreateNamedDelegate(sTelsalinInterfaces* sdyalog, int ptrs, int cls, Type t, String name)
     {
-        return CreateNamedDelegate(sdyalog, hac, fn, 0, t, name, null);
+        return CreateNamedDelegate(sdyalog, ptrs, cls, 0, t, name, null);
     }
 
     // The same for the APL function fn of the instance inst of the class cls, its owner o
