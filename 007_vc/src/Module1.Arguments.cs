@@ -151,7 +151,7 @@ unsafe partial class Module1
         FunctionDefinition[] Defs = ns.GetFunctionDefinitions(Fn);
         UInt32 cnt = 0;
 
-        Type type1 = (Type)GetSavedType(null, type);
+        Type type1 = GetSavedType(null, type);
         for (int i = 0; i < Defs.Length; i++)
         {
             FunctionDefinition d = Defs[i];
@@ -580,12 +580,12 @@ unsafe partial class Module1
             inst = GetSavedObject(from_apl->ObjectId);
             Args = (Object[])GetSavedObject(from_apl->ArgsId);
 
-            Object rslt = (GetAccessibleConstructors(caller))[from_apl->selected_method_index].Invoke(inst, Args);
+            GetAccessibleConstructors(caller)[from_apl->selected_method_index].Invoke(inst, Args);
         }
         catch (Exception anything)
         {
             from_apl->ErrorId = SaveObject(anything);
-            from_apl->ErrorNumber = 90;
+            from_apl->ErrorNumber = (int)ERRORS.ECNET;
         }
         return selected_index;
     }
@@ -793,9 +793,7 @@ unsafe partial class Module1
         index = new int[rank];
         for (i = 0; i < rank; i++)
         {
-            int High;
-            High = 1;
-            dims[i] = old.GetUpperBound(i) + High;
+            dims[i] = old.GetUpperBound(i) + 1;
         }
         for (i = 0; i < rank; i++)
         {
