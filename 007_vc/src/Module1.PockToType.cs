@@ -584,7 +584,7 @@ unsafe partial class Module1
         }
     }
 
-    internal static char[] __ReadUnicodeFile(String file, int bytes_to_read)
+    internal static char[] ReadUnicodeFileChars(String file, int bytes_to_read)
     {
         byte[] bytes;
         int last;
@@ -668,7 +668,7 @@ unsafe partial class Module1
         while (count-- != 0)
             *start++ = c;
 
-        return (void*)dest;
+        return dest;
     }
 
     internal static unsafe void* gmemset(void* dest, int c, uint count)
@@ -707,19 +707,19 @@ unsafe partial class Module1
 
     internal static unsafe void* u32memset(uint* dest, uint c, uint count)
     {
-        uint* start = (uint*)dest;
+        uint* start = dest;
 
         while (count-- != 0)
             *start++ = c;
 
-        return (void*)dest;
+        return dest;
     }
 
     internal static unsafe uint gstrlen(char* cp)
     {
         char* eos = cp;
         while (*eos != '\0') ++eos;
-        return (uint)((uint)((uint)eos - (uint)cp) / (uint)2);
+        return ((uint)eos - (uint)cp) / 2;
     }
 
     internal static unsafe int gisalpha(int c)
@@ -744,22 +744,18 @@ unsafe partial class Module1
 
     internal static unsafe void gstrtolower(char* cp)
     {
-        int temp;
         while (*cp != 0)
         {
-            temp = (int)*cp;
-            *cp = (char)towlower((char)temp);
+            *cp = towlower(*cp);
             cp += 1;
         }
     }
 
     internal static unsafe void gstrtoupper(char* cp)
     {
-        int temp;
         while (*cp != 0)
         {
-            temp = (int)*cp;
-            *cp = (char)towupper((char)temp);
+            *cp = towupper(*cp);
             cp += 1;
         }
 
@@ -813,13 +809,13 @@ unsafe partial class Module1
         ch2 = *(ushort*)s2;
         if (ch1 >= ch2)
         {
-            int tsr1 = (int)((uint)s1 - (uint)s2);
+            int offset = (int)((uint)s1 - (uint)s2);
             do
             {
                 if (ch1 > ch2) return 1;
                 if (ch1 == 0) return 0;
                 p += 1;
-                ch1 = *(ushort*)((byte*)p + tsr1);
+                ch1 = *(ushort*)((byte*)p + offset);
                 ch2 = *(ushort*)p;
             } while (ch1 >= ch2);
         }
@@ -833,22 +829,22 @@ unsafe partial class Module1
 
     internal static unsafe void* gmemchr(void* buf, int ch, uint count)
     {
-        char* numRef;
-        uint num = count;
-        numRef = (char*)buf;
+        char* cp;
+        uint left = count;
+        cp = (char*)buf;
         if (0 < count)
         {
-            ushort num2 = (ushort)ch;
-            while (*numRef != num2)
+            ushort wc = (ushort)ch;
+            while (*cp != wc)
             {
-                numRef += 1;
-                num -= 1;
-                if (0 >= num)
+                cp += 1;
+                left -= 1;
+                if (0 >= left)
                 {
                     return null;
                 }
             }
-            return numRef;
+            return cp;
         }
         return null;
     }
@@ -962,7 +958,7 @@ unsafe partial class Module1
     // The text of a UTF-8 or UTF-16 file with its mark, as a character vector; null if none
     internal static unsafe Pocket* _ReadUnicodeFile(sTelsalinInterfaces* sdyalog, String file, int bytes_to_read)
     {
-        char[] text = __ReadUnicodeFile(file, bytes_to_read);
+        char[] text = ReadUnicodeFileChars(file, bytes_to_read);
         return text == null ? null : StringToPock(sdyalog, new String(text));
     }
 }
