@@ -228,7 +228,7 @@ internal partial class Module1
             {
                 // Fast lane 1D
                 Int32* d = (Int32*)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2));
-                for (int i = 0; i < a.Length; i++) ((Int16[])(Object)a)[i] = (Int16)d[i];
+                for (int i = 0; i < a.Length; i++) ((Int16[])a)[i] = (Int16)d[i];
             }
             else
             {
@@ -256,7 +256,7 @@ internal partial class Module1
             {
                 // Fast lane 1D
                 Int32* d = (Int32*)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2));
-                for (int i = 0; i < a.Length; i++) ((UInt16[])(Object)a)[i] = (UInt16)d[i];
+                for (int i = 0; i < a.Length; i++) ((UInt16[])a)[i] = (UInt16)d[i];
             }
             else
             {
@@ -346,7 +346,7 @@ internal partial class Module1
         }
         else
         {
-            result = (Boolean)(*(Double*)((el * 2 + (*((int*)p + 1) >> 4 & 0xF) + 2) * sizeof(Int32) + (byte*)p) != 0);
+            result = *(Double*)((el * 2 + (*((int*)p + 1) >> 4 & 0xF) + 2) * sizeof(Int32) + (byte*)p) != 0;
         }
 
         return result;
@@ -493,7 +493,7 @@ internal partial class Module1
         }
         else
         {
-            result = (Boolean)(*(Double*)((el * 2 + (*((int*)p + 1) >> 4 & 0xF) + 2) * sizeof(Int32) + (byte*)p) != 0);
+            result = *(Double*)((el * 2 + (*((int*)p + 1) >> 4 & 0xF) + 2) * sizeof(Int32) + (byte*)p) != 0;
         }
 
         return result;
@@ -648,7 +648,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Boolean)(*(Int32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p) != 0);
+            result = *(Int32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p) != 0;
         }
 
         return result;
@@ -705,7 +705,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Int32)(*(Int32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p));
+            result = *(Int32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p);
         }
 
         return result;
@@ -724,7 +724,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (UInt32)(*(UInt32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p));
+            result = *(UInt32*)((*((int*)p + 1) >> 4 & 0xF) * 2 * sizeof(Double) + (delta1 * 2 + 3) * 4 + (byte*)p);
         }
 
         return result;
@@ -1050,11 +1050,11 @@ internal partial class Module1
                 {
                     b = 1;
                 }
-                result = (Boolean)(b != 0);
+                result = b != 0;
             }
             else
             {
-                result = (Boolean)(0 != *((SByte*)p + 8 + deltael + ((((type & 0xF0) >> 4) * sizeof(double)) / 2)));
+                result = 0 != *((SByte*)p + 8 + deltael + ((((type & 0xF0) >> 4) * sizeof(double)) / 2));
             }
         }
 
@@ -1074,7 +1074,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (SByte)(*(SByte*)((*((int*)p + 1) >> 4 & 0xF) * sizeof(Int32) + delta1 + 8 + (byte*)p));
+            result = *(SByte*)((*((int*)p + 1) >> 4 & 0xF) * sizeof(Int32) + delta1 + 8 + (byte*)p);
         }
 
         return result;
@@ -1276,11 +1276,11 @@ internal partial class Module1
                 {
                     b = 1;
                 }
-                result = (Boolean)(b != 0);
+                result = b != 0;
             }
             else
             {
-                result = (Boolean)(0 != *(Int16*)((((type & 0xF0) >> 4) * 2 + deltael + 4) * sizeof(Int16) + (byte*)p));
+                result = 0 != *(Int16*)((((type & 0xF0) >> 4) * 2 + deltael + 4) * sizeof(Int16) + (byte*)p);
             }
         }
 
@@ -1316,7 +1316,7 @@ internal partial class Module1
             if (a.Rank == 1)
             {
                 // Fast lane 1D
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + (((*((int*)p + 1) >> 4 & 0xF)) * sizeof(Int32))), (Int16[])(Object)a, 0, a.Length);
+                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + (((*((int*)p + 1) >> 4 & 0xF)) * sizeof(Int32))), (Int16[])a, 0, a.Length);
             }
             else
             {
@@ -1327,7 +1327,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Int16)(*(Int16*)(((*((int*)p + 1) >> 4 & 0xF) * 2 + delta1 + 4) * sizeof(Int16) + (byte*)p));
+            result = *(Int16*)(((*((int*)p + 1) >> 4 & 0xF) * 2 + delta1 + 4) * sizeof(Int16) + (byte*)p);
         }
 
         return result;
@@ -1343,7 +1343,7 @@ internal partial class Module1
             if (a.Rank == 1)
             {
                 // Fast lane 1D
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + (((*((int*)p + 1) >> 4 & 0xF)) * sizeof(Int32))), (Int16[])(Object)a, 0, a.Length);
+                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + (((*((int*)p + 1) >> 4 & 0xF)) * sizeof(Int32))), (Int16[])a, 0, a.Length);
             }
             else
             {
@@ -1499,11 +1499,11 @@ internal partial class Module1
                 {
                     b = 1;
                 }
-                result = (Boolean)(b != 0);
+                result = b != 0;
             }
             else
             {
-                result = (Boolean)(0 != *(Int32*)((((type & 0xF0) >> 4) + deltael) * sizeof(Int32) + (byte*)p + 8));
+                result = 0 != *(Int32*)((((type & 0xF0) >> 4) + deltael) * sizeof(Int32) + (byte*)p + 8);
             }
         }
 
@@ -1520,7 +1520,7 @@ internal partial class Module1
             if (a.Rank == 1)
             {
                 // Fast lane 1D
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + (((*((int*)p + 1) >> 4 & 0xF)) * sizeof(Int32))), (Int32[])(Object)a, 0, a.Length);
+                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + (((*((int*)p + 1) >> 4 & 0xF)) * sizeof(Int32))), (Int32[])a, 0, a.Length);
             }
             else
             {
@@ -1531,7 +1531,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Int32)(*(Int32*)(((*((int*)p + 1) >> 4 & 0xF) + delta1) * sizeof(Int32) + (byte*)p + 8));
+            result = *(Int32*)(((*((int*)p + 1) >> 4 & 0xF) + delta1) * sizeof(Int32) + (byte*)p + 8);
         }
 
         return result;
@@ -1550,7 +1550,7 @@ internal partial class Module1
         {
             /* Unrolled code for Simple Scalar Numeric */
             int delta1 = (el <= 0 ? 0 : el);
-            result = (UInt32)(*(UInt32*)(((*((int*)p + 1) >> 4 & 0xF) + delta1) * sizeof(Int32) + (byte*)p + 8));
+            result = *(UInt32*)(((*((int*)p + 1) >> 4 & 0xF) + delta1) * sizeof(Int32) + (byte*)p + 8);
         }
 
         return result;
@@ -1642,7 +1642,7 @@ internal partial class Module1
             if (a.Rank == 1)
             {
                 // Fast lane 1D
-                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2)), (Double[])(Object)a, 0, a.Length);
+                System.Runtime.InteropServices.Marshal.Copy((IntPtr)((byte*)p + 8 + ((((*((int*)p + 1) & 0xF0) >> 4) * sizeof(double)) / 2)), (Double[])a, 0, a.Length);
             }
             else
             {
@@ -1652,7 +1652,7 @@ internal partial class Module1
         else
         {
             int delta1 = (el <= 0 ? 0 : el);
-            result = (Double)(*(Double*)(((delta1 * 2 + (*((int*)p + 1) >> 4 & 0xF)) + 2) * sizeof(Int32) + (byte*)p));
+            result = *(Double*)(((delta1 * 2 + (*((int*)p + 1) >> 4 & 0xF)) + 2) * sizeof(Int32) + (byte*)p);
         }
 
         return result;
@@ -1702,7 +1702,7 @@ internal partial class Module1
             APLBOOLFillArrayBoolean(sdyalog, p, t, a);
             return a;
         }
-        return (Boolean)(0 != nthint(p, (uint)(el <= 0 ? 0 : el), 0));
+        return 0 != nthint(p, (uint)(el <= 0 ? 0 : el), 0);
     }
 
     internal static unsafe Object APLBOOLToInt16(sTelsalinInterfaces* sdyalog, Pocket* p, int el, System.Type t)
