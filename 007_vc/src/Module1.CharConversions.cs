@@ -64,8 +64,7 @@ internal partial class Module1
                 if (((flag >> 8 & 15)) == 6) {
                     arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
-                    var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
-                    v = new Dec128(tmp);
+                    v = new Dec128(0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
                 } else { 
                     d = *pArray;
@@ -107,13 +106,11 @@ internal partial class Module1
                 if (((flag >> 8 & 15)) == 6) {
                     arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
-                    var tmp = (0 != nthint(p, i, 0) ? 1 : 0);
-                    v = new Dec128(tmp);
+                    v = new Dec128(0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
                 } else { 
-                    apldecf128 *_d128 = pArray;
+                    v = new Dec128(*pArray);
                     pArray++;
-                    v = new Dec128(*_d128);
                     arrayPtr.SetValue(v,ii);
                 }
                 if (i < Size-1)
@@ -150,13 +147,11 @@ internal partial class Module1
                 if (((flag >> 8 & 15)) == 6) {
                     arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
-                    byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
-                    v = DecfToDecimal(b!=0);
+                    v = DecfToDecimal(0 != nthint(p, i, 0));
                     arrayPtr.SetValue(v,ii);
                 } else {
-                    apldecf128 *_d128 = pArray;
+                    v = DecfToDecimal(*pArray);
                     pArray++;
-                    v = DecfToDecimal(*_d128);
                     arrayPtr.SetValue(v,ii);
                 }
                 if (i < Size-1)
@@ -192,12 +187,10 @@ internal partial class Module1
                 if (((flag >> 8 & 15)) == 6) {
                     arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
-                    byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
-                    arrayPtr.SetValue(DecfToSingle(b!=0),ii);
+                    arrayPtr.SetValue(DecfToSingle(0 != nthint(p, i, 0)),ii);
                 } else {
-                    apldecf128 *_d128 = pArray;
+                    arrayPtr.SetValue(DecfToSingle(*pArray),ii);
                     pArray++;
-                    arrayPtr.SetValue(DecfToSingle(*_d128),ii);
                 }
                 if (i < Size-1)
                 {
@@ -232,12 +225,10 @@ internal partial class Module1
                 if (((flag >> 8 & 15)) == 6) {
                     arrayPtr.SetValue(PockToType(sdyalog, (Pocket*) ( *(int*) ( (int)(((( flag >> 4 & 15)+i)*4)) + (int) ( (byte*)p + 4 ) + 4 ) ), -1, ArrayElementType(t, p)), ii);
                 } else if (((flag >> 8 & 15)) == 1) {
-                    byte b = (0 != nthint(p, i, 0) ? (byte)(1) : (byte)(0));
-                    arrayPtr.SetValue(DecfToDouble(b!=0),ii);
+                    arrayPtr.SetValue(DecfToDouble(0 != nthint(p, i, 0)),ii);
                 } else {
-                    apldecf128 *_d128 = pArray;
+                    arrayPtr.SetValue(DecfToDouble(*pArray),ii);
                     pArray++;
-                    arrayPtr.SetValue(DecfToDouble(*_d128),ii);
                 }
                 if (i < Size-1)
                 {
@@ -276,9 +267,8 @@ internal partial class Module1
                     v = (0 != nthint(p, i, 0) ? 1 : 0);
                     arrayPtr.SetValue(v,ii);
                 } else { 
-                    int _d = *pArray;
+                    v = *pArray;
                     pArray++;
-                    v = (_d);
                     arrayPtr.SetValue(v,ii);
                 }
                 if (i < Size-1)
@@ -304,7 +294,6 @@ internal partial class Module1
             int n = (( *(int*) ( (byte*)p + 4 ) ) >> 4 & 15);
             int[] ii = new int[n];
             int[] bounds = new int[n];
-            byte vb;
             uint flag = *((uint*) ( (byte*)p + 4 ) );
             for(int j=0;j<n;j++){
                 bounds[j]=((int*) ( (int) ( (byte*)p + 4 ) + 4 ) )[j];
@@ -320,9 +309,8 @@ internal partial class Module1
                     arrayPtr.SetValue((d!=0),ii);
                 } else { 
                     d = *pArray;
-                    vb = (d != 0) ? (byte)1 : (byte)0;
                     pArray++;
-                    arrayPtr.SetValue((vb!=0),ii);
+                    arrayPtr.SetValue((d!=0),ii);
                 }
                 if (i < Size-1)
                 {
@@ -489,7 +477,7 @@ internal partial class Module1
         {
             var start = (uint*) ( ((*(int*) ( (byte*)p + 4 ) ) >> 4 & 15 ) * 4 + (int) ( (byte*)p + 4 ) + 4 );
             if (el<0) el=0;
-            uint val = (uint) (start[el]);
+            uint val = start[el];
             if ( val <= 0xFFFF) rval = (char) val;
         }
             return rval;

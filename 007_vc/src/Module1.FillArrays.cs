@@ -80,7 +80,7 @@ internal partial class Module1
 			}
 			else
 			{
-				ushort value = (ushort)(*(int*)data);
+				ushort value = (ushort)*data;
 				data++;
 				arrayPtr.SetValue((char)value, index);
 			}
