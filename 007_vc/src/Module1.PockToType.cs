@@ -168,7 +168,7 @@ unsafe partial class Module1
            * Get the "BOUND* of the packet - ie the number of elements
            * in the array.
         */
-        count = (uint)Bound(p);
+        count = Bound(p);
         dims = new int[rank];
         index = new int[rank];
         int* dp = (int*)&p->items[0];
@@ -196,18 +196,18 @@ unsafe partial class Module1
                             arr.SetValue((char)wc, index);
                             if (j < k)
                             {
-                                index[rank - 1] = (int)index[rank - 1] + 1;
+                                index[rank - 1] = index[rank - 1] + 1;
                                 for (c = (int)(rank - 1); c >= 0; c = c - 1)
                                 {
                                     if (index[c] >= dims[c])
                                     {
-                                        index[c - 1] = (int)index[c - 1] + 1;
-                                        index[c] = (int)0;
+                                        index[c - 1] = index[c - 1] + 1;
+                                        index[c] = 0;
                                     }
                                 }
                             }
 
-                            j = j + (uint)1;
+                            j = j + 1;
                         } while (j < count);
                     }
                 }
@@ -226,18 +226,18 @@ unsafe partial class Module1
                             arr.SetValue((char)wc, index);
                             if (j < k)
                             {
-                                index[rank - 1] = (int)index[rank - 1] + 1;
+                                index[rank - 1] = index[rank - 1] + 1;
                                 for (c = (int)(rank - 1); c >= 0; c = c - 1)
                                 {
                                     if (index[c] >= dims[c])
                                     {
-                                        index[c - 1] = (int)index[c - 1] + 1;
-                                        index[c] = (int)0;
+                                        index[c - 1] = index[c - 1] + 1;
+                                        index[c] = 0;
                                     }
                                 }
                             }
 
-                            j = j + (uint)1;
+                            j = j + 1;
                         } while (j < count);
                     }
                 }
@@ -251,24 +251,24 @@ unsafe partial class Module1
                         k = count - 1;
                         do
                         {
-                            uint wc = (uint)*sp;
+                            uint wc = *sp;
                             sp = (ushort*)(&sp[1]);
 
                             arr.SetValue((char)wc, index);
                             if (j < k)
                             {
-                                index[rank - 1] = (int)index[rank - 1] + 1;
+                                index[rank - 1] = index[rank - 1] + 1;
                                 for (c = (int)(rank - 1); c >= 0; c = c - 1)
                                 {
                                     if (index[c] >= dims[c])
                                     {
-                                        index[c - 1] = (int)index[c - 1] + 1;
-                                        index[c] = (int)0;
+                                        index[c - 1] = index[c - 1] + 1;
+                                        index[c] = 0;
                                     }
                                 }
                             }
 
-                            j = j + (uint)1;
+                            j = j + 1;
                         } while (j < count);
                     }
                 }
@@ -287,18 +287,18 @@ unsafe partial class Module1
                             arr.SetValue((char)wc, index);
                             if (j < k)
                             {
-                                index[rank - 1] = (int)index[rank - 1] + 1;
+                                index[rank - 1] = index[rank - 1] + 1;
                                 for (c = (int)(rank - 1); c >= 0; c = c - 1)
                                 {
                                     if (index[c] >= dims[c])
                                     {
-                                        index[c - 1] = (int)index[c - 1] + 1;
-                                        index[c] = (int)0;
+                                        index[c - 1] = index[c - 1] + 1;
+                                        index[c] = 0;
                                     }
                                 }
                             }
 
-                            j = j + (uint)1;
+                            j = j + 1;
                         } while (j < count);
                     }
                 }
