@@ -195,39 +195,39 @@ partial class Module1
         return a;
     }
 
-    internal static unsafe void *_LoadAssemblies(sTelsalinInterfaces *sdyalog,void* domain,void *ass,char* names)
+    internal static unsafe void *_LoadAssemblies(sTelsalinInterfaces *sdyalog,void* domain,void *assembly,char* names)
     {
         string[] str;
         uint i;
         String n,n1,s=new String(names);
         char[] delimiter={','};
-        object assavV;
+        object saved;
         Exception e1=null,e2=null;
 
         str=s.Split(delimiter);
 
         i=(uint)str.Length;
 
-        if (ass!=null) i++;
+        if (assembly!=null) i++;
         if (i!=0)
         {
-            Assembly[] as1;
-            Assembly[] as2;
+            Assembly[] assemblies;
+            Assembly[] loaded;
             string exePath=ExeFilePath()+Path.DirectorySeparatorChar;
-            as1=new Assembly[i+1];
+            assemblies=new Assembly[i+1];
 
-            as2=AppDomain.CurrentDomain.GetAssemblies();
+            loaded=AppDomain.CurrentDomain.GetAssemblies();
             i=0;
-            if (ass!=null)
+            if (assembly!=null)
             {
-                assavV=GetSavedObject(ass);
-                as1[0]=assavV as AssemblyBuilder;
-                if (null==as1[0])
-                    as1[0]=assavV as Assembly;
+                saved=GetSavedObject(assembly);
+                assemblies[0]=saved as AssemblyBuilder;
+                if (null==assemblies[0])
+                    assemblies[0]=saved as Assembly;
 
                 i=1;
             }
-            as1[i]=Assembly.GetExecutingAssembly();
+            assemblies[i]=Assembly.GetExecutingAssembly();
 	
             i++;
             foreach(String s1 in str)
@@ -236,22 +236,22 @@ partial class Module1
                 {
                     n=s1;
                     n1=Path.GetFileName(n);
-                    as1[i]=FindLoadedAssembly(as2,n1);
-                    if (null == as1[i])
+                    assemblies[i]=FindLoadedAssembly(loaded,n1);
+                    if (null == assemblies[i])
                     {
-                        if (-1!=n.IndexOf(Path.DirectorySeparatorChar)) as1[i]=Assembly.LoadFrom(n);
+                        if (-1!=n.IndexOf(Path.DirectorySeparatorChar)) assemblies[i]=Assembly.LoadFrom(n);
                         else
                         {
                             // first try looking in the DLL folder
                             String fn= exePath+n;
-                            as1[i]=LoadSingleAssembly(fn,ref e1);
-                            if (null == as1[i]) 
+                            assemblies[i]=LoadSingleAssembly(fn,ref e1);
+                            if (null == assemblies[i]) 
                             {
                                 fn = Utils.NetInstallDir()+ n;
-                                as1[i]=LoadSingleAssembly(fn,ref e2);
+                                assemblies[i]=LoadSingleAssembly(fn,ref e2);
                             }
                         }
-                        if (null == as1[i])
+                        if (null == assemblies[i])
                         {
                             // If we got an exception from both search paths
                             // try printing both exceptions.
@@ -265,14 +265,14 @@ partial class Module1
                     }
                 catch(Exception e)
                 {
-                    as1[i]=null;
+                    assemblies[i]=null;
                     OutputStringAsError(sdyalog,0,e.Message);
                 }
                 i++;
             } // foreach
 
 
-            return SaveObject(new AssemblyCache(as1));
+            return SaveObject(new AssemblyCache(assemblies));
         }// if i!=0
         return (void*)0;
     }
@@ -342,11 +342,8 @@ partial class Module1
 
     internal static unsafe Type _IsType(void* ac, string s)
     {
-        Object o;
-
         try
         {
-            o=GetSavedObject(ac);
             if (ac!=(void*)0 && s.Length!=0)
             {
                 return _IsType((AssemblyCache)GetSavedObject(ac),s);
@@ -550,7 +547,6 @@ partial class Module1
 
             from_apl->is_object=0;
 
-            string decl=method.DeclaringType.ToString();
             if (Utils.IsConstructor(method))
             {
                 if (IsDelegate(method.DeclaringType)!=0)
@@ -688,11 +684,9 @@ partial class Module1
 
         try
         {
-            string x;
             o=GetSavedObject(handle);
 
             fia=Array.ConvertAll((MemberInfo[])GetSavedObject(method),m=>(FieldInfo)m);
-            x = fia[0].Name;
             v = PockToType(sdyalog,args->var,-1,fia[0].FieldType);
             fia[0].SetValue(o,v);
         }
@@ -862,13 +856,13 @@ partial class Module1
         int   i;
         string s;
         BindingFlags bf;
-        MemberInfo[] method;
+        MemberInfo[] members;
         MemberInfo m=null;
         MethodInfo mw=null;
         PropertyInfo m2=null;
         ParameterInfo[] p=null;
         MethodInfo met=null;
-        MemberInfo[] method1=null;
+        MemberInfo[] grown=null;
         Type t1=null;
 
         if (lst!=(void*)0) *lst=(void*)0;
@@ -891,26 +885,26 @@ partial class Module1
             else
                 bf |= BindingFlags.FlattenHierarchy;
 
-            method=null;
+            members=null;
 
-            method = t.FindMembers(MemberTypes.Field|MemberTypes.Method|MemberTypes.Property,bf,Type.FilterName,s);
+            members = t.FindMembers(MemberTypes.Field|MemberTypes.Method|MemberTypes.Property,bf,Type.FilterName,s);
 
-            if (o!=null && t.IsInterface && method.Length==0)
+            if (o!=null && t.IsInterface && members.Length==0)
             {
                 t=o.GetType();
-                method = t.FindMembers(MemberTypes.Field|MemberTypes.Method|MemberTypes.Property,bf,Type.FilterName,s);
+                members = t.FindMembers(MemberTypes.Field|MemberTypes.Method|MemberTypes.Property,bf,Type.FilterName,s);
             }
 
-            if ((((int)bf) & (int)BindingFlags.NonPublic)!=0)
+            if ((bf & BindingFlags.NonPublic)!=0)
             {
-                CheckAssemblyAccess(t,method);
+                CheckAssemblyAccess(t,members);
             }
 
-            int leng=method.Length;
+            int leng=members.Length;
 
             for(i=0;i<leng;i++)
             {
-                m = method[i];
+                m = members[i];
                 if (m!=null)
                 {
                     if (m.MemberType==MemberTypes.Method)
@@ -943,17 +937,17 @@ partial class Module1
                             if (0==(flags & (int)SCANFLAGS.NET_SEARCH_PROPERTY))
                             {
                                 ec=3;
-                                method[i]=m2.GetGetMethod(true);
+                                members[i]=m2.GetGetMethod(true);
                                 met=m2.GetSetMethod(true);
                                 if (null!=met)
                                 {
                                     int k;
                                     k=leng+1;
-                                    method1=new MemberInfo[k];
-                                    Array.Copy(method,method1,leng);
-                                    method1[leng]=met;
+                                    grown=new MemberInfo[k];
+                                    Array.Copy(members,grown,leng);
+                                    grown[leng]=met;
                                     leng=k;
-                                    method=method1;
+                                    members=grown;
                                 }
                             }
                         } 
@@ -970,7 +964,7 @@ partial class Module1
             {
                 if (lst!=(void*)0) 
                 {
-                    *lst=SaveObject(method);
+                    *lst=SaveObject(members);
                 }
             } else
             {
