@@ -23,12 +23,12 @@ internal partial class Module1
         int i1;
         int i2;
         int i3;
-        int i4;
+        int count;
         int ii;
         int i6;
         int i7;
-        i4=0;
-        s = Environment.StackTrace.Split(new []{(char)('\n'),(char)('\r')});
+        count=0;
+        s = Environment.StackTrace.Split(new []{'\n','\r'});
         for (i2=0;(i2<s.Length);i2++)
      {
             if (((s[i2]!=null)&&s[i2].Length==0))
@@ -73,10 +73,10 @@ internal partial class Module1
      {
             if (s[i6]!=null)
          {
-                i4++;
+                count++;
             }
         }
-        t=new String[i4];
+        t=new String[count];
         for (i2=0,i7=0;(i2<s.Length);i2++)
      {
             if (s[i2]!=null)
@@ -95,12 +95,11 @@ internal partial class Module1
     int i;
     void* ret;
     MemberInfo[] mi;
-    Exception x;
     string MemberName;
     ParameterInfo[] pi;
 
     pi = null;
-    x = null;mi=null;
+    mi=null;
     try{
         // Step 1: get the MemberName in the DefaultMemberAttribute
         Type atype = typeof(System.Reflection.DefaultMemberAttribute);
@@ -131,8 +130,7 @@ internal partial class Module1
     }
     catch(Exception e)
     {
-        x=e;
-        _DisplayException (sdyalog,x,0);
+        _DisplayException (sdyalog,e,0);
     }
         return null;
     }
@@ -196,8 +194,7 @@ internal partial class Module1
     int i2;
     int i3;
     ArrayList al;
-    int i5;
-    int i6;
+    int found;
     Type[] types;
     Array ar;
 
@@ -209,20 +206,18 @@ internal partial class Module1
  {
         Type t;
 
-        i5=0;
-        i6=0;
+        found=0;
         i2=all.Length;
         for (i1=0 ; (i1 < i2) ; i1++)
      {
             t=some[i3];
             if (all[i1]==t)
          {
-                i6=1;
                 i1=i2;
-                i5=i6;
+                found=1;
             }
         }
-        if (i5==0)
+        if (found==0)
      {
             al.Add(some[i3]);
         }
@@ -293,20 +288,20 @@ internal partial class Module1
         Type t;
         String MemberName;
 
-        ct=(Type)GetSavedType(null,cType);
-        t=(Type)GetSavedType(null,iType);
+        ct=GetSavedType(null,cType);
+        t=GetSavedType(null,iType);
         MemberName=AVToString(name,n_len);
-        MethodInfo mme= (MethodInfo)t.GetMethod(MemberName,BindingFlags.Public |BindingFlags.Instance |BindingFlags.FlattenHierarchy);
+        MethodInfo imethod= t.GetMethod(MemberName,BindingFlags.Public |BindingFlags.Instance |BindingFlags.FlattenHierarchy);
         mi=null;
-        if (null!=mme)
+        if (null!=imethod)
      {
-            pi= mme.GetParameters();
+            pi= imethod.GetParameters();
             types=new Type[pi.Length];
             for (i=0;(i<types.Length);i++)
          {
-                types[i]=((ParameterInfo)pi[i]).ParameterType;
+                types[i]=pi[i].ParameterType;
             }
-            mi= (MethodInfo)ct.GetMethod(MemberName,types);
+            mi= ct.GetMethod(MemberName,types);
         }
 
 
@@ -316,7 +311,7 @@ internal partial class Module1
         }
         else
      {
-            return ((uint)1);
+            return (1);
         }
     }
 
@@ -569,7 +564,7 @@ internal partial class Module1
     // Writes val at the index elem of arrayPtr, as a bool if bools
     // is set (otherwise as a byte); if inc is set, then advances
     // elem to the next index in row major order within dims
-    static internal void WriteElement (Array arrayPtr,int val,int[] elem,int[] dims,int inc,int bools)
+    static internal void WriteElement (Array array,int val,int[] elem,int[] dims,int inc,int bools)
  {
     int rank;
     int rm1;
@@ -581,12 +576,12 @@ internal partial class Module1
     if (bools != 0)
  {
         elem0 = ((val== 0)?0:1);
-        arrayPtr.SetValue ((elem0!= 0), elem);
+        array.SetValue ((elem0!= 0), elem);
     }
     else
      {
-        elem0 = ((byte)((val== 0)?0:1));
-        arrayPtr.SetValue ((byte)elem0, elem);
+        elem0 = ((val== 0)?0:1);
+        array.SetValue ((byte)elem0, elem);
     }
 
     if (inc!=0)
@@ -622,7 +617,7 @@ internal partial class Module1
     int c;
     Pocket* pp;
     int[] dims;
-    int upper;
+    int rank;
     int* vp;
     int[] ibuf;
     UInt32 bound;
@@ -631,10 +626,10 @@ internal partial class Module1
 
     bound = Bound(p);
     r = ((*(UInt32*)((byte*)p+4))>>4)&15;
-    upper=(int)r;
+    rank=(int)r;
     vp=(int*)(r * 4 +(byte*)p+2*4);
     ibuf = new int[(int)r];
-    dims = new int[upper];
+    dims = new int[rank];
     c=0;
 
     if ((0 != r) )
@@ -648,7 +643,7 @@ internal partial class Module1
     }
 
     c=0;
-    if (upper>0)
+    if (rank>0)
  {
         pp=(Pocket*)((byte*)p + 8);
         do
@@ -657,7 +652,7 @@ internal partial class Module1
             c++;
             pp=(Pocket*)((byte*)pp+4);
         }
-            while (c < upper);
+            while (c < rank);
     }
 
     ret=Array.CreateInstance(typeof(bool),dims) ;
@@ -686,7 +681,7 @@ internal partial class Module1
     int c;
     Pocket* pp;
     int[] dims;
-    int upper;
+    int rank;
     short* vp;
     int[] ibuf;
     UInt32 bound;
@@ -695,10 +690,10 @@ internal partial class Module1
 
     bound = Bound(p);
     r = ((*(UInt32*)((byte*)p+4))>>4)&15;
-    upper=(int)r;
+    rank=(int)r;
     vp=(short*)(r * 4 +(byte*)p+2*4);
     ibuf = new int[(int)r];
-    dims = new int[upper];
+    dims = new int[rank];
     c=0;
 
     if ((0 != r) )
@@ -712,7 +707,7 @@ internal partial class Module1
     }
 
     c=0;
-    if (upper>0)
+    if (rank>0)
  {
         pp=(Pocket*)((byte*)p + 8);
         do
@@ -721,7 +716,7 @@ internal partial class Module1
             c++;
             pp=(Pocket*)((byte*)pp+4);
         }
-            while (c < upper);
+            while (c < rank);
     }
 
     ret=Array.CreateInstance(typeof(bool),dims) ;
@@ -750,7 +745,7 @@ internal partial class Module1
     int c;
     Pocket* pp;
     int[] dims;
-    int upper;
+    int rank;
     sbyte* vp;
     int[] ibuf;
     UInt32 bound;
@@ -759,10 +754,10 @@ internal partial class Module1
 
     bound = Bound(p);
     r = ((*(UInt32*)((byte*)p+4))>>4)&15;
-    upper=(int)r;
+    rank=(int)r;
     vp=(sbyte*)(r * 4 +(byte*)p+2*4);
     ibuf = new int[(int)r];
-    dims = new int[upper];
+    dims = new int[rank];
     c=0;
 
     if ((0 != r) )
@@ -776,7 +771,7 @@ internal partial class Module1
     }
 
     c=0;
-    if (upper>0)
+    if (rank>0)
  {
         pp=(Pocket*)((byte*)p + 8);
         do
@@ -785,7 +780,7 @@ internal partial class Module1
             c++;
             pp=(Pocket*)((byte*)pp+4);
         }
-            while (c < upper);
+            while (c < rank);
     }
 
     ret=Array.CreateInstance(typeof(bool),dims) ;
@@ -881,11 +876,11 @@ internal partial class Module1
             if (!(0 == dispose))
          {
                 // call Dispose if supported (COM objects don't).
-                IDisposable IDisposableObject;
+                IDisposable disposable;
                 try
              {
-                    IDisposableObject=o as IDisposable;
-                    if (IDisposableObject!=null) IDisposableObject.Dispose();
+                    disposable=o as IDisposable;
+                    if (disposable!=null) disposable.Dispose();
                 }
                     catch(Exception)
              {
@@ -1008,11 +1003,11 @@ internal partial class Module1
 }
 
 
-    static internal unsafe Int32 ReadAssembly (sTelsalinInterfaces* sdyalog,System.Reflection.Assembly Ass)
+    static internal unsafe Int32 ReadAssembly (sTelsalinInterfaces* sdyalog,System.Reflection.Assembly assembly)
  {
     Int32 ret;
 
-    ret = new MetadataReader(sdyalog).ReadAssembly(Ass);
+    ret = new MetadataReader(sdyalog).ReadAssembly(assembly);
 
     return ret;
 }
@@ -1045,12 +1040,12 @@ internal partial class Module1
     int i;
     Int32 ret;
     ret=0;
-    System.Reflection.Assembly[] Assemblies = AppDomain.CurrentDomain.GetAssemblies();
-    for (i=0;(i<Assemblies.Length);i++)
+    System.Reflection.Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+    for (i=0;(i<assemblies.Length);i++)
  {
         System.Reflection.Assembly a;
 
-        a=Assemblies[i] as System.Reflection.Assembly;
+        a=assemblies[i];
         ret=(new MetadataReader(sdyalog).ReadAssembly(a)+ret);
     }
 
@@ -1063,18 +1058,18 @@ internal partial class Module1
     static internal unsafe Int32 _InstallMetaDataForType (sTelsalinInterfaces* sdyalog,String type)
  {
     Int32 ret;
-    Type o;
+    Type t;
 
 
-    o=((Type)Type.GetType(type));
+    t=Type.GetType(type);
     ret=0;
-    if (o!=null)
+    if (t!=null)
  {
         int i;
         Module m;
 
         i=0;
-        m=o.Module; //MetadataReader needs an Assembly ...
+        m=t.Module; //MetadataReader needs an Assembly ...
         if (m!=null){
             Assembly a=m.Assembly;
             if (a!=null)
@@ -1133,7 +1128,7 @@ internal partial class Module1
     String[] sPieces;
     Int32 max;
 
-    sPieces = FullName.Split(new[]{(char)('.')});
+    sPieces = FullName.Split(new[]{'.'});
     max=sPieces.Length;
     shortname=sPieces[max-1]; // last piece
     return shortname;
@@ -1184,12 +1179,12 @@ internal partial class Module1
     // Emits the overloads of a function into a namespace
     static internal unsafe Int32 _EmitFunction (void* ws,void* ns, LOCALP* fn)
  {
-    TelsalinWorkspace work;
-    TelsalinNamespace name;
+    TelsalinWorkspace dw;
+    TelsalinNamespace dn;
 
-    name=GetSavedObject(ns) as TelsalinNamespace;
-    work=GetSavedObject(ws) as TelsalinWorkspace;// get the Telsalin enhanced namespace dictionary
-    name.EmitFunctionOverloads(work._NamespaceDictionary,fn);
+    dn=GetSavedObject(ns) as TelsalinNamespace;
+    dw=GetSavedObject(ws) as TelsalinWorkspace;// get the Telsalin enhanced namespace dictionary
+    dn.EmitFunctionOverloads(dw._NamespaceDictionary,fn);
     return 1;
 }
 
@@ -1197,18 +1192,18 @@ internal partial class Module1
     // Emits a field into a namespace
     static internal unsafe Int32 _EmitField(void* ws, void* ns,LOCALP* fld,UInt32 flags)
  {
-        TelsalinNamespace name = GetSavedObject(ns) as TelsalinNamespace;
-        TelsalinWorkspace work = GetSavedObject(ws) as TelsalinWorkspace;
-        name.EmitField(work._NamespaceDictionary,fld,flags);
+        TelsalinNamespace dn = GetSavedObject(ns) as TelsalinNamespace;
+        TelsalinWorkspace dw = GetSavedObject(ws) as TelsalinWorkspace;
+        dn.EmitField(dw._NamespaceDictionary,fld,flags);
         return 1;
     }
 
     // Emits an event into a namespace
     static internal unsafe Int32 _EmitEvent(void* ws, void* ns,LOCALP* @event)
  {
-        TelsalinNamespace name = GetSavedObject(ns) as TelsalinNamespace;
-        TelsalinWorkspace work = GetSavedObject(ws) as TelsalinWorkspace;
-        name.EmitEvent(work._NamespaceDictionary,@event);
+        TelsalinNamespace dn = GetSavedObject(ns) as TelsalinNamespace;
+        TelsalinWorkspace dw = GetSavedObject(ws) as TelsalinWorkspace;
+        dn.EmitEvent(dw._NamespaceDictionary,@event);
         return 1;
     }
 
@@ -1312,16 +1307,16 @@ internal partial class Module1
     ilGen.Emit(OpCodes.Ldarg_3);
     ilGen.Emit(OpCodes.Ldarg, ((short)(4)));
     ilGen.Emit(OpCodes.Newobj,ci);
-    ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[0])));
+    ilGen.Emit(OpCodes.Stfld,fields[0]);
     ilGen.Emit(OpCodes.Ldarg_0);
     ilGen.Emit(OpCodes.Ldarg, ((short)(4)));
-    ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[1])));
+    ilGen.Emit(OpCodes.Stfld,fields[1]);
     ilGen.Emit(OpCodes.Ldarg_0);
     ilGen.Emit(OpCodes.Ldarg, ((short)(5)));
-    ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[2])));
+    ilGen.Emit(OpCodes.Stfld,fields[2]);
     ilGen.Emit(OpCodes.Ldarg_0);
     ilGen.Emit(OpCodes.Ldarg, ((short)(6)));
-    ilGen.Emit(OpCodes.Stfld,((FieldInfo)(fields[4])));
+    ilGen.Emit(OpCodes.Stfld,fields[4]);
     ilGen.Emit(OpCodes.Ret);
 }
 
