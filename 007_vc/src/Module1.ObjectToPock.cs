@@ -518,10 +518,9 @@ internal partial class Module1
         switch((code>>8)&15)
      {
             case(0)  :
-                UInt32 len = Bound(p);
                 byte* np=(byte*)((((code>>4)&15)) *4 +(byte*)p+2*4);
-                char[] nbuf = new char[len];
-                for (UInt32 n=0;(n<len);n++) nbuf[n]=TelsalinNet.AV.ToUnicode(np[n]);
+                char[] nbuf = new char[q];
+                for (UInt32 n=0;(n<q);n++) nbuf[n]=TelsalinNet.AV.ToUnicode(np[n]);
                 return new String(nbuf);
             case(1)  :
                 break;
@@ -551,9 +550,7 @@ internal partial class Module1
             case(8) :
                 return new String((char*)((((code>>4)&15)) *4 +(byte*)p+2*4),0,(int)q);
             case(9) :
-                char[] tmp;
-                tmp=APLWCHAR32ToCharVector(p);
-                return new String(tmp);
+                return new String(APLWCHAR32ToCharVector(p));
             default:     break;
         }
     }
