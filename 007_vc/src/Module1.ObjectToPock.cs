@@ -311,7 +311,7 @@ internal partial class Module1
         }
         else
      {
-            return (1);
+            return 1;
         }
     }
 
